@@ -1,0 +1,738 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+namespace JALVATOR.PerfectUI
+{
+	internal static class PickupFilter
+	{
+		private const string SaveKey = "jalvator.perfectui.pickupfilter";
+
+		private static Player _loadedFor = null;
+
+		private const string MarkName = "JALVATOR_PerfectUI_Blacklisted";
+
+		private static bool _markFailed = false;
+
+		private const string ButtonName = "JALVATOR_PerfectUI_PickupFilter";
+
+		private static float _nextTick = 0f;
+
+		private static readonly HashSet<string> Names;
+
+		internal static bool White { get; private set; }
+
+		internal static bool On { get; private set; } = true;
+
+
+		internal static int Count => Names.Count;
+
+		internal static int Version { get; private set; }
+
+		internal static void Load(Player player)
+		{
+			// Reloads only when the local player object changes, so each character reads its own
+			// saved list once and later calls cost nothing.
+			if (!((Object)(object)player == (Object)null) && !((Object)(object)player == (Object)(object)_loadedFor))
+			{
+				_loadedFor = player;
+				Names.Clear();
+				White = false;
+				On = true;
+				// Version rises on every load and save, so readers can spot a changed list without
+				// comparing sets.
+				Version++;
+				// The stored value is "<mode>|name,name,...". An upper-case W or B means the
+				// filter is on, lower case means off. For example "w|Wood,Stone" loads as an
+				// allowlist that is turned off and holds two names.
+				if (player.m_customData.TryGetValue("jalvator.perfectui.pickupfilter", out var value) && !string.IsNullOrEmpty(value))
+				{
+					int num = value.IndexOf('|');
+					// Without a '|' after the first character, num is -1 or 0. The substring then
+					// starts at 0 or 1, and the value loads as an enabled blocklist.
+					White = num > 0 && ((value[0] == 'W' || value[0] == 'w') ? true : false);
+					On = num <= 0 || !char.IsLower(value[0]);
+					string[] array = value.Substring(num + 1).Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+					foreach (string item in array)
+					{
+						Names.Add(item);
+					}
+				}
+			}
+		}
+
+		private static void Save()
+		{
+			Version++;
+			Player localPlayer = Player.m_localPlayer;
+			if (!((Object)(object)localPlayer == (Object)null))
+			{
+				string text = (White ? "W" : "B");
+				// Writes into the character's custom data. With no local player the change stays
+				// in memory only, although Version has already risen.
+				localPlayer.m_customData["jalvator.perfectui.pickupfilter"] = (On ? text : text.ToLowerInvariant()) + "|" + string.Join(",", Names);
+			}
+		}
+
+		internal static bool Contains(string prefab)
+		{
+			return Names.Contains(prefab);
+		}
+
+		internal static void Toggle(string prefab)
+		{
+			if (!Names.Remove(prefab))
+			{
+				Names.Add(prefab);
+			}
+			Save();
+		}
+
+		internal static void SetWhite(bool white)
+		{
+			// Choosing a mode also turns the filter on, so this still saves when the mode is
+			// unchanged but the filter was off.
+			if (White != white || !On)
+			{
+				White = white;
+				On = true;
+				Save();
+			}
+		}
+
+		internal static void SetOn(bool on)
+		{
+			if (On != on)
+			{
+				On = on;
+				Save();
+			}
+		}
+
+		internal static void Clear()
+		{
+			Names.Clear();
+			Save();
+		}
+
+		internal static bool AutoPickup(ItemDrop drop)
+		{
+			if (!drop.m_autoPickup)
+			{
+				return false;
+			}
+			if (!ModConfig.PickupFilterOn.Value)
+			{
+				return true;
+			}
+			try
+			{
+				Load(Player.m_localPlayer);
+				if (!On)
+				{
+					return true;
+				}
+				// In allow mode an empty list makes flag false, so nothing is picked up
+				// automatically. In block mode an empty list allows everything.
+				bool flag = Names.Count > 0 && Names.Contains(Utils.GetPrefabName(((Component)drop).gameObject));
+				return White ? flag : (!flag);
+			}
+			catch (Exception ex)
+			{
+				PerfectUIPlugin.Log.LogWarning((object)("Pickup filter failed: " + ex.Message));
+				// If the filter throws, the item is picked up anyway, so a fault never stops
+				// pickup.
+				return true;
+			}
+		}
+
+		private static readonly Dictionary<ItemDrop.ItemData.SharedData, string> PrefabNames;
+
+		/// <summary>
+		/// The prefab name is cached per SharedData because items of one type share that object.
+		/// Null results are not cached, so a later call can retry once ObjectDB is ready.
+		/// </summary>
+		internal static string PrefabOf(ItemDrop.ItemData item)
+		{
+			if (item == null || item.m_shared == null)
+			{
+				return null;
+			}
+			if (PrefabNames.TryGetValue(item.m_shared, out var value))
+			{
+				return value;
+			}
+			GameObject val = ((!((Object)(object)item.m_dropPrefab != (Object)null)) ? (((Object)(object)ObjectDB.instance != (Object)null) ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null) : item.m_dropPrefab);
+			value = (string)(((Object)(object)val != (Object)null) ? ((Object)val).name : null);
+			if (value != null)
+			{
+				PrefabNames[item.m_shared] = value;
+			}
+			return value;
+		}
+
+		/// <summary>
+		/// Only an enabled blocklist marks items. In allow mode nothing counts as blacklisted.
+		/// </summary>
+		internal static bool Blacklisted(ItemDrop.ItemData item)
+		{
+			if (!ModConfig.PickupFilterOn.Value || item == null)
+			{
+				return false;
+			}
+			Load(Player.m_localPlayer);
+			if (On && !White && Names.Count > 0)
+			{
+				return Names.Contains(PrefabOf(item) ?? "");
+			}
+			return false;
+		}
+
+		internal static void Tick()
+		{
+			// Runs at most twice a second in unscaled time, so it keeps working while the game is
+			// paused.
+			if (!(Time.unscaledTime < _nextTick))
+			{
+				_nextTick = Time.unscaledTime + 0.5f;
+				InventoryGui instance = InventoryGui.instance;
+				if (!((Object)(object)instance == (Object)null) && InventoryGui.IsVisible() && !((Object)(object)instance.m_pvp == (Object)null))
+				{
+					Transform val = ((Component)instance.m_pvp).transform.parent.Find("JALVATOR_PerfectUI_PickupFilter");
+					bool flag = (Object)(object)val != (Object)null && ((Component)val).gameObject.activeSelf;
+					// When the button's active state already matches the setting, only the
+					// navigation is refreshed and no rebuild happens.
+					if (flag == ModConfig.PickupFilterOn.Value)
+					{
+						Link(((Component)instance.m_pvp).transform.parent, val, flag);
+						return;
+					}
+					try
+					{
+						Install(instance);
+					}
+					catch (Exception arg)
+					{
+						PerfectUIPlugin.Log.LogError((object)$"Pickup filter button failed: {arg}");
+						// After a failed install, ticking stops for the rest of the session so the
+						// error is not logged every half second.
+						_nextTick = float.MaxValue;
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Places the filter button between Achievements and PVP in controller navigation. With no
+		/// button, or when it is off, those two point at each other directly.
+		/// </summary>
+		private static void Link(Transform row, Transform button, bool on)
+		{
+			Selectable val = row.Find("Achievements")?.GetComponent<Selectable>();
+			Selectable val2 = row.Find("PVP")?.GetComponent<Selectable>();
+			Selectable val3 = (Selectable)(((!(on && (Object)(object)button != (Object)null)) ? null : ((Component)button).GetComponent<Selectable>()));
+			if (!((Object)(object)val == (Object)null) && !((Object)(object)val2 == (Object)null))
+			{
+				Navigation navigation = val.navigation;
+				Navigation navigation2 = val2.navigation;
+				navigation.selectOnRight = (Selectable)(((Object)(object)val3 != (Object)null) ? val3 : val2);
+				navigation2.selectOnLeft = (Selectable)(((Object)(object)val3 != (Object)null) ? val3 : val);
+				val.navigation = navigation;
+				val2.navigation = navigation2;
+				if (!((Object)(object)val3 == (Object)null))
+				{
+					Navigation navigation3 = val3.navigation;
+					navigation3.mode = Navigation.Mode.Explicit;
+					navigation3.selectOnLeft = val;
+					navigation3.selectOnRight = val2;
+					val3.navigation = navigation3;
+				}
+			}
+		}
+
+		internal static void Unlink()
+		{
+			InventoryGui instance = InventoryGui.instance;
+			if (!((Object)(object)instance == (Object)null) && !((Object)(object)instance.m_pvp == (Object)null))
+			{
+				Link(((Component)instance.m_pvp).transform.parent, null, on: false);
+			}
+		}
+
+		private static void Install(InventoryGui gui)
+		{
+			Transform obj = (((Object)(object)gui.m_pvp != (Object)null) ? ((Component)gui.m_pvp).transform.parent : null);
+			Transform row = ((obj != null) ? obj.Find("Achievements") : null);
+			if (!((Object)(object)row == (Object)null))
+			{
+				Transform val = obj.Find("JALVATOR_PerfectUI_PickupFilter");
+				bool value = ModConfig.PickupFilterOn.Value;
+				if ((Object)(object)val == (Object)null & value)
+				{
+					// The button is cloned from the Achievements button, so it takes that button's
+					// look, size and components. Its click event is then replaced so the clone
+					// does not run the achievements action.
+					GameObject val2 = Object.Instantiate<GameObject>(((Component)row).gameObject, obj, false);
+					((Object)val2).name = "JALVATOR_PerfectUI_PickupFilter";
+					JALVATOR.PerfectUI.Look.Revert.Own(val2);
+					Button component = val2.GetComponent<Button>();
+					component.onClick = new Button.ButtonClickedEvent();
+					((UnityEvent)component.onClick).AddListener((UnityAction)delegate
+					{
+						JALVATOR.PerfectUI.Windows.PickupFilterScreen.Open(gui);
+					});
+					Image obj2 = ((Component)val2.transform.Find("Image"))?.GetComponent<Image>();
+					if ((object)obj2 != null)
+					{
+						obj2.sprite = Shapes.Funnel;
+						obj2.preserveAspect = true;
+						((RectTransform)(object)((Component)obj2).transform).sizeDelta = new Vector2(54f, 54f);
+					}
+					UITooltip component2 = val2.GetComponent<UITooltip>();
+					if ((object)component2 != null)
+					{
+						component2.m_text = Translations.Get(Translations.Key.PickupFilter);
+					}
+					val = val2.transform;
+				}
+				if ((Object)(object)val != (Object)null && ((Component)val).gameObject.activeSelf != value)
+				{
+					((Component)val).gameObject.SetActive(value);
+				}
+				Link(obj, val, value);
+				// Buttons are centred around zero. With the filter there are six slots 88 apart,
+				// so x runs from -220 to 220. Without it there are five slots 100 apart, from -200
+				// to 200.
+				float num = (value ? 88f : 100f);
+				int num2 = (value ? Row.Length : (Row.Length - 1));
+				int num3 = 0;
+				string[] row2 = Row;
+				foreach (string text in row2)
+				{
+					if (!(text == "JALVATOR_PerfectUI_PickupFilter") || value)
+					{
+						if (obj.Find(text) is RectTransform val3)
+						{
+							float x = ((float)num3 - ((float)num2 - 1f) / 2f) * num;
+							if (!Mathf.Approximately(val3.anchoredPosition.x, x))
+							{
+								// Only vanilla buttons are recorded for revert. The filter button
+								// is an owned object and is removed as a whole.
+								if (text != "JALVATOR_PerfectUI_PickupFilter")
+								{
+									JALVATOR.PerfectUI.Look.Revert.Touch(val3);
+								}
+								val3.anchoredPosition = new Vector2(x, val3.anchoredPosition.y);
+							}
+						}
+						num3++;
+					}
+				}
+			}
+		}
+
+		private static readonly Color MarkColor;
+
+		private static readonly Color MarkLine;
+
+		private static readonly Dictionary<InventoryGrid, List<GameObject>> Marked;
+
+		private static readonly List<GameObject> MarkNow;
+
+		[HarmonyPatch(typeof(InventoryGrid), "UpdateGui")]
+		private static class MarkPatch
+		{
+			/// <summary>
+			/// Marks are reused rather than rebuilt. Marks from the last pass that are not wanted
+			/// now are hidden, wanted ones are shown, and the list becomes this pass's set.
+			/// </summary>
+			private static void Postfix(InventoryGrid __instance)
+			{
+				try
+				{
+					List<GameObject> value;
+					if (!Marked.TryGetValue(__instance, out value))
+					{
+						Marked[__instance] = value = new List<GameObject>();
+					}
+					MarkNow.Clear();
+					Inventory inventory = __instance.m_inventory;
+					if (inventory != null && ModConfig.PickupFilterOn.Value)
+					{
+						Load(Player.m_localPlayer);
+						if (On && !White && Names.Count > 0)
+						{
+							int width = inventory.GetWidth();
+							int height = inventory.GetHeight();
+							List<ItemDrop.ItemData> allItems = inventory.GetAllItems();
+							for (int i = 0; i < allItems.Count; i++)
+							{
+								ItemDrop.ItemData itemData = allItems[i];
+								// Items whose row is outside the grid's height are skipped, so no
+								// grid cell is looked up for them.
+								if (!(itemData.m_gridPos.y >= height) && Names.Contains(PrefabOf(itemData) ?? ""))
+								{
+									InventoryElement element = __instance.GetElement(itemData.m_gridPos.x, itemData.m_gridPos.y, width);
+									if ((Object)(object)element != (Object)null)
+									{
+										MarkNow.Add(Mark(element));
+									}
+								}
+							}
+						}
+					}
+					for (int j = 0; j < value.Count; j++)
+					{
+						if ((Object)(object)value[j] != (Object)null && !MarkNow.Contains(value[j]))
+						{
+							value[j].SetActive(false);
+						}
+					}
+					for (int k = 0; k < MarkNow.Count; k++)
+					{
+						if (!MarkNow[k].activeSelf)
+						{
+							MarkNow[k].SetActive(true);
+						}
+					}
+					value.Clear();
+					value.AddRange(MarkNow);
+				}
+				catch (Exception arg)
+				{
+					// Marking and tooltip share one flag, so only the first failure of either is
+					// logged. Both keep running after that.
+					if (!_markFailed)
+					{
+						PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter mark failed: {arg}");
+					}
+					_markFailed = true;
+				}
+			}
+
+			private static GameObject Mark(InventoryElement element)
+			{
+				Transform val = ((Component)element).transform.Find("JALVATOR_PerfectUI_Blacklisted");
+				if ((Object)(object)val != (Object)null)
+				{
+					return ((Component)val).gameObject;
+				}
+				RectTransform val2 = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("JALVATOR_PerfectUI_Blacklisted", ((Component)element).transform), 2f, 2f, 2f, 2f);
+				((Transform)val2).SetAsFirstSibling();
+				JALVATOR.PerfectUI.Look.Revert.Own(((Component)val2).gameObject);
+				JALVATOR.PerfectUI.Look.Widgets.RoundedImage(val2, MarkColor, 6f, false);
+				Image obj = JALVATOR.PerfectUI.Look.Ui.Image(JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("Outline", (Transform)(object)val2), 0f, 0f, 0f, 0f), JALVATOR.PerfectUI.Look.Sprites.RoundedOutline, MarkLine, false);
+				obj.pixelsPerUnitMultiplier = 2f;
+				((Graphic)obj).raycastTarget = false;
+				((Component)val2).gameObject.SetActive(false);
+				return ((Component)val2).gameObject;
+			}
+		}
+
+		[HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltip", new Type[] { typeof(int) })]
+		private static class TooltipPatch
+		{
+			private static void Postfix(ItemDrop.ItemData __instance, ref string __result)
+			{
+				try
+				{
+					if (Blacklisted(__instance))
+					{
+						KeyboardShortcut value = ModConfig.PickupBlackKey.Value;
+						string text = Translations.Get(Translations.Key.PickupInBlacklist).Replace("{0}", (value.MainKey != KeyCode.None) ? value.ToString() : "-");
+						__result = __result + "\n\n<color=#EB4A3A>" + text + "</color>";
+					}
+				}
+				catch (Exception arg)
+				{
+					if (!_markFailed)
+					{
+						PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter tooltip failed: {arg}");
+					}
+					_markFailed = true;
+				}
+			}
+		}
+
+		[HarmonyPatch(typeof(Player), "AutoPickup")]
+		private static class AutoPickupPatch
+		{
+			/// <summary>
+			/// Rewrites Player.AutoPickup so that each read of ItemDrop.m_autoPickup becomes a call
+			/// to PickupFilter.AutoPickup(drop). The drop reference already on the stack is the
+			/// call's argument, and the bool result takes the field's place, so the stack stays
+			/// balanced.
+			/// </summary>
+			private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
+			{
+				FieldInfo flag = AccessTools.Field(typeof(ItemDrop), "m_autoPickup");
+				MethodInfo ours = AccessTools.Method(typeof(PickupFilter), "AutoPickup", (Type[])null, (Type[])null);
+				int replaced = 0;
+				foreach (CodeInstruction item in code)
+				{
+					if (item.opcode == OpCodes.Ldfld)
+					{
+						FieldInfo fieldInfo = item.operand as FieldInfo;
+						if (fieldInfo != null && fieldInfo == flag)
+						{
+							replaced++;
+							CodeInstruction codeInstruction = new CodeInstruction(OpCodes.Call, (object)ours);
+							// The call inherits the labels and exception blocks of the replaced
+							// load, so branches that jumped to the field read land on the call.
+							codeInstruction.labels = item.labels;
+							codeInstruction.blocks = item.blocks;
+							yield return codeInstruction;
+							continue;
+						}
+					}
+					yield return item;
+				}
+				// Any count other than one is only logged. Zero reads means the filter never runs,
+				// and several reads means every one of them is filtered.
+				if (replaced != 1)
+				{
+					PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter: Player.AutoPickup read ItemDrop.m_autoPickup {replaced} times, not once");
+				}
+			}
+		}
+
+		[HarmonyPatch(typeof(InventoryGui), "Show")]
+		private static class ShowPatch
+		{
+			private static void Postfix(InventoryGui __instance)
+			{
+				try
+				{
+					Install(__instance);
+				}
+				catch (Exception arg)
+				{
+					PerfectUIPlugin.Log.LogError((object)$"Pickup filter button failed: {arg}");
+				}
+			}
+		}
+
+		[HarmonyPatch(typeof(InventoryGui), "Hide")]
+		private static class HidePatch
+		{
+			private static void Postfix()
+			{
+				JALVATOR.PerfectUI.Windows.PickupFilterScreen.Close();
+			}
+		}
+
+		private static readonly string[] Row;
+
+		static PickupFilter()
+		{
+			Names = new HashSet<string>();
+			PrefabNames = new Dictionary<ItemDrop.ItemData.SharedData, string>();
+			MarkColor = new Color(0f, 0f, 0f, 0.62f);
+			MarkLine = new Color(0.92f, 0.2f, 0.16f, 1f);
+			Marked = new Dictionary<InventoryGrid, List<GameObject>>();
+			MarkNow = new List<GameObject>();
+			Row = new string[6] { "Texts", "Skills", "Trophies", "Achievements", "JALVATOR_PerfectUI_PickupFilter", "PVP" };
+		}
+	}
+	[HarmonyPatch(typeof(Minimap), "HidePinTextInput")]
+	internal static class PinNameKeep
+	{
+		private static bool _inside = false;
+
+		/// <summary>
+		/// _inside stops the call from re-entering itself if OnPinTextEntered hides the input
+		/// again.
+		/// </summary>
+		private static bool Prefix(Minimap __instance)
+		{
+			if (_inside || !ModConfig.KeepPinName.Value)
+			{
+				return true;
+			}
+			try
+			{
+				Minimap.PinData namePin = __instance.m_namePin;
+				string text = ((!((Object)(object)__instance.m_nameInput != (Object)null)) ? null : ((TMP_InputField)__instance.m_nameInput).text);
+				// Falls back to the game's own handling when there is no pin, the text is blank,
+				// or the pin has been removed.
+				if (namePin == null || string.IsNullOrWhiteSpace(text) || !__instance.m_pins.Contains(namePin))
+				{
+					return true;
+				}
+				_inside = true;
+				__instance.OnPinTextEntered(text);
+				// Hiding the input commits the typed name instead of dropping it, and the original
+				// method is skipped.
+				return false;
+			}
+			catch (Exception arg)
+			{
+				PerfectUIPlugin.Log.LogError((object)$"Keeping a pin's name failed: {arg}");
+				return true;
+			}
+			finally
+			{
+				_inside = false;
+			}
+		}
+	}
+	[BepInPlugin("jalvator.perfectui", "JALVATOR.PerfectUI", "0.4.4")]
+	[BepInProcess("valheim.exe")]
+	public sealed class PerfectUIPlugin : BaseUnityPlugin
+	{
+		internal static ManualLogSource Log = null;
+
+		private Harmony _harmony;
+
+		private void Awake()
+		{
+			Log = ((BaseUnityPlugin)this).Logger;
+			ModConfig.Bind(((BaseUnityPlugin)this).Config);
+			string text = Translations.Check();
+			if (text != null)
+			{
+				Log.LogWarning((object)text);
+			}
+			Application.quitting += OnQuitting;
+			_harmony = new Harmony("jalvator.perfectui");
+			_harmony.PatchAll(Assembly.GetExecutingAssembly());
+			ClearEverywhere.Scan();
+			RefreshOpenPanel();
+		}
+
+		/// <summary>
+		/// While quitting, unload does not rebuild the UI, because the objects are being destroyed
+		/// anyway.
+		/// </summary>
+		private static void OnQuitting()
+		{
+			JALVATOR.PerfectUI.Look.Revert.Quitting = true;
+		}
+
+		private void Update()
+		{
+			Pins.PinHost.Ensure();
+			RoomPanel.Ensure();
+			BuildComfort.Tick();
+			CenterMessage.Ensure();
+			CenterMessage.Tick();
+			Compass.Ensure();
+			MapClock.Ensure();
+			MapWeather.Ensure();
+			MapWeather.Tick();
+			MapDistance.Ensure();
+			MapOpen.Tick();
+			AmmoBelow.Tick();
+			QuickSlotsUnderMap.Tick();
+			Pins.TrophyTrack.Tick();
+			PickupFilter.Tick();
+			InventoryKeys.Tick();
+			CrosshairTurn.Tick();
+			PortalView.Tick();
+			// After one failure the trophy zone is turned off for the session. The other ticks
+			// above still run.
+			if (_zoneFailed)
+			{
+				return;
+			}
+			try
+			{
+				if (ModConfig.TrophyZoneOnMap.Value)
+				{
+					Pins.TrophyZone.Tick();
+				}
+				else if (!_zoneCleared)
+				{
+					Pins.TrophyZone.Remove();
+					_zoneCleared = true;
+				}
+				// Clears the flag again so a later switch-off removes the zone once more.
+				if (ModConfig.TrophyZoneOnMap.Value)
+				{
+					_zoneCleared = false;
+				}
+			}
+			catch (Exception arg)
+			{
+				_zoneFailed = true;
+				Log.LogError((object)$"Trophy zone on the map failed: {arg}");
+			}
+		}
+
+		private bool _zoneFailed = false;
+
+		private bool _zoneCleared = false;
+
+		private void OnDestroy()
+		{
+			Application.quitting -= OnQuitting;
+			// Patches are removed first, so no patched code runs while the UI below is being
+			// reverted.
+			_harmony?.UnpatchSelf();
+			if (JALVATOR.PerfectUI.Look.Revert.Quitting)
+			{
+				return;
+			}
+			try
+			{
+				FilterUi.Reset();
+				FilterUi.Destroy();
+				GroupList.DestroyAll();
+				CraftAmount.Remove();
+				Pins.PinButton.Remove();
+				Pins.PinHost.Remove();
+				Pins.TrophyZone.Remove();
+				AutoRepair.Remove();
+				BuildMarks.Remove();
+				Pins.BuildPinButton.Remove();
+				Pins.CalculatorTab.Remove();
+				TeleportFx.Reset();
+				PortalView.Remove();
+				BuildComfort.Remove();
+				CenterMessage.Remove();
+				PickupFeed.Remove();
+				Compass.Remove();
+				MapClock.Remove();
+				MapWeather.Remove();
+				MapDistance.Remove();
+				MapOpen.Remove();
+				AmmoBelow.Remove();
+				ClearEverywhere.Remove();
+				QuickSlotsUnderMap.Remove();
+				Pins.TrophyTrack.Remove();
+				PickupFilter.Unlink();
+				JALVATOR.PerfectUI.Windows.WindowKit.AskWindow[] array = Object.FindObjectsByType<JALVATOR.PerfectUI.Windows.WindowKit.AskWindow>(FindObjectsSortMode.None);
+				foreach (JALVATOR.PerfectUI.Windows.WindowKit.AskWindow askWindow in array)
+				{
+					Object.Destroy((Object)(object)((Component)askWindow).gameObject);
+				}
+				// Redraws the crafting panel while patches are already gone, then restores every
+				// touched vanilla object last.
+				RefreshOpenPanel();
+				JALVATOR.PerfectUI.Look.Revert.All();
+			}
+			catch (Exception arg)
+			{
+				Log.LogError((object)$"Unload failed, restart the game for a clean UI: {arg}");
+			}
+		}
+
+		private static void RefreshOpenPanel()
+		{
+			if ((Object)(object)InventoryGui.instance != (Object)null && InventoryGui.IsVisible())
+			{
+				InventoryGui.instance.UpdateCraftingPanel(false);
+			}
+		}
+	}
+}
