@@ -1,0 +1,214 @@
+// The game stand-in's start: builds what the game's scenes hold (the GUI canvas with the HUD and the inventory
+// window, the item database, the local player) and the pieces a player meets, and runs frames.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class GameStandIn
+{
+    public static GameObject Root;
+    public static RectTransform Gui;
+
+    public static void Start()
+    {
+        ZInput.Initialize();
+        Root = new GameObject("_GameMain");
+        var gui = new GameObject("GUI", typeof(RectTransform));
+        Gui = (RectTransform)gui.transform;
+        Gui.sizeDelta = new Vector2(Screen.width, Screen.height);
+        gui.AddComponent<Canvas>();
+
+        var db = new GameObject("_ObjectDB");
+        db.transform.SetParent(Root.transform, false);
+        ObjectDB objectDB = db.AddComponent<ObjectDB>();
+        var prefabs = new GameObject("_Prefabs");
+        prefabs.SetActive(false);
+        prefabs.transform.SetParent(Root.transform, false);
+        foreach (ItemDef def in s_items) objectDB.m_items.Add(MakeItemPrefab(def, prefabs.transform));
+        foreach (var word in s_words) Localization.instance.AddWord(word.Key, word.Value);
+
+        Panel<Hud>("Hud");
+        Panel<InventoryGui>("Inventory_screen");
+        Panel<Minimap>("Minimap");
+        Panel<Menu>("Menu");
+        Panel<StoreGui>("Store_Screen");
+        Panel<TextInput>("TextInput");
+        Panel<Console>("Console");
+        Panel<UnifiedPopup>("UnifiedPopup");
+        Panel<TextViewer>("TextViewer");
+        new GameObject("GameCamera").AddComponent<GameCamera>().transform.SetParent(Root.transform, false);
+
+        Player.m_localPlayer = SpawnPlayer("Player", 1L);
+    }
+
+    public static void Frame(int count = 1)
+    {
+        for (int i = 0; i < count; i++) EngineLoop.Step();
+    }
+
+    private static T Panel<T>(string name) where T : Component
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        var rect = (RectTransform)go.transform;
+        rect.SetParent(Gui, false);
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.sizeDelta = Vector2.zero;
+        return go.AddComponent<T>();
+    }
+
+    public static Player SpawnPlayer(string name, long playerID)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        Player player = go.AddComponent<Player>();
+        player.m_playerID = playerID;
+        player.m_playerName = name;
+        go.SetActive(true);
+        return player;
+    }
+
+    public static ItemDrop.ItemData CreateItem(string prefabName, int stack = 1, int quality = 1)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = stack;
+        item.m_quality = quality;
+        item.m_durability = item.GetMaxDurability();
+        return item;
+    }
+
+    public static Container SpawnChest(string name = "$piece_chest_wood", int width = 5, int height = 2)
+    {
+        var go = new GameObject("piece_chest_wood");
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        Container container = go.AddComponent<Container>();
+        container.m_name = name;
+        container.m_width = width;
+        container.m_height = height;
+        go.SetActive(true);
+        return container;
+    }
+
+    public static Vagon SpawnCart()
+    {
+        var go = new GameObject("Cart");
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        Vagon vagon = go.AddComponent<Vagon>();
+        vagon.m_name = "$tool_cart";
+        var box = new GameObject("Container");
+        box.transform.SetParent(go.transform, false);
+        vagon.m_container = box.AddComponent<Container>();
+        vagon.m_container.m_name = "$tool_cart";
+        vagon.m_container.m_width = 6;
+        vagon.m_container.m_height = 3;
+        go.SetActive(true);
+        return vagon;
+    }
+
+    public static ArmorStand SpawnArmorStand()
+    {
+        var go = new GameObject("ArmorStand");
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        ArmorStand stand = go.AddComponent<ArmorStand>();
+        Slot(stand, VisSlot.Helmet, ItemDrop.ItemData.ItemType.Helmet);
+        Slot(stand, VisSlot.Chest, ItemDrop.ItemData.ItemType.Chest);
+        Slot(stand, VisSlot.Legs, ItemDrop.ItemData.ItemType.Legs);
+        Slot(stand, VisSlot.Shoulder, ItemDrop.ItemData.ItemType.Shoulder);
+        Slot(stand, VisSlot.Utility, ItemDrop.ItemData.ItemType.Utility);
+        Slot(stand, VisSlot.HandRight, ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon,
+            ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Torch, ItemDrop.ItemData.ItemType.Tool);
+        Slot(stand, VisSlot.HandLeft, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Torch);
+        Slot(stand, VisSlot.BackRight, ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow);
+        Slot(stand, VisSlot.BackLeft, ItemDrop.ItemData.ItemType.Shield);
+        go.SetActive(true);
+        return stand;
+    }
+
+    private static void Slot(ArmorStand stand, VisSlot vis, params ItemDrop.ItemData.ItemType[] types)
+    {
+        stand.m_slots.Add(new ArmorStand.ArmorStandSlot { m_slot = vis, m_supportedTypes = new List<ItemDrop.ItemData.ItemType>(types) });
+    }
+
+    public static PrivateArea SpawnWard(Vector3 position, long owner)
+    {
+        var go = new GameObject("guard_stone");
+        go.transform.position = position;
+        PrivateArea ward = go.AddComponent<PrivateArea>();
+        ward.m_owner = owner;
+        return ward;
+    }
+
+    private struct ItemDef
+    {
+        public string Prefab, Token;
+        public ItemDrop.ItemData.ItemType Type;
+        public int Stack, Quality;
+        public float Durability, Armor;
+    }
+
+    private static ItemDef Item(string prefab, string token, ItemDrop.ItemData.ItemType type, int stack = 1, int quality = 1, float durability = 0f, float armor = 0f)
+        => new ItemDef { Prefab = prefab, Token = token, Type = type, Stack = stack, Quality = quality, Durability = durability, Armor = armor };
+
+    private static readonly ItemDef[] s_items =
+    {
+        Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50),
+        Item("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50),
+        Item("Resin", "$item_resin", ItemDrop.ItemData.ItemType.Material, 50),
+        Item("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo, 100),
+        Item("ArrowFlint", "$item_arrow_flint", ItemDrop.ItemData.ItemType.Ammo, 100),
+        Item("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1, 4, 100f),
+        Item("SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 4, 200f),
+        Item("AxeStone", "$item_axe_stone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 4, 100f),
+        Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 1, 100f),
+        Item("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield, 1, 4, 200f),
+        Item("AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 4, 175f),
+        Item("HelmetBronze", "$item_helmet_bronze", ItemDrop.ItemData.ItemType.Helmet, 1, 4, 200f, 8f),
+        Item("ArmorBronzeChest", "$item_chest_bronze", ItemDrop.ItemData.ItemType.Chest, 1, 4, 200f, 8f),
+        Item("ArmorBronzeLegs", "$item_legs_bronze", ItemDrop.ItemData.ItemType.Legs, 1, 4, 200f, 8f),
+        Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 4, 200f, 1f),
+        Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility),
+        Item("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch, 1, 1, 20f),
+        Item("CookedMeat", "$item_boar_meat_cooked", ItemDrop.ItemData.ItemType.Consumable, 20),
+        Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20),
+    };
+
+    private static readonly Dictionary<string, string> s_words = new Dictionary<string, string>
+    {
+        { "item_wood", "Wood" }, { "item_stone", "Stone" }, { "item_resin", "Resin" }, { "item_arrow_wood", "Wood arrow" },
+        { "item_arrow_flint", "Flint arrow" }, { "item_bow", "Crude bow" }, { "item_sword_iron", "Iron sword" },
+        { "item_axe_stone", "Stone axe" }, { "item_hammer", "Hammer" }, { "item_shield_wood", "Wood shield" },
+        { "item_atgeir_bronze", "Bronze atgeir" }, { "item_helmet_bronze", "Bronze helmet" }, { "item_chest_bronze", "Bronze plate cuirass" },
+        { "item_legs_bronze", "Bronze plate leggings" }, { "item_cape_deerhide", "Deer hide cape" }, { "item_beltstrength", "Megingjord" },
+        { "item_torch", "Torch" }, { "item_boar_meat_cooked", "Cooked boar meat" }, { "item_trophy_deer", "Deer trophy" },
+        { "piece_chest_wood", "Chest" }, { "tool_cart", "Cart" }, { "piece_armorstand", "Armor stand" },
+        { "piece_container_open", "Open" }, { "KEY_Use", "E" },
+    };
+
+    private static GameObject MakeItemPrefab(ItemDef def, Transform parent)
+    {
+        var go = new GameObject(def.Prefab);
+        go.transform.SetParent(parent, false);
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = def.Token;
+        shared.m_itemType = def.Type;
+        shared.m_maxStackSize = def.Stack;
+        shared.m_maxQuality = def.Quality;
+        shared.m_useDurability = def.Durability > 0f;
+        shared.m_maxDurability = def.Durability;
+        shared.m_armor = def.Armor;
+        if (def.Type == ItemDrop.ItemData.ItemType.Ammo) shared.m_ammoType = "$ammo_arrows";
+        var texture = new Texture2D(1, 1);
+        shared.m_icons = new[] { Sprite.Create(texture, new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
+        shared.m_icons[0].name = def.Prefab;
+        drop.m_itemData.m_dropPrefab = go;
+        drop.m_itemData.m_durability = def.Durability;
+        return go;
+    }
+}

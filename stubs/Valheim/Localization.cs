@@ -1,0 +1,31 @@
+// Stand-in for the game's Localization: "$key" tokens in a text are replaced by the selected language's words.
+using System.Collections.Generic;
+using System.Text;
+
+public class Localization
+{
+    private static Localization s_instance;
+    public static Localization instance => s_instance ?? (s_instance = new Localization());
+
+    public string m_language = "English";
+    public Dictionary<string, string> m_translations = new Dictionary<string, string>();
+
+    public string GetSelectedLanguage() => m_language;
+    public void AddWord(string key, string value) => m_translations[key] = value;
+
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
+        var sb = new StringBuilder();
+        for (int i = 0; i < text.Length; i++)
+        {
+            if (text[i] != '$') { sb.Append(text[i]); continue; }
+            int end = i + 1;
+            while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
+            string key = text.Substring(i + 1, end - i - 1);
+            sb.Append(m_translations.TryGetValue(key, out string word) ? word : "[" + key + "]");
+            i = end - 1;
+        }
+        return sb.ToString();
+    }
+}

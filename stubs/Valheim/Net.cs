@@ -1,0 +1,118 @@
+// Stand-in for the game's networking layer: ZDOs keep their values in dictionaries keyed by the game's stable
+// string hash and count a data revision; a ZNetView owns one ZDO; RPCs call their handler locally.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+public static class StringExtensionMethods
+{
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            int hash = (int)2166136261;
+            foreach (char c in str) hash = (hash ^ c) * 16777619;
+            return hash;
+        }
+    }
+}
+
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = default;
+    public long UserID;
+    public uint ID;
+    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
+    public bool IsNone() => UserID == 0 && ID == 0;
+    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
+    public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
+    public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
+    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
+    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
+    public override string ToString() => UserID + ":" + ID;
+}
+
+public class ZDO
+{
+    private static uint s_nextId = 1;
+    public ZDOID m_uid = new ZDOID(1, s_nextId++);
+    public uint DataRevision;
+    public Vector3 m_position;
+    public Quaternion m_rotation = Quaternion.identity;
+    public int m_prefab;
+    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+
+    private void SetValue(int hash, object value)
+    {
+        if (m_values.TryGetValue(hash, out object old) && Equals(old, value)) return;
+        m_values[hash] = value;
+        DataRevision++;
+    }
+    private T GetValue<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
+
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, int value) => SetValue(hash, value);
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, float value) => SetValue(hash, value);
+    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, long value) => SetValue(hash, value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(int hash, string value) => SetValue(hash, value);
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value ? 1 : 0);
+    public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
+    public void Set(string name, Vector3 value) => SetValue(name.GetStableHashCode(), value);
+    public void Set(string name, byte[] value) => SetValue(name.GetStableHashCode(), value);
+    public int GetInt(string name, int defaultValue = 0) => GetValue(name.GetStableHashCode(), defaultValue);
+    public int GetInt(int hash, int defaultValue = 0) => GetValue(hash, defaultValue);
+    public float GetFloat(string name, float defaultValue = 0f) => GetValue(name.GetStableHashCode(), defaultValue);
+    public float GetFloat(int hash, float defaultValue = 0f) => GetValue(hash, defaultValue);
+    public long GetLong(string name, long defaultValue = 0) => GetValue(name.GetStableHashCode(), defaultValue);
+    public long GetLong(int hash, long defaultValue = 0) => GetValue(hash, defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetValue(name.GetStableHashCode(), defaultValue);
+    public string GetString(int hash, string defaultValue = "") => GetValue(hash, defaultValue);
+    public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
+    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetValue(name.GetStableHashCode(), defaultValue);
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetValue(name.GetStableHashCode(), defaultValue);
+    public Vector3 GetPosition() => m_position;
+    public void SetPosition(Vector3 pos) => m_position = pos;
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public ZDO m_zdo;
+    public bool m_persistent = true;
+    private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+
+    private void Awake()
+    {
+        m_zdo = new ZDO();
+        m_zdo.m_prefab = gameObject.name.Replace("(Clone)", "").GetStableHashCode();
+        m_zdo.m_position = transform.position;
+    }
+
+    public bool IsValid() => m_zdo != null;
+    public ZDO GetZDO() => m_zdo;
+    public bool IsOwner() => true;
+    public void ClaimOwnership() { }
+    public void Destroy() => UnityEngine.Object.Destroy(gameObject);
+
+    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
+
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(0L, method, parameters);
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
+        var args = new object[parameters.Length + 1];
+        args[0] = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        Array.Copy(parameters, 0, args, 1, parameters.Length);
+        try { f.DynamicInvoke(args); }
+        catch (TargetInvocationException e) { throw e.InnerException; }
+    }
+}

@@ -1,0 +1,26 @@
+// Stand-in for the game's ObjectDB: the list of item prefabs, looked up by name or by the name's stable hash.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+        foreach (GameObject item in m_items) m_itemByHash[item.name.GetStableHashCode()] = item;
+    }
+
+    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
+    public GameObject GetItemPrefab(int hash)
+    {
+        if (m_itemByHash.Count != m_items.Count) UpdateRegisters();
+        return m_itemByHash.TryGetValue(hash, out GameObject prefab) ? prefab : null;
+    }
+}
