@@ -56,7 +56,7 @@ internal static class BuildMarks
     private static void OnHoverPiece_Postfix(BuildUi __instance, BuildUiPieceButton button)
     {
         // hovering a piece only clears its mark when the config asks for that
-        if (ModConfig.BuildNewMarksClear.Value != ModConfig.BuildMarkClearOn.Hover || button == null)
+        if (ModConfig.BuildNewMarksClear.Value != ModConfig.MarkClear.OnHover || button == null)
         {
             return;
         }

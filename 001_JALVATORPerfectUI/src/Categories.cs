@@ -258,7 +258,7 @@ namespace JALVATOR.PerfectUI
             // category to + 1.
             if (category <= Category.Other)
             {
-                return Translations.Get(Translations.Key.CategoryAll + (int)category);
+                return Translations.Get(Translations.Key.CatAll + (int)category);
             }
             return Translations.Get(Translations.Key.CategoryMeadHealth + ((int)category - (int)Category.MeadHealth));
         }

@@ -9,8 +9,9 @@ namespace JALVATOR.PerfectUI
     internal enum Category
     {
         /// <summary>
-        /// All comes first and Other last.
+        /// All comes first and Other closes the general ones; the mead cauldron's kinds follow.
         /// </summary>
-        All, Weapons, Shields, Armor, Utility, Ammo, Tools, Food, Meads, Materials, Other
+        All, Weapons, Shields, Armor, Utility, Ammo, Tools, Food, Meads, Materials, Other,
+        MeadHealth, MeadStamina, MeadEitr, MeadResist, MeadUtility
     }
 }

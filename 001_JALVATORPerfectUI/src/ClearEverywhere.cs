@@ -36,7 +36,7 @@ internal static class ClearEverywhere
                 return;
             }
             // The button height follows the field's height, but is kept between 18 and 30.
-            Look.ClearButton.Attach(__instance, glyph: null, extra: 0, height: Mathf.Clamp(rect.rect.height, 18, 30));
+            Look.ClearButton.Attach(__instance, hint: null, y: 0, size: Mathf.Clamp(rect.rect.height, 18, 30));
         }
         catch (System.Exception ex)
         {

@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static JALVATOR.PerfectUI.Look;
+using JALVATOR.PerfectUI.Look;
 
 namespace JALVATOR.PerfectUI;
 

@@ -77,18 +77,18 @@ namespace JALVATOR.PerfectUI
             ModConfig.RecipeSort sort = ModConfig.RecipesSort.Value;
             bool groupsWanted = ModConfig.ShowGroups.Value && StationSettings.Groups;
             ModConfig.FoodSortBy foods = FoodSort.By;
-            if (sort == ModConfig.RecipeSort.Vanilla && !groupsWanted && foods == ModConfig.FoodSortBy.Off)
+            if (sort == ModConfig.RecipeSort.Vanilla && !groupsWanted && foods == ModConfig.FoodSortBy.None)
             {
                 GroupList.Hide();
                 return;
             }
 
             // Grouping stays on whenever food sorting is on, so food gathers under its own group.
-            _byGroup = sort == ModConfig.RecipeSort.Learnt || groupsWanted || foods != ModConfig.FoodSortBy.Off;
+            _byGroup = sort == ModConfig.RecipeSort.Learnt || groupsWanted || foods != ModConfig.FoodSortBy.None;
             _byName = sort == ModConfig.RecipeSort.Name;
 
             Learnt.Clear();
-            if (sort == ModConfig.RecipeSort.Group)
+            if (sort == ModConfig.RecipeSort.Learnt)
             {
                 // The order the player learnt recipes in, as a tiebreaker inside a group.
                 foreach (string known in player.m_knownRecipes)
@@ -102,11 +102,11 @@ namespace JALVATOR.PerfectUI
             {
                 Order.Add(i);
                 // Outside group sort the rank is the current index, so ties keep the game's order.
-                Rank.Add(sort == ModConfig.RecipeSort.Group ? RankOf(available[i]) : i);
+                Rank.Add(sort == ModConfig.RecipeSort.Learnt ? RankOf(available[i]) : i);
                 Names.Add(_byName ? NameOf(available[i]) : null);
                 ItemDrop.ItemData.SharedData shared = available[i].Recipe != null && available[i].Recipe.m_item != null
                     ? available[i].Recipe.m_item.m_itemData.m_shared : null;
-                bool food = foods != ModConfig.FoodSortBy.Off && FoodSort.IsFood(shared);
+                bool food = foods != ModConfig.FoodSortBy.None && FoodSort.IsFood(shared);
                 // A recipe without an item gets the default group.
                 Groups.Add(food ? FoodSort.Group : (shared == null ? default(Subgroups.Group) : Subgroups.Of(available[i].Recipe)));
                 FoodValues.Add(food ? FoodSort.Value(shared, foods) : float.NaN);

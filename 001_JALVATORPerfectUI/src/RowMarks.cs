@@ -48,7 +48,7 @@ namespace JALVATOR.PerfectUI
                 // The sort's own reading, so the list says what it sorted by. Left edge of the
                 // count, or the count's own place when there is no count.
                 ItemDrop.ItemData.SharedData shared = pair.Recipe.m_item != null ? pair.Recipe.m_item.m_itemData.m_shared : null;
-                if (inCraft && foods != ModConfig.FoodSortBy.Off && FoodSort.IsFood(shared))
+                if (inCraft && foods != ModConfig.FoodSortBy.None && FoodSort.IsFood(shared))
                     AddStat(element, FoodSort.Value(shared, foods), FoodSort.ColorOf(foods), shifted ? CountWidth + 6 : 0f);
 
                 // Each added mark shrinks the name field; the row carries at most a count, a stat

@@ -5,7 +5,7 @@ namespace JALVATOR.PerfectUI;
 /// looked up by its position in the list, not by its wording, so the order of entries is the
 /// contract that all languages must keep.
 /// </summary>
-internal static class Translations
+internal static partial class Translations
 {
     private static readonly System.Collections.Generic.Dictionary<string, string[]> Languages =
         new()
@@ -68,6 +68,7 @@ internal static class Translations
                 "Fog", "Light rain", "Rain", "Thunderstorm", "Snow", "Blizzard", "Ash rain", "Ash storm", "Meteor shower", "Cinder rain", "Sea storm", "Darkness",
                 "Off",
                 "Filter off: auto-pickup takes everything. The list is kept.",
+                "Meads: health", "Meads: stamina", "Meads: eitr", "Meads: resistance", "Meads: other", "Don't burn", "Hold to open", "Normal",
             },
             ["Russian"] = new[]
             {
@@ -128,6 +129,7 @@ internal static class Translations
                 "Туман", "Морось", "Дождь", "Гроза", "Снег", "Метель", "Пепельный дождь", "Пепельная буря", "Метеоритный дождь", "Огненный дождь", "Шторм", "Тьма",
                 "Выключен",
                 "Фильтр выключен: подбирается всё. Список сохранён.",
+                "Медовухи: здоровье", "Медовухи: выносливость", "Медовухи: эйтр", "Медовухи: сопротивление", "Медовухи: прочее", "Без подгорания", "Удерживайте, чтобы открыть", "Обычный",
             },
             ["Ukrainian"] = new[]
             {
@@ -188,6 +190,7 @@ internal static class Translations
                 "Туман", "Мряка", "Дощ", "Гроза", "Сніг", "Заметіль", "Попелястий дощ", "Попеляста буря", "Метеоритний дощ", "Вогняний дощ", "Шторм", "Темрява",
                 "Вимкнено",
                 "Фільтр вимкнено: підбирається все. Список збережено.",
+                "Медовухи: здоров'я", "Медовухи: витривалість", "Медовухи: ейтр", "Медовухи: опір", "Медовухи: інше", "Без пригорання", "Утримуйте, щоб відкрити", "Звичайний",
             },
             ["German"] = new[]
             {
@@ -253,6 +256,7 @@ internal static class Translations
                 "Nebel", "Nieselregen", "Regen", "Gewitter", "Schnee", "Schneesturm", "Ascheregen",
                 "Aschesturm", "Meteoritenschauer", "Glutregen", "Seesturm", "Finsternis", "Aus",
                 "Filter aus: Alles wird aufgehoben. Die Liste bleibt erhalten.",
+                "Met: Leben", "Met: Ausdauer", "Met: Eitr", "Met: Resistenz", "Met: Sonstiges", "Nicht anbrennen", "Zum Öffnen halten", "Normal",
             },
             ["French"] = new[]
             {
@@ -320,6 +324,7 @@ internal static class Translations
                 "Tempête de cendres", "Pluie de météores", "Pluie de braises", "Tempête en mer",
                 "Ténèbres", "Désactivé",
                 "Filtre désactivé : tout est ramassé. La liste est conservée.",
+                "Hydromels : santé", "Hydromels : endurance", "Hydromels : eitr", "Hydromels : résistance", "Hydromels : autres", "Ne pas brûler", "Maintenir pour ouvrir", "Normal",
             },
             ["Spanish"] = new[]
             {
@@ -385,6 +390,7 @@ internal static class Translations
                 "Tormenta de ceniza", "Lluvia de meteoritos", "Lluvia de brasas", "Temporal",
                 "Oscuridad", "Desactivado",
                 "Filtro desactivado: se recoge todo. La lista se conserva.",
+                "Hidromiel: salud", "Hidromiel: aguante", "Hidromiel: eitr", "Hidromiel: resistencia", "Hidromiel: otros", "No quemar", "Mantén para abrir", "Normal",
             },
             ["Italian"] = new[]
             {
@@ -447,6 +453,7 @@ internal static class Translations
                 "Nebbia", "Pioggerella", "Pioggia", "Temporale", "Neve", "Bufera di neve", "Pioggia di cenere", "Tempesta di cenere", "Pioggia di meteore", "Pioggia di braci", "Burrasca", "Oscurità",
                 "Disattivato",
                 "Filtro disattivato: si raccoglie tutto. L'elenco resta salvato.",
+                "Idromele: salute", "Idromele: vigore", "Idromele: eitr", "Idromele: resistenza", "Idromele: altro", "Non bruciare", "Tieni premuto per aprire", "Normale",
             },
             ["Portuguese_Brazilian"] = new[]
             {
@@ -509,6 +516,7 @@ internal static class Translations
                 "Tempestade de cinzas", "Chuva de meteoros", "Chuva de brasas", "Tempestade no mar",
                 "Escuridão", "Desligado",
                 "Filtro desligado: tudo é coletado. A lista é mantida.",
+                "Hidroméis: vida", "Hidroméis: vigor", "Hidroméis: eitr", "Hidroméis: resistência", "Hidroméis: outros", "Não queimar", "Segure para abrir", "Normal",
             },
             ["Portuguese_European"] = new[]
             {
@@ -573,6 +581,7 @@ internal static class Translations
                 "Nevasca", "Chuva de cinzas", "Tempestade de cinzas", "Chuva de meteoros",
                 "Chuva de brasas", "Tempestade no mar", "Escuridão", "Desligado",
                 "Filtro desligado: tudo é apanhado. A lista é mantida.",
+                "Hidroméis: vida", "Hidroméis: vigor", "Hidroméis: eitr", "Hidroméis: resistência", "Hidroméis: outros", "Não queimar", "Mantenha premido para abrir", "Normal",
             },
             ["Polish"] = new[]
             {
@@ -637,6 +646,7 @@ internal static class Translations
                 "Mgła", "Mżawka", "Deszcz", "Burza", "Śnieg", "Zamieć", "Deszcz popiołu",
                 "Burza popiołu", "Deszcz meteorów", "Deszcz żaru", "Sztorm", "Ciemność", "Wyłączony",
                 "Filtr wyłączony: podnoszone jest wszystko. Lista zostaje zachowana.",
+                "Miody: zdrowie", "Miody: wytrzymałość", "Miody: eitr", "Miody: odporność", "Miody: inne", "Nie przypalaj", "Przytrzymaj, aby otworzyć", "Normalne",
             },
             ["Czech"] = new[]
             {
@@ -696,6 +706,7 @@ internal static class Translations
                 "Mlha", "Mrholení", "Déšť", "Bouřka", "Sníh", "Vánice", "Popelový déšť",
                 "Popelová bouře", "Meteorický roj", "Žhavý déšť", "Bouře na moři", "Temnota", "Vypnuto",
                 "Filtr vypnut: sbírá se vše. Seznam zůstává uložen.",
+                "Medoviny: zdraví", "Medoviny: výdrž", "Medoviny: eitr", "Medoviny: odolnost", "Medoviny: ostatní", "Nepřipálit", "Podrž pro otevření", "Normální",
             },
             ["Slovak"] = new[]
             {
@@ -755,6 +766,7 @@ internal static class Translations
                 "Hmla", "Mrholenie", "Dážď", "Búrka", "Sneh", "Fujavica", "Popolový dážď",
                 "Popolová búrka", "Meteorický roj", "Žeravý dážď", "Búrka na mori", "Temnota", "Vypnuté",
                 "Filter vypnutý: zbiera sa všetko. Zoznam zostáva uložený.",
+                "Medoviny: zdravie", "Medoviny: výdrž", "Medoviny: eitr", "Medoviny: odolnosť", "Medoviny: ostatné", "Nepripáliť", "Podrž na otvorenie", "Normálne",
             },
             ["Hungarian"] = new[]
             {
@@ -816,6 +828,7 @@ internal static class Translations
                 "Köd", "Szitálás", "Eső", "Zivatar", "Havazás", "Hóvihar", "Hamueső", "Hamuvihar",
                 "Meteorzápor", "Parázseső", "Tengeri vihar", "Sötétség", "Kikapcsolva",
                 "Szűrő kikapcsolva: mindent felvesz. A lista megmarad.",
+                "Mézborok: életerő", "Mézborok: állóképesség", "Mézborok: eitr", "Mézborok: ellenállás", "Mézborok: egyéb", "Ne égjen oda", "Tartsd lenyomva a megnyitáshoz", "Normál",
             },
             ["Dutch"] = new[]
             {
@@ -878,6 +891,7 @@ internal static class Translations
                 "Mist", "Motregen", "Regen", "Onweer", "Sneeuw", "Sneeuwstorm", "Asregen", "Asstorm",
                 "Meteorenregen", "Sintelregen", "Zeestorm", "Duisternis", "Uit",
                 "Filter uit: alles wordt opgepakt. De lijst blijft bewaard.",
+                "Mede: gezondheid", "Mede: uithoudingsvermogen", "Mede: eitr", "Mede: weerstand", "Mede: overig", "Niet aanbranden", "Ingedrukt houden om te openen", "Normaal",
             },
             ["Swedish"] = new[]
             {
@@ -939,6 +953,7 @@ internal static class Translations
                 "Dimma", "Duggregn", "Regn", "Åska", "Snö", "Snöstorm", "Askregn", "Askstorm",
                 "Meteorregn", "Glödregn", "Havsstorm", "Mörker", "Av",
                 "Filtret av: allt plockas upp. Listan sparas.",
+                "Mjöd: hälsa", "Mjöd: uthållighet", "Mjöd: eitr", "Mjöd: motstånd", "Mjöd: övrigt", "Bränn inte", "Håll in för att öppna", "Normal",
             },
             ["Norwegian"] = new[]
             {
@@ -999,6 +1014,7 @@ internal static class Translations
                 "Tåke", "Yr", "Regn", "Tordenvær", "Snø", "Snøstorm", "Askeregn", "Askestorm",
                 "Meteorregn", "Glørregn", "Havstorm", "Mørke", "Av",
                 "Filteret er av: alt plukkes opp. Listen beholdes.",
+                "Mjød: helse", "Mjød: utholdenhet", "Mjød: eitr", "Mjød: motstand", "Mjød: annet", "Ikke brenn", "Hold inne for å åpne", "Normal",
             },
             ["Danish"] = new[]
             {
@@ -1059,6 +1075,7 @@ internal static class Translations
                 "Tåge", "Støvregn", "Regn", "Tordenvejr", "Sne", "Snestorm", "Askeregn", "Askestorm",
                 "Meteorregn", "Gløderegn", "Havstorm", "Mørke", "Fra",
                 "Filteret er slået fra: alt samles op. Listen gemmes.",
+                "Mjød: helbred", "Mjød: udholdenhed", "Mjød: eitr", "Mjød: modstand", "Mjød: andet", "Brænd ikke på", "Hold nede for at åbne", "Normal",
             },
             ["Finnish"] = new[]
             {
@@ -1119,6 +1136,7 @@ internal static class Translations
                 "Sumu", "Tihkusade", "Sade", "Ukkonen", "Lumisade", "Lumimyrsky", "Tuhkasade",
                 "Tuhkamyrsky", "Meteorisade", "Hiillossade", "Merimyrsky", "Pimeys", "Pois",
                 "Suodatin pois: kaikki poimitaan. Lista säilyy.",
+                "Simat: terveys", "Simat: kestävyys", "Simat: eitr", "Simat: vastustuskyky", "Simat: muut", "Älä polta", "Pidä pohjassa avataksesi", "Normaali",
             },
             ["Icelandic"] = new[]
             {
@@ -1180,6 +1198,7 @@ internal static class Translations
                 "Þoka", "Úði", "Rigning", "Þrumuveður", "Snjókoma", "Stórhríð", "Öskuregn",
                 "Öskustormur", "Loftsteinaregn", "Glóðaregn", "Sjávarstormur", "Myrkur", "Slökkt",
                 "Slökkt á síu: allt er tekið upp. Listinn helst.",
+                "Mjöður: heilsa", "Mjöður: þol", "Mjöður: eitr", "Mjöður: viðnám", "Mjöður: annað", "Ekki brenna", "Haltu inni til að opna", "Venjulegt",
             },
             ["Turkish"] = new[]
             {
@@ -1241,6 +1260,7 @@ internal static class Translations
                 "Sis", "Çisenti", "Yağmur", "Fırtına", "Kar", "Tipi", "Kül yağmuru", "Kül fırtınası",
                 "Meteor yağmuru", "Kor yağmuru", "Deniz fırtınası", "Karanlık", "Kapalı",
                 "Filtre kapalı: her şey toplanır. Liste korunur.",
+                "Bal şarapları: sağlık", "Bal şarapları: dayanıklılık", "Bal şarapları: eitr", "Bal şarapları: direnç", "Bal şarapları: diğer", "Yakma", "Açmak için basılı tut", "Normal",
             },
             ["Romanian"] = new[]
             {
@@ -1305,6 +1325,7 @@ internal static class Translations
                 "Ceață", "Burniță", "Ploaie", "Furtună", "Ninsoare", "Viscol", "Ploaie de cenușă",
                 "Furtună de cenușă", "Ploaie de meteoriți", "Ploaie de jar", "Furtună pe mare", "Întuneric",
                 "Oprit", "Filtru oprit: se ridică totul. Lista se păstrează.",
+                "Mied: viață", "Mied: rezistență", "Mied: eitr", "Mied: protecție", "Mied: altele", "Nu arde", "Ține apăsat ca să deschizi", "Normal",
             },
             ["Bulgarian"] = new[]
             {
@@ -1368,6 +1389,7 @@ internal static class Translations
                 "Мъгла", "Ръмеж", "Дъжд", "Гръмотевична буря", "Сняг", "Виелица", "Пепелен дъжд",
                 "Пепелна буря", "Метеорен дъжд", "Огнен дъжд", "Морска буря", "Мрак", "Изключен",
                 "Филтърът е изключен: събира се всичко. Списъкът се запазва.",
+                "Медовини: здраве", "Медовини: издръжливост", "Медовини: ейтр", "Медовини: устойчивост", "Медовини: друго", "Без загаряне", "Задръж, за да отвориш", "Нормално",
             },
             ["Macedonian"] = new[]
             {
@@ -1429,6 +1451,7 @@ internal static class Translations
                 "Магла", "Ромење", "Дожд", "Грмотевици", "Снег", "Виулица", "Дожд од пепел",
                 "Бура од пепел", "Метеорски дожд", "Дожд од жар", "Бура на море", "Темнина", "Исклучен",
                 "Филтерот е исклучен: се собира сè. Листата се зачувува.",
+                "Медовини: здравје", "Медовини: издржливост", "Медовини: еитр", "Медовини: отпорност", "Медовини: друго", "Без загорување", "Задржи за да отвориш", "Нормално",
             },
             ["Serbian"] = new[]
             {
@@ -1491,6 +1514,7 @@ internal static class Translations
                 "Magla", "Rominjanje", "Kiša", "Grmljavina", "Sneg", "Mećava", "Kiša pepela", "Oluja pepela", "Kiša meteora", "Kiša žara", "Oluja na moru", "Tama",
                 "Isključen",
                 "Filter isključen: skuplja se sve. Lista ostaje sačuvana.",
+                "Medovine: zdravlje", "Medovine: izdržljivost", "Medovine: eitr", "Medovine: otpornost", "Medovine: ostalo", "Bez zagorevanja", "Drži za otvaranje", "Normalno",
             },
             ["Croatian"] = new[]
             {
@@ -1551,6 +1575,7 @@ internal static class Translations
                 "Magla", "Rosulja", "Kiša", "Grmljavina", "Snijeg", "Mećava", "Kiša pepela",
                 "Oluja pepela", "Kiša meteora", "Kiša žara", "Oluja na moru", "Tama", "Isključen",
                 "Filtar isključen: skuplja se sve. Popis ostaje spremljen.",
+                "Medovine: zdravlje", "Medovine: izdržljivost", "Medovine: eitr", "Medovine: otpornost", "Medovine: ostalo", "Bez zagorijevanja", "Drži za otvaranje", "Normalno",
             },
             ["Lithuanian"] = new[]
             {
@@ -1614,6 +1639,7 @@ internal static class Translations
                 "Rūkas", "Dulksna", "Lietus", "Perkūnija", "Sniegas", "Pūga", "Pelenų lietus",
                 "Pelenų audra", "Meteorų lietus", "Žarijų lietus", "Jūros audra", "Tamsa", "Išjungta",
                 "Filtras išjungtas: renkama viskas. Sąrašas išsaugomas.",
+                "Midus: sveikata", "Midus: ištvermė", "Midus: eitr", "Midus: atsparumas", "Midus: kita", "Nesudeginti", "Laikyk, kad atidarytum", "Įprasta",
             },
             ["Latvian"] = new[]
             {
@@ -1675,6 +1701,7 @@ internal static class Translations
                 "Migla", "Smidzina", "Lietus", "Pērkona negaiss", "Sniegs", "Putenis", "Pelnu lietus",
                 "Pelnu vētra", "Meteoru lietus", "Ogļu lietus", "Jūras vētra", "Tumsa", "Izslēgts",
                 "Filtrs izslēgts: tiek pacelts viss. Saraksts saglabājas.",
+                "Medalus: veselība", "Medalus: izturība", "Medalus: eitrs", "Medalus: noturība", "Medalus: cits", "Nepiedegt", "Turi, lai atvērtu", "Parasts",
             },
             ["Greek"] = new[]
             {
@@ -1740,6 +1767,7 @@ internal static class Translations
                 "Ομίχλη", "Ψιχάλα", "Βροχή", "Καταιγίδα", "Χιόνι", "Χιονοθύελλα", "Βροχή στάχτης",
                 "Θύελλα στάχτης", "Βροχή μετεωριτών", "Βροχή θράκας", "Θαλασσοταραχή", "Σκοτάδι", "Ανενεργό",
                 "Φίλτρο ανενεργό: μαζεύονται όλα. Η λίστα διατηρείται.",
+                "Υδρόμελα: υγεία", "Υδρόμελα: αντοχή", "Υδρόμελα: eitr", "Υδρόμελα: αντίσταση", "Υδρόμελα: άλλα", "Χωρίς κάψιμο", "Κράτα πατημένο για άνοιγμα", "Κανονική",
             },
             ["Georgian"] = new[]
             {
@@ -1802,6 +1830,7 @@ internal static class Translations
                 "ნისლი", "ჟინჟღალი", "წვიმა", "ჭექა-ქუხილი", "თოვლი", "ქარბუქი", "ფერფლის წვიმა",
                 "ფერფლის ქარიშხალი", "მეტეორული წვიმა", "ნაკვერჩხლის წვიმა", "ზღვის შტორმი", "სიბნელე",
                 "გამორთული", "ფილტრი გამორთულია: ყველაფერი აიკრიფება. სია ინახება.",
+                "თაფლუჭი: ჯანმრთელობა", "თაფლუჭი: გამძლეობა", "თაფლუჭი: ეიტრი", "თაფლუჭი: მდგრადობა", "თაფლუჭი: სხვა", "არ დაიწვას", "გასახსნელად დააჭირე და დაიჭირე", "ჩვეულებრივი",
             },
             ["Chinese"] = new[]
             {
@@ -1843,6 +1872,7 @@ internal static class Translations
                 "雾", "小雨", "雨", "雷暴", "雪", "暴风雪", "灰烬雨", "灰烬风暴", "流星雨", "余烬雨",
                 "海上风暴", "黑暗", "关闭",
                 "过滤已关闭：拾取所有物品。列表会保留。",
+                "蜜酒：生命", "蜜酒：耐力", "蜜酒：埃达", "蜜酒：抗性", "蜜酒：其他", "不会烧焦", "按住以打开", "普通",
             },
             ["Chinese_Trad"] = new[]
             {
@@ -1884,6 +1914,7 @@ internal static class Translations
                 "霧", "小雨", "雨", "雷暴", "雪", "暴風雪", "灰燼雨", "灰燼風暴", "流星雨", "餘燼雨",
                 "海上風暴", "黑暗", "關閉",
                 "過濾已關閉：拾取所有物品。清單會保留。",
+                "蜂蜜酒：生命", "蜂蜜酒：耐力", "蜂蜜酒：埃達", "蜂蜜酒：抗性", "蜂蜜酒：其他", "不會燒焦", "按住以開啟", "普通",
             },
             ["Japanese"] = new[]
             {
@@ -1936,6 +1967,7 @@ internal static class Translations
                 "霧", "小雨", "雨", "雷雨", "雪", "吹雪", "灰の雨", "灰の嵐", "流星群", "火の粉の雨",
                 "海の嵐", "闇", "オフ",
                 "フィルターはオフです：すべて拾います。リストは保持されます。",
+                "ミード: 体力", "ミード: スタミナ", "ミード: エイトル", "ミード: 耐性", "ミード: その他", "焦がさない", "長押しで開く", "通常",
             },
             ["Korean"] = new[]
             {
@@ -1984,6 +2016,7 @@ internal static class Translations
                 "안개", "이슬비", "비", "뇌우", "눈", "눈보라", "재의 비", "재 폭풍", "유성우", "불씨 비",
                 "해상 폭풍", "어둠", "끄기",
                 "필터 꺼짐: 모든 아이템을 줍습니다. 목록은 유지됩니다.",
+                "벌꿀술: 체력", "벌꿀술: 기력", "벌꿀술: 에이트르", "벌꿀술: 저항", "벌꿀술: 기타", "태우지 않기", "길게 눌러 열기", "보통",
             },
             ["Hindi"] = new[]
             {
@@ -2044,6 +2077,7 @@ internal static class Translations
                 "राख की बारिश", "राख का तूफ़ान", "उल्का वर्षा", "अंगारों की बारिश", "समुद्री तूफ़ान",
                 "अंधकार", "बंद",
                 "फ़िल्टर बंद: सब कुछ उठाया जाता है। सूची बनी रहती है।",
+                "मधुमदिरा: स्वास्थ्य", "मधुमदिरा: सहनशक्ति", "मधुमदिरा: ईत्र", "मधुमदिरा: प्रतिरोध", "मधुमदिरा: अन्य", "जलने न दें", "खोलने के लिए दबाए रखें", "सामान्य",
             },
             ["Thai"] = new[]
             {
@@ -2101,6 +2135,7 @@ internal static class Translations
                 "หมอก", "ฝนปรอย", "ฝนตก", "พายุฝนฟ้าคะนอง", "หิมะตก", "พายุหิมะ", "ฝนเถ้า", "พายุเถ้า",
                 "ฝนดาวตก", "ฝนถ่านไฟ", "พายุทะเล", "ความมืด", "ปิด",
                 "ปิดตัวกรองแล้ว: เก็บทุกอย่าง รายการยังคงอยู่",
+                "มี้ด: พลังชีวิต", "มี้ด: ความทนทาน", "มี้ด: ไอเทอร์", "มี้ด: การต้านทาน", "มี้ด: อื่นๆ", "ไม่ให้ไหม้", "กดค้างเพื่อเปิด", "ปกติ",
             },
         };
 }

@@ -77,7 +77,9 @@ namespace JALVATOR.PerfectUI
             /// </summary>
             WeatherClear, WeatherFog, WeatherLightRain, WeatherRain, WeatherThunder, WeatherSnow, WeatherBlizzard,
             WeatherAshRain, WeatherAshStorm, WeatherMeteors, WeatherCinders, WeatherSeaStorm, WeatherDarkness,
-            PickupOff, PickupOffHint
+            PickupOff, PickupOffHint,
+            CategoryMeadHealth, CategoryMeadStamina, CategoryMeadEitr, CategoryMeadResist, CategoryMeadUtility,
+            CookNoBurn, CookHoldOpen, DmgNormal
         }
     }
 }

@@ -92,8 +92,8 @@ namespace JALVATOR.PerfectUI.Look
                 row.anchoredPosition = new Vector2(0, -i * rowH);
                 row.sizeDelta = new Vector2(0, rowH);
                 Color tint = sel ? Skin.WoodTint : Palette.Clear;
-                var bkg = Skin.Tex(row, "item_bkg", tint, raycast: true, sprite: Sprites.Rounded,
-                    overlay: (Color?)(sel ? Palette.AccentDeep : Palette.Clear));
+                var bkg = Skin.Tex(row, "item_bkg", tint, raycast: true, fallback: Sprites.Rounded,
+                    fallbackColor: (Color?)(sel ? Palette.AccentDeep : Palette.Clear));
                 var label = Ui.Label("Text", row, options[i], Fonts.BodyMedium, 18f,
                     sel ? Palette.Accent : Palette.Ink, TextAlignmentOptions.Left);
                 Ui.Stretch(label.rectTransform, 16f, 10f, 0, 0);

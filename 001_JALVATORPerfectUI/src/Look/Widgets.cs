@@ -35,7 +35,7 @@ internal static class Widgets
         bar.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
 
         // rounded trough behind the handle
-        var track = Skin.Tex(bar, "skill_bkg", new Color(1f, 1f, 1f, 0.8f), raycast: true, pill: Sprites.Pill, tint: Palette.Surface2);
+        var track = Skin.Tex(bar, "skill_bkg", new Color(1f, 1f, 1f, 0.8f), raycast: true, fallback: Sprites.Pill, fallbackColor: Palette.Surface2);
 
         var sliding = Ui.Rect("Sliding Area", bar).Stretch();
         var handle = Ui.Rect("Handle", sliding).Stretch();
@@ -161,7 +161,7 @@ internal static class Widgets
         var track = scrollbar.GetComponent<Image>();
         if (track != null)
         {
-            Skin.Tex(track.rectTransform, "skill_bkg", new Color(1f, 1f, 1f, 0.8f), raycast: true, pill: Sprites.Pill, tint: Palette.Surface2);
+            Skin.Tex(track.rectTransform, "skill_bkg", new Color(1f, 1f, 1f, 0.8f), raycast: true, fallback: Sprites.Pill, fallbackColor: Palette.Surface2);
         }
 
         if (scrollbar.handleRect != null)
@@ -210,7 +210,7 @@ internal static class Widgets
 
         if (background is RectTransform track)
         {
-            Skin.Tex(track, "skill_bkg", Color.white, raycast: true, pill: Sprites.Pill, tint: Track);
+            Skin.Tex(track, "skill_bkg", Color.white, raycast: true, fallback: Sprites.Pill, fallbackColor: Track);
             // The trough keeps 0.2 to 0.8 of the slider's height, and the fill's parent gets the
             // same band so the fill sits within the trough.
             track.anchorMin = new Vector2(track.anchorMin.x, 0.2f);
@@ -219,7 +219,7 @@ internal static class Widgets
 
         if (slider.fillRect != null)
         {
-            Skin.Tex(slider.fillRect, "bar_gradient", Palette.Accent, pill: Sprites.Pill, tint: Palette.Accent);
+            Skin.Tex(slider.fillRect, "bar_gradient", Palette.Accent, fallback: Sprites.Pill, fallbackColor: Palette.Accent);
             if (slider.fillRect.parent is RectTransform fillParent)
             {
                 fillParent.anchorMin = new Vector2(fillParent.anchorMin.x, 0.2f);
@@ -247,8 +247,8 @@ internal static class Widgets
                 Color.white,
                 raycast: true,
                 type: Image.Type.Simple,
-                pill: Sprites.Circle,
-                tint: Palette.Ink);
+                fallback: Sprites.Circle,
+                fallbackColor: Palette.Ink);
             handleImage.preserveAspect = true;
 
             // the tint transition acts on the handle
@@ -327,7 +327,7 @@ internal static class Widgets
 
         sel.Clicked = onClick;
         // Apply draws the initial state once all fields are set, so it has to come after them.
-        sel.Apply(instant: false);
+        sel.Apply(hot: false);
         return sel;
     }
 
@@ -337,7 +337,7 @@ internal static class Widgets
     /// </summary>
     static FrostSelectable StoneButton(RectTransform rt, string normal, string hot)
     {
-        var img = Skin.Tex(rt, normal, Color.white, raycast: true, pill: Sprites.Rounded, tint: Field);
+        var img = Skin.Tex(rt, normal, Color.white, raycast: true, fallback: Sprites.Rounded, fallbackColor: Field);
         var sel = rt.gameObject.AddComponent<FrostSelectable>();
         sel.targetGraphic = img;
         sel.Fill = img;
@@ -368,14 +368,14 @@ internal static class Widgets
         groove.anchorMin = new Vector2(0f, 0.5f);
         groove.anchorMax = new Vector2(1f, 0.5f);
         groove.sizeDelta = new Vector2(0f, 18f);
-        var track = Skin.Tex(groove, "skill_bkg", Color.white, raycast: true, pill: Sprites.Pill, tint: Track);
+        var track = Skin.Tex(groove, "skill_bkg", Color.white, raycast: true, fallback: Sprites.Pill, fallbackColor: Track);
 
         // The fill is inset 3 units on every side so a rim of the groove shows around it.
         var fill = Ui.Stretch(Ui.Rect("Fill", groove), 3f, 3f, 3f, 3f);
-        var fillImage = Skin.Tex(fill, "bar_gradient", Palette.Accent, pill: Sprites.Pill, tint: Palette.Accent);
+        var fillImage = Skin.Tex(fill, "bar_gradient", Palette.Accent, fallback: Sprites.Pill, fallbackColor: Palette.Accent);
 
         var knob = Ui.Place(Ui.Rect("Stud", rt), new Vector2(0.5f, 0.5f), new Vector2(-23f, 0f), new Vector2(30f, 30f));
-        Skin.Tex(knob, "checkbox", Color.white, type: Image.Type.Simple, pill: Sprites.Circle, tint: Palette.Ink);
+        Skin.Tex(knob, "checkbox", Color.white, type: Image.Type.Simple, fallback: Sprites.Circle, fallbackColor: Palette.Ink);
 
         // the groove takes the pointer
         var sw = rt.gameObject.AddComponent<FrostSwitch>();
@@ -400,11 +400,11 @@ internal static class Widgets
         groove.anchorMin = new Vector2(0f, 0.5f);
         groove.anchorMax = new Vector2(1f, 0.5f);
         groove.sizeDelta = new Vector2(0f, 14f);
-        Skin.Tex(groove, "skill_bkg", Color.white, raycast: true, pill: Sprites.Pill, tint: Track);
+        Skin.Tex(groove, "skill_bkg", Color.white, raycast: true, fallback: Sprites.Pill, fallbackColor: Track);
 
         var fillArea = Ui.Stretch(Ui.Rect("Fill Area", groove), 3f, 3f, 3f, 3f);
         var fill = Ui.Stretch(Ui.Rect("Fill", fillArea));
-        Skin.Tex(fill, "bar_gradient", Palette.Accent, pill: Sprites.Pill, tint: Palette.Accent);
+        Skin.Tex(fill, "bar_gradient", Palette.Accent, fallback: Sprites.Pill, fallbackColor: Palette.Accent);
 
         // Inset 14 units at each end, half the 28-wide handle, so the handle's centre stops where
         // it still sits inside the groove.
@@ -413,7 +413,7 @@ internal static class Widgets
         // The handle is 28 units wide and 2 shorter than the slide area, which stretches to the
         // slider's 30-unit height.
         body.sizeDelta = new Vector2(28f, -2f);
-        var bodyImg = Skin.Tex(body, "checkbox", Color.white, raycast: true, type: Image.Type.Simple, pill: Sprites.Circle, tint: Palette.Ink);
+        var bodyImg = Skin.Tex(body, "checkbox", Color.white, raycast: true, type: Image.Type.Simple, fallback: Sprites.Circle, fallbackColor: Palette.Ink);
         bodyImg.preserveAspect = true;
 
         var s = rt.gameObject.AddComponent<Slider>();
@@ -444,7 +444,7 @@ internal static class Widgets
 
         // Side insets of 48 leave room for the 42-wide arrow buttons anchored at each end.
         var plate = Ui.Stretch(Ui.Rect("Plate", rt), left: 48f, right: 48f, top: 2f, bottom: 2f);
-        Skin.Tex(plate, "button_pressed", new Color(0.9f, 0.9f, 0.9f, 1f), raycast: false, pill: Sprites.Rounded, tint: Field);
+        Skin.Tex(plate, "button_pressed", new Color(0.9f, 0.9f, 0.9f, 1f), raycast: false, fallback: Sprites.Rounded, fallbackColor: Field);
 
         var arrowLeft = Arrow(rt, "Left", "‹", new Vector2(0f, 0.5f), left);
         var arrowRight = Arrow(rt, "Right", "›", new Vector2(1f, 0.5f), right);
@@ -472,7 +472,7 @@ internal static class Widgets
         sel.LabelNormal = Palette.Accent;
         sel.LabelHot = Palette.AccentHover;
         sel.Clicked = onClick;
-        sel.Apply(instant: false);
+        sel.Apply(hot: false);
         return sel;
     }
 
@@ -518,7 +518,7 @@ internal static class Widgets
         sel.LabelNormal = Palette.Ink;
         sel.LabelHot = Color.white;
         sel.Clicked = onClick;
-        sel.Apply(instant: false);
+        sel.Apply(hot: false);
         return (sel, value);
     }
 
@@ -531,7 +531,7 @@ internal static class Widgets
         var rt = Ui.Rect("KeyCap", parent);
         rt.sizeDelta = new Vector2(width, 40f);
 
-        var art = Skin.Tex(rt, "key_base", new Color(0.55f, 0.52f, 0.48f, 1f), raycast: true, pill: Sprites.Rounded, tint: Field);
+        var art = Skin.Tex(rt, "key_base", new Color(0.55f, 0.52f, 0.48f, 1f), raycast: true, fallback: Sprites.Rounded, fallbackColor: Field);
         // Scales the sliced key art's borders for the 40-unit cap height.
         art.pixelsPerUnitMultiplier = 1.6f;
 
@@ -552,7 +552,7 @@ internal static class Widgets
         sel.LabelNormal = Palette.Ink;
         sel.LabelHot = Color.white;
         sel.Clicked = onClick;
-        sel.Apply(instant: false);
+        sel.Apply(hot: false);
         return (sel, label);
     }
 }

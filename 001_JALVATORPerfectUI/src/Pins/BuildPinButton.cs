@@ -140,7 +140,7 @@ namespace JALVATOR.PerfectUI.Pins
             // calculator mark to the right.
             if (icon.Glyph == null)
             {
-                icon.Glyph = Gamepad.Hint(icon.transform, screenPin ? "JoyBack" : "JoyRStick", "JALVATOR_PerfectUI_PadMark");
+                icon.Glyph = Gamepad.Hint(icon.transform, screenPin ? "JoyBack" : "JoyRStick", "JALVATOR_PerfectUI_PadMark", null);
                 RectTransform rectTransform = icon.Glyph.rectTransform;
                 rectTransform.anchorMin = rectTransform.anchorMax = new Vector2(screenPin ? 0f : 1f, 0.5f);
                 rectTransform.pivot = new Vector2(screenPin ? 1f : 0f, 0.5f);

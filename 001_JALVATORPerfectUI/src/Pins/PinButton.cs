@@ -181,7 +181,7 @@ namespace JALVATOR.PerfectUI.Pins
       private void ShowTip()
       {
         bool pinned = Current(out Recipe recipe, out int quality) && Pinned.IsPinned(recipe, quality);
-        CategoryTip.Show(InventoryGui.instance, (RectTransform)transform, Translations.Get(pinned ? Translations.Key.PinRecipeOn : Translations.Key.PinRecipeOff), Translations.Get(Translations.Key.PinRecipeHint), true, false, false, null);
+        CategoryTip.Show(InventoryGui.instance, (RectTransform)transform, Translations.Get(pinned ? Translations.Key.UnpinRecipe : Translations.Key.PinRecipe), Translations.Get(Translations.Key.PinRecipeHint), true, false, false, null);
       }
     }
   }

@@ -512,7 +512,7 @@ internal static class TrophyTrack
             {
                 _tame.text = Localization.instance.Localize("$hud_tame") + "  ·  " + status;
                 if (tameable.m_commandable && c.GetBaseAI() is MonsterAI ai)
-                    more.Add(Translations.Get(ai.GetFollowTarget() != null ? Translations.Key.TameFollowing : Translations.Key.TameStaying));
+                    more.Add(Translations.Get(ai.GetFollowTarget() != null ? Translations.Key.TameFollows : Translations.Key.TameStays));
                 Procreation procreation = c.GetComponent<Procreation>();
                 if (procreation != null && procreation.m_nview != null && procreation.m_nview.IsValid())
                 {

@@ -204,7 +204,7 @@ namespace JALVATOR.PerfectUI.Windows
             w._scroll.content = w._content;
             w._scroll.viewport = area;
 
-            Widgets.Scrollbar(w._scroll, 2f, axis: false);
+            Widgets.Scrollbar(w._scroll, 2f, expandViewport: false);
             w._scroll.onValueChanged.AddListener(_ => w.Lay(force: false));
 
             // The pool holds 14 rows of 3 chips, 42 in all; every visible item reuses one of
@@ -222,7 +222,7 @@ namespace JALVATOR.PerfectUI.Windows
                 if (PickupFilter.Count == 0) return;
                 Ask(root, Translations.Get(Translations.Key.PickupClear),
                     Translations.Get(Translations.Key.PickupClearAsk).Replace("{0}", PickupFilter.Count.ToString()),
-                    () => { PickupFilter.Clear(); w.Fill(); }, destructive: true);
+                    () => { PickupFilter.Clear(); w.Fill(); }, small: true);
             }).GetComponentInParent<FrostSelectable>();
             if (w._clear != null) w._clear.DimWhenDisabled = true;
 
@@ -602,7 +602,7 @@ namespace JALVATOR.PerfectUI.Windows
             if (_clear != null && _clear.interactable != PickupFilter.Count > 0)
             {
                 _clear.interactable = PickupFilter.Count > 0;
-                _clear.Apply(visual: false);
+                _clear.Apply(hot: false);
             }
 
             PaintSummary();

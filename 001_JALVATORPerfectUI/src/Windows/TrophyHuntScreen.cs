@@ -87,7 +87,7 @@ namespace JALVATOR.PerfectUI.Windows
 
             _byBiome = WindowKit.Check(_root, "ByBiome", Translations.Get(Translations.Key.HuntSortBiome),
                 () => ModConfig.TrophyHuntOrder.Value == ModConfig.HuntSort.Biome,
-                b => ModConfig.TrophyHuntOrder.Value = b ? ModConfig.HuntSort.Biome : ModConfig.HuntSort.Alphabetical);
+                b => ModConfig.TrophyHuntOrder.Value = b ? ModConfig.HuntSort.Biome : ModConfig.HuntSort.Name);
             RectTransform bb = _byBiome.transform as RectTransform;
             bb.anchorMin = bb.anchorMax = bb.pivot = new Vector2(1, 1);
             bb.sizeDelta = new Vector2(bb.sizeDelta.x, 36);

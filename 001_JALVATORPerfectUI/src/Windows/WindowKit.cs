@@ -425,7 +425,7 @@ internal static class WindowKit
         // The dark plate takes raycasts, so the plate itself is clickable.
         Widgets.RoundedImage(rt, Palette.WithAlpha(Palette.Surface, 0.72f), 6f, true);
         var frame = Ui.Stretch(Ui.Rect("Frame", rt), 0f, 0f, 0f, 0f);
-        return Skin.Tex(frame, "panel_border_128", Palette.WithAlpha(Palette.Accent, 0.22f), sliced: false, sprite: Sprites.Pixel, color: Palette.Clear);
+        return Skin.Tex(frame, "panel_border_128", Palette.WithAlpha(Palette.Accent, 0.22f), raycast: false, fallback: Sprites.Pixel, fallbackColor: Palette.Clear);
     }
 
     /// <summary>The standing prompt. <see cref="Open"/> tells whether one is up.</summary>
@@ -536,7 +536,7 @@ internal static class WindowKit
             info.anchoredPosition = new Vector2(0f, bottom);
             Widgets.RoundedImage(info, Palette.WithAlpha(Palette.Surface, 0.6f), 6f, raycast: false);
             var frame = Ui.Stretch(Ui.Rect("Frame", info), 0f, 0f, 0f, 0f);
-            Skin.Tex(frame, "panel_border_128", Palette.WithAlpha(Palette.Accent, 0.30f), sliced: false, sprite: Sprites.Pixel, color: Palette.Clear);
+            Skin.Tex(frame, "panel_border_128", Palette.WithAlpha(Palette.Accent, 0.30f), raycast: false, fallback: Sprites.Pixel, fallbackColor: Palette.Clear);
 
             _name = Ui.Label("Name", info, "", Fonts.Heading, 19f, Palette.Accent, TextAlignmentOptions.Left, 1f);
             Ui.Stretch(_name.rectTransform, 18f, 18f, 8f, height - 34f);
