@@ -103,7 +103,7 @@ public static class GameStandIn
         var box = new GameObject("Container");
         box.transform.SetParent(go.transform, false);
         vagon.m_container = box.AddComponent<Container>();
-        vagon.m_container.m_name = "$tool_cart";
+        vagon.m_container.m_name = "$piece_chest_wood";
         vagon.m_container.m_width = 6;
         vagon.m_container.m_height = 3;
         go.SetActive(true);
