@@ -116,16 +116,16 @@ public static class GameStandIn
         go.SetActive(false);
         go.AddComponent<ZNetView>();
         ArmorStand stand = go.AddComponent<ArmorStand>();
-        Slot(stand, VisSlot.Helmet, ItemDrop.ItemData.ItemType.Helmet);
-        Slot(stand, VisSlot.Chest, ItemDrop.ItemData.ItemType.Chest);
-        Slot(stand, VisSlot.Legs, ItemDrop.ItemData.ItemType.Legs);
-        Slot(stand, VisSlot.Shoulder, ItemDrop.ItemData.ItemType.Shoulder);
-        Slot(stand, VisSlot.Utility, ItemDrop.ItemData.ItemType.Utility);
         Slot(stand, VisSlot.HandRight, ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon,
             ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.Torch, ItemDrop.ItemData.ItemType.Tool);
         Slot(stand, VisSlot.HandLeft, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Torch);
         Slot(stand, VisSlot.BackRight, ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow);
         Slot(stand, VisSlot.BackLeft, ItemDrop.ItemData.ItemType.Shield);
+        Slot(stand, VisSlot.Helmet, ItemDrop.ItemData.ItemType.Helmet);
+        Slot(stand, VisSlot.Chest, ItemDrop.ItemData.ItemType.Chest);
+        Slot(stand, VisSlot.Legs, ItemDrop.ItemData.ItemType.Legs);
+        Slot(stand, VisSlot.Shoulder, ItemDrop.ItemData.ItemType.Shoulder);
+        Slot(stand, VisSlot.Utility, ItemDrop.ItemData.ItemType.Utility);
         go.SetActive(true);
         return stand;
     }

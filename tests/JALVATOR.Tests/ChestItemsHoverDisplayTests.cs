@@ -92,8 +92,8 @@ namespace JALVATOR.Tests
         public void ArmorStandShowsOneRowBySlotAndRepaintsOnChange()
         {
             ArmorStand stand = GameStandIn.SpawnArmorStand();
-            stand.SetVisualItem(5, GameStandIn.CreateItem("SwordIron"));
-            stand.SetVisualItem(0, GameStandIn.CreateItem("HelmetBronze", 1, 2));
+            stand.SetVisualItem(0, GameStandIn.CreateItem("SwordIron"));
+            stand.SetVisualItem(4, GameStandIn.CreateItem("HelmetBronze", 1, 2));
 
             Hover(stand);
 
@@ -101,7 +101,7 @@ namespace JALVATOR.Tests
             Assert.Equal(new[] { "HelmetBronze", "SwordIron" }, Icons(2));
             Assert.Equal("2", Text(0, "Quality"));
 
-            stand.SetVisualItem(1, GameStandIn.CreateItem("ArmorBronzeChest"));
+            stand.SetVisualItem(5, GameStandIn.CreateItem("ArmorBronzeChest"));
             GameStandIn.Frame();
             Assert.Equal(new[] { "HelmetBronze", "ArmorBronzeChest", "SwordIron" }, Icons(3));
         }
