@@ -489,7 +489,7 @@ namespace JALVATOR.PerfectUI
 							CodeInstruction codeInstruction = new CodeInstruction(OpCodes.Call, (object)ours);
 							// The call inherits the labels and exception blocks of the replaced
 							// load, so branches that jumped to the field read land on the call.
-							codeInstruction.labels = item.labels;
+							item.MoveLabelsTo(codeInstruction);
 							codeInstruction.blocks = item.blocks;
 							yield return codeInstruction;
 							continue;

@@ -696,11 +696,11 @@ namespace JALVATOR.PerfectUI
             return station != null ? station.m_icon : null;
         }
 
-        private Rect LocalRect(RectTransform rt)
+        private Rect LocalRect(Transform rt)
         {
             Vector3[] corners = new Vector3[4];
             // Corner 0 is bottom-left and corner 2 is top-right. This assumes no rotation.
-            rt.GetWorldCorners(corners);
+            ((RectTransform)rt).GetWorldCorners(corners);
             Vector3 min = _holder.InverseTransformPoint(corners[0]);
             Vector3 max = _holder.InverseTransformPoint(corners[2]);
             return Rect.MinMaxRect(min.x, min.y, max.x, max.y);

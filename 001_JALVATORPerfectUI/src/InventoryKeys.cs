@@ -129,12 +129,12 @@ namespace JALVATOR.PerfectUI
         {
             // A key for the list kind that is not active only shows a message; the list is left
             // untouched.
-            if (PickupFilter.White != white) { Center(Translations.Get(white ? Translations.Key.PickupBlackIsOn : Translations.Key.PickupWhiteIsOn)); return; }
+            if (PickupFilter.White != white) { Center(Translations.Get(white ? Translations.Key.PickupWhiteOff : Translations.Key.PickupBlackOff)); return; }
             // Reloaded first so Contains and Toggle act on the local player's current list.
             PickupFilter.Load(Player.m_localPlayer);
             bool was = PickupFilter.Contains(prefab);
             PickupFilter.Toggle(prefab);
-            string verb = Translations.Get(white ? Translations.Key.PickupWhite : Translations.Key.PickupBlack);
+            string verb = Translations.Get(white ? Translations.Key.PickupListWhite : Translations.Key.PickupListBlack);
             // With no item name the prefab name is shown.
             string shown = !string.IsNullOrEmpty(name) ? Localization.instance.Localize(name) : prefab;
             Center(verb + ": " + (was ? "− " : "+ ") + shown);

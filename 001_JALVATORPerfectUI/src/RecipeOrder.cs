@@ -139,7 +139,7 @@ namespace JALVATOR.PerfectUI
                 // No group bands: put the rows back at the gui's own row spacing.
                 for (int i = 0; i < available.Count; i++)
                     if (available[i].InterfaceElement != null)
-                        ((RectTransform)available[i].InterfaceElement.transform).anchoredPosition = new UnityEngine.Vector2(0f, i * -gui.m_recipeListSpace);
+                        ((UnityEngine.RectTransform)available[i].InterfaceElement.transform).anchoredPosition = new UnityEngine.Vector2(0f, i * -gui.m_recipeListSpace);
             }
         }
 

@@ -69,6 +69,7 @@ internal static partial class Translations
                 "Off",
                 "Filter off: auto-pickup takes everything. The list is kept.",
                 "Meads: health", "Meads: stamina", "Meads: eitr", "Meads: resistance", "Meads: other", "Don't burn", "Hold to open", "Normal",
+                "The whitelist is off", "The blacklist is off", "Pickup whitelist", "Pickup blacklist",
             },
             ["Russian"] = new[]
             {
@@ -130,6 +131,7 @@ internal static partial class Translations
                 "Выключен",
                 "Фильтр выключен: подбирается всё. Список сохранён.",
                 "Медовухи: здоровье", "Медовухи: выносливость", "Медовухи: эйтр", "Медовухи: сопротивление", "Медовухи: прочее", "Без подгорания", "Удерживайте, чтобы открыть", "Обычный",
+                "Белый список выключен", "Чёрный список выключен", "Белый список подбора", "Чёрный список подбора",
             },
             ["Ukrainian"] = new[]
             {
@@ -191,6 +193,7 @@ internal static partial class Translations
                 "Вимкнено",
                 "Фільтр вимкнено: підбирається все. Список збережено.",
                 "Медовухи: здоров'я", "Медовухи: витривалість", "Медовухи: ейтр", "Медовухи: опір", "Медовухи: інше", "Без пригорання", "Утримуйте, щоб відкрити", "Звичайний",
+                "Білий список вимкнено", "Чорний список вимкнено", "Білий список підбору", "Чорний список підбору",
             },
             ["German"] = new[]
             {
@@ -257,6 +260,7 @@ internal static partial class Translations
                 "Aschesturm", "Meteoritenschauer", "Glutregen", "Seesturm", "Finsternis", "Aus",
                 "Filter aus: Alles wird aufgehoben. Die Liste bleibt erhalten.",
                 "Met: Leben", "Met: Ausdauer", "Met: Eitr", "Met: Resistenz", "Met: Sonstiges", "Nicht anbrennen", "Zum Öffnen halten", "Normal",
+                "Die Erlaubnisliste ist aus", "Die Sperrliste ist aus", "Erlaubnisliste zum Aufheben", "Sperrliste zum Aufheben",
             },
             ["French"] = new[]
             {
@@ -325,6 +329,7 @@ internal static partial class Translations
                 "Ténèbres", "Désactivé",
                 "Filtre désactivé : tout est ramassé. La liste est conservée.",
                 "Hydromels : santé", "Hydromels : endurance", "Hydromels : eitr", "Hydromels : résistance", "Hydromels : autres", "Ne pas brûler", "Maintenir pour ouvrir", "Normal",
+                "La liste blanche est désactivée", "La liste noire est désactivée", "Liste blanche de ramassage", "Liste noire de ramassage",
             },
             ["Spanish"] = new[]
             {
@@ -391,6 +396,7 @@ internal static partial class Translations
                 "Oscuridad", "Desactivado",
                 "Filtro desactivado: se recoge todo. La lista se conserva.",
                 "Hidromiel: salud", "Hidromiel: aguante", "Hidromiel: eitr", "Hidromiel: resistencia", "Hidromiel: otros", "No quemar", "Mantén para abrir", "Normal",
+                "La lista blanca está desactivada", "La lista negra está desactivada", "Lista blanca de recogida", "Lista negra de recogida",
             },
             ["Italian"] = new[]
             {
@@ -454,6 +460,7 @@ internal static partial class Translations
                 "Disattivato",
                 "Filtro disattivato: si raccoglie tutto. L'elenco resta salvato.",
                 "Idromele: salute", "Idromele: vigore", "Idromele: eitr", "Idromele: resistenza", "Idromele: altro", "Non bruciare", "Tieni premuto per aprire", "Normale",
+                "La lista bianca è disattivata", "La lista nera è disattivata", "Lista bianca di raccolta", "Lista nera di raccolta",
             },
             ["Portuguese_Brazilian"] = new[]
             {
@@ -517,6 +524,7 @@ internal static partial class Translations
                 "Escuridão", "Desligado",
                 "Filtro desligado: tudo é coletado. A lista é mantida.",
                 "Hidroméis: vida", "Hidroméis: vigor", "Hidroméis: eitr", "Hidroméis: resistência", "Hidroméis: outros", "Não queimar", "Segure para abrir", "Normal",
+                "A lista branca está desligada", "A lista negra está desligada", "Lista branca de coleta", "Lista negra de coleta",
             },
             ["Portuguese_European"] = new[]
             {
@@ -582,6 +590,7 @@ internal static partial class Translations
                 "Chuva de brasas", "Tempestade no mar", "Escuridão", "Desligado",
                 "Filtro desligado: tudo é apanhado. A lista é mantida.",
                 "Hidroméis: vida", "Hidroméis: vigor", "Hidroméis: eitr", "Hidroméis: resistência", "Hidroméis: outros", "Não queimar", "Mantenha premido para abrir", "Normal",
+                "A lista branca está desligada", "A lista negra está desligada", "Lista branca de recolha", "Lista negra de recolha",
             },
             ["Polish"] = new[]
             {
@@ -647,6 +656,7 @@ internal static partial class Translations
                 "Burza popiołu", "Deszcz meteorów", "Deszcz żaru", "Sztorm", "Ciemność", "Wyłączony",
                 "Filtr wyłączony: podnoszone jest wszystko. Lista zostaje zachowana.",
                 "Miody: zdrowie", "Miody: wytrzymałość", "Miody: eitr", "Miody: odporność", "Miody: inne", "Nie przypalaj", "Przytrzymaj, aby otworzyć", "Normalne",
+                "Biała lista jest wyłączona", "Czarna lista jest wyłączona", "Biała lista podnoszenia", "Czarna lista podnoszenia",
             },
             ["Czech"] = new[]
             {
@@ -707,6 +717,7 @@ internal static partial class Translations
                 "Popelová bouře", "Meteorický roj", "Žhavý déšť", "Bouře na moři", "Temnota", "Vypnuto",
                 "Filtr vypnut: sbírá se vše. Seznam zůstává uložen.",
                 "Medoviny: zdraví", "Medoviny: výdrž", "Medoviny: eitr", "Medoviny: odolnost", "Medoviny: ostatní", "Nepřipálit", "Podrž pro otevření", "Normální",
+                "Bílá listina je vypnutá", "Černá listina je vypnutá", "Bílá listina sbírání", "Černá listina sbírání",
             },
             ["Slovak"] = new[]
             {
@@ -767,6 +778,7 @@ internal static partial class Translations
                 "Popolová búrka", "Meteorický roj", "Žeravý dážď", "Búrka na mori", "Temnota", "Vypnuté",
                 "Filter vypnutý: zbiera sa všetko. Zoznam zostáva uložený.",
                 "Medoviny: zdravie", "Medoviny: výdrž", "Medoviny: eitr", "Medoviny: odolnosť", "Medoviny: ostatné", "Nepripáliť", "Podrž na otvorenie", "Normálne",
+                "Biela listina je vypnutá", "Čierna listina je vypnutá", "Biela listina zbierania", "Čierna listina zbierania",
             },
             ["Hungarian"] = new[]
             {
@@ -829,6 +841,7 @@ internal static partial class Translations
                 "Meteorzápor", "Parázseső", "Tengeri vihar", "Sötétség", "Kikapcsolva",
                 "Szűrő kikapcsolva: mindent felvesz. A lista megmarad.",
                 "Mézborok: életerő", "Mézborok: állóképesség", "Mézborok: eitr", "Mézborok: ellenállás", "Mézborok: egyéb", "Ne égjen oda", "Tartsd lenyomva a megnyitáshoz", "Normál",
+                "A fehérlista ki van kapcsolva", "A feketelista ki van kapcsolva", "Felvételi fehérlista", "Felvételi feketelista",
             },
             ["Dutch"] = new[]
             {
@@ -892,6 +905,7 @@ internal static partial class Translations
                 "Meteorenregen", "Sintelregen", "Zeestorm", "Duisternis", "Uit",
                 "Filter uit: alles wordt opgepakt. De lijst blijft bewaard.",
                 "Mede: gezondheid", "Mede: uithoudingsvermogen", "Mede: eitr", "Mede: weerstand", "Mede: overig", "Niet aanbranden", "Ingedrukt houden om te openen", "Normaal",
+                "De witte lijst staat uit", "De zwarte lijst staat uit", "Witte oppaklijst", "Zwarte oppaklijst",
             },
             ["Swedish"] = new[]
             {
@@ -954,6 +968,7 @@ internal static partial class Translations
                 "Meteorregn", "Glödregn", "Havsstorm", "Mörker", "Av",
                 "Filtret av: allt plockas upp. Listan sparas.",
                 "Mjöd: hälsa", "Mjöd: uthållighet", "Mjöd: eitr", "Mjöd: motstånd", "Mjöd: övrigt", "Bränn inte", "Håll in för att öppna", "Normal",
+                "Vitlistan är av", "Svartlistan är av", "Vitlista för upplockning", "Svartlista för upplockning",
             },
             ["Norwegian"] = new[]
             {
@@ -1015,6 +1030,7 @@ internal static partial class Translations
                 "Meteorregn", "Glørregn", "Havstorm", "Mørke", "Av",
                 "Filteret er av: alt plukkes opp. Listen beholdes.",
                 "Mjød: helse", "Mjød: utholdenhet", "Mjød: eitr", "Mjød: motstand", "Mjød: annet", "Ikke brenn", "Hold inne for å åpne", "Normal",
+                "Hvitelisten er av", "Svartelisten er av", "Hviteliste for plukking", "Svarteliste for plukking",
             },
             ["Danish"] = new[]
             {
@@ -1076,6 +1092,7 @@ internal static partial class Translations
                 "Meteorregn", "Gløderegn", "Havstorm", "Mørke", "Fra",
                 "Filteret er slået fra: alt samles op. Listen gemmes.",
                 "Mjød: helbred", "Mjød: udholdenhed", "Mjød: eitr", "Mjød: modstand", "Mjød: andet", "Brænd ikke på", "Hold nede for at åbne", "Normal",
+                "Hvidlisten er slået fra", "Sortlisten er slået fra", "Hvidliste for opsamling", "Sortliste for opsamling",
             },
             ["Finnish"] = new[]
             {
@@ -1137,6 +1154,7 @@ internal static partial class Translations
                 "Tuhkamyrsky", "Meteorisade", "Hiillossade", "Merimyrsky", "Pimeys", "Pois",
                 "Suodatin pois: kaikki poimitaan. Lista säilyy.",
                 "Simat: terveys", "Simat: kestävyys", "Simat: eitr", "Simat: vastustuskyky", "Simat: muut", "Älä polta", "Pidä pohjassa avataksesi", "Normaali",
+                "Valkolista ei ole käytössä", "Mustalista ei ole käytössä", "Poiminnan valkolista", "Poiminnan mustalista",
             },
             ["Icelandic"] = new[]
             {
@@ -1199,6 +1217,7 @@ internal static partial class Translations
                 "Öskustormur", "Loftsteinaregn", "Glóðaregn", "Sjávarstormur", "Myrkur", "Slökkt",
                 "Slökkt á síu: allt er tekið upp. Listinn helst.",
                 "Mjöður: heilsa", "Mjöður: þol", "Mjöður: eitr", "Mjöður: viðnám", "Mjöður: annað", "Ekki brenna", "Haltu inni til að opna", "Venjulegt",
+                "Leyfislistinn er óvirkur", "Bannlistinn er óvirkur", "Leyfislisti tínslu", "Bannlisti tínslu",
             },
             ["Turkish"] = new[]
             {
@@ -1261,6 +1280,7 @@ internal static partial class Translations
                 "Meteor yağmuru", "Kor yağmuru", "Deniz fırtınası", "Karanlık", "Kapalı",
                 "Filtre kapalı: her şey toplanır. Liste korunur.",
                 "Bal şarapları: sağlık", "Bal şarapları: dayanıklılık", "Bal şarapları: eitr", "Bal şarapları: direnç", "Bal şarapları: diğer", "Yakma", "Açmak için basılı tut", "Normal",
+                "Beyaz liste kapalı", "Kara liste kapalı", "Toplama beyaz listesi", "Toplama kara listesi",
             },
             ["Romanian"] = new[]
             {
@@ -1326,6 +1346,7 @@ internal static partial class Translations
                 "Furtună de cenușă", "Ploaie de meteoriți", "Ploaie de jar", "Furtună pe mare", "Întuneric",
                 "Oprit", "Filtru oprit: se ridică totul. Lista se păstrează.",
                 "Mied: viață", "Mied: rezistență", "Mied: eitr", "Mied: protecție", "Mied: altele", "Nu arde", "Ține apăsat ca să deschizi", "Normal",
+                "Lista albă este oprită", "Lista neagră este oprită", "Listă albă de culegere", "Listă neagră de culegere",
             },
             ["Bulgarian"] = new[]
             {
@@ -1390,6 +1411,7 @@ internal static partial class Translations
                 "Пепелна буря", "Метеорен дъжд", "Огнен дъжд", "Морска буря", "Мрак", "Изключен",
                 "Филтърът е изключен: събира се всичко. Списъкът се запазва.",
                 "Медовини: здраве", "Медовини: издръжливост", "Медовини: ейтр", "Медовини: устойчивост", "Медовини: друго", "Без загаряне", "Задръж, за да отвориш", "Нормално",
+                "Белият списък е изключен", "Черният списък е изключен", "Бял списък за вдигане", "Черен списък за вдигане",
             },
             ["Macedonian"] = new[]
             {
@@ -1452,6 +1474,7 @@ internal static partial class Translations
                 "Бура од пепел", "Метеорски дожд", "Дожд од жар", "Бура на море", "Темнина", "Исклучен",
                 "Филтерот е исклучен: се собира сè. Листата се зачувува.",
                 "Медовини: здравје", "Медовини: издржливост", "Медовини: еитр", "Медовини: отпорност", "Медовини: друго", "Без загорување", "Задржи за да отвориш", "Нормално",
+                "Белата листа е исклучена", "Црната листа е исклучена", "Бела листа за подигање", "Црна листа за подигање",
             },
             ["Serbian"] = new[]
             {
@@ -1515,6 +1538,7 @@ internal static partial class Translations
                 "Isključen",
                 "Filter isključen: skuplja se sve. Lista ostaje sačuvana.",
                 "Medovine: zdravlje", "Medovine: izdržljivost", "Medovine: eitr", "Medovine: otpornost", "Medovine: ostalo", "Bez zagorevanja", "Drži za otvaranje", "Normalno",
+                "Bela lista je isključena", "Crna lista je isključena", "Bela lista podizanja", "Crna lista podizanja",
             },
             ["Croatian"] = new[]
             {
@@ -1576,6 +1600,7 @@ internal static partial class Translations
                 "Oluja pepela", "Kiša meteora", "Kiša žara", "Oluja na moru", "Tama", "Isključen",
                 "Filtar isključen: skuplja se sve. Popis ostaje spremljen.",
                 "Medovine: zdravlje", "Medovine: izdržljivost", "Medovine: eitr", "Medovine: otpornost", "Medovine: ostalo", "Bez zagorijevanja", "Drži za otvaranje", "Normalno",
+                "Bijela lista je isključena", "Crna lista je isključena", "Bijela lista podizanja", "Crna lista podizanja",
             },
             ["Lithuanian"] = new[]
             {
@@ -1640,6 +1665,7 @@ internal static partial class Translations
                 "Pelenų audra", "Meteorų lietus", "Žarijų lietus", "Jūros audra", "Tamsa", "Išjungta",
                 "Filtras išjungtas: renkama viskas. Sąrašas išsaugomas.",
                 "Midus: sveikata", "Midus: ištvermė", "Midus: eitr", "Midus: atsparumas", "Midus: kita", "Nesudeginti", "Laikyk, kad atidarytum", "Įprasta",
+                "Baltasis sąrašas išjungtas", "Juodasis sąrašas išjungtas", "Rinkimo baltasis sąrašas", "Rinkimo juodasis sąrašas",
             },
             ["Latvian"] = new[]
             {
@@ -1702,6 +1728,7 @@ internal static partial class Translations
                 "Pelnu vētra", "Meteoru lietus", "Ogļu lietus", "Jūras vētra", "Tumsa", "Izslēgts",
                 "Filtrs izslēgts: tiek pacelts viss. Saraksts saglabājas.",
                 "Medalus: veselība", "Medalus: izturība", "Medalus: eitrs", "Medalus: noturība", "Medalus: cits", "Nepiedegt", "Turi, lai atvērtu", "Parasts",
+                "Baltais saraksts ir izslēgts", "Melnais saraksts ir izslēgts", "Pacelšanas baltais saraksts", "Pacelšanas melnais saraksts",
             },
             ["Greek"] = new[]
             {
@@ -1768,6 +1795,7 @@ internal static partial class Translations
                 "Θύελλα στάχτης", "Βροχή μετεωριτών", "Βροχή θράκας", "Θαλασσοταραχή", "Σκοτάδι", "Ανενεργό",
                 "Φίλτρο ανενεργό: μαζεύονται όλα. Η λίστα διατηρείται.",
                 "Υδρόμελα: υγεία", "Υδρόμελα: αντοχή", "Υδρόμελα: eitr", "Υδρόμελα: αντίσταση", "Υδρόμελα: άλλα", "Χωρίς κάψιμο", "Κράτα πατημένο για άνοιγμα", "Κανονική",
+                "Η λευκή λίστα είναι ανενεργή", "Η μαύρη λίστα είναι ανενεργή", "Λευκή λίστα συλλογής", "Μαύρη λίστα συλλογής",
             },
             ["Georgian"] = new[]
             {
@@ -1831,6 +1859,7 @@ internal static partial class Translations
                 "ფერფლის ქარიშხალი", "მეტეორული წვიმა", "ნაკვერჩხლის წვიმა", "ზღვის შტორმი", "სიბნელე",
                 "გამორთული", "ფილტრი გამორთულია: ყველაფერი აიკრიფება. სია ინახება.",
                 "თაფლუჭი: ჯანმრთელობა", "თაფლუჭი: გამძლეობა", "თაფლუჭი: ეიტრი", "თაფლუჭი: მდგრადობა", "თაფლუჭი: სხვა", "არ დაიწვას", "გასახსნელად დააჭირე და დაიჭირე", "ჩვეულებრივი",
+                "თეთრი სია გამორთულია", "შავი სია გამორთულია", "აკრეფის თეთრი სია", "აკრეფის შავი სია",
             },
             ["Chinese"] = new[]
             {
@@ -1873,6 +1902,7 @@ internal static partial class Translations
                 "海上风暴", "黑暗", "关闭",
                 "过滤已关闭：拾取所有物品。列表会保留。",
                 "蜜酒：生命", "蜜酒：耐力", "蜜酒：埃达", "蜜酒：抗性", "蜜酒：其他", "不会烧焦", "按住以打开", "普通",
+                "白名单未启用", "黑名单未启用", "拾取白名单", "拾取黑名单",
             },
             ["Chinese_Trad"] = new[]
             {
@@ -1915,6 +1945,7 @@ internal static partial class Translations
                 "海上風暴", "黑暗", "關閉",
                 "過濾已關閉：拾取所有物品。清單會保留。",
                 "蜂蜜酒：生命", "蜂蜜酒：耐力", "蜂蜜酒：埃達", "蜂蜜酒：抗性", "蜂蜜酒：其他", "不會燒焦", "按住以開啟", "普通",
+                "白名單未啟用", "黑名單未啟用", "拾取白名單", "拾取黑名單",
             },
             ["Japanese"] = new[]
             {
@@ -1968,6 +1999,7 @@ internal static partial class Translations
                 "海の嵐", "闇", "オフ",
                 "フィルターはオフです：すべて拾います。リストは保持されます。",
                 "ミード: 体力", "ミード: スタミナ", "ミード: エイトル", "ミード: 耐性", "ミード: その他", "焦がさない", "長押しで開く", "通常",
+                "ホワイトリストはオフです", "ブラックリストはオフです", "拾得ホワイトリスト", "拾得ブラックリスト",
             },
             ["Korean"] = new[]
             {
@@ -2017,6 +2049,7 @@ internal static partial class Translations
                 "해상 폭풍", "어둠", "끄기",
                 "필터 꺼짐: 모든 아이템을 줍습니다. 목록은 유지됩니다.",
                 "벌꿀술: 체력", "벌꿀술: 기력", "벌꿀술: 에이트르", "벌꿀술: 저항", "벌꿀술: 기타", "태우지 않기", "길게 눌러 열기", "보통",
+                "화이트리스트가 꺼져 있습니다", "블랙리스트가 꺼져 있습니다", "줍기 화이트리스트", "줍기 블랙리스트",
             },
             ["Hindi"] = new[]
             {
@@ -2078,6 +2111,7 @@ internal static partial class Translations
                 "अंधकार", "बंद",
                 "फ़िल्टर बंद: सब कुछ उठाया जाता है। सूची बनी रहती है।",
                 "मधुमदिरा: स्वास्थ्य", "मधुमदिरा: सहनशक्ति", "मधुमदिरा: ईत्र", "मधुमदिरा: प्रतिरोध", "मधुमदिरा: अन्य", "जलने न दें", "खोलने के लिए दबाए रखें", "सामान्य",
+                "व्हाइटलिस्ट बंद है", "ब्लैकलिस्ट बंद है", "उठाने की व्हाइटलिस्ट", "उठाने की ब्लैकलिस्ट",
             },
             ["Thai"] = new[]
             {
@@ -2136,6 +2170,7 @@ internal static partial class Translations
                 "ฝนดาวตก", "ฝนถ่านไฟ", "พายุทะเล", "ความมืด", "ปิด",
                 "ปิดตัวกรองแล้ว: เก็บทุกอย่าง รายการยังคงอยู่",
                 "มี้ด: พลังชีวิต", "มี้ด: ความทนทาน", "มี้ด: ไอเทอร์", "มี้ด: การต้านทาน", "มี้ด: อื่นๆ", "ไม่ให้ไหม้", "กดค้างเพื่อเปิด", "ปกติ",
+                "บัญชีขาวปิดอยู่", "บัญชีดำปิดอยู่", "บัญชีขาวการเก็บ", "บัญชีดำการเก็บ",
             },
         };
 }

@@ -79,7 +79,8 @@ namespace JALVATOR.PerfectUI
             WeatherAshRain, WeatherAshStorm, WeatherMeteors, WeatherCinders, WeatherSeaStorm, WeatherDarkness,
             PickupOff, PickupOffHint,
             CategoryMeadHealth, CategoryMeadStamina, CategoryMeadEitr, CategoryMeadResist, CategoryMeadUtility,
-            CookNoBurn, CookHoldOpen, DmgNormal
+            CookNoBurn, CookHoldOpen, DmgNormal,
+            PickupWhiteOff, PickupBlackOff, PickupListWhite, PickupListBlack
         }
     }
 }

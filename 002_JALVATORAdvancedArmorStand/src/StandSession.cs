@@ -214,11 +214,11 @@ namespace JALVATOR.AdvancedArmorStand
             // nothing would come off the stand, or when the exchange is a swap.
             BuildPlan(player, false);
             // With nothing to take from the stand, a second pass that also looks in the hotbar
-            // decides whether anything can be equipped. Its leaving count picks TakeAll over None.
+            // decides whether anything can be equipped. Its leaving count picks Hang over None.
             if (_planArriving == 0)
             {
                 BuildPlan(player, true);
-                Mode = _planLeaving > 0 ? ExchangeMode.TakeAll : ExchangeMode.None;
+                Mode = _planLeaving > 0 ? ExchangeMode.Hang : ExchangeMode.None;
             }
             else if (_planLeaving == 0)
             {
@@ -675,6 +675,7 @@ namespace JALVATOR.AdvancedArmorStand
             }
             // Only one session is current at a time, so any other open stand is closed first.
             Current?.Close();
+            ItemStandSession.Current?.Close();
             Create(stand);
         }
 
@@ -701,7 +702,7 @@ namespace JALVATOR.AdvancedArmorStand
             session.Init(stand, container);
             Current = session;
             InventoryGui.instance.Show(container);
-            StandButtons.Show(session);
+            StandButtons.Show("$jalvator_aas_takeall");
         }
 
         private void Init(ArmorStand stand, Container container)
@@ -774,7 +775,8 @@ namespace JALVATOR.AdvancedArmorStand
         {
             if (!_ended && Current == this)
             {
-                StandButtons.Refresh(this);
+                RefreshPlan();
+                StandButtons.Refresh(Container, Mode, HasItems);
             }
         }
 

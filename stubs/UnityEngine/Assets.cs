@@ -57,6 +57,18 @@ namespace UnityEngine
         }
         public Color32[] GetPixels32() { var a = new Color32[m_pixels.Length]; for (int i = 0; i < a.Length; i++) a[i] = m_pixels[i]; return a; }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < colors.Length && i < m_pixels.Length; i++) m_pixels[i] = colors[i]; }
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            RenderTexture from = RenderTexture.active;
+            if (from == null) return;
+            for (int j = 0; j < (int)source.height; j++)
+                for (int i = 0; i < (int)source.width; i++)
+                {
+                    int x = (int)source.x + i, y = (int)source.y + j;
+                    if (x >= 0 && y >= 0 && x < from.width && y < from.height) SetPixel(destX + i, destY + j, from.m_pixels[y * from.width + x]);
+                }
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -64,9 +76,16 @@ namespace UnityEngine
         public bool isReadable => true;
     }
 
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        internal Color[] m_pixels;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; m_pixels = new Color[width * height]; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
@@ -97,6 +116,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
         public static Shader Find(string name) => new Shader { name = name };
+        public bool isSupported => true;
         public static int PropertyToID(string name)
         {
             if (!s_ids.TryGetValue(name, out int id)) s_ids[name] = id = s_ids.Count + 1;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Debug, Application, Screen, Cursor and Camera: logging to the console, a fixed
+// Stand-in for Unity's Debug, Application, Screen, Cursor and GarbageCollector: logging to the console, a fixed
 // 1920x1080 screen, and application state that the host sets.
 using System;
 
@@ -57,5 +57,16 @@ namespace UnityEngine
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
+    }
+}
+
+namespace UnityEngine.Scripting
+{
+    public static class GarbageCollector
+    {
+        public enum Mode { Disabled, Enabled, Manual }
+        public static Mode GCMode { get; set; } = Mode.Enabled;
+        public static bool isIncremental => true;
+        public static bool CollectIncremental(ulong nanoseconds) { System.GC.Collect(0); return false; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's storage pieces: Container (a named inventory with privacy), Vagon (a cart carrying a
-// container), ArmorStand (slots whose attached items live in its ZDO) and the ward (PrivateArea).
+// container) and the ward (PrivateArea).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -26,13 +26,109 @@ public class Container : MonoBehaviour, Hoverable
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public Inventory m_inventory;
+    public DropTable m_defaultItems = new DropTable();
     public ZNetView m_nview;
     public ZNetView m_rootObjectOverride;
+    public bool m_checkGuardStone = true;
+    public bool m_inUse;
 
-    private void Awake()
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
     {
         m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponentInParent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
+        Load();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Load()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return false;
+        ZDO zdo = m_nview.GetZDO();
+        int count = zdo.GetInt("items", -1);
+        if (count < 0) return false;
+        m_inventory.m_inventory.Clear();
+        for (int i = 0; i < count; i++)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(zdo.GetInt(i + "_item"));
+            if (prefab == null) continue;
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            ItemDrop.LoadFromZDO(item, zdo, i);
+            item.m_gridPos = new Vector2i(zdo.GetInt(i + "_x"), zdo.GetInt(i + "_y"));
+            m_inventory.m_inventory.Add(item);
+        }
+        m_inventory.Changed();
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Save()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        ZDO zdo = m_nview.GetZDO();
+        List<ItemDrop.ItemData> items = m_inventory.m_inventory;
+        zdo.Set("items", items.Count);
+        for (int i = 0; i < items.Count; i++)
+        {
+            zdo.Set(i + "_item", items[i].m_dropPrefab != null ? items[i].m_dropPrefab.name.GetStableHashCode() : 0);
+            zdo.Set(i + "_x", items[i].m_gridPos.x);
+            zdo.Set(i + "_y", items[i].m_gridPos.y);
+            ItemDrop.SaveToZDO(items[i], zdo, i);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CheckForChanges()
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) Load();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDestroyed()
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) DropAllItems();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropAllItems(GameObject lootContainerPrefab)
+    {
+        if (lootContainerPrefab == null)
+        {
+            DropAllItems();
+            return;
+        }
+        Instantiate(lootContainerPrefab, transform.position, transform.rotation).GetComponent<Container>().GetInventory().MoveAll(m_inventory);
+        Save();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropAllItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.m_inventory.ToArray()) ItemDrop.DropItem(item, item.m_stack, transform.position + Vector3.up, Quaternion.identity);
+        m_inventory.RemoveAll();
+        Save();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetInUse(bool inUse)
+    {
+        m_inUse = inUse;
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set("InUse", inUse);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StackAll()
+    {
+        if (Player.m_localPlayer != null) m_inventory.StackAll(Player.m_localPlayer.GetInventory());
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TakeAll(Humanoid character)
+    {
+        if (m_inventory.NrOfItems() == 0) return false;
+        character.GetInventory().MoveAll(m_inventory);
+        return true;
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -57,45 +153,6 @@ public class Vagon : MonoBehaviour, Hoverable
 public enum VisSlot
 {
     HandLeft, HandRight, BackLeft, BackRight, Helmet, Chest, Legs, Shoulder, Utility, Beard, Hair
-}
-
-public class ArmorStand : MonoBehaviour, Hoverable
-{
-    [Serializable]
-    public class ArmorStandSlot
-    {
-        public VisSlot m_slot;
-        public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
-    }
-
-    public string m_name = "$piece_armorstand";
-    public List<ArmorStandSlot> m_slots = new List<ArmorStandSlot>();
-    public ZNetView m_netViewOverride;
-    public ZNetView m_nview;
-
-    private void Awake()
-    {
-        m_nview = m_netViewOverride != null ? m_netViewOverride : GetComponent<ZNetView>();
-    }
-
-    public int GetAttachedItem(int index)
-    {
-        string name = m_nview.GetZDO().GetString(index + "_item");
-        return string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
-    }
-
-    public bool HaveAttachment(int index) => GetAttachedItem(index) != 0;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetVisualItem(int index, ItemDrop.ItemData item)
-    {
-        ZDO zdo = m_nview.GetZDO();
-        zdo.Set(index + "_item", item == null || item.m_dropPrefab == null ? "" : item.m_dropPrefab.name);
-        if (item != null) ItemDrop.SaveToZDO(item, zdo, index);
-    }
-
-    public string GetHoverText() => Localization.instance.Localize(m_name);
-    public string GetHoverName() => m_name;
 }
 
 public class PrivateArea : MonoBehaviour

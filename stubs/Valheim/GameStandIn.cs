@@ -1,5 +1,6 @@
 // The game stand-in's start: builds what the game's scenes hold (the GUI canvas with the HUD and the inventory
-// window, the item database, the local player) and the pieces a player meets, and runs frames.
+// window, the item database, the network scene with the world clock, the local player) and the pieces a player meets,
+// and runs frames.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,9 +27,17 @@ public static class GameStandIn
         prefabs.transform.SetParent(Root.transform, false);
         foreach (ItemDef def in s_items) objectDB.m_items.Add(MakeItemPrefab(def, prefabs.transform));
         foreach (var word in s_words) Localization.instance.AddWord(word.Key, word.Value);
+        new GameObject("_ZoneSystem", typeof(ZoneSystem)).transform.SetParent(Root.transform, false);
+        Game game = new GameObject("_Game", typeof(Game)).GetComponent<Game>();
+        game.transform.SetParent(Root.transform, false);
+        game.m_playerPrefab = new GameObject("Player", typeof(ZNetView));
+        game.m_playerPrefab.transform.SetParent(prefabs.transform, false);
+        Body(game.m_playerPrefab);
+        game.m_playerPrefab.AddComponent<Player>();
 
         Panel<Hud>("Hud");
         Panel<InventoryGui>("Inventory_screen");
+        Panel<MessageHud>("MessageHud");
         Panel<Minimap>("Minimap");
         Panel<Menu>("Menu");
         Panel<StoreGui>("Store_Screen");
@@ -36,6 +45,13 @@ public static class GameStandIn
         Panel<Console>("Console");
         Panel<UnifiedPopup>("UnifiedPopup");
         Panel<TextViewer>("TextViewer");
+        Panel<EnemyHud>("EnemyHud");
+        Panel<DamageText>("DamageText");
+        Panel<TextsDialog>("Texts").gameObject.SetActive(false);
+        Panel<SkillsDialog>("Skills").gameObject.SetActive(false);
+        var net = new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(EnvMan), typeof(SteamManager));
+        net.transform.SetParent(Root.transform, false);
+        foreach (GameObject item in objectDB.m_items) ZNetScene.instance.AddPrefab(item);
         new GameObject("GameCamera").AddComponent<GameCamera>().transform.SetParent(Root.transform, false);
 
         Player.m_localPlayer = SpawnPlayer("Player", 1L);
@@ -62,11 +78,23 @@ public static class GameStandIn
         var go = new GameObject(name);
         go.SetActive(false);
         go.AddComponent<ZNetView>();
+        Body(go);
         Player player = go.AddComponent<Player>();
         player.m_playerID = playerID;
         player.m_playerName = name;
         go.SetActive(true);
         return player;
+    }
+
+    // What a character's body carries: its visible equipment, the model's animator and its physics.
+    private static void Body(GameObject go)
+    {
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<Collider>();
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        visual.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
     }
 
     public static ItemDrop.ItemData CreateItem(string prefabName, int stack = 1, int quality = 1)
@@ -126,13 +154,46 @@ public static class GameStandIn
         Slot(stand, VisSlot.Legs, ItemDrop.ItemData.ItemType.Legs);
         Slot(stand, VisSlot.Shoulder, ItemDrop.ItemData.ItemType.Shoulder);
         Slot(stand, VisSlot.Utility, ItemDrop.ItemData.ItemType.Utility);
+        stand.m_changePoseSwitch = SwitchOn(stand, "pose");
         go.SetActive(true);
         return stand;
     }
 
     private static void Slot(ArmorStand stand, VisSlot vis, params ItemDrop.ItemData.ItemType[] types)
     {
-        stand.m_slots.Add(new ArmorStand.ArmorStandSlot { m_slot = vis, m_supportedTypes = new List<ItemDrop.ItemData.ItemType>(types) });
+        stand.m_slots.Add(new ArmorStand.ArmorStandSlot { m_slot = vis, m_supportedTypes = new List<ItemDrop.ItemData.ItemType>(types), m_switch = SwitchOn(stand, vis.ToString()) });
+    }
+
+    private static Switch SwitchOn(Component piece, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(piece.transform, false);
+        return go.AddComponent<Switch>();
+    }
+
+    // Puts an item on a stand's slot as attaching it does, without taking it from anyone.
+    public static void SetVisualItem(this ArmorStand stand, int index, ItemDrop.ItemData item)
+    {
+        ZDO zdo = stand.m_nview.GetZDO();
+        int hash = item.m_dropPrefab.name.GetStableHashCode();
+        zdo.Set(ArmorStand.s_itemKeyHashes[index], hash);
+        ItemDrop.SaveToZDO(item, zdo, index);
+        stand.m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetVisualItem", index, hash, item.m_variant);
+    }
+
+    public static ItemStand SpawnItemStand()
+    {
+        var go = new GameObject("itemstand");
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>().m_name = "$piece_itemstand";
+        ItemStand stand = go.AddComponent<ItemStand>();
+        var attach = new GameObject("attach");
+        attach.transform.SetParent(go.transform, false);
+        stand.m_attachPoints.Add(attach.transform);
+        stand.m_supportedTypes.AddRange(new[] { ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Trophy });
+        go.SetActive(true);
+        return stand;
     }
 
     public static PrivateArea SpawnWard(Vector3 position, long owner)
@@ -173,8 +234,12 @@ public static class GameStandIn
         Item("ArmorBronzeLegs", "$item_legs_bronze", ItemDrop.ItemData.ItemType.Legs, 1, 4, 200f, 8f),
         Item("CapeDeerHide", "$item_cape_deerhide", ItemDrop.ItemData.ItemType.Shoulder, 1, 4, 200f, 1f),
         Item("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility),
+        Item("HelmetLeather", "$item_helmet_leather", ItemDrop.ItemData.ItemType.Helmet, 1, 4, 200f, 2f),
+        Item("TrinketBronzeHealth", "$item_trinket_bronzehealth", ItemDrop.ItemData.ItemType.Trinket),
         Item("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch, 1, 1, 20f),
         Item("CookedMeat", "$item_boar_meat_cooked", ItemDrop.ItemData.ItemType.Consumable, 20),
+        Item("GoldRing", "$item_gold_ring", ItemDrop.ItemData.ItemType.Misc, 1, 1, 0f, 3f),
+        Item("Ruby", "$item_ruby", ItemDrop.ItemData.ItemType.Material, 20),
         Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20),
     };
 
@@ -185,7 +250,7 @@ public static class GameStandIn
         { "item_axe_stone", "Stone axe" }, { "item_hammer", "Hammer" }, { "item_shield_wood", "Wood shield" },
         { "item_atgeir_bronze", "Bronze atgeir" }, { "item_helmet_bronze", "Bronze helmet" }, { "item_chest_bronze", "Bronze plate cuirass" },
         { "item_legs_bronze", "Bronze plate leggings" }, { "item_cape_deerhide", "Deer hide cape" }, { "item_beltstrength", "Megingjord" },
-        { "item_torch", "Torch" }, { "item_boar_meat_cooked", "Cooked boar meat" }, { "item_trophy_deer", "Deer trophy" },
+        { "item_gold_ring", "Gold ring" }, { "item_ruby", "Ruby" }, { "item_torch", "Torch" }, { "item_boar_meat_cooked", "Cooked boar meat" }, { "item_trophy_deer", "Deer trophy" },
         { "piece_chest_wood", "Chest" }, { "tool_cart", "Cart" }, { "piece_armorstand", "Armor stand" },
         { "piece_container_open", "Open" }, { "KEY_Use", "E" },
     };
@@ -203,12 +268,17 @@ public static class GameStandIn
         shared.m_useDurability = def.Durability > 0f;
         shared.m_maxDurability = def.Durability;
         shared.m_armor = def.Armor;
-        if (def.Type == ItemDrop.ItemData.ItemType.Ammo) shared.m_ammoType = "$ammo_arrows";
+        if (def.Type == ItemDrop.ItemData.ItemType.Ammo || def.Type == ItemDrop.ItemData.ItemType.Bow) shared.m_ammoType = "$ammo_arrows";
         var texture = new Texture2D(1, 1);
         shared.m_icons = new[] { Sprite.Create(texture, new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
         shared.m_icons[0].name = def.Prefab;
         drop.m_itemData.m_dropPrefab = go;
         drop.m_itemData.m_durability = def.Durability;
+        var model = new GameObject("model");
+        model.transform.SetParent(go.transform, false);
+        model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = def.Prefab, bounds = new Bounds(Vector3.zero, new Vector3(0.2f, 0.4f, 0.2f)) };
+        model.AddComponent<MeshRenderer>();
+        if (drop.m_itemData.IsEquipable()) new GameObject("attach").transform.SetParent(go.transform, false);
         return go;
     }
 }

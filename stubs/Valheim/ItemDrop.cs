@@ -20,11 +20,24 @@ public struct Vector2i : IEquatable<Vector2i>
 
 public class ItemDrop : MonoBehaviour
 {
+    public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
+    public bool m_autoPickup = true;
 
     private void Awake()
     {
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(gameObject.name.Replace("(Clone)", ""));
+        s_instances.Add(this);
+    }
+
+    private void OnDestroy() => s_instances.Remove(this);
+
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        return drop;
     }
 
     public static void SaveToZDO(ItemData item, ZDO zdo) => SaveToZDO(item, zdo, -1);
@@ -84,6 +97,7 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public bool m_equipped;
         public bool m_pickedUp;
+        public bool m_cheated;
         [NonSerialized] public GameObject m_dropPrefab;
         public float m_lastAttackTime;
 
@@ -105,6 +119,7 @@ public class ItemDrop : MonoBehaviour
         public float GetArmor(int quality) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
         public float GetWeight() => m_shared.m_weight * m_stack;
         public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool IsEquipable()
         {
             ItemType t = m_shared.m_itemType;
@@ -118,7 +133,28 @@ public class ItemDrop : MonoBehaviour
             return t == ItemType.OneHandedWeapon || t == ItemType.Bow || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft || t == ItemType.Torch;
         }
         public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
+        public HitData.DamageTypes GetDamage() => m_shared.m_damages;
+        public float GetBlockPower(float skillFactor) => m_shared.m_blockPower * (1f + skillFactor);
+        public float GetDeflectionForce() => m_shared.m_deflectionForce;
         public override string ToString() => m_shared.m_name + " x" + m_stack;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, true);
+
+        // The description, then the numbers at the given quality.
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int worldLevel, int stackOverride = -1, bool showCrafter = true)
+        {
+            var text = new System.Text.StringBuilder(item.m_shared.m_description);
+            text.Append("\n");
+            if (showCrafter && !crafting && !string.IsNullOrEmpty(item.m_crafterName)) text.Append("\n$item_crafter: <color=orange>").Append(item.m_crafterName).Append("</color>");
+            if (item.m_shared.m_maxStackSize > 1) text.Append("\n$item_stack: <color=orange>").Append(stackOverride >= 0 ? stackOverride : item.m_stack).Append("</color>");
+            text.Append("\n$item_weight: <color=orange>").Append(item.m_shared.m_weight.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)).Append("</color>");
+            if (item.m_shared.m_maxQuality > 1) text.Append("\n$item_quality: <color=orange>").Append(qualityLevel).Append("</color>");
+            if (item.m_shared.m_useDurability) text.Append("\n$item_durability: <color=orange>").Append(Mathf.CeilToInt(item.GetMaxDurability(qualityLevel))).Append("</color>");
+            if (item.GetArmor(qualityLevel) > 0f) text.Append("\n$item_armor: <color=orange>").Append(item.GetArmor(qualityLevel)).Append("</color>");
+            text.Append(item.m_shared.m_damages.GetTooltipString(item.m_shared.m_skillType));
+            return text.ToString();
+        }
 
         [Serializable]
         public class SharedData
@@ -146,6 +182,22 @@ public class ItemDrop : MonoBehaviour
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
+            public float m_foodRegen;
+            public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_consumeStatusEffect;
+            public StatusEffect m_setStatusEffect;
+            public int m_setSize;
+            public PieceTable m_buildPieces;
+            public Skills.SkillType m_skillType;
+            public HitData.DamageTypes m_damages;
+            public float m_attackForce;
+            public float m_backstabBonus = 1f;
+            public float m_blockPower;
+            public float m_deflectionForce;
+            public float m_timedBlockBonus = 1f;
+            public float m_movementModifier;
+            public float m_eitrRegenModifier;
+            public Attack m_attack = new Attack();
         }
     }
 }

@@ -63,6 +63,7 @@ public class ZDO
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
     public void Set(string name, Vector3 value) => SetValue(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => SetValue(name.GetStableHashCode(), value);
+    public void Set(int hash, byte[] value) => SetValue(hash, value);
     public int GetInt(string name, int defaultValue = 0) => GetValue(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => GetValue(hash, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetValue(name.GetStableHashCode(), defaultValue);
@@ -75,18 +76,30 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetValue(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetValue(name.GetStableHashCode(), defaultValue);
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => GetValue(hash, defaultValue);
+    public long m_owner = ZDOMan.GetSessionID();
+    public long GetOwner() => m_owner;
+    public void SetOwner(long uid) => m_owner = uid;
+    public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
+    public ZDO() => ZDOMan.instance.m_objectsByID[m_uid] = this;
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => ZDOExtraData.GetConnectionZDOID(m_uid, type);
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => ZDOExtraData.SetConnection(m_uid, type, target);
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
 }
 
 public class ZNetView : MonoBehaviour
 {
+    public const long Everybody = 0L;
     public ZDO m_zdo;
     public bool m_persistent = true;
+    public static bool m_forceDisableInit;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
+    // A view woken while m_forceDisableInit is set gets no ZDO: it is a copy that is not part of the world.
     private void Awake()
     {
+        if (m_forceDisableInit) return;
         m_zdo = new ZDO();
         m_zdo.m_prefab = gameObject.name.Replace("(Clone)", "").GetStableHashCode();
         m_zdo.m_position = transform.position;
@@ -94,7 +107,7 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
-    public bool IsOwner() => true;
+    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() { }
     public void Destroy() => UnityEngine.Object.Destroy(gameObject);
 

@@ -33,7 +33,7 @@ internal sealed class SkillsScreen : MonoBehaviour
     private TextMeshProUGUI _infoName;
     private TextMeshProUGUI _infoText;
     private TextMeshProUGUI _infoHint;
-    private TextMeshProUGUI _pinLabel;
+    private TMP_Text _pinLabel;
     private RectTransform _pin;
     private Player _player;
     private Card _dragging;

@@ -72,7 +72,7 @@ internal static class ArmorStandPatches
 
             if (StandSession.IsOpenOn(__instance))
             {
-                if (!StandSession.Current.PlaceFromPlayer(player, item))
+                if (!StandSession.Current.PlaceFromPlayer(player, item, -1))
                     player.Message(MessageHud.MessageType.Center, "$piece_armorstand_cantattach");
                 // The use is reported as handled even when placement failed, so vanilla does not
                 // attach the item as well.
@@ -93,5 +93,60 @@ internal static class ArmorStandPatches
             AdvancedArmorStandPlugin.Log.LogError("ArmorStand.UseItem prefix failed: " + e);
         }
         return true;
+    }
+}
+
+// A stand's slot or pose switch opens the session instead of vanilla's interaction; [Alt] still changes the pose
+[HarmonyPatch(typeof(Switch), nameof(Switch.Interact), typeof(Humanoid), typeof(bool), typeof(bool))]
+internal static class SwitchInteractPatch
+{
+    private static bool Prefix(Switch __instance, Humanoid character, bool hold, bool alt, ref bool __result)
+    {
+        try
+        {
+            // Switches that do not belong to a stand keep vanilla's interaction
+            ArmorStand stand = __instance.GetComponentInParent<ArmorStand>();
+            if (stand == null || stand.m_nview == null || !stand.m_nview.IsValid()) return true;
+
+            bool pose_switch = __instance == stand.m_changePoseSwitch;
+            // Switches of a stand that are neither a slot nor the pose switch keep vanilla's
+            // interaction.
+            if (!pose_switch && !ServesSlot(stand, __instance)) return true;
+            
+            // Holding the key never repeats the open; it reports nothing done.
+            if (hold) { __result = false; return false; }
+            
+            // Alt cycles the stand's pose like vanilla does
+            if (alt && stand.m_changePoseSwitch != null && stand.m_changePoseSwitch.m_onUse != null)
+            {
+                // The pose switch's own use callback runs, so Alt behaves the same on every
+                // switch of the stand.
+                __result = stand.m_changePoseSwitch.m_onUse(
+                    stand.m_changePoseSwitch, character, (ItemDrop.ItemData) null);
+                return false;
+            }
+            
+            // Other characters get the interaction reported as done without a session being
+            // opened.
+            if (character is Player player && player == Player.m_localPlayer)
+                StandSession.RequestOpen(stand, player);
+            
+            __result = true;
+            return false;
+        }
+        catch (System.Exception e)
+        {
+            AdvancedArmorStandPlugin.Log.LogError($"Switch.Interact prefix failed: {e}");
+            return true;
+        }
+    }
+
+    private static bool ServesSlot(ArmorStand stand, Switch sw)
+    {
+        foreach (ArmorStand.ArmorStandSlot slot in stand.m_slots)
+        {
+            if (slot.m_switch == sw) return true;
+        }
+        return false;
     }
 }

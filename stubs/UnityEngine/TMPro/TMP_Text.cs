@@ -1,6 +1,7 @@
 // Stand-in for TextMesh Pro's text components and font assets: they hold their text and style; sizes and bounds
 // are measured with a fixed advance of half the font size per visible character.
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
@@ -26,13 +27,31 @@ namespace TMPro
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 
-    public class TMP_Asset : UnityEngine.Object { }
+    public class TMP_Asset : UnityEngine.Object
+    {
+        public TMP_Asset() { s_assets.Add(this); }
+    }
+
+    public static class TMP_Settings
+    {
+        public static TMP_FontAsset defaultFontAsset { get; set; }
+    }
 
     public class TMP_FontAsset : TMP_Asset
     {
         public Material material { get; set; }
         public Font sourceFontFile { get; set; }
+        public Texture2D atlasTexture { get; set; }
+        public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
+        public bool TryAddCharacters(string characters, out string missingCharacters, bool includeFontFeatures = false) { missingCharacters = string.Empty; return true; }
         public static TMP_FontAsset CreateFontAsset(Font font) => new TMP_FontAsset { name = font.name, sourceFontFile = font, material = new Material(Shader.Find("TextMeshPro/Distance Field")) };
+        public static TMP_FontAsset CreateFontAsset(string fontFilePath, int faceIndex, int samplingPointSize, int atlasPadding, UnityEngine.TextCore.LowLevel.GlyphRenderMode renderMode, int atlasWidth, int atlasHeight)
+        {
+            if (!System.IO.File.Exists(fontFilePath)) return null;
+            TMP_FontAsset asset = CreateFontAsset(new Font(System.IO.Path.GetFileNameWithoutExtension(fontFilePath)));
+            asset.atlasTexture = new Texture2D(atlasWidth, atlasHeight, TextureFormat.Alpha8, false);
+            return asset;
+        }
     }
 
     public abstract class TMP_Text : MaskableGraphic, ILayoutElement
@@ -72,6 +91,7 @@ namespace TMPro
         public bool autoSizeTextContainer { get; set; }
         public bool isTextOverflowing => false;
         public int firstOverflowCharacterIndex => -1;
+        public TMP_TextInfo textInfo => TMP_TextInfo.Layout(this);
         public void ForceMeshUpdate() { }
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { }
 
@@ -88,10 +108,21 @@ namespace TMPro
             return new Vector2(longest * fontSize * 0.5f + margin.x + margin.z, lines.Length * fontSize * 1.2f + margin.y + margin.w);
         }
         public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues();
+        public Vector2 GetPreferredValues(string text, float width, float height)
+        {
+            Vector2 size = GetPreferredValues(text);
+            if (width <= 0f || textWrappingMode != TextWrappingModes.Normal || size.x <= width) return size;
+            string visible = richText ? Regex.Replace(text, "<[^>]*>", string.Empty) : text;
+            int perLine = Math.Max(1, (int)((width - margin.x - margin.z) / (fontSize * 0.5f))), lines = 0;
+            foreach (string l in visible.Split('\n')) lines += Math.Max(1, (l.Length + perLine - 1) / perLine);
+            return new Vector2(width, lines * fontSize * 1.2f + margin.y + margin.w);
+        }
+        public float alpha { get => color.a; set { Color c = color; c.a = value; color = c; } }
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
         public float renderedWidth => preferredWidth;
         public float renderedHeight => preferredHeight;
+        public Vector2 GetRenderedValues(bool onlyVisibleCharacters) => GetPreferredValues();
         public float minWidth => 0f;
         public float minHeight => 0f;
         public float flexibleWidth => -1f;
@@ -114,6 +145,13 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_SubMeshUI : MaskableGraphic { }
+
+    public static class ShaderUtilities
+    {
+        public static int ID_MainTex => Shader.PropertyToID("_MainTex");
+    }
 
     public class TextMeshPro : TMP_Text { }
 }

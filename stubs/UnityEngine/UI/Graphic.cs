@@ -1,5 +1,5 @@
 // Stand-in for Unity UI's Graphic, Image, RawImage and Canvas: they hold their state (sprite, colour, fill,
-// material, raycast flag); nothing is drawn.
+// material, raycast flag); cross-fades tween the canvas renderer's colour over the frames; nothing is drawn.
 using System;
 
 namespace UnityEngine
@@ -9,7 +9,9 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
         public bool overrideSorting { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public bool pixelPerfect { get; set; }
@@ -28,8 +30,12 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
+        private Color m_color = Color.white;
         public bool cull { get; set; }
-        public void SetAlpha(float alpha) { }
+        public void SetAlpha(float alpha) => m_color.a = alpha;
+        public void SetColor(Color color) => m_color = color;
+        public Color GetColor() => m_color;
+        public float GetAlpha() => m_color.a;
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
@@ -69,8 +75,36 @@ namespace UnityEngine.UI
         public virtual void SetMaterialDirty() { }
         public virtual void SetLayoutDirty() { }
         public virtual void SetNativeSize() { }
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => color = targetColor;
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
+        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
+        {
+            Color from = canvasRenderer.GetColor();
+            if (!useAlpha) targetColor.a = from.a;
+            Fade(from, targetColor, duration, ignoreTimeScale);
+        }
+        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
+        {
+            Color from = canvasRenderer.GetColor(), to = from;
+            to.a = alpha;
+            Fade(from, to, duration, ignoreTimeScale);
+        }
+
+        private Coroutine m_Fade;
+        private void Fade(Color from, Color to, float duration, bool ignoreTimeScale)
+        {
+            if (m_Fade != null) StopCoroutine(m_Fade);
+            m_Fade = null;
+            if (duration <= 0f || !isActiveAndEnabled) canvasRenderer.SetColor(to);
+            else m_Fade = StartCoroutine(Fading(from, to, duration, ignoreTimeScale));
+        }
+        private System.Collections.IEnumerator Fading(Color from, Color to, float duration, bool ignoreTimeScale)
+        {
+            for (float t = 0f; t < duration; t += ignoreTimeScale ? Time.unscaledDeltaTime : Time.deltaTime)
+            {
+                canvasRenderer.SetColor(Color.Lerp(from, to, t / duration));
+                yield return null;
+            }
+            canvasRenderer.SetColor(to);
+        }
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -101,6 +135,7 @@ namespace UnityEngine.UI
         public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public float pixelsPerUnit => (m_Sprite != null ? m_Sprite.pixelsPerUnit : 100f) / 100f;
         public bool useSpriteMesh { get; set; }
         public float alphaHitTestMinimumThreshold { get; set; }
         public override Texture mainTexture => m_Sprite != null ? m_Sprite.texture : null;
@@ -132,6 +167,9 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
+        protected virtual void Awake() { }
+        protected virtual void OnEnable() { }
+        protected virtual void OnDisable() { }
         public virtual bool IsActive() => isActiveAndEnabled;
         public bool IsDestroyed() => this == null;
     }

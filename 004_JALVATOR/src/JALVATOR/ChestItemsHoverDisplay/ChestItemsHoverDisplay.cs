@@ -9,6 +9,7 @@ using UnityEngine;
 namespace JALVATOR.ChestItemsHoverDisplay
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
+    [BepInDependency(EpicLootHost.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid = BuildInfo.Guid;
@@ -73,6 +74,7 @@ namespace JALVATOR.ChestItemsHoverDisplay
             MigrateVerticalOffset();
 
             CacheHoldKey();
+            EpicLootHost.Setup();
             // The shortcut is turned into plain key codes once per change, so the per-frame check
             // never reads the config entry.
             CfgHoldKey.SettingChanged += (_, _) => CacheHoldKey();

@@ -25,6 +25,7 @@ namespace JALVATOR.ChestItemsHoverDisplay
         private struct SlotView
         {
             public GameObject Go;
+            public Image Background;
             public Image Icon;
             public TextMeshProUGUI Count;
             public TextMeshProUGUI Quality;
@@ -227,6 +228,14 @@ namespace JALVATOR.ChestItemsHoverDisplay
             bg.color = new Color(1f, 1f, 1f, 0.08f);
             bg.raycastTarget = false;
 
+            // Epic Loot's rarity background, under the icon; EpicLootHost.Paint shows it for magic items only.
+            var magicGo = new GameObject("MagicBackground", typeof(RectTransform));
+            magicGo.transform.SetParent(go.transform, false);
+            Stretch((RectTransform)magicGo.transform, 0f);
+            var magic = magicGo.AddComponent<Image>();
+            magic.raycastTarget = false;
+            magicGo.SetActive(false);
+
             var iconGo = new GameObject("Icon", typeof(RectTransform));
             iconGo.transform.SetParent(go.transform, false);
             Stretch((RectTransform)iconGo.transform, 0f);
@@ -260,7 +269,7 @@ namespace JALVATOR.ChestItemsHoverDisplay
             durImage.raycastTarget = false;
             durGo.SetActive(false);
 
-            return new SlotView { Go = go, Icon = icon, Count = count, Quality = quality, Durability = dur, DurabilityImage = durImage };
+            return new SlotView { Go = go, Background = magic, Icon = icon, Count = count, Quality = quality, Durability = dur, DurabilityImage = durImage };
         }
 
         private static void Stretch(RectTransform rt, float inset)
@@ -516,6 +525,7 @@ namespace JALVATOR.ChestItemsHoverDisplay
                 var icon = PickIcon(it);
                 slot.Icon.sprite = icon;
                 slot.Icon.enabled = icon != null;
+                EpicLootHost.Paint(slot.Background, it);
 
                 var stack = it != null ? it.m_stack : 0;
                 // Stackable items show their count even at 1, so a single item reads "x1" while

@@ -1,0 +1,13 @@
+// Stand-in for the game's terrain: the biome flags a place belongs to.
+using System;
+using UnityEngine;
+
+public class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome
+    {
+        None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64,
+        Ocean = 256, Mistlands = 512, All = 895
+    }
+}

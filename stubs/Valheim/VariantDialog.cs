@@ -1,0 +1,6 @@
+// Stand-in for the game's item variant picker dialog: open or not.
+using UnityEngine;
+
+public class VariantDialog : MonoBehaviour
+{
+}
