@@ -598,6 +598,7 @@ namespace JALVATOR.PerfectUI
 		{
 			Log = ((BaseUnityPlugin)this).Logger;
 			ModConfig.Bind(((BaseUnityPlugin)this).Config);
+			EquipmentEffects.Init(((BaseUnityPlugin)this).Config);
 			string text = Translations.Check();
 			if (text != null)
 			{
@@ -639,6 +640,11 @@ namespace JALVATOR.PerfectUI
 			InventoryKeys.Tick();
 			CrosshairTurn.Tick();
 			PortalView.Tick();
+			CookingWindow.Tick();
+			AssetUnload.Tick();
+			BackgroundSave.Tick();
+			EquipmentEffects.Tick();
+			ItemLinks.Tick();
 			// After one failure the trophy zone is turned off for the session. The other ticks
 			// above still run.
 			if (_zoneFailed)
@@ -679,6 +685,7 @@ namespace JALVATOR.PerfectUI
 			// Patches are removed first, so no patched code runs while the UI below is being
 			// reverted.
 			_harmony?.UnpatchSelf();
+			BackgroundSave.Finish();
 			if (JALVATOR.PerfectUI.Look.Revert.Quitting)
 			{
 				return;
@@ -711,6 +718,9 @@ namespace JALVATOR.PerfectUI
 				QuickSlotsUnderMap.Remove();
 				Pins.TrophyTrack.Remove();
 				PickupFilter.Unlink();
+				CookingWindow.Remove();
+				EnemyBars.Remove();
+				DamageNumbers.Reset();
 				JALVATOR.PerfectUI.Windows.WindowKit.AskWindow[] array = Object.FindObjectsByType<JALVATOR.PerfectUI.Windows.WindowKit.AskWindow>(FindObjectsSortMode.None);
 				foreach (JALVATOR.PerfectUI.Windows.WindowKit.AskWindow askWindow in array)
 				{

@@ -178,5 +178,44 @@ namespace JALVATOR.EquipmentSlots
             go.transform.SetAsLastSibling();
             return glow;
         }
+
+        /* The ring the fill sweeps round, or its outline: the same band a
+         * little wider each way, drawn dark under the ring. White, so the
+         * image colour tints it; made once and kept. */
+        private static Sprite Ring(bool outline)
+        {
+            Sprite cached = outline ? s_outline : s_ring;
+            if (cached != null) return cached;
+            const int size = 64;
+            // Radii in sprite widths from the centre: the ring is 0.1 thick, its outline 0.16.
+            float inner = outline ? 0.33f : 0.36f;
+            float outer = outline ? 0.49f : 0.46f;
+            Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, false)
+            {
+                filterMode = FilterMode.Bilinear
+            };
+            Color32[] pixels = new Color32[size * size];
+            for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
+            {
+                // Sixteen subsamples a pixel; alpha follows how many land in the band.
+                int hit = 0;
+                for (int sy = 0; sy < 4; sy++)
+                for (int sx = 0; sx < 4; sx++)
+                {
+                    float u = (x + (sx + 0.5f) / 4f) / size - 0.5f;
+                    float v = (y + (sy + 0.5f) / 4f) / size - 0.5f;
+                    float r = Mathf.Sqrt(u * u + v * v);
+                    if (r >= inner && r <= outer) hit++;
+                }
+                pixels[y * size + x] = new Color32(255, 255, 255, (byte)(255 * hit / 16));
+            }
+            texture.SetPixels32(pixels);
+            texture.Apply();
+            cached = Sprite.Create(texture, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f));
+            cached.name = outline ? "JALVATOR_EquipRingOutline" : "JALVATOR_EquipRing";
+            if (outline) s_outline = cached; else s_ring = cached;
+            return cached;
+        }
     }
 }

@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using Jotunn.Configs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,6 +22,8 @@ namespace JALVATOR.EquipmentSlots
         internal static ConfigEntry<int> KeysVersion;
 
         internal static ConfigEntry<bool> HudEnabled;
+        internal static ConfigEntry<bool> ShowKeys;
+        internal static ConfigEntry<bool> GamepadHotbar;
         internal static ConfigEntry<Vector2> HudOffset;
         internal static ConfigEntry<float> HudSpacing;
         internal static ConfigEntry<bool> CellLockIcons;
@@ -58,6 +61,8 @@ namespace JALVATOR.EquipmentSlots
 
             HudEnabled = config.Bind("Hud", "Enabled", true, "Show the quick slots next to the forsaken power.");
             HudOffset = config.Bind("Hud", "Offset", Vector2.zero, "Moves the HUD quick slots from their place right of the forsaken power (pixels, x right, y up).");
+            ShowKeys = config.Bind("Hud", "ShowKeys", true, "Show each quick slot's key on its cell, on the HUD and in the equipment panel.");
+            GamepadHotbar = config.Bind("Hud", "GamepadHotbar", true, "Controller: moving right past the hotbar's last slot, or left past its first, selects the HUD quick slots; left / right then move along them and the hotbar's use button uses the item.");
             HudSpacing = config.Bind("Hud", "Spacing", 8f, new ConfigDescription("Gap between the HUD quick slots.", new AcceptableValueRange<float>(0f, 64f)));
             AmmoOnHotbar = config.Bind("Ammo", "ShowOnHotbar", true, "Above a bow, crossbow or fishing rod on the hotbar (1-8): the ammo it shoots next and how many of it are left.");
             AutoEquipAmmo = config.Bind("Ammo", "AutoEquip", true, "When the worn arrows (bolts, bait) run out, put on the next of the same kind, else any other that fits the weapon.");

@@ -65,6 +65,7 @@ namespace JALVATOR.EquipmentSlots
             ModConfig.Quick5.SettingChanged += (_, _) => { SlotPanel.Invalidate(); QuickSlots.Invalidate(); };
             ModConfig.Quick6.SettingChanged += (_, _) => { SlotPanel.Invalidate(); QuickSlots.Invalidate(); };
             ModConfig.AltModifier.SettingChanged += (_, _) => { SlotPanel.Invalidate(); QuickSlots.Invalidate(); };
+            ModConfig.ShowKeys.SettingChanged += (_, _) => SlotPanel.Invalidate();
             ModConfig.KeepWornInInventory.SettingChanged += (_, _) => EquipSync.MarkDirty();
             ModConfig.ShowKeyConflicts.SettingChanged += (_, _) => KeyConflicts.Recheck();
             ModConfig.ShowOnKey.SettingChanged += (_, _) => KeyConflicts.Recheck();

@@ -82,6 +82,8 @@ internal static class QuickBar
 
     internal static void Create(Hud hud)
     {
+        // A new HUD starts with the controller on its hotbar, not on the quick-slot row.
+        GamepadQuickSlots.Reset();
         try
         {
             Build(hud);

@@ -17,7 +17,11 @@ public static class GameStandIn
         var gui = new GameObject("GUI", typeof(RectTransform));
         Gui = (RectTransform)gui.transform;
         Gui.sizeDelta = new Vector2(Screen.width, Screen.height);
+        Gui.anchoredPosition = new Vector2(Screen.width / 2f, Screen.height / 2f);
         gui.AddComponent<Canvas>();
+        gui.AddComponent<UnityEngine.UI.GraphicRaycaster>();
+        new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem)).transform.SetParent(Root.transform, false);
+        new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" }.transform.SetParent(Root.transform, false);
 
         var db = new GameObject("_ObjectDB");
         db.transform.SetParent(Root.transform, false);

@@ -436,8 +436,6 @@ public class Player : Humanoid
     // Only the head of the queue runs; when its time is up the equip or unequip happens.
     private void Update()
     {
-        AutoPickup(Time.deltaTime);
-        m_seman.Update(Time.deltaTime);
         if (m_actionQueue.Count == 0) return;
         MinorActionData action = m_actionQueue[0];
         action.m_time += Time.deltaTime;

@@ -18,20 +18,12 @@ public class StatusEffect : ScriptableObject
 
     public virtual string GetTooltipString() => Localization.instance.Localize(m_name);
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
-    public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 }
 
 public class SEMan
 {
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public Character m_character;
-
-    // Each effect runs its update; the ones whose time is up go.
-    public void Update(float dt)
-    {
-        foreach (StatusEffect se in m_statusEffects.ToArray()) se.UpdateStatusEffect(dt);
-        m_statusEffects.RemoveAll(se => se.IsDone());
-    }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Exists(se => se.NameHash() == nameHash);

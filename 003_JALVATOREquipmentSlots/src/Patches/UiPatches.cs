@@ -66,7 +66,8 @@ namespace JALVATOR.EquipmentSlots.Patches
             // locks from refreshing.
             try
             {
-                if (SlotPanel.IsPanelGrid(__instance))
+                // The player's own inventory grid; the panel grid is refreshed by the panel.
+                if (!SlotPanel.IsPanelGrid(__instance) && __instance.m_inventory == player.m_inventory)
                 {
                     CellLocks.Refresh(__instance, player);
                 }
@@ -328,9 +329,9 @@ namespace JALVATOR.EquipmentSlots.Patches
         [HarmonyAfter("com.jotunn.jotunn")]
         private static void GetButtonDown(string name, ref bool __result)
         {
-            // Runs last and after Jotunn so that a button taken by a quick slot reads as not
-            // pressed to every other reader.
-            if (__result && Plugin.Active && QuickSlots.TakesButton(name))
+            // Runs last and after Jotunn so that a button taken by a quick slot, the panel or the
+            // controller's quick-slot row reads as not pressed to every other reader.
+            if (__result && Plugin.Active && (QuickSlots.TakesButton(name) || GamepadPanel.Takes(name) || GamepadQuickSlots.Takes(name)))
             {
                 __result = false;
             }
