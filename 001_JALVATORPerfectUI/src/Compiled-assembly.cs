@@ -645,6 +645,8 @@ namespace JALVATOR.PerfectUI
 			BackgroundSave.Tick();
 			EquipmentEffects.Tick();
 			ItemLinks.Tick();
+			// The windows' lit materials follow the clock: full night at midnight, none from six to six.
+			JALVATOR.PerfectUI.Look.Lit.Night(((Object)(object)EnvMan.instance != (Object)null) ? Mathf.Clamp01(Mathf.Cos(EnvMan.instance.GetDayFraction() * 2f * (float)Math.PI)) : 0f);
 			// After one failure the trophy zone is turned off for the session. The other ticks
 			// above still run.
 			if (_zoneFailed)

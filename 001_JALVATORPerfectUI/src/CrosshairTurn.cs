@@ -24,7 +24,7 @@ namespace JALVATOR.PerfectUI
 			{
 				_undoFor = crosshair;
 				Quaternion was = rect.localRotation;
-				Look.Revert.OnUndo(() => { if (rect != null) rect.localRotation = was; });
+				Look.Revert.OnUndo(() => { if (rect != null) rect.localRotation = was; _undoFor = null; });
 			}
 
 			rect.localRotation = Quaternion.Euler(0f, 0f, angle);

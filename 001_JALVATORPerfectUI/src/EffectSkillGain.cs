@@ -25,4 +25,16 @@ namespace JALVATOR.PerfectUI
             catch (System.Exception e) { PerfectUIPlugin.Log.LogWarning($"Skill gain line failed: {e.Message}"); }
         }
     }
+
+    // RestedWithoutWaiting: Resting counts as having lasted its time already, so the game's next pass gives Rested.
+    [HarmonyPatch(typeof(Player), nameof(Player.UpdateEnvStatusEffects))]
+    internal static class RestedWithoutWaiting
+    {
+        private static void Postfix(Player __instance)
+        {
+            if (!ModConfig.RestedWithoutWaiting.Value || __instance != Player.m_localPlayer) return;
+            StatusEffect resting = __instance.GetSEMan().GetStatusEffect(SEMan.s_statusEffectResting);
+            if (resting != null && resting.m_time < resting.m_ttl) resting.m_time = resting.m_ttl;
+        }
+    }
 }

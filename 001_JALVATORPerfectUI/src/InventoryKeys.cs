@@ -21,7 +21,7 @@ namespace JALVATOR.PerfectUI
         /// while the EaqsGuid plugin is loaded too.
         /// </summary>
         private const string SlotsGuid = "jalvator.equipmentslots";
-        private const string EaqsGuid = "modauthor.mods.equipmentandquickslots";
+        private const string EaqsGuid = "randyknapp.mods.equipmentandquickslots";
         /// <summary>
         /// The quickslot cells sit on this row of the player inventory, columns 0 to QuickCount -
         /// 1, below the bag's own rows.

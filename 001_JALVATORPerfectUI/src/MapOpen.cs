@@ -74,7 +74,7 @@ namespace JALVATOR.PerfectUI
             if (space == null) return;
 
             // The CanvasGroup drives the fade; one is added when the large root has none.
-            _group = _rt.GetComponent<CanvasGroup>() ?? _rt.gameObject.AddComponent<CanvasGroup>();
+            _group = _rt.GetComponent<CanvasGroup>() ?? Look.Revert.Add<CanvasGroup>(_rt.gameObject);
 
             _pos = _rt.localPosition;
             _scale = _rt.localScale;

@@ -1,6 +1,6 @@
 // Stand-in for the game's achievements: Achievements (the lists of achievements; one is unlocked when every trigger
 // has reached its amount in the player's stats), and AchievementsGui (the achievements panel and its details window,
-// which adds one row per trigger, a few per frame).
+// which adds one row per trigger, a few per frame, and empties its list when it closes).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -144,13 +144,16 @@ public class AchievementsGui : MonoBehaviour
         if (!clickable || achievement == null) return;
         m_shownAchievement = achievement;
         m_detailsName.text = Localization.instance.Localize(achievement.m_isSecret ? "$inventory_achievement_secret" : achievement.m_name);
-        foreach (Transform row in m_achievementDetailsListRoot) Destroy(row.gameObject);
         m_pending.Clear();
         if (!achievement.m_isSecret) foreach (Achievement.Trigger trigger in achievement.AllTriggers()) m_pending.Enqueue(trigger);
         m_achievementDetails.SetActive(true);
     }
 
-    public void OnCloseAchievementDetails() => m_achievementDetails.SetActive(false);
+    public void OnCloseAchievementDetails()
+    {
+        m_achievementDetails.SetActive(false);
+        foreach (Transform row in m_achievementDetailsListRoot) Destroy(row.gameObject);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateStatRow(string statKey, float currentAmount, float totalAmount)

@@ -10,6 +10,7 @@ public class Attack
     public int m_attackChainLevels;
     public int m_attackRandomAnimations;
     public bool m_requiresReload;
+    public float m_reloadTime = 2f;
 
     // The moment the swing or shot lands: ammunition is drawn, and a weapon that needs reloading is no longer loaded.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,5 @@
 // Stand-in for the game's crafting stations (workbench, forge, cauldron): a named station with a level, whether it
-// repairs or only upgrades, and usable from close by.
+// repairs or only upgrades, usable from close by, and used by a player to craft at it.
 using UnityEngine;
 
 public class CraftingStation : MonoBehaviour
@@ -13,6 +13,15 @@ public class CraftingStation : MonoBehaviour
     public EffectList m_repairItemDoneEffects = new EffectList();
 
     public int GetLevel() => m_level;
+
+    // A player using the station stands at it with the inventory open.
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player player) || !CheckUsable(player, true)) return false;
+        player.m_currentStation = this;
+        InventoryGui.instance.Show(null);
+        return true;
+    }
 
     // Usable by a player standing near it.
     public bool CheckUsable(Player player, bool showMessage)

@@ -1,11 +1,11 @@
 // The game stand-in's start: builds what the game's scenes hold (the GUI canvas with the HUD and the inventory
-// window, the item database, the network scene with the world clock, the local player) and the pieces a player meets,
-// and runs frames.
+// window, the item database, the network scene with the world clock, the world's creatures and where they spawn, the
+// local player) and the pieces a player meets, and runs frames.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class GameStandIn
+public static partial class GameStandIn
 {
     public static GameObject Root;
     public static RectTransform Gui;
@@ -31,6 +31,8 @@ public static class GameStandIn
         prefabs.transform.SetParent(Root.transform, false);
         foreach (ItemDef def in s_items) objectDB.m_items.Add(MakeItemPrefab(def, prefabs.transform));
         foreach (var word in s_words) Localization.instance.AddWord(word.Key, word.Value);
+        AddInventory(objectDB, prefabs.transform);
+        AddCrafting(objectDB, prefabs.transform);
         new GameObject("_ZoneSystem", typeof(ZoneSystem)).transform.SetParent(Root.transform, false);
         Game game = new GameObject("_Game", typeof(Game)).GetComponent<Game>();
         game.transform.SetParent(Root.transform, false);
@@ -42,7 +44,7 @@ public static class GameStandIn
         Panel<Hud>("Hud");
         Panel<InventoryGui>("Inventory_screen");
         Panel<MessageHud>("MessageHud");
-        Panel<Minimap>("Minimap");
+        Panel<Minimap>("Minimap").transform.SetParent(Hud.instance.m_rootObject.transform, false);
         Panel<Menu>("Menu");
         Panel<StoreGui>("Store_Screen");
         Panel<TextInput>("TextInput");
@@ -56,6 +58,13 @@ public static class GameStandIn
         var net = new GameObject("_NetScene", typeof(ZNet), typeof(ZNetScene), typeof(EnvMan), typeof(SteamManager));
         net.transform.SetParent(Root.transform, false);
         foreach (GameObject item in objectDB.m_items) ZNetScene.instance.AddPrefab(item);
+        AddHud(objectDB, prefabs.transform);
+        AddWindows(objectDB, prefabs.transform);
+        GameObject deer = Creature("Deer", "$enemy_deer", prefabs.transform);
+        deer.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = objectDB.GetItemPrefab("TrophyDeer"), m_chance = 0.5f });
+        ZNetScene.instance.AddPrefab(deer);
+        ZoneSystem.instance.gameObject.AddComponent<SpawnSystemList>().m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = deer, m_biome = Heightmap.Biome.Meadows });
+        new WorldGenerator(ZNet.instance.m_world);
         new GameObject("GameCamera").AddComponent<GameCamera>().transform.SetParent(Root.transform, false);
 
         Player.m_localPlayer = SpawnPlayer("Player", 1L);
@@ -88,6 +97,23 @@ public static class GameStandIn
         player.m_playerName = name;
         go.SetActive(true);
         return player;
+    }
+
+    private static GameObject Creature(string prefab, string name, Transform parent)
+    {
+        var go = new GameObject(prefab, typeof(ZNetView));
+        go.transform.SetParent(parent, false);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<Collider>();
+        go.AddComponent<Character>().m_name = name;
+        return go;
+    }
+
+    // A creature of the network scene's prefabs, standing at a point.
+    public static Character SpawnCreature(string prefab, Vector3 position)
+    {
+        GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
+        return go.GetComponent<Character>();
     }
 
     // What a character's body carries: its visible equipment, the model's animator and its physics.
@@ -242,6 +268,8 @@ public static class GameStandIn
         Item("TrinketBronzeHealth", "$item_trinket_bronzehealth", ItemDrop.ItemData.ItemType.Trinket),
         Item("Torch", "$item_torch", ItemDrop.ItemData.ItemType.Torch, 1, 1, 20f),
         Item("CookedMeat", "$item_boar_meat_cooked", ItemDrop.ItemData.ItemType.Consumable, 20),
+        Item("RawMeat", "$item_boar_meat", ItemDrop.ItemData.ItemType.Material, 20),
+        Item("Coal", "$item_coal", ItemDrop.ItemData.ItemType.Material, 50),
         Item("GoldRing", "$item_gold_ring", ItemDrop.ItemData.ItemType.Misc, 1, 1, 0f, 3f),
         Item("Ruby", "$item_ruby", ItemDrop.ItemData.ItemType.Material, 20),
         Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20),
@@ -254,9 +282,9 @@ public static class GameStandIn
         { "item_axe_stone", "Stone axe" }, { "item_hammer", "Hammer" }, { "item_shield_wood", "Wood shield" },
         { "item_atgeir_bronze", "Bronze atgeir" }, { "item_helmet_bronze", "Bronze helmet" }, { "item_chest_bronze", "Bronze plate cuirass" },
         { "item_legs_bronze", "Bronze plate leggings" }, { "item_cape_deerhide", "Deer hide cape" }, { "item_beltstrength", "Megingjord" },
-        { "item_gold_ring", "Gold ring" }, { "item_ruby", "Ruby" }, { "item_torch", "Torch" }, { "item_boar_meat_cooked", "Cooked boar meat" }, { "item_trophy_deer", "Deer trophy" },
+        { "item_gold_ring", "Gold ring" }, { "item_ruby", "Ruby" }, { "item_torch", "Torch" }, { "item_boar_meat_cooked", "Cooked boar meat" }, { "item_boar_meat", "Boar meat" }, { "item_coal", "Coal" }, { "item_trophy_deer", "Deer trophy" },
         { "piece_chest_wood", "Chest" }, { "tool_cart", "Cart" }, { "piece_armorstand", "Armor stand" },
-        { "piece_container_open", "Open" }, { "KEY_Use", "E" },
+        { "piece_container_open", "Open" }, { "KEY_Use", "E" }, { "msg_newday", "Day $1" }, { "enemy_deer", "Deer" },
     };
 
     private static GameObject MakeItemPrefab(ItemDef def, Transform parent)

@@ -1,6 +1,6 @@
 // Stand-in for the game's HUD: its root object and hover name text; each frame it updates the crosshair, which
 // writes the hovered object's hover text, as the game does, the black loading screen of a teleport and the status
-// effect icons.
+// effect icons. It holds the forsaken power's item (icon, name, time) and the hotbar.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;

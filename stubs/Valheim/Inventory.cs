@@ -1,5 +1,6 @@
 // Stand-in for the game's Inventory: a width x height grid whose items are kept in a plain list, with adding,
-// stacking, moving and removing, and a change callback.
+// stacking, moving and removing, a change callback, moving into a grave and back, stacking onto a chest, and saving
+// and loading the items.
 using System;
 using System.Collections.Generic;
 using System.Linq;

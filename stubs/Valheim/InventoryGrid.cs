@@ -257,8 +257,8 @@ public class InventoryElement : MonoBehaviour
     {
         var go = new GameObject("InventoryTooltip", typeof(RectTransform));
         go.SetActive(false);
-        Child<TextMeshProUGUI>(go, "Topic");
-        Child<TextMeshProUGUI>(go, "Text");
+        Child<TextMeshProUGUI>(go, "Topic").raycastTarget = false;
+        Child<TextMeshProUGUI>(go, "Text").raycastTarget = false;
         return go;
     }
 
@@ -286,7 +286,7 @@ public class InventoryElement : MonoBehaviour
         m_amount.text = m_amount.enabled ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
         m_quality.enabled = item != null && item.m_shared.m_maxQuality > 1;
         m_quality.text = m_quality.enabled ? item.m_quality.ToString() : "";
-        if (item != null) m_tooltip.Set(item.m_shared.m_name, item.m_shared.m_description);
+        if (item != null) m_tooltip.Set(item.m_shared.m_name, item.GetTooltip());
         else m_tooltip.Set("", "");
     }
 }

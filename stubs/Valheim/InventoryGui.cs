@@ -126,6 +126,7 @@ public class InventoryGui : MonoBehaviour
         m_inventoryGroup.m_userActive = true;
         m_inventoryRoot = m_player;
         m_pvp = Child("PVP", Child("PVPPanel", m_player).transform).AddComponent<Toggle>();
+        Child("Image", ButtonIn(m_pvp.transform.parent, "Achievements", "", OnOpenAchievements).transform).AddComponent<Image>();
         m_tabCraft.onClick.AddListener(OnTabCraftPressed);
         m_tabCraft.gameObject.AddComponent<ButtonSfx>();
         m_tabCraft.interactable = false;
@@ -206,6 +207,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         if (container != null) container.SetInUse(true);
         SetActiveGroup(activeGroup, false);
+        UpdateCraftingPanel();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -401,7 +403,7 @@ public class InventoryGui : MonoBehaviour
             ItemDrop.ItemData.SharedData shared = recipe.m_item.m_itemData.m_shared;
             int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
             m_recipeName.text = Localization.instance.Localize(shared.m_name) + (quality > 1 ? " +" + quality : "");
-            m_recipeDecription.text = Localization.instance.Localize(shared.m_description);
+            m_recipeDecription.text = Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(recipe.m_item.m_itemData, quality, true, Game.m_worldLevel, recipe.m_amount));
             m_craftButton.interactable = player.HaveRequirements(recipe, false, quality, 1) && m_craftTimer < 0f;
         }
         else
@@ -414,6 +416,8 @@ public class InventoryGui : MonoBehaviour
         if (m_craftTimer < m_craftDuration) return;
         DoCrafting(player);
         m_craftTimer = -1f;
+        m_craftRecipe = null;
+        m_craftUpgradeItem = null;
     }
 
     public void OnCraftPressed()
@@ -449,8 +453,6 @@ public class InventoryGui : MonoBehaviour
             player.GetInventory().AddItem(made);
             Game.instance?.IncrementPlayerStat(PlayerStatType.Crafts, 1f);
         }
-        m_craftRecipe = null;
-        m_craftUpgradeItem = null;
         UpdateCraftingPanel();
     }
 

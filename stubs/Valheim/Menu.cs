@@ -1,4 +1,4 @@
-// Stand-in for the game's pause menu: visible or not, the time of the last save and the cloud storage warning.
+// Stand-in for the game's pause menu: shown and hidden, the time of the last save and the cloud storage warning.
 using UnityEngine;
 
 public class Menu : MonoBehaviour
@@ -10,6 +10,8 @@ public class Menu : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
+    public void Show() => m_visible = true;
+    public void Hide() => m_visible = false;
 
     public static bool ExceedCloudStorageTest;
     public System.DateTime m_lastSavedDate;

@@ -15,9 +15,22 @@ public class Minimap : MonoBehaviour
         m_explored = new System.Collections.BitArray(m_textureSize * m_textureSize);
         for (int i = 0; i < m_visibleIconTypes.Length; i++) m_visibleIconTypes[i] = true;
         m_smallRoot = Part("small", transform).gameObject;
+        var small = (RectTransform)m_smallRoot.transform;
+        small.anchorMin = small.anchorMax = small.pivot = Vector2.one;
+        small.anchoredPosition = new Vector2(-20f, -20f);
+        small.sizeDelta = new Vector2(220f, 220f);
         m_mapImageSmall = Part("map", m_smallRoot.transform).gameObject.AddComponent<UnityEngine.UI.RawImage>();
+        RectTransform image = m_mapImageSmall.rectTransform;
+        image.anchorMin = Vector2.zero;
+        image.anchorMax = Vector2.one;
+        image.offsetMin = new Vector2(10f, 10f);
+        image.offsetMax = new Vector2(-10f, -10f);
         m_windMarker = Part("WindMarker", m_smallRoot.transform);
+        m_windMarker.anchorMin = m_windMarker.anchorMax = new Vector2(0f, 1f);
+        m_windMarker.anchoredPosition = new Vector2(35f, -35f);
+        m_windMarker.sizeDelta = new Vector2(40f, 40f);
         m_largeRoot = Part("large", transform).gameObject;
+        ((RectTransform)m_largeRoot.transform).sizeDelta = new Vector2(900f, 900f);
         m_mapImageLarge = Part("map", m_largeRoot.transform).gameObject.AddComponent<UnityEngine.UI.RawImage>();
         ((RectTransform)m_mapImageLarge.transform).sizeDelta = new Vector2(800f, 800f);
         m_gamepadCrosshair = Part("GamepadCrosshair", m_largeRoot.transform);
@@ -47,13 +60,41 @@ public class Minimap : MonoBehaviour
     public float m_pixelSize = 64f;
     public bool[] m_visibleIconTypes = new bool[14];
 
-    // The small map shows in small mode, the large one in large mode.
+    // The small map shows in small mode, the large one in large mode; leaving the large map closes the pin name field.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SetMapMode(MapMode mode)
     {
+        if (m_mode == MapMode.Large && mode != MapMode.Large && m_namePin != null) HidePinTextInput();
         m_mode = mode;
         m_smallRoot.SetActive(mode == MapMode.Small);
         m_largeRoot.SetActive(mode == MapMode.Large);
+    }
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author, m_icon = GetSprite(type) };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    // Each pin type's icon, a blank placeholder made once per type.
+    public readonly System.Collections.Generic.Dictionary<PinType, Sprite> m_pinIcons = new System.Collections.Generic.Dictionary<PinType, Sprite>();
+
+    public Sprite GetSprite(PinType type)
+    {
+        if (!m_pinIcons.TryGetValue(type, out Sprite icon))
+        {
+            m_pinIcons[type] = icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+            icon.name = type.ToString();
+        }
+        return icon;
+    }
+
+    public void ShowPinNameInput(PinData pin)
+    {
+        m_namePin = pin;
+        m_nameInput.gameObject.SetActive(true);
+        m_nameInput.text = pin.m_name;
     }
 
     public void OnPinTextEntered(string t)

@@ -1,5 +1,5 @@
-// Stand-in for the game's networking layer: ZDOs keep their values in dictionaries keyed by the game's stable
-// string hash and count a data revision; a ZNetView owns one ZDO; RPCs call their handler locally.
+// Stand-in for the game's networking layer: ZDOs keep their values in ZDOExtraData's dictionaries keyed by the game's
+// stable string hash and count a data revision; a ZNetView owns one ZDO; RPCs call their handler locally.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -41,42 +41,44 @@ public class ZDO
     public Vector3 m_position;
     public Quaternion m_rotation = Quaternion.identity;
     public int m_prefab;
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    public bool Persistent = true;
 
-    private void SetValue(int hash, object value)
+    // The values live in ZDOExtraData's table for their type, under this ZDO's id.
+    private void SetValue<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> table, int hash, T value)
     {
-        if (m_values.TryGetValue(hash, out object old) && Equals(old, value)) return;
-        m_values[hash] = value;
+        if (table.TryGetValue(m_uid, out BinarySearchDictionary<int, T> values) && values.TryGetValue(hash, out T old) && Equals(old, value)) return;
+        ZDOExtraData.Set(table, m_uid, hash, value);
         DataRevision++;
     }
-    private T GetValue<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
+    private T GetValue<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> table, int hash, T defaultValue) =>
+        table.TryGetValue(m_uid, out BinarySearchDictionary<int, T> values) && values.TryGetValue(hash, out T v) ? v : defaultValue;
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, int value) => SetValue(hash, value);
+    public void Set(int hash, int value) => SetValue(ZDOExtraData.s_ints, hash, value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, float value) => SetValue(hash, value);
+    public void Set(int hash, float value) => SetValue(ZDOExtraData.s_floats, hash, value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, long value) => SetValue(hash, value);
+    public void Set(int hash, long value) => SetValue(ZDOExtraData.s_longs, hash, value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, string value) => SetValue(hash, value);
+    public void Set(int hash, string value) => SetValue(ZDOExtraData.s_strings, hash, value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value ? 1 : 0);
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
-    public void Set(string name, Vector3 value) => SetValue(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => SetValue(name.GetStableHashCode(), value);
-    public void Set(int hash, byte[] value) => SetValue(hash, value);
-    public int GetInt(string name, int defaultValue = 0) => GetValue(name.GetStableHashCode(), defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => GetValue(hash, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetValue(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => GetValue(hash, defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetValue(name.GetStableHashCode(), defaultValue);
-    public long GetLong(int hash, long defaultValue = 0) => GetValue(hash, defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetValue(name.GetStableHashCode(), defaultValue);
-    public string GetString(int hash, string defaultValue = "") => GetValue(hash, defaultValue);
+    public void Set(string name, Vector3 value) => SetValue(ZDOExtraData.s_vec3, name.GetStableHashCode(), value);
+    public void Set(string name, byte[] value) => SetValue(ZDOExtraData.s_byteArrays, name.GetStableHashCode(), value);
+    public void Set(int hash, byte[] value) => SetValue(ZDOExtraData.s_byteArrays, hash, value);
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public int GetInt(int hash, int defaultValue = 0) => GetValue(ZDOExtraData.s_ints, hash, defaultValue);
+    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
+    public float GetFloat(int hash, float defaultValue = 0f) => GetValue(ZDOExtraData.s_floats, hash, defaultValue);
+    public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
+    public long GetLong(int hash, long defaultValue = 0) => GetValue(ZDOExtraData.s_longs, hash, defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public string GetString(int hash, string defaultValue = "") => GetValue(ZDOExtraData.s_strings, hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetValue(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetValue(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => GetValue(hash, defaultValue);
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetValue(ZDOExtraData.s_vec3, name.GetStableHashCode(), defaultValue);
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => GetValue(ZDOExtraData.s_byteArrays, hash, defaultValue);
     public long m_owner = ZDOMan.GetSessionID();
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
@@ -103,6 +105,7 @@ public class ZNetView : MonoBehaviour
         m_zdo = new ZDO();
         m_zdo.m_prefab = gameObject.name.Replace("(Clone)", "").GetStableHashCode();
         m_zdo.m_position = transform.position;
+        m_zdo.Persistent = m_persistent;
     }
 
     public bool IsValid() => m_zdo != null;

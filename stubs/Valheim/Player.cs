@@ -1,5 +1,7 @@
-// Stand-in for the game's characters: Character, Humanoid (inventory and equipped items) and Player (the local
-// player, its id and what it hovers). Hovering is set by whoever plays the game, as the game's aim would.
+// Stand-in for the game's characters: Character (health, status effects, damage modifiers), Humanoid (inventory,
+// equipping and unequipping by item type, the visible equipment and the worn items' status effects) and Player (the
+// local player, its id and what it hovers, using and eating items, the queue of timed equip actions, its figures, and
+// its save and load, auto pickup, resting by a fire). Hovering is set by whoever plays the game, as the game's aim would.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -371,6 +373,37 @@ public class Player : Humanoid
             Pickup(drop.gameObject);
         }
     }
+
+    // Sheltered in a fire's heat the player is Resting; once Resting has lasted its time Rested comes, the longer the
+    // more comfort, and is kept fresh while resting goes on.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateEnvStatusEffects(float dt)
+    {
+        if (!InShelter() || EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat) == null)
+        {
+            m_seman.RemoveStatusEffect(SEMan.s_statusEffectResting);
+            return;
+        }
+        StatusEffect resting = m_seman.GetStatusEffect(SEMan.s_statusEffectResting);
+        if (resting == null)
+        {
+            resting = m_seman.AddStatusEffect(ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectResting));
+            resting.m_time = 0f;
+        }
+        resting.m_time += dt;
+        if (resting.m_time < resting.m_ttl) return;
+        var rested = (SE_Rested)m_seman.AddStatusEffect(ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectRested));
+        rested.m_time = 0f;
+        rested.m_ttl = rested.m_baseTTL + rested.m_TTLPerComfortLevel * Mathf.Max(0, m_comfortLevel - 1);
+    }
+
+    // The local player's physics step: drops in reach are picked up and the surroundings' effects updated.
+    private void FixedUpdate()
+    {
+        if (this != m_localPlayer) return;
+        AutoPickup(Time.fixedDeltaTime);
+        UpdateEnvStatusEffects(Time.fixedDeltaTime);
+    }
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
     public GameObject GetHoverObject() => m_hovering;
@@ -433,9 +466,11 @@ public class Player : Humanoid
         });
     }
 
-    // Only the head of the queue runs; when its time is up the equip or unequip happens.
+    // Only the head of the queue runs; when its time is up the equip, unequip or reload happens.
     private void Update()
     {
+        UpdateInteract();
+        UpdateWeaponLoading();
         if (m_actionQueue.Count == 0) return;
         MinorActionData action = m_actionQueue[0];
         action.m_time += Time.deltaTime;
@@ -443,6 +478,35 @@ public class Player : Humanoid
         m_actionQueue.RemoveAt(0);
         if (action.m_type == MinorActionData.ActionType.Equip) EquipItem(action.m_item);
         else if (action.m_type == MinorActionData.ActionType.Unequip) UnequipItem(action.m_item);
+        else SetWeaponLoaded(action.m_item);
+    }
+
+    // A weapon that needs reloading is reloaded once it is in hand; put away, it is no longer loaded.
+    public void UpdateWeaponLoading()
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (m_weaponLoaded != null && m_weaponLoaded != weapon) SetWeaponLoaded(null);
+        if (weapon == null || !weapon.m_shared.m_attack.m_requiresReload || m_weaponLoaded == weapon
+            || m_actionQueue.Exists(a => a.m_type == MinorActionData.ActionType.Reload)) return;
+        m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Reload, m_item = weapon, m_duration = weapon.m_shared.m_attack.m_reloadTime });
+    }
+
+    // Use pressed uses the hovered object; held down, it is used again as a hold every fifth of a second.
+    public void UpdateInteract()
+    {
+        if (m_hovering == null || !TakeInput()) return;
+        if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
+        else if (ZInput.GetButton("Use") && Time.time - m_lastHoverInteractTime > 0.2f) Interact(m_hovering, true, false);
+    }
+
+    public float m_lastHoverInteractTime;
+
+    public void Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        if (interactable == null) return;
+        m_lastHoverInteractTime = Time.time;
+        interactable.Interact(this, hold, alt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -26,6 +26,9 @@ public class SEMan
     public Character m_character;
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
+    public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se.NameHash() == nameHash);
+    public static readonly int s_statusEffectResting = "Resting".GetStableHashCode();
+    public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Exists(se => se.NameHash() == nameHash);
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short worldLevel = -1)

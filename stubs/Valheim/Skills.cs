@@ -42,7 +42,14 @@ public class Skills
     public Skills()
     {
         foreach (SkillType type in System.Enum.GetValues(typeof(SkillType)))
-            if (type != SkillType.None && type != SkillType.All) m_skills.Add(new SkillDef { m_skill = type, m_description = "$skill_" + type.ToString().ToLower() + "_description" });
+            if (type != SkillType.None && type != SkillType.All) m_skills.Add(new SkillDef { m_skill = type, m_description = "$skill_" + type.ToString().ToLower() + "_description", m_icon = Icon(type.ToString()) });
+    }
+
+    public static UnityEngine.Sprite Icon(string name)
+    {
+        UnityEngine.Sprite icon = UnityEngine.Sprite.Create(new UnityEngine.Texture2D(1, 1), new UnityEngine.Rect(0f, 0f, 1f, 1f), UnityEngine.Vector2.zero);
+        icon.name = name;
+        return icon;
     }
 
     public List<Skill> GetSkillList() => new List<Skill>(m_skillData.Values);

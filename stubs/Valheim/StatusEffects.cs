@@ -1,5 +1,5 @@
 // Stand-in for the game's kinds of status effect: SE_Stats (health, stamina and eitr up front and over time, regen,
-// damage modifiers and a skill gain bonus, all shown in its tooltip), SE_Rested (the comfort order of pieces) and the
+// damage modifiers and a skill gain bonus, all shown in its tooltip), SE_Rested (the comfort order of pieces, its time by comfort) and the
 // effects that hurt over time (burning, poison, smoke) or just last (wet).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -43,6 +43,9 @@ public class SE_Stats : StatusEffect
 
 public class SE_Rested : SE_Stats
 {
+    public float m_baseTTL = 300f;
+    public float m_TTLPerComfortLevel = 60f;
+
     // Grouped pieces first, by group, the most comfortable of a group first; then the rest by name.
     public static int PieceComfortSort(Piece x, Piece y)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the game's world: World (its name, id and save state) and WorldGenerator (the biome at a point).
+// Stand-in for the game's world: World (its name, id and save state, the objects as last saved) and WorldGenerator (the biome at a point).
 using UnityEngine;
 
 public class World
@@ -6,6 +6,7 @@ public class World
     public string m_name = "World";
     public long m_uid = 1L;
     public int m_savedZDOs;
+    public byte[] m_savedData;
 }
 
 public class WorldGenerator

@@ -1,4 +1,5 @@
-// Stand-in for the game's input layer: keys read through Unity's Input, key codes mapped to Input System keys.
+// Stand-in for the game's input layer: keys read through Unity's Input, key codes mapped to Input System keys, and
+// the named buttons (keyboard, mouse and pad), each with its Input System action.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;

@@ -33,15 +33,19 @@ public class ZNet : MonoBehaviour
     public void SaveWorld(bool sync)
     {
         if (m_saveThread != null) return;
+        ZDOMan.instance.PrepareSave();
         ZDOExtraData.PrepareSave();
-        m_saveThread = new Thread(SaveWorldThread);
-        m_saveThread.Start();
-        if (sync) m_saveThread.Join();
+        Thread thread = m_saveThread = new Thread(SaveWorldThread);
+        thread.Start();
+        if (sync) thread.Join();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorldThread()
     {
+        var pkg = new ZPackage();
+        ZDOMan.instance.SaveZDOs(pkg);
+        m_world.m_savedData = pkg.GetArray();
         m_world.m_savedZDOs = ZDOExtraData.s_saveInts.Count + ZDOExtraData.s_saveStrings.Count;
         m_worldSaves++;
         m_saveThread = null;

@@ -53,7 +53,7 @@ namespace JALVATOR.PerfectUI.Windows
         private static readonly List<RectTransform> Found = new List<RectTransform>();
         private static readonly Vector3[] Corners = new Vector3[4];
 
-        internal static PadNav Add(RectTransform root) { PadNav p = root.gameObject.AddComponent<PadNav>(); p._root = root; return p; }
+        internal static PadNav Add(RectTransform root) { PadNav p = Revert.Add<PadNav>(root.gameObject); p._root = root; return p; }
 
         /// <summary>The window a press or stick push belongs to, the one opened last. Null when none has the gamepad.</summary>
         internal static PadNav Top
