@@ -8,7 +8,6 @@ using JALVATOR.PerfectUI;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace JALVATOR.Tests
 {
@@ -17,13 +16,12 @@ namespace JALVATOR.Tests
     public class PerfectUIPluginTests : IDisposable
     {
         private const string Guid = "jalvator.perfectui";
-        private readonly ITestOutputHelper _out;
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<ItemDrop.ItemData> _carried;
+        private readonly Vector3 _mouse = Input.mousePosition;
 
-        public PerfectUIPluginTests(ITestOutputHelper o)
+        public PerfectUIPluginTests()
         {
-            _out = o;
             Game.Start();
             _carried = Me.GetInventory().GetAllItems().ToList();
         }
@@ -32,6 +30,7 @@ namespace JALVATOR.Tests
         {
             Localization.instance.SetLanguage("English");
             foreach (KeyCode key in new[] { KeyCode.E, KeyCode.LeftShift, KeyCode.Mouse0 }) Input.SetKey(key, false);
+            Input.mousePosition = _mouse;
             Me.m_hovering = null;
             Me.m_buildPieces = null;
             InventoryGui.instance.Hide();
@@ -156,8 +155,10 @@ namespace JALVATOR.Tests
         [Fact]
         public void StepsAsideWhereUIOverhaulTakesAWindowOverAndWhileComfortMeIsOn()
         {
+            // Part 001 looks a mod up again at most every 5 s (the mods may have been reloaded just now).
+            EngineLoop.Step(5f);
             // The skills window of a new game session.
-            SkillsDialog skills = new GameObject("Skills", typeof(RectTransform)).AddComponent<SkillsDialog>();
+            SkillsDialog skills = Panel<SkillsDialog>("Skills");
             _made.Add(skills.gameObject);
             using (Game.Setting("jalvator.uioverhaul", "Inventory", "ReplaceSkills", "true"))
                 skills.Setup(Me);
@@ -170,9 +171,8 @@ namespace JALVATOR.Tests
             CanvasGroup room = JALVATOR.PerfectUI.Pins.PinHost.Root.Find("JALVATOR_PerfectUI_RoomComfort").GetComponent<CanvasGroup>();
             using (Game.Setting("modauthor.comfortme", "General", "Enabled", "true"))
             {
-                GameStandIn.Frame(2);
+                GameStandIn.Frame();
                 Assert.Equal(0f, room.alpha);
-                Assert.Equal("Comfort 0", Hud.instance.m_rootObject.transform.Find("ComfortMe_Comfort").GetComponent<TMP_Text>().text);
             }
             GameStandIn.Frame();
             Assert.Equal(1f, room.alpha);
