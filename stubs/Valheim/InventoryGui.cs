@@ -440,8 +440,11 @@ public class InventoryGui : MonoBehaviour
             player.ConsumeResources(recipe.m_resources, quality, -1, 1);
             if (m_craftUpgradeItem != null)
             {
-                m_craftUpgradeItem.m_quality = quality;
-                m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
+                ItemDrop.ItemData upgraded = m_craftUpgradeItem.Clone();
+                upgraded.m_quality = quality;
+                upgraded.m_durability = upgraded.GetMaxDurability();
+                player.GetInventory().RemoveItem(m_craftUpgradeItem);
+                player.GetInventory().AddItem(upgraded, upgraded.m_stack, m_craftUpgradeItem.m_gridPos.x, m_craftUpgradeItem.m_gridPos.y);
                 break;
             }
             ItemDrop.ItemData made = recipe.m_item.m_itemData.Clone();
