@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static JALVATOR.Tests.Game;
 
 namespace JALVATOR.Tests
 {
@@ -63,14 +64,6 @@ namespace JALVATOR.Tests
             input.OnPointerDown(e);
             input.OnPointerClick(e);
             GameStandIn.Frame();
-        }
-
-        private static void Press(KeyCode key, int frames = 1)
-        {
-            Input.SetKey(key, true);
-            GameStandIn.Frame();
-            Input.SetKey(key, false);
-            GameStandIn.Frame(frames);
         }
 
         private static void FillBag()

@@ -4,6 +4,8 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,6 +36,22 @@ namespace JALVATOR.Tests
             }
             GameStandIn.Start();
             Chainloader.Start();
+            GameStandIn.Frame();
+        }
+
+        // A key held for one frame and let go, as a player taps it; the frames after the release run too.
+        public static void Press(KeyCode key, int frames = 1)
+        {
+            Input.SetKey(key, true);
+            GameStandIn.Frame();
+            Input.SetKey(key, false);
+            GameStandIn.Frame(frames);
+        }
+
+        // A pointer click on the target, delivered as the event system does, then a frame.
+        public static void Click(Component target, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clicks = 1)
+        {
+            ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current) { button = button, clickCount = clicks }, ExecuteEvents.pointerClickHandler);
             GameStandIn.Frame();
         }
 

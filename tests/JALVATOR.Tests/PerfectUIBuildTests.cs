@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static JALVATOR.Tests.Game;
 
 namespace JALVATOR.Tests
 {
@@ -78,12 +79,6 @@ namespace JALVATOR.Tests
 
         private static BuildUi Menu => Hud.instance.m_buildUi;
         private static Player Me => Player.m_localPlayer;
-
-        private static void Click(Component target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
-        {
-            ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
-            GameStandIn.Frame();
-        }
 
         private static void Hover(BuildUiPieceButton button)
         {

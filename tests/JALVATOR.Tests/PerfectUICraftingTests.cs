@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
+using static JALVATOR.Tests.Game;
 
 namespace JALVATOR.Tests
 {
@@ -69,20 +70,6 @@ namespace JALVATOR.Tests
             GameStandIn.Frame();
         }
 
-        private static void Click(Component target, int clicks = 1)
-        {
-            ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = clicks }, ExecuteEvents.pointerClickHandler);
-            GameStandIn.Frame();
-        }
-
-        private static void Press(KeyCode key)
-        {
-            Input.SetKey(key, true);
-            GameStandIn.Frame();
-            Input.SetKey(key, false);
-            GameStandIn.Frame();
-        }
-
         [Fact]
         public void SearchFindsRecipesByNameAndByIngredient()
         {
@@ -103,7 +90,7 @@ namespace JALVATOR.Tests
             Assert.Equal(new[] { "Bronze helmet", "Leather helmet", "Bronze plate cuirass" }, Rows);
             Assert.True(CategoryNew("All"));
 
-            Click(Category("All"), 2);
+            Click(Category("All"), clicks: 2);
             Assert.Contains("Hammer", Rows);
             Assert.False(CategoryNew("All"));
             Assert.DoesNotContain(Gui.m_availableRecipes, r => Mark(r.InterfaceElement, "New") != null);

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
+using static JALVATOR.Tests.Game;
 
 namespace JALVATOR.Tests
 {
@@ -94,14 +95,6 @@ namespace JALVATOR.Tests
             public string Text = "Home";
             public string GetText() => Text;
             public void SetText(string text) => Text = text;
-        }
-
-        private static void Press(KeyCode key)
-        {
-            Input.SetKey(key, true);
-            GameStandIn.Frame();
-            Input.SetKey(key, false);
-            GameStandIn.Frame();
         }
 
         [Fact]

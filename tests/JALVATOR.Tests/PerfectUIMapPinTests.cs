@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static JALVATOR.Tests.Game;
 
 namespace JALVATOR.Tests
 {
@@ -49,12 +50,6 @@ namespace JALVATOR.Tests
             Me.GetInventory().AddItem(item);
             _added.Add(item);
             return item;
-        }
-
-        private static void Click(Component target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
-        {
-            ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
-            GameStandIn.Frame();
         }
 
         // At a workbench with the flint knife's recipe chosen, its pin button clicked.

@@ -75,7 +75,7 @@ namespace JALVATOR.PerfectUI.Look
             }
             tex.SetPixels32(px);
             tex.Apply(false, true);
-            return Make(tex, Vector4.zero);
+            return Sprites.Make(tex, Vector4.zero);
         }
 
         // Clear in the middle, rising to opaque at the edge over ShadeBorder pixels. The 9-slice
@@ -96,7 +96,7 @@ namespace JALVATOR.PerfectUI.Look
             }
             tex.SetPixels32(px);
             tex.Apply(false, true);
-            return Make(tex, new Vector4(ShadeBorder, ShadeBorder, ShadeBorder, ShadeBorder));
+            return Sprites.Make(tex, new Vector4(ShadeBorder, ShadeBorder, ShadeBorder, ShadeBorder));
         }
 
         // Deterministic value noise, so the grain is the same every build.
@@ -124,21 +124,12 @@ namespace JALVATOR.PerfectUI.Look
 
         static Texture2D NewTexture(int w, int h, TextureWrapMode wrap)
         {
+            // The name starts with JALVATOR, so Lit lights the plate with the rest of the chrome.
             var tex = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = "JALVATOR.PerfectUI.plate" };
             tex.wrapMode = wrap;
             tex.filterMode = FilterMode.Bilinear;
             tex.hideFlags = HideFlags.HideAndDontSave;
             return tex;
-        }
-
-        static Sprite Make(Texture2D tex, Vector4 border)
-        {
-            // The name starts with JALVATOR, so Lit lights the plate with the rest of the chrome.
-            var sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height),
-                new Vector2(0.5f, 0.5f), 100, 0, SpriteMeshType.FullRect, border);
-            sprite.name = tex.name;
-            sprite.hideFlags = HideFlags.HideAndDontSave;
-            return sprite;
         }
     }
 }

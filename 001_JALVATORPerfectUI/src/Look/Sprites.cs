@@ -769,7 +769,7 @@ namespace JALVATOR.PerfectUI.Look
             return sprite;
         }
 
-        static Sprite Make(Texture2D tex, Vector4 border)
+        internal static Sprite Make(Texture2D tex, Vector4 border)
         {
             // The border only takes effect with FullRect, because the tight mesh ignores 9-slice
             // borders. 100 pixels per unit matches the UI's reference scale.
