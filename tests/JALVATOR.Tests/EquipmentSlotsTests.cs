@@ -42,21 +42,6 @@ namespace JALVATOR.Tests
         private static Transform HudRoot => Hud.instance.m_gpRoot.parent;
         private static HotkeyBar Hotbar => Hud.instance.GetComponentInChildren<HotkeyBar>();
 
-        private static InventoryElement Cell(InventoryGrid grid, int x, int y) => grid.m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
-
-        private static ItemDrop.ItemData Give(string prefab, int x, int y, int stack = 1)
-        {
-            ItemDrop.ItemData item = GameStandIn.CreateItem(prefab, stack);
-            Assert.True(Bag.AddItem(item, stack, x, y));
-            return item;
-        }
-
-        private static void Open()
-        {
-            Gui.Show(null);
-            GameStandIn.Frame();
-        }
-
         private static void Click(InventoryElement cell, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
             var input = cell.GetComponent<UIInputHandler>();

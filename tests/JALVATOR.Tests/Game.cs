@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using BepInEx;
@@ -54,6 +55,23 @@ namespace JALVATOR.Tests
             ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current) { button = button, clickCount = clicks }, ExecuteEvents.pointerClickHandler);
             GameStandIn.Frame();
         }
+
+        // An item of the catalogue put into the local player's inventory at a cell.
+        public static ItemDrop.ItemData Give(string prefab, int x, int y, int stack = 1)
+        {
+            ItemDrop.ItemData item = GameStandIn.CreateItem(prefab, stack);
+            Assert.True(Player.m_localPlayer.GetInventory().AddItem(item, stack, x, y));
+            return item;
+        }
+
+        // The inventory opened without a container, as the player's key does.
+        public static void Open()
+        {
+            InventoryGui.instance.Show(null);
+            GameStandIn.Frame();
+        }
+
+        public static InventoryElement Cell(InventoryGrid grid, int x, int y) => grid.m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
 
         public static string Cfg(string guid) => Path.Combine(Paths.ConfigPath, guid + ".cfg");
 

@@ -9,6 +9,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static JALVATOR.Tests.Game;
 
 namespace JALVATOR.Tests
 {
@@ -44,20 +45,6 @@ namespace JALVATOR.Tests
         private static Inventory Bag => Me.GetInventory();
         private static InventoryGrid Cells => InventoryGui.instance.m_player.Find("JALVATOR_EquipmentSlots/Cells")?.GetComponent<InventoryGrid>();
         private static Transform HudRoot => Hud.instance.m_rootObject.transform;
-        private static InventoryElement Cell(InventoryGrid grid, int x, int y) => grid.m_elements.FirstOrDefault(e => e.m_pos.x == x && e.m_pos.y == y);
-
-        private static ItemDrop.ItemData Give(string prefab, int x, int y, int stack = 1)
-        {
-            ItemDrop.ItemData item = GameStandIn.CreateItem(prefab, stack);
-            Assert.True(Bag.AddItem(item, stack, x, y));
-            return item;
-        }
-
-        private static void Open()
-        {
-            InventoryGui.instance.Show(null);
-            GameStandIn.Frame();
-        }
 
         private static Container Chest(params ItemDrop.ItemData[] items)
         {

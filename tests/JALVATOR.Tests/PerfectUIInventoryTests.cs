@@ -47,20 +47,6 @@ namespace JALVATOR.Tests
         private static Player Me => Player.m_localPlayer;
         private static InventoryGui Gui => InventoryGui.instance;
         private static string Tooltip => UITooltip.m_tooltip.transform.Find("Text").GetComponent<TMP_Text>().text;
-        private static InventoryElement Cell(InventoryGrid grid, int x, int y) => grid.m_elements.First(e => e.m_pos.x == x && e.m_pos.y == y);
-
-        private static ItemDrop.ItemData Give(string prefab, int x, int y, int stack = 1)
-        {
-            ItemDrop.ItemData item = GameStandIn.CreateItem(prefab, stack);
-            Assert.True(Me.GetInventory().AddItem(item, stack, x, y));
-            return item;
-        }
-
-        private static void Open()
-        {
-            Gui.Show(null);
-            GameStandIn.Frame();
-        }
 
         private ItemDrop Drop(string prefab, int stack = 1)
         {
