@@ -17,6 +17,8 @@ namespace JALVATOR.EquipmentSlots
     [BepInDependency("zenox.betterui", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("jalvator.sleepingplayers", BepInDependency.DependencyFlags.SoftDependency)]
+    // Loaded first where it is installed, so Awake sees it and stays switched off.
+    [BepInDependency(Plugin.EaqsGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [Jotunn.Utils.NetworkCompatibility(Jotunn.Utils.CompatibilityLevel.ClientMustHaveMod, Jotunn.Utils.VersionStrictness.Minor)]
     public sealed class Plugin : BaseUnityPlugin
     {

@@ -226,7 +226,8 @@ namespace JALVATOR.Tests
         [Fact]
         public void EquipmentAndQuickSlotsKeepsPart003SwitchedOff()
         {
-            WithMods(new[] { "EquipmentAndQuickSlots" }, new string[0], () =>
+            // Without BetterUI, whose soft dependency could order Equipment and Quick Slots first by chance.
+            WithMods(new[] { "EquipmentAndQuickSlots" }, new[] { "BetterUI" }, () =>
             {
                 Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Slots));
                 ItemDrop.ItemData helmet = Give("HelmetBronze", 2, 1);

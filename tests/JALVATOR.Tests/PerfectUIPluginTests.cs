@@ -125,12 +125,18 @@ namespace JALVATOR.Tests
                 _made.Add(Panel<MessageHud>("MessageHud").gameObject);
                 SkillsDialog skills = Panel<SkillsDialog>("Skills");
                 _made.Add(skills.gameObject);
+                // A quick slot of part 003 above the large map, where part 001 moves it from.
+                Transform slot = Hud.instance.m_rootObject.transform.Find("JALVATOR_QuickSlot1");
+                slot.SetAsLastSibling();
+                int place = slot.GetSiblingIndex();
                 Play(skills);
                 List<string> before = Scene();
                 Load();
                 Play(skills);
+                Assert.NotEqual(place, slot.GetSiblingIndex());
                 Unload();
                 List<string> after = Scene();
+                Assert.Equal(place, slot.GetSiblingIndex());
                 Assert.True(before.SequenceEqual(after), string.Join("\n", after.Except(before).Select(l => "+ " + l).Concat(before.Except(after).Select(l => "- " + l)).Take(40)));
                 Assert.Equal(Quaternion.identity, Hud.instance.m_crosshair.transform.localRotation);
                 Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<Component>(), c => c.GetType().Assembly == typeof(PerfectUIPlugin).Assembly || c.name.StartsWith("JALVATOR_PerfectUI") || c.name == "JALVATOR_Unloaded");
