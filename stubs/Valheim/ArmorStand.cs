@@ -1,6 +1,6 @@
 // Stand-in for the game's ArmorStand: slots, each with its switch, whose attached items live in the stand's ZDO (the
 // item's prefab hash under the slot's key, its data by the slot's index); each slot shows the model of its item;
-// a pose switch cycles the pose.
+// a pose switch cycles the pose. Its owner hands it to a player who asks for it while not using it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,6 +40,7 @@ public class ArmorStand : MonoBehaviour, Hoverable
         if (m_changePoseSwitch != null) m_changePoseSwitch.m_onUse = OnChangePose;
         m_nview.Register<int, int, int>("RPC_SetVisualItem", RPC_SetVisualItem);
         m_nview.Register<int>("RPC_SetPose", RPC_SetPose);
+        m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
         m_pose = m_nview.GetZDO().GetInt("pose");
         for (int i = 0; i < m_slots.Count; i++) SetVisualItem(i, GetAttachedItem(i), m_nview.GetZDO().GetInt(i + "_variant"));
         UpdateSupports();
@@ -105,6 +106,12 @@ public class ArmorStand : MonoBehaviour, Hoverable
         if (item != null || !PrivateArea.CheckAccess(transform.position)) return false;
         m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPose", (m_pose + 1) % m_poseCount);
         return true;
+    }
+
+    // Asked for the stand, its owner hands it over while it is not using the stand itself.
+    public void RPC_RequestOwn(long sender)
+    {
+        if (!m_nview.GetZDO().GetBool("InUse")) m_nview.GetZDO().SetOwner(sender);
     }
 
     public void RPC_SetPose(long sender, int index)

@@ -1,5 +1,6 @@
 // Stand-in for the game's ItemStand: one item hung on the stand, kept in its ZDO (hash, variant, quality and the
-// orientation); the stand shows a copy of the item's "attach" model at the attach point of the orientation.
+// orientation); the stand shows a copy of the item's "attach" model at the attach point of the orientation. Its owner
+// hands it to a player who asks for it while not using it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -31,6 +32,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         m_nview.Register<int, int, int, int>("SetVisualItem", RPC_SetVisualItem);
+        m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
     }
 
     private void Update() => UpdateVisual();
@@ -101,6 +103,12 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
         ItemDrop.SaveToZDO(one, zdo);
         m_nview.InvokeRPC(ZNetView.Everybody, "SetVisualItem", hash, one.m_variant, one.m_quality, 0);
         return true;
+    }
+
+    // Asked for the stand, its owner hands it over while it is not using the stand itself.
+    public void RPC_RequestOwn(long sender)
+    {
+        if (!m_nview.GetZDO().GetBool("InUse")) m_nview.GetZDO().SetOwner(sender);
     }
 
     public void RPC_SetVisualItem(long sender, int itemHash, int variant, int quality, int orientation) => SetVisualItem(itemHash, variant, quality, orientation);

@@ -1,5 +1,6 @@
 // Stand-in for the game's networking layer: ZDOs keep their values in ZDOExtraData's dictionaries keyed by the game's
-// stable string hash and count a data revision; a ZNetView owns one ZDO; RPCs call their handler locally.
+// stable string hash and count a data revision; a ZNetView owns one ZDO and can claim it for this session; RPCs call
+// their handler locally, sent by this session.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -111,7 +112,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() { }
+    public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
     public void Destroy() => UnityEngine.Object.Destroy(gameObject);
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
@@ -126,7 +127,7 @@ public class ZNetView : MonoBehaviour
     {
         if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
         var args = new object[parameters.Length + 1];
-        args[0] = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+        args[0] = ZDOMan.GetSessionID();
         Array.Copy(parameters, 0, args, 1, parameters.Length);
         try { f.DynamicInvoke(args); }
         catch (TargetInvocationException e) { throw e.InnerException; }

@@ -1,7 +1,8 @@
 // Stand-in for the game's characters: Character (health, status effects, damage modifiers), Humanoid (inventory,
 // equipping and unequipping by item type, the visible equipment and the worn items' status effects) and Player (the
-// local player, its id and what it hovers, using and eating items, the queue of timed equip actions, its figures, and
-// its save and load, auto pickup, resting by a fire). Hovering is set by whoever plays the game, as the game's aim would.
+// local player, its id and what it hovers, Use and the hotbar keys, using and eating items, the queue of timed equip
+// actions, its figures, and its save and load, auto pickup, resting by a fire). Hovering is set by whoever plays the
+// game, as the game's aim would.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -428,10 +429,13 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetBodyArmor() => new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }.Where(i => i != null).Sum(i => i.GetArmor());
 
+    // An item used outside the inventory window is offered to the hovered object first, when it takes items.
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui = false)
     {
         inventory = inventory ?? m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        Interactable hovered = !fromInventoryGui && m_hovering != null ? m_hovering.GetComponentInParent<Interactable>() : null;
+        if (hovered != null && hovered.UseItem(this, item)) return;
         if (item.IsEquipable()) ToggleEquipped(item);
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && EatFood(item)) inventory.RemoveItem(item, 1);
     }
@@ -470,6 +474,7 @@ public class Player : Humanoid
     private void Update()
     {
         UpdateInteract();
+        UpdateHotbar();
         UpdateWeaponLoading();
         if (m_actionQueue.Count == 0) return;
         MinorActionData action = m_actionQueue[0];
@@ -491,12 +496,22 @@ public class Player : Humanoid
         m_actionQueue.Add(new MinorActionData { m_type = MinorActionData.ActionType.Reload, m_item = weapon, m_duration = weapon.m_shared.m_attack.m_reloadTime });
     }
 
-    // Use pressed uses the hovered object; held down, it is used again as a hold every fifth of a second.
+    // Use pressed uses the hovered object, the alternative use while AltPlace is held; held down, it is used again
+    // as a hold every fifth of a second.
     public void UpdateInteract()
     {
         if (m_hovering == null || !TakeInput()) return;
-        if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, false);
-        else if (ZInput.GetButton("Use") && Time.time - m_lastHoverInteractTime > 0.2f) Interact(m_hovering, true, false);
+        bool alt = ZInput.GetButton("AltPlace");
+        if (ZInput.GetButtonDown("Use")) Interact(m_hovering, false, alt);
+        else if (ZInput.GetButton("Use") && Time.time - m_lastHoverInteractTime > 0.2f) Interact(m_hovering, true, alt);
+    }
+
+    // Hotbar key n uses the item in cell n of the inventory's first row.
+    public void UpdateHotbar()
+    {
+        if (this != m_localPlayer || !TakeInput()) return;
+        for (int i = 0; i < 8; i++)
+            if (ZInput.GetButtonDown("Hotbar" + (i + 1))) UseItem(null, m_inventory.GetItemAt(i, 0), false);
     }
 
     public float m_lastHoverInteractTime;

@@ -16,6 +16,7 @@ namespace JALVATOR.Tests
 
         public void Dispose()
         {
+            Me.m_hovering = null;
             InventoryGui.instance.Hide();
             GameStandIn.Frame();
             Me.UnequipAllItems();
@@ -43,11 +44,12 @@ namespace JALVATOR.Tests
             return item;
         }
 
+        // The player hovers the stand's helmet slot and presses Use.
         private ArmorStand OpenStand(ArmorStand stand = null)
         {
             stand = stand ?? Spawn(GameStandIn.SpawnArmorStand());
-            stand.m_slots[4].m_switch.Interact(Me, false, false);
-            GameStandIn.Frame();
+            Me.m_hovering = stand.m_slots[4].m_switch.gameObject;
+            Game.Press(KeyCode.E);
             return stand;
         }
 
@@ -75,7 +77,10 @@ namespace JALVATOR.Tests
             Assert.Null(Gui.m_currentContainer);
             UnityEngine.Object.Destroy(ward.gameObject);
 
-            ArmorStand stand = OpenStand();
+            // Owned by another player who is not using it: ownership is asked for and handed over.
+            ArmorStand stand = Spawn(GameStandIn.SpawnArmorStand());
+            stand.m_nview.GetZDO().SetOwner(2L);
+            OpenStand(stand);
             Assert.Equal(new[] { 3, 3 }, new[] { Panel.GetWidth(), Panel.GetHeight() });
             Assert.Equal(ZDOMan.GetSessionID(), stand.m_nview.GetZDO().GetLong(LockKey));
         }
@@ -168,10 +173,11 @@ namespace JALVATOR.Tests
         [Fact]
         public void HotbarUseOnAnOpenStandPlacesThroughThePanel()
         {
-            ArmorStand stand = OpenStand();
             ItemDrop.ItemData sword = Give("SwordIron");
+            ArmorStand stand = OpenStand();
 
-            Assert.True(stand.m_slots[4].m_switch.UseItem(Me, sword));
+            // Hotbar key 1 with the sword in the first cell, while the stand's slot is hovered.
+            Game.Press(KeyCode.Alpha1);
 
             Assert.Equal(Hash("SwordIron"), stand.GetAttachedItem(0));
             Assert.Equal("$item_sword_iron", Panel.GetItemAt(0, 1).m_shared.m_name);
@@ -186,8 +192,10 @@ namespace JALVATOR.Tests
             Assert.Contains("] Open", hover);
             Assert.Contains("] Change pose", hover);
 
-            Assert.True(stand.m_slots[4].m_switch.Interact(Me, false, true));
-            GameStandIn.Frame();
+            Me.m_hovering = stand.m_slots[4].m_switch.gameObject;
+            Input.SetKey(KeyCode.LeftShift, true);
+            Game.Press(KeyCode.E);
+            Input.SetKey(KeyCode.LeftShift, false);
             Assert.Equal(1, stand.m_pose);
             Assert.Null(Gui.m_currentContainer);
         }
