@@ -197,6 +197,11 @@ namespace JALVATOR.Tests
                 GameStandIn.Frame();
                 Assert.NotNull(Cell(Cells, 5, 21));
                 Assert.Null(Cell(Cells, 6, 21));
+                // Two belts put on from the hotbar's keys stay worn together through the equip passes.
+                ItemDrop.ItemData first = Give("BeltStrength", 0, 0), second = Give("BeltStrength", 1, 0);
+                Press(KeyCode.Alpha1);
+                Press(KeyCode.Alpha2, 3);
+                Assert.True(first.m_equipped && second.m_equipped);
                 using (Game.Setting(MultiUtility, "General", "Enabled", "false"))
                 {
                     GameStandIn.Frame();
