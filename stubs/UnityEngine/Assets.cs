@@ -16,8 +16,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; }
-        public float mipMapBias { get; set; }
     }
 
     public sealed class Texture2D : Texture
@@ -36,8 +34,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
         public TextureFormat format { get; }
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Fill(16, Color.white)); return t; } }
-        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Fill(16, Color.black)); return t; } }
         private static Color[] Fill(int n, Color c) { var a = new Color[n]; for (int i = 0; i < n; i++) a[i] = c; return a; }
 
         public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
@@ -73,7 +69,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int width, int height) { this.width = width; this.height = height; m_pixels = new Color[width * height]; return true; }
-        public bool isReadable => true;
     }
 
     public enum RenderTextureFormat { ARGB32 = 0 }
@@ -145,7 +140,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 3000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get { var a = new string[m_keywords.Count]; m_keywords.CopyTo(a); return a; } set { m_keywords.Clear(); foreach (string k in value) m_keywords.Add(k); } }
 
         public bool HasProperty(string name) => m_values.ContainsKey(name);
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
@@ -157,17 +151,11 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => SetFloat(Shader.NameOf(id), value);
         public float GetFloat(string name) => m_values.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
-        public void SetInt(string name, int value) => SetFloat(name, value);
         public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => m_values[name] = value;
-        public Vector4 GetVector(string name) => m_values.TryGetValue(name, out object v) && v is Vector4 f ? f : Vector4.zero;
         public void SetTexture(string name, Texture value) => m_values[name] = value;
         public void SetTexture(int id, Texture value) => SetTexture(Shader.NameOf(id), value);
         public Texture GetTexture(string name) => m_values.TryGetValue(name, out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (var p in mat.m_values) m_values[p.Key] = p.Value; }
     }
 
     public class Font : Object
@@ -176,7 +164,5 @@ namespace UnityEngine
         public Font(string name) : this() { this.name = name; }
         public Material material { get; set; }
         public int fontSize { get; set; } = 16;
-        public static string[] GetOSInstalledFontNames() => new string[0];
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 }

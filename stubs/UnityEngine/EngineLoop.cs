@@ -57,13 +57,10 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
         public static float realtimeSinceStartup { get; private set; }
-        public static double timeAsDouble => time;
-        public static float fixedTime => time;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
 
         internal static void Advance(float dt)
         {

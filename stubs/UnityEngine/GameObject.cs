@@ -34,7 +34,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public Scene scene => default;
 
         public void SetActive(bool value)
@@ -145,8 +144,6 @@ namespace UnityEngine
             }
             return s_all.FirstOrDefault(g => !g.m_destroyed && g.activeInHierarchy && g.name == name);
         }
-        public static GameObject FindWithTag(string tag) => s_all.FirstOrDefault(g => !g.m_destroyed && g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => s_all.Where(g => !g.m_destroyed && g.activeInHierarchy && g.tag == tag).ToArray();
 
         internal override void DestroyNow()
         {

@@ -345,28 +345,18 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = string.Empty;
-        public static bool mousePresent => true;
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static string compositionString => string.Empty;
-        public static IMECompositionMode imeCompositionMode { get; set; }
 
         public static void SetKey(KeyCode key, bool held)
         {
             if (held && s_held.Add(key)) s_down.Add(key);
             if (!held && s_held.Remove(key)) s_up.Add(key);
         }
-        public static void SetAxis(string axis, float value) => s_axes[axis] = value;
-        public static void ResetInputAxes() { s_held.Clear(); s_down.Clear(); s_up.Clear(); s_axes.Clear(); }
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 
         internal static void EndFrame()
         {
@@ -377,5 +367,4 @@ namespace UnityEngine
         }
     }
 
-    public enum IMECompositionMode { Auto, On, Off }
 }

@@ -21,11 +21,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get => m_anchorMax; set => m_anchorMax = value; }
         public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set => m_anchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, m_localPosition.z);
-            set { m_anchoredPosition = value; m_localPosition.z = value.z; }
-        }
         public Vector2 sizeDelta { get => m_sizeDelta; set => m_sizeDelta = value; }
 
         private Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0f, 0f, 0f, 0f);
@@ -90,19 +85,6 @@ namespace UnityEngine
             m_sizeDelta = d;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            Vector2 min = m_anchorMin, max = m_anchorMax, pos = m_anchoredPosition, d = m_sizeDelta;
-            min[axis] = anchor;
-            max[axis] = anchor;
-            d[axis] = size;
-            pos[axis] = end ? -inset - size * (1f - m_pivot[axis]) : inset + size * m_pivot[axis];
-            m_anchorMin = min; m_anchorMax = max; m_anchoredPosition = pos; m_sizeDelta = d;
-        }
-
         public void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
@@ -118,7 +100,6 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
         }
 
-        public void ForceUpdateRectTransforms() => reapplyDrivenProperties?.Invoke(this);
 
         internal override void CopyLocalFrom(Transform source)
         {

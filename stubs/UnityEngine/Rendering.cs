@@ -76,6 +76,5 @@ namespace UnityEngine
         private LOD[] m_lods = new LOD[0];
         public int lodCount => m_lods.Length;
         public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
     }
 }

@@ -9,54 +9,34 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogFormat(string format, params object[] args) => Console.WriteLine(format, args);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
         public static void Assert(bool condition) { if (!condition) LogError("Assertion failed"); }
-        public static bool isDebugBuild => false;
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1 }
-    public enum SystemLanguage { English = 10 }
 
     public static class Application
     {
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool isFocused { get; set; } = true;
-        public static bool isBatchMode => true;
         public static string version { get; set; } = "0.221.4";
-        public static string productName { get; set; } = "Valheim";
-        public static string unityVersion => "2022.3.62f1";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "valheim-standin");
-        public static string dataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "valheim-standin", "valheim_Data");
         public static event Action quitting;
         public static event Action<string, string, LogType> logMessageReceived;
-        public static void Quit() => quitting?.Invoke();
-        public static void OpenURL(string url) { }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
 }
 

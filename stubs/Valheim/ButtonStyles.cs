@@ -17,7 +17,6 @@ public class ButtonSfx : MonoBehaviour
 
 public class ButtonImageColor : MonoBehaviour
 {
-    public Image m_image;
     public Color m_defaultColor = Color.white;
     public Color m_disabledColor = Color.grey;
 }

@@ -17,7 +17,6 @@ public class HitData
 
     public DamageTypes m_damage;
     public HitType m_hitType;
-    public Vector3 m_point;
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 

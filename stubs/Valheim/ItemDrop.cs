@@ -99,7 +99,6 @@ public class ItemDrop : MonoBehaviour
         public bool m_pickedUp;
         public bool m_cheated;
         [NonSerialized] public GameObject m_dropPrefab;
-        public float m_lastAttackTime;
 
         public ItemData Clone()
         {
@@ -162,7 +161,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public string m_description = "";
             public ItemType m_itemType = ItemType.Misc;
-            public ItemType m_attachOverride;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
@@ -177,7 +175,6 @@ public class ItemDrop : MonoBehaviour
             public int m_value;
             public int m_variants;
             public float m_equipDuration = 1f;
-            public string m_setName = "";
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;

@@ -40,7 +40,6 @@ public class ZDO
     public ZDOID m_uid = new ZDOID(1, s_nextId++);
     public uint DataRevision;
     public Vector3 m_position;
-    public Quaternion m_rotation = Quaternion.identity;
     public int m_prefab;
     public bool Persistent = true;
 
@@ -77,7 +76,6 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") => GetValue(ZDOExtraData.s_strings, hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetValue(ZDOExtraData.s_vec3, name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => GetValue(ZDOExtraData.s_byteArrays, hash, defaultValue);
     public long m_owner = ZDOMan.GetSessionID();
@@ -87,8 +85,6 @@ public class ZDO
     public ZDO() => ZDOMan.instance.m_objectsByID[m_uid] = this;
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => ZDOExtraData.GetConnectionZDOID(m_uid, type);
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) => ZDOExtraData.SetConnection(m_uid, type, target);
-    public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
 }
 
 public class ZNetView : MonoBehaviour

@@ -35,7 +35,6 @@ public class Character : MonoBehaviour
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
     public virtual bool IsPlayer() => false;
-    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
     public bool IsDead() => m_health <= 0f;

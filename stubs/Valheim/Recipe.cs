@@ -7,7 +7,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public bool m_noCraftOnlyUpgrade;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];

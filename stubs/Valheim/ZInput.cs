@@ -93,8 +93,6 @@ public class ZInput
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonUp(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
 
     private static readonly Dictionary<KeyCode, Key> s_keys = BuildKeys();
 

@@ -26,20 +26,12 @@ public class ZPackage
     public void Write(UnityEngine.Vector3 value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); }
     public UnityEngine.Vector3 ReadVector3() => new UnityEngine.Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public void WriteCompressed(ZPackage package)
     {
         var packed = new MemoryStream();
         using (var gzip = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionLevel.Fastest)) gzip.Write(package.GetArray(), 0, package.Size());
         Write(packed.ToArray());
-    }
-
-    public ZPackage ReadCompressedPackage()
-    {
-        var unpacked = new MemoryStream();
-        using (var gzip = new System.IO.Compression.GZipStream(new MemoryStream(ReadByteArray()), System.IO.Compression.CompressionMode.Decompress)) gzip.CopyTo(unpacked);
-        return new ZPackage(unpacked.ToArray());
     }
 
     public void Write(int value) => m_writer.Write(value);
@@ -50,7 +42,6 @@ public class ZPackage
     public void Write(Vector2i value) { m_writer.Write(value.x); m_writer.Write(value.y); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();

@@ -22,7 +22,6 @@ namespace TMPro
         Converted = 65535
     }
 
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
     public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
@@ -63,34 +62,22 @@ namespace TMPro
         public void SetText(string sourceText, float arg0) => text = string.Format(sourceText, arg0);
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
-        public Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public HorizontalAlignmentOptions horizontalAlignment { get => (HorizontalAlignmentOptions)((int)alignment & 0xFF); set => alignment = (TextAlignmentOptions)(((int)alignment & 0xFF00) | (int)value); }
         public VerticalAlignmentOptions verticalAlignment { get => (VerticalAlignmentOptions)((int)alignment & 0xFF00); set => alignment = (TextAlignmentOptions)(((int)alignment & 0xFF) | (int)value); }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public bool enableWordWrapping { get => textWrappingMode == TextWrappingModes.Normal; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-        public bool parseCtrlCharacters { get; set; } = true;
-        public bool isRightToLeftText { get; set; }
         public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
         public float wordSpacing { get; set; }
-        public float paragraphSpacing { get; set; }
         public Vector4 margin { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public int maxVisibleLines { get; set; } = 99999;
-        public Color32 faceColor { get; set; } = new Color32(255, 255, 255, 255);
         public Color outlineColor { get; set; } = Color.black;
         public float outlineWidth { get; set; }
-        public bool autoSizeTextContainer { get; set; }
-        public bool isTextOverflowing => false;
-        public int firstOverflowCharacterIndex => -1;
         public TMP_TextInfo textInfo => TMP_TextInfo.Layout(this);
         public void ForceMeshUpdate() { }
         public void ForceMeshUpdate(bool ignoreActiveState, bool forceTextReparsing) { }
@@ -120,8 +107,6 @@ namespace TMPro
         public float alpha { get => color.a; set { Color c = color; c.a = value; color = c; } }
         public float preferredWidth => GetPreferredValues().x;
         public float preferredHeight => GetPreferredValues().y;
-        public float renderedWidth => preferredWidth;
-        public float renderedHeight => preferredHeight;
         public Vector2 GetRenderedValues(bool onlyVisibleCharacters) => GetPreferredValues();
         public float minWidth => 0f;
         public float minHeight => 0f;

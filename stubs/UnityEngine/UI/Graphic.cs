@@ -13,10 +13,7 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public bool overrideSorting { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public bool pixelPerfect { get; set; }
         public Canvas rootCanvas { get { Canvas c = this; foreach (Canvas p in GetComponentsInParent<Canvas>(true)) c = p; return c; } }
-        public bool isRootCanvas => rootCanvas == this;
         public static void ForceUpdateCanvases() { }
     }
 
@@ -61,19 +58,13 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
-        public virtual Material materialForRendering => material;
         public static Material defaultGraphicMaterial { get; } = new Material(Shader.Find("UI/Default"));
         public virtual Material defaultMaterial => defaultGraphicMaterial;
         public bool raycastTarget { get; set; } = true;
-        public Vector4 raycastPadding { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public virtual Texture mainTexture => null;
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
         public virtual void SetNativeSize() { }
         public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
@@ -109,17 +100,12 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic, ILayoutElement
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
         public enum Origin360 { Bottom, Right, Top, Left }
 
         [SerializeField] private Sprite m_Sprite;
@@ -136,10 +122,7 @@ namespace UnityEngine.UI
         public int fillOrigin { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public float pixelsPerUnit => (m_Sprite != null ? m_Sprite.pixelsPerUnit : 100f) / 100f;
-        public bool useSpriteMesh { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
         public override Texture mainTexture => m_Sprite != null ? m_Sprite.texture : null;
-        public bool hasBorder => m_Sprite != null && m_Sprite.border.sqrMagnitude() > 0f;
 
         public float preferredWidth => m_Sprite != null ? m_Sprite.rect.width : 0f;
         public float preferredHeight => m_Sprite != null ? m_Sprite.rect.height : 0f;
@@ -171,6 +154,5 @@ namespace UnityEngine.EventSystems
         protected virtual void OnEnable() { }
         protected virtual void OnDisable() { }
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 }

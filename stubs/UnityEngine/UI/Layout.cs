@@ -26,16 +26,12 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 
     public static class LayoutUtility
     {
-        public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
         public static float GetPreferredWidth(RectTransform rect) => Preferred(rect, 0);
         public static float GetPreferredHeight(RectTransform rect) => Preferred(rect, 1);
-        public static float GetMinWidth(RectTransform rect) => Min(rect, 0);
-        public static float GetMinHeight(RectTransform rect) => Min(rect, 1);
 
         private static float Min(RectTransform rect, int axis)
         {
@@ -105,8 +101,6 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
         public bool reverseArrangement { get; set; }
         internal abstract int MainAxis { get; }
 
