@@ -1,12 +1,12 @@
 // Stand-in for the game's GUI input helpers: UIInputHandler turns pointer events on a cell into callbacks,
-// UIDragHandler does the same for drags, UIGroupHandler marks which group of controls the gamepad is in (the active
-// group of highest priority wins), UIGamePad ties a control to a pad button and its hint.
+// UIDragHandler does the same for drags and for a drag dropped on it, UIGroupHandler marks which group of controls
+// the gamepad is in (the active group of highest priority wins), UIGamePad ties a control to a pad button and its hint.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
-public class UIInputHandler : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
+public class UIInputHandler : MonoBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
 {
     public Action<UIInputHandler> m_onLeftClick;
     public Action<UIInputHandler> m_onLeftDown;
@@ -39,7 +39,7 @@ public class UIInputHandler : MonoBehaviour, IPointerClickHandler, IPointerEnter
     public void OnPointerExit(PointerEventData eventData) => m_onPointerExit?.Invoke(this);
 }
 
-public class UIDragHandler : MonoBehaviour, IBeginDragHandler, IEndDragHandler
+public class UIDragHandler : MonoBehaviour, IBeginDragHandler, IEndDragHandler, IDropHandler
 {
     public Action<UIDragHandler> m_onBeginDrag;
     public Action<UIDragHandler> m_onEndDrag;
@@ -47,6 +47,7 @@ public class UIDragHandler : MonoBehaviour, IBeginDragHandler, IEndDragHandler
 
     public void OnBeginDrag(PointerEventData eventData) => m_onBeginDrag?.Invoke(this);
     public void OnEndDrag(PointerEventData eventData) => m_onEndDrag?.Invoke(this);
+    public void OnDrop(PointerEventData eventData) => m_onReleasedOn?.Invoke(this);
 }
 
 public class UIGroupHandler : MonoBehaviour

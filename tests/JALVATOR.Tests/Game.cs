@@ -49,10 +49,13 @@ namespace JALVATOR.Tests
             GameStandIn.Frame(frames);
         }
 
-        // A pointer click on the target, delivered as the event system does, then a frame.
+        // A pointer click on the target, delivered as the event system does (down, up, click), then a frame.
         public static void Click(Component target, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clicks = 1)
         {
-            ExecuteEvents.Execute(target.gameObject, new PointerEventData(EventSystem.current) { button = button, clickCount = clicks }, ExecuteEvents.pointerClickHandler);
+            var e = new PointerEventData(EventSystem.current) { button = button, clickCount = clicks };
+            ExecuteEvents.Execute(target.gameObject, e, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(target.gameObject, e, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(target.gameObject, e, ExecuteEvents.pointerClickHandler);
             GameStandIn.Frame();
         }
 
