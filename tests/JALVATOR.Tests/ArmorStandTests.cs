@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace JALVATOR.Tests
@@ -116,8 +117,7 @@ namespace JALVATOR.Tests
             OpenStand(stand);
             Assert.True(Button("Equip").activeSelf);
 
-            Gui.OnRightClickItem(Grid, Panel.GetItemAt(1, 0), new Vector2i(1, 0));
-            GameStandIn.Frame();
+            Game.Click(Game.Cell(Grid, 1, 0), PointerEventData.InputButton.Right);
 
             Assert.False(Button("Equip").activeSelf);
             Assert.True(Grid.m_elements[1].transform.Find("JALVATOR_AdvancedArmorStand_Excluded").gameObject.activeSelf);

@@ -42,15 +42,6 @@ namespace JALVATOR.Tests
         private static Transform HudRoot => Hud.instance.m_gpRoot.parent;
         private static HotkeyBar Hotbar => Hud.instance.GetComponentInChildren<HotkeyBar>();
 
-        private static void Click(InventoryElement cell, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
-        {
-            var input = cell.GetComponent<UIInputHandler>();
-            var e = new PointerEventData(null) { button = button };
-            input.OnPointerDown(e);
-            input.OnPointerClick(e);
-            GameStandIn.Frame();
-        }
-
         private static void FillBag()
         {
             for (int y = 0; y < Bag.GetHeight(); y++)
@@ -348,16 +339,20 @@ namespace JALVATOR.Tests
         {
             ItemDrop.ItemData bronze = Give("HelmetBronze", 0, 0);
             Give("HelmetLeather", 1, 0);
+            Give("CapeDeerHide", 2, 0);
             Me.EquipItem(bronze);
             Open();
             Tab("TabAppearance").onClick.Invoke();
             GameStandIn.Frame();
 
             Click(Cell(Gui.m_playerGrid, 1, 0), PointerEventData.InputButton.Right);
+            Drag(Cell(Gui.m_playerGrid, 2, 0), Cell(Cells, 7, 23));
 
             Assert.Equal("HelmetLeather".GetStableHashCode(), Me.m_visEquipment.m_helmetItem);
             Assert.Same(bronze, Me.m_helmetItem);
             Assert.Same(ObjectDB.instance.GetItemPrefab("HelmetLeather").GetComponent<ItemDrop>().m_itemData.GetIcon(), Cell(Cells, 4, 23).m_icon.sprite);
+            Assert.Equal("CapeDeerHide".GetStableHashCode(), Me.m_visEquipment.m_shoulderItem);
+            Assert.Null(Gui.m_dragItem);
         }
 
         [Fact]

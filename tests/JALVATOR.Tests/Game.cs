@@ -59,6 +59,17 @@ namespace JALVATOR.Tests
             GameStandIn.Frame();
         }
 
+        // A drag from the source released on the target, delivered as the event system does (begin drag on the
+        // source, drop on the target, end drag on the source), then a frame.
+        public static void Drag(Component source, Component target)
+        {
+            var e = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, dragging = true };
+            ExecuteEvents.Execute(source.gameObject, e, ExecuteEvents.beginDragHandler);
+            ExecuteEvents.Execute(target.gameObject, e, ExecuteEvents.dropHandler);
+            ExecuteEvents.Execute(source.gameObject, e, ExecuteEvents.endDragHandler);
+            GameStandIn.Frame();
+        }
+
         // An item of the catalogue put into the local player's inventory at a cell.
         public static ItemDrop.ItemData Give(string prefab, int x, int y, int stack = 1)
         {
