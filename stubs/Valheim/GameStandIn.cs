@@ -1,6 +1,6 @@
 // The game stand-in's start: builds what the game's scenes hold (the GUI canvas with the HUD and the inventory
 // window, the item database, the network scene with the world clock, the world's creatures and where they spawn, the
-// local player) and the pieces a player meets, and runs frames.
+// local player, their bodies with colliders of their size) and the pieces a player meets, and runs frames.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -104,7 +104,9 @@ public static partial class GameStandIn
         var go = new GameObject(prefab, typeof(ZNetView));
         go.transform.SetParent(parent, false);
         go.AddComponent<Rigidbody>();
-        go.AddComponent<Collider>();
+        BoxCollider body = go.AddComponent<BoxCollider>();
+        body.center = new Vector3(0f, 0.6f, 0f);
+        body.size = new Vector3(0.8f, 1.2f, 1.4f);
         go.AddComponent<Character>().m_name = name;
         return go;
     }
@@ -121,7 +123,9 @@ public static partial class GameStandIn
     {
         go.AddComponent<VisEquipment>();
         go.AddComponent<Rigidbody>();
-        go.AddComponent<Collider>();
+        BoxCollider body = go.AddComponent<BoxCollider>();
+        body.center = new Vector3(0f, 0.9f, 0f);
+        body.size = new Vector3(0.6f, 1.8f, 0.6f);
         var visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
         visual.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();

@@ -122,15 +122,20 @@ namespace JALVATOR.Tests
         [Fact]
         public void DamageNumberFollowsTheCharacterItHit()
         {
-            Character wolf = Wolf(new Vector3(0f, 0f, 10f));
-            wolf.ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 12f } }, true, true);
-            GameStandIn.Frame();
-            DamageText.WorldTextInstance number = DamageText.instance.m_worldTexts.Last();
-            Assert.Equal("12", number.m_textField.text);
+            Character boar = Spawn(GameStandIn.SpawnCreature("Boar", new Vector3(0f, 0f, 10f)));
+            Character player = Spawn(GameStandIn.SpawnPlayer("Other", 2L));
+            player.transform.position = new Vector3(-3f, 0f, 10f);
+            foreach (Character hit in new[] { boar, player })
+            {
+                hit.ApplyDamage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 12f } }, true, true);
+                GameStandIn.Frame();
+                DamageText.WorldTextInstance number = DamageText.instance.m_worldTexts.Last();
+                Assert.Equal("12", number.m_textField.text);
 
-            wolf.transform.position = new Vector3(3f, 0f, 10f);
-            GameStandIn.Frame();
-            Assert.Equal(Camera.main.WorldToScreenPoint(wolf.GetTopPoint()).x, number.m_gui.transform.position.x, 1);
+                hit.transform.position += new Vector3(3f, 0f, 0f);
+                GameStandIn.Frame();
+                Assert.Equal(Camera.main.WorldToScreenPoint(hit.GetTopPoint()).x, number.m_gui.transform.position.x, 1);
+            }
         }
 
         [Fact]
