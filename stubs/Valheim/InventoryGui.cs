@@ -1,7 +1,7 @@
 // Stand-in for the game's inventory window: shown with or without an open container; each frame it fills the
 // player grid and, with a container open, the container panel (name, weight, grid, Take all and Stack all). It holds
-// the character sheet and the crafting panel with its tab, takes the gamepad's group steps and close button, and keeps
-// the item picked up from a cell in hand until a click on a cell drops it there.
+// the character sheet (its PVP row above the grid) and the crafting panel with its tab, takes the gamepad's group steps
+// and close button, and keeps the item picked up from a cell in hand until a click on a cell drops it there.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -125,7 +125,9 @@ public class InventoryGui : MonoBehaviour
         m_inventoryGroup = gameObject.AddComponent<UIGroupHandler>();
         m_inventoryGroup.m_userActive = true;
         m_inventoryRoot = m_player;
-        m_pvp = Child("PVP", Child("PVPPanel", m_player).transform).AddComponent<Toggle>();
+        var pvpRow = (RectTransform)Child("PVPPanel", m_player).transform;
+        pvpRow.anchoredPosition = new Vector2(0f, 130f);
+        m_pvp = Child("PVP", pvpRow).AddComponent<Toggle>();
         Child("Image", ButtonIn(m_pvp.transform.parent, "Achievements", "", OnOpenAchievements).transform).AddComponent<Image>();
         m_tabCraft.onClick.AddListener(OnTabCraftPressed);
         m_tabCraft.gameObject.AddComponent<ButtonSfx>();

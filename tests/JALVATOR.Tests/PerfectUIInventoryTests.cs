@@ -106,16 +106,16 @@ namespace JALVATOR.Tests
         [Fact]
         public void InventoryKeysListTheHoveredItemAndMoveItToTheHotbarAndAQuickSlotAndAmmoGoesToItsSlot()
         {
-            ItemDrop.ItemData wood = Give("Wood", 2, 2, 5), hammer = Give("Hammer", 4, 0);
+            ItemDrop.ItemData wood = Give("Wood", 1, 0, 5), hammer = Give("Hammer", 4, 0);
             Open();
-            Point(Cell(Gui.m_playerGrid, 2, 2));
+            Point(Cell(Gui.m_playerGrid, 1, 0));
             Press(KeyCode.Delete);
             Assert.True(PickupFilter.Contains("Wood"));
             Press(KeyCode.Delete);
             Assert.False(PickupFilter.Contains("Wood"));
 
             Press(KeyCode.Alpha5);
-            Assert.Equal((new Vector2i(4, 0), new Vector2i(2, 2)), (wood.m_gridPos, hammer.m_gridPos));
+            Assert.Equal((new Vector2i(4, 0), new Vector2i(1, 0)), (wood.m_gridPos, hammer.m_gridPos));
             Point(Cell(Gui.m_playerGrid, 4, 0));
             Press(KeyCode.Z);
             Assert.Equal(new Vector2i(0, 22), wood.m_gridPos);
