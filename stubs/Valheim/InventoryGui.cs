@@ -1,7 +1,8 @@
 // Stand-in for the game's inventory window: shown with or without an open container; each frame it fills the
 // player grid and, with a container open, the container panel (name, weight, grid, Take all and Stack all). It holds
 // the character sheet (its PVP row above the grid) and the crafting panel with its tab, takes the gamepad's group steps
-// and close button, and keeps the item picked up from a cell in hand until a click on a cell drops it there.
+// and close button (which closes an open trophies, skills or texts dialog before the window), and keeps the item picked
+// up from a cell in hand until a click on a cell drops it there.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -179,7 +180,10 @@ public class InventoryGui : MonoBehaviour
         if (!m_visible || player == null) return;
         if (ZInput.GetButtonDown("JoyButtonB"))
         {
-            Hide();
+            if (m_trophiesPanel.activeSelf) OnCloseTrophies();
+            else if (m_skillsDialog.gameObject.activeSelf) m_skillsDialog.OnClose();
+            else if (m_textsDialog.gameObject.activeSelf) m_textsDialog.OnClose();
+            else Hide();
             return;
         }
         if (ZInput.GetButtonDown("JoyTabLeft")) SetActiveGroup(m_activeGroup - 1, true);

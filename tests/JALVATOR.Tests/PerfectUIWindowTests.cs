@@ -230,6 +230,7 @@ namespace JALVATOR.Tests
         public void GamepadMovesFocusPressesWithAAndClosesWithB()
         {
             ZInput.s_gamepadActive = true;
+            Gui.Show(null);
             Gui.m_textsDialog.Setup(P);
             Transform root = Gui.m_textsDialog.transform.Find("JALVATOR_PerfectUI_Journal");
             GameStandIn.Frame();
@@ -239,6 +240,11 @@ namespace JALVATOR.Tests
             Assert.Equal("Messages", Text(root, "Title"));
             Press("JoyButtonB");
             Assert.False(Gui.m_textsDialog.gameObject.activeSelf);
+            Gui.m_skillsDialog.Setup(P);
+            Press("JoyButtonB");
+            Gui.OnOpenTrophies();
+            Press("JoyButtonB");
+            Assert.True(!Gui.m_skillsDialog.gameObject.activeSelf && !Gui.m_trophiesPanel.activeSelf && InventoryGui.IsVisible());
         }
 
         [Fact]
