@@ -1,8 +1,9 @@
 // Stand-in for the game's inventory window: shown with or without an open container; each frame it fills the
-// player grid and, with a container open, the container panel (name, weight, grid, Take all and Stack all). It holds
-// the character sheet (its PVP row above the grid) and the crafting panel with its tab, takes the gamepad's group steps
-// and close button (which closes an open trophies, skills or texts dialog before the window), and keeps the item picked
-// up from a cell in hand until a click on a cell drops it there.
+// player grid and, with a container open, the container panel above it (name, weight, Take all and Stack all over its
+// grid). It holds the character sheet (its PVP row above the grid) and, to its left, the crafting panel with its tab, so
+// that no panel lies over another's cells; it takes the gamepad's group steps and close button (which closes an open
+// trophies, skills or texts dialog before the window), and keeps the item picked up from a cell in hand until a click
+// on a cell drops it there.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -94,6 +95,7 @@ public class InventoryGui : MonoBehaviour
         Child("Bkg", m_player).AddComponent<Image>();
         m_crafting = (RectTransform)Child("Crafting", transform).transform;
         m_crafting.sizeDelta = new Vector2(560f, 700f);
+        m_crafting.anchoredPosition = new Vector2(-600f, 0f);
         Child("Bkg", m_crafting).AddComponent<Image>();
         m_tabCraft = ButtonIn(m_crafting, "TabCraft", "$inventory_craftbutton", () => { });
         m_tabCraft.gameObject.AddComponent<UIGamePad>().m_hint = Child("JoyHint", m_tabCraft.transform);
@@ -112,9 +114,11 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid = InventoryGrid.Create("PlayerGrid", m_player);
         m_container = (RectTransform)Child("Container", transform).transform;
         m_container.sizeDelta = new Vector2(300f, 360f);
+        m_container.anchoredPosition = new Vector2(0f, 460f);
         Child("sunken", m_container);
         m_containerName = Child("Name", m_container).AddComponent<TextMeshProUGUI>();
         m_containerGrid = InventoryGrid.Create("ContainerGrid", m_container);
+        ((RectTransform)m_containerGrid.transform).anchoredPosition = new Vector2(0f, -110f);
         m_containerWeight = Child("Text", Child("Weight", m_container).transform).AddComponent<TextMeshProUGUI>();
         m_takeAllButton = ButtonIn(m_container, "TakeAll", "$inventory_takeall", OnTakeAll);
         m_stackAllButton = ButtonIn(m_container, "StackAll", "$inventory_stackall", OnStackAll);

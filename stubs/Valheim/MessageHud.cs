@@ -1,5 +1,5 @@
 // Stand-in for the game's message display: the messages shown to the player, newest last; the centre text, the queue
-// of top-left messages and of new-item notes, and the message log.
+// of top-left messages and of new-item notes, and the message log. Its texts take no pointer.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -23,7 +23,9 @@ public class MessageHud : MonoBehaviour
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(transform, false);
-        return go.AddComponent<TextMeshProUGUI>();
+        TextMeshProUGUI text = go.AddComponent<TextMeshProUGUI>();
+        text.raycastTarget = false;
+        return text;
     }
     private void OnDestroy() { if (instance == this) instance = null; }
 

@@ -1,4 +1,5 @@
-// Stand-in for the game's trader window: visible or not; the trader's goods as rows, the selected one, buying it.
+// Stand-in for the game's trader window: visible or not; the trader's goods as rows, shown while it is, the selected one,
+// buying it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -26,12 +27,14 @@ public class StoreGui : MonoBehaviour
         m_trader = trader;
         m_visible = true;
         FillList();
+        m_listRoot.gameObject.SetActive(true);
     }
 
     public void Hide()
     {
         m_visible = false;
         m_trader = null;
+        if (m_listRoot != null) m_listRoot.gameObject.SetActive(false);
     }
 
     // A row per good the trader has now; the selection stays on the same good when it is still offered.
