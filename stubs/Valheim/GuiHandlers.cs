@@ -67,6 +67,5 @@ public class UIGroupHandler : MonoBehaviour
 
 public class UIGamePad : MonoBehaviour
 {
-    public string m_zinputKey = "";
     public GameObject m_hint;
 }

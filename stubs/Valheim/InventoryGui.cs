@@ -207,7 +207,6 @@ public class InventoryGui : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public bool IsContainerOpen() => m_currentContainer != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)

@@ -82,7 +82,7 @@ namespace JALVATOR.Tests
         }
 
         [Fact]
-        public void ItemDraggedOntoItsSlotIsPutOnAndAWrongSlotRefusesIt()
+        public void ItemDraggedOntoItsSlotIsPutOnAWrongSlotRefusesItAndARightClickTakesItOff()
         {
             ItemDrop.ItemData helmet = Give("HelmetBronze", 2, 1);
             Open();
@@ -97,6 +97,10 @@ namespace JALVATOR.Tests
             Assert.True(Me.IsEquipActionQueued(helmet));
             GameStandIn.Frame(70);
             Assert.Same(helmet, Me.m_helmetItem);
+
+            Click(Cell(Cells, 0, 20), PointerEventData.InputButton.Right);
+            Assert.Null(Me.m_helmetItem);
+            Assert.InRange(helmet.m_gridPos.y, 0, 3);
         }
 
         [Fact]

@@ -181,9 +181,7 @@ namespace JALVATOR.Tests
             ItemDrop.ItemData trophy = Add("TrophyDeer");
             Gui.Show(null);
             GameStandIn.Frame();
-            var rightDown = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Right };
-            Gui.m_playerGrid.GetElement(trophy.m_gridPos.x, trophy.m_gridPos.y, Me.GetInventory().GetWidth()).GetComponent<UIInputHandler>().OnPointerDown(rightDown);
-            GameStandIn.Frame();
+            Click(Gui.m_playerGrid.GetElement(trophy.m_gridPos.x, trophy.m_gridPos.y, Me.GetInventory().GetWidth()), PointerEventData.InputButton.Right);
             Transform card = Pins.Find("Trophy");
             Assert.True(card.gameObject.activeSelf);
             Assert.Equal("Deer", Text(card, "Name"));
