@@ -11,7 +11,7 @@ namespace JALVATOR.PerfectUI
     {
         private const string Prefix = "JALVATOR_QuickSlot";
         private static float _next;
-        // Each slot moved, with the sibling it stood after, in the order of the moves.
+        // Each slot moved, with the sibling it stood after before its first move, in the order of the first moves.
         private static readonly List<(Transform slot, Transform after)> _moved = new List<(Transform, Transform)>();
 
         internal static void Tick()
@@ -36,7 +36,7 @@ namespace JALVATOR.PerfectUI
             {
                 Transform child = player.GetChild(i);
                 if (!child.name.StartsWith(Prefix) || child.GetSiblingIndex() < index) continue;
-                _moved.Add((child, player.GetChild(child.GetSiblingIndex() - 1)));
+                if (!_moved.Exists(m => m.slot == child)) _moved.Add((child, player.GetChild(child.GetSiblingIndex() - 1)));
                 child.SetSiblingIndex(gamepad.GetSiblingIndex() + 1);
                 // Moving a child before the anchor shifts the anchor's index by one, so it is read
                 // again.
@@ -46,7 +46,7 @@ namespace JALVATOR.PerfectUI
 
         internal static void Remove()
         {
-            // The last move is undone first, so each slot goes back after the sibling it stood after; a slot sits
+            // Slots go back in the reverse order of their first moves, so each goes back after the sibling it stood after; a slot sits
             // before that sibling here, so taking it out moves the sibling up by one.
             for (int i = _moved.Count - 1; i >= 0; i--)
                 if (_moved[i].slot != null && _moved[i].after != null) _moved[i].slot.SetSiblingIndex(_moved[i].after.GetSiblingIndex());

@@ -125,14 +125,20 @@ namespace JALVATOR.Tests
                 _made.Add(Panel<MessageHud>("MessageHud").gameObject);
                 SkillsDialog skills = Panel<SkillsDialog>("Skills");
                 _made.Add(skills.gameObject);
-                // A quick slot of part 003 above the large map, where part 001 moves it from.
+                // A quick slot of part 003 just over the large map, where part 001 moves it from.
                 Transform slot = Hud.instance.m_rootObject.transform.Find("JALVATOR_QuickSlot1");
-                slot.SetAsLastSibling();
+                Transform map = slot.parent.Find("Minimap");
+                slot.SetSiblingIndex(map.GetSiblingIndex() + 1);
                 int place = slot.GetSiblingIndex();
                 Play(skills);
                 List<string> before = Scene();
                 Load();
                 Play(skills);
+                Assert.NotEqual(place, slot.GetSiblingIndex());
+                // Another part of the HUD puts it just over the map again (from before the map, that is the map's index), and
+                // part 001 moves it under once more.
+                slot.SetSiblingIndex(map.GetSiblingIndex());
+                EngineLoop.Step(1f);
                 Assert.NotEqual(place, slot.GetSiblingIndex());
                 Unload();
                 List<string> after = Scene();
