@@ -128,6 +128,7 @@ internal static class CategoryTip
         // frame.
         if (stale != null)
             Object.DestroyImmediate(stale.gameObject);    // our own strays from a mod reload
+        _shownTitle = _shownText = null;
         _root = new GameObject("JALVATOR_PerfectUI_Tip", typeof(RectTransform));
         var rt = (RectTransform)_root.transform;
         rt.SetParent(gui.m_crafting.parent, false);
