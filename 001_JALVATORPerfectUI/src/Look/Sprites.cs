@@ -496,7 +496,7 @@ namespace JALVATOR.PerfectUI.Look
                 float r = p.magnitude;
                 // The shade is clear inside 0.45 of the radius and ramps smoothly to 0.85 at the
                 // rim.
-                float fall = Mathf.SmoothStep(0.45f, 1f, r);
+                float fall = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.45f, 1f, r));
                 // p.y is negative below the centre, so this adds up to 0.35 extra darkness across
                 // the lower half only.
                 float top = Mathf.Clamp01(-p.y) * 0.35f;
