@@ -188,6 +188,7 @@ namespace JALVATOR.EquipmentSlots
         internal static SlotCell TargetCell(Inventory inventory, SlotKind kind, ItemDrop.ItemData item)
         {
             SlotCell first = null;
+            SlotCell empty = null;
 
             foreach (SlotCell cell in SlotLayout.CellsOf(kind))
             {
@@ -195,9 +196,14 @@ namespace JALVATOR.EquipmentSlots
 
                 // An item already in a cell of its kind stays where it is, rather than moving to
                 // an earlier empty cell.
-                if (held == item || held == null)
+                if (held == item)
                 {
                     return cell;
+                }
+
+                if (held == null && empty == null)
+                {
+                    empty = cell;
                 }
 
                 if (first == null)
@@ -206,7 +212,7 @@ namespace JALVATOR.EquipmentSlots
                 }
             }
 
-            return first;
+            return empty ?? first;
         }
 
         /// <summary>an item is in a proper place when it sits in one of our cells, or anywhere above the
