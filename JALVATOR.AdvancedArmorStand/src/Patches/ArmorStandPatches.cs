@@ -122,7 +122,7 @@ internal static class SwitchInteractPatch
                 // The pose switch's own use callback runs, so Alt behaves the same on every
                 // switch of the stand.
                 __result = stand.m_changePoseSwitch.m_onUse(
-                    stand.m_changePoseSwitch, character, (ItemDrop.ItemData) null);
+                    stand.m_changePoseSwitch, character, null);
                 return false;
             }
             
