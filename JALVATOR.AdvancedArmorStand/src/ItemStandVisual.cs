@@ -169,7 +169,7 @@ namespace JALVATOR.AdvancedArmorStand
         private static bool TryBounds(GameObject root, out Bounds bounds)
         {
             bounds = new Bounds();
-            bool first = false;
+            bool found = false;
 
             // world bounds from the corners of each mesh's local bounds
             foreach (MeshRenderer renderer in root.GetComponentsInChildren<MeshRenderer>())
@@ -193,12 +193,12 @@ namespace JALVATOR.AdvancedArmorStand
                         center.y + ((i & 2) == 0 ? -extents.y : extents.y),
                         center.z + ((i & 4) == 0 ? -extents.z : extents.z));
                     Vector3 w = toWorld.MultiplyPoint3x4(p);
-                    if (!first)
+                    if (!found)
                     {
                         // The box starts at the first corner, so it never includes a zero-sized
                         // point at the origin.
                         bounds = new Bounds(w, Vector3.zero);
-                        first = true;
+                        found = true;
                     }
                     else
                     {
@@ -208,7 +208,7 @@ namespace JALVATOR.AdvancedArmorStand
             }
 
             // False when there is no mesh, and Fit then leaves the model as built.
-            return first;
+            return found;
         }
     }
 }
