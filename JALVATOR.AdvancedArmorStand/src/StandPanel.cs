@@ -101,10 +101,10 @@ internal static class StandPanel
         float top = TitleBottom(gui);
         // At least three, so the panel is never narrower than three slots. For example, step 64
         // and gap 10 give 4 * 10 + 3 * 64 = 232.
-        int rowCount = Mathf.Max(columns, 3);
+        int columnCount = Mathf.Max(columns, 3);
         float gridTop = top + gap;
         float gridHeight = rows * step + (rows - 1) * gap;
-        float width = Mathf.Max((rowCount + 1) * gap + rowCount * step, TitleWidth(gui, gap));
+        float width = Mathf.Max((columnCount + 1) * gap + columnCount * step, TitleWidth(gui, gap));
         // The grid is centered in the panel.
         float firstColumn = (width - (columns * step + (columns - 1) * gap)) / 2f;
         float buttonsTop = gridTop + gridHeight + gap;
