@@ -963,7 +963,7 @@ namespace JALVATOR.AdvancedArmorStand
         {
             _strays.Clear();
             // Every physical slot on the stand is scanned, including those with no grid cell.
-            for (int i = Stand.m_slots.Count, index = 0; index < i; index++)
+            for (int count = Stand.m_slots.Count, index = 0; index < count; index++)
             {
                 if (StandSlots.StoredHash(Stand, index) == 0 || IsShown(index))
                 {
