@@ -692,8 +692,8 @@ namespace JALVATOR.AdvancedArmorStand
             Container container = go.AddComponent<Container>();
             Containers.Add(container);
             container.m_name = stand.m_name;
-            container.m_width = 3;
-            container.m_height = 3;
+            container.m_width = StandLayout.Width;
+            container.m_height = StandLayout.Height;
             container.m_rootObjectOverride = stand.m_nview;
             container.m_privacy = Container.PrivacySetting.Public;
             container.m_checkGuardStone = false;

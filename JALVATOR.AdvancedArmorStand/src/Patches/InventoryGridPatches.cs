@@ -136,7 +136,7 @@ internal static class InventoryGridStandCellsPatch
         StandSession session = StandSession.Current;
         bool cells = session != null && inventory == session.Inventory;
         if (cells)
-            StandPanel.Apply(gui, __instance, 3, 3);
+            StandPanel.Apply(gui, __instance, StandLayout.Width, StandLayout.Height);
         else if (__instance.m_width == 3 || __instance.m_width == 1)
         {
             // Lay the elements out again only when the grid holds a full set of them.
