@@ -74,16 +74,16 @@ namespace JALVATOR.AdvancedArmorStand.Patches
         // Vanilla's centred 3-column layout, put back for an ordinary container
         private static void VanillaPositions(InventoryGrid grid)
         {
-            float e = grid.m_elementSpace;
+            float spacing = grid.m_elementSpace;
             // Centres the columns: with a 600 px rect, 3 columns and 70 px spacing, left = 300 −
             // 105 = 195.
-            float left = ((RectTransform) grid.transform).rect.width / 2f - grid.m_width * e / 2f;
+            float left = ((RectTransform) grid.transform).rect.width / 2f - grid.m_width * spacing / 2f;
             for (int r = 0; r < grid.m_height; r++)
             {
                 for (int c = 0; c < grid.m_width; c++)
                 {
                     RectTransform el = (RectTransform) grid.m_elements[r * grid.m_width + c].transform;
-                    Vector2 pos = new Vector2(left + c * e, -r * e);
+                    Vector2 pos = new Vector2(left + c * spacing, -r * spacing);
                     // Writing only on change avoids dirtying the layout every frame.
                     if (el.anchoredPosition != pos) el.anchoredPosition = pos;
                 }
