@@ -234,10 +234,9 @@ internal static class CookingWindow
 
 		internal void Show(CookingStation station, string item, float cooked, CookingStation.Status status)
 		{
-			// Despite its name, this is true when the slot holds an item. The progress bar is
-			// shown only then.
-			bool empty = !string.IsNullOrEmpty(item);
-			GameObject prefab = empty && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
+			// The progress bar is shown only when the slot holds an item.
+			bool filled = !string.IsNullOrEmpty(item);
+			GameObject prefab = filled && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item) : null;
 			ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
 
 			_icon.gameObject.SetActive(drop != null);
@@ -260,8 +259,8 @@ internal static class CookingWindow
 				}
 			}
 
-			_bar.SetActive(empty);
-			if (!empty)
+			_bar.SetActive(filled);
+			if (!filled)
 			{
 				return;
 			}
@@ -604,8 +603,7 @@ internal static class CookingWindow
 			Ui.Place(_title.rectTransform, new Vector2(0f, 1f), new Vector2(Pad, -12f), new Vector2(400f, 30f));
 		}
 
-		RectTransform cells = Ui.Rect("Cells", _root);
-		_cells = cells;
+		_cells = Ui.Rect("Cells", _root);
 
 		TMP_FontAsset font = _title.font;
 		_note = Ui.Label("Note", _root, "", font, 15f, Burnt, TextAlignmentOptions.Left);
@@ -1001,7 +999,7 @@ internal static class CookingWindow
 
 		// "Do not burn" sits at the start of the bottom line with the fuel icon
 		// and counter at the end of it; the note sits above the line.
-		float left = 12f;
+		float lineBottom = 12f;
 		// When the bottom line is shown, the note is raised 30 px to sit above it.
 		float lineCenter = 12f + (hasBtmLine ? 30f : 0f);
 
@@ -1050,7 +1048,7 @@ internal static class CookingWindow
 			// Without the fuel counter, the box and its label (28 px in, lw wide) are centred.
 			// Example: w 320 and lw 120 give 86.
 			float unitPos = fuel ? gap + 10f : Mathf.Max(gap + 10f, (w - (28f + lw)) / 2f);
-			toggleR.anchoredPosition = new Vector2(unitPos, left + 13f);
+			toggleR.anchoredPosition = new Vector2(unitPos, lineBottom + 13f);
 
 			// The flag keeps this sync from firing SetNoBurn back into the ZDO.
 			_settingNoBurn = true;
@@ -1071,13 +1069,13 @@ internal static class CookingWindow
 		RectTransform fuelTextR = _fuelText.rectTransform;
 		fuelTextR.anchorMin = fuelTextR.anchorMax = new Vector2(1f, 0f);
 		fuelTextR.pivot = new Vector2(1f, 0f);
-		fuelTextR.anchoredPosition = new Vector2(-(gap + 10f), left);
+		fuelTextR.anchoredPosition = new Vector2(-(gap + 10f), lineBottom);
 		fuelTextR.sizeDelta = new Vector2(60f, 26f);
 
 		RectTransform fuelIconR = _fuelIcon.rectTransform;
 		fuelIconR.anchorMin = fuelIconR.anchorMax = new Vector2(1f, 0f);
 		fuelIconR.pivot = new Vector2(1f, 0f);
-		fuelIconR.anchoredPosition = new Vector2(-(gap + 10f) - 62f, left + 1f);
+		fuelIconR.anchoredPosition = new Vector2(-(gap + 10f) - 62f, lineBottom + 1f);
 		fuelIconR.sizeDelta = new Vector2(24f, 24f);
 
 		// Build always leaves _title set, either from the copy or as a new label.
