@@ -251,9 +251,9 @@ namespace JALVATOR.PerfectUI
                 case HitData.DamageModifier.VeryResistant: return 5;
                 case HitData.DamageModifier.Immune:
                 // Ignore is listed with Immune.
-                case HitData.DamageModifier.Ignore: return 6;
+                case HitData.DamageModifier.Ignore: return RowImmune;
                 // Anything else, Normal included, is plain damage.
-                default: return 7;
+                default: return RowNormal;
             }
         }
 
@@ -292,7 +292,7 @@ namespace JALVATOR.PerfectUI
             private CanvasGroup _weakGroup;
             private float _lagWait;
             private string _text;
-            private int _hpNow = -1, _stars0 = -1;
+            private int _hpNow = -1, _starLevel = -1;
             private readonly List<GameStar.Star> _stars = new List<GameStar.Star>();
             private readonly List<(CanvasGroup group, bool made, float alpha)> _hidden = new List<(CanvasGroup, bool, float)>();
 
@@ -484,7 +484,7 @@ namespace JALVATOR.PerfectUI
                 // Level 1 gets no stars, and levels above 6 still show only five.
                 var level = Mathf.Clamp(c.GetLevel() - 1, 0, 5);
                 // Text and stars are touched only when the name or the level changes.
-                if (text != _text || level != _stars0) { _text = text; _stars0 = level; _name.text = text; Stars(level); }
+                if (text != _text || level != _starLevel) { _text = text; _starLevel = level; _name.text = text; Stars(level); }
 
                 // The game's own health, not interpolated: the number and ours agree with it even as
                 // a boss sheds the rest of a phase quickly. The tube trails the loss behind the fill.
@@ -583,7 +583,7 @@ namespace JALVATOR.PerfectUI
 
                 var indent = 24f;
                 // One width serves both columns, so words and types line up across the rows.
-                var gap = Mathf.Max(word, what);
+                var column = Mathf.Max(word, what);
                 var top = RowTop;
                 for (var i = 0; i < used; i++)
                 {
@@ -591,23 +591,23 @@ namespace JALVATOR.PerfectUI
                     var words = _weakLabels[i];
                     var listed = _weakTypes[i];
                     // The height the types need when wrapped at that width, plus 3.
-                    var wrapped = listed.GetPreferredValues(listed.text, gap, 0f).y + 3f;
+                    var wrapped = listed.GetPreferredValues(listed.text, column, 0f).y + 3f;
                     if (i > 0) top += RowGap;
 
                     // Max width, so the colours line up whatever names the rows. The height is fixed
                     // and clips any overflow, so whatever the font draws sits inside its own line.
-                    Place(words.rectTransform, indent, top, gap + 2f, WordLine);
+                    Place(words.rectTransform, indent, top, column + 2f, WordLine);
                     // The sign sits centred in the left pad, at x = 7 + 6 = 13, and 1 px below the
                     // word line's middle.
                     Sign(row, ref marks, Pad + Mark / 2f, top + WordLine / 2f + 1f);
-                    Place(listed.rectTransform, indent, top + WordLine - 2f, gap + 2f, wrapped);
+                    Place(listed.rectTransform, indent, top + WordLine - 2f, column + 2f, wrapped);
                     // The types start 2 px into the word line. Each row advances 17 plus its
                     // wrapped height, with RowGap between rows.
                     top += WordLine - 2f + wrapped;
                 }
                 // Width: the indent, the shared column, and the pad on the right. Height: the last
                 // row plus RowBottom.
-                _weak.sizeDelta = new Vector2(indent + gap + Pad, top + RowBottom);
+                _weak.sizeDelta = new Vector2(indent + column + Pad, top + RowBottom);
             }
 
             private static void Place(RectTransform rt, float x, float y, float w, float h)
