@@ -336,8 +336,7 @@ namespace JALVATOR.PerfectUI
                 else if (t.m_gui.activeSelf)
                 {
                     // No owner found: the number stays at the game's own position.
-                    Vector3 p = tr.position;
-                    Items.Add(Measure(t, p));
+                    Items.Add(Measure(t, tr.position));
                 }
             }
 
@@ -414,7 +413,7 @@ namespace JALVATOR.PerfectUI
         /// </summary>
         private static Item Measure(DamageText.WorldTextInstance text, Vector3 pos)
         {
-            Item i = new Item { Text = text, Pos = pos };
+            Item item = new Item { Text = text, Pos = pos };
             RectTransform rt = text.m_textField != null ? text.m_textField.rectTransform : text.m_gui.transform as RectTransform;
             Vector3 scale = rt != null ? rt.lossyScale : Vector3.one;
 
@@ -432,11 +431,11 @@ namespace JALVATOR.PerfectUI
             // high has Below 0.
             float py = (0.5f - pivot.y) * height;
 
-            i.Width = w;
-            i.Height = h;
-            i.Left = w / 2f - px;
-            i.Below = h / 2f - py;
-            return i;
+            item.Width = w;
+            item.Height = h;
+            item.Left = w / 2f - px;
+            item.Below = h / 2f - py;
+            return item;
         }
 
         private static bool Overlap(in Item a, in Item b)
