@@ -19,7 +19,7 @@ namespace JALVATOR.PerfectUI
         private const float RightMargin = 10f;
         private const float ColumnGap = 8f;
         private const float ButtonGap = 4f;
-        private const int CategoryCount = 16;
+        private const int CategoryCount = Categories.Count;
         private static FilterUi _instance;
         private static string _searchTextsLanguage;
         private static Category _category = Category.All;
@@ -111,7 +111,7 @@ namespace JALVATOR.PerfectUI
 
             // Matches reads these when RemoveAll runs below. Count must come before Layout, which
             // reads _counts and _hasFood. Count may also reset _category, which changes Filtering.
-            bool upgrade = gui.InUpradeTab(); _matchPlayer = player; _matchUpgrade = upgrade;
+            _matchPlayer = player; _matchUpgrade = gui.InUpradeTab();
             ui.Count(player, recipes);
             ui.SetShown(true);
             ui.Layout();
@@ -552,9 +552,9 @@ namespace JALVATOR.PerfectUI
                 _buttons[i] = CategoryButton.Create(category, _column, template, OnCategoryClicked, i == 0 ? (Action)OnAllDoubleClicked : null);
             }
 
-            TMP_Text template2 = _gui.m_recipeName;
-            _prevHint = Gamepad.Hint(_column, "JoyRStickLeft", "JALVATOR_PerfectUI_PadPrev", template2);
-            _nextHint = Gamepad.Hint(_column, "JoyRStickRight", "JALVATOR_PerfectUI_PadNext", template2);
+            TMP_Text hintStyle = _gui.m_recipeName;
+            _prevHint = Gamepad.Hint(_column, "JoyRStickLeft", "JALVATOR_PerfectUI_PadPrev", hintStyle);
+            _nextHint = Gamepad.Hint(_column, "JoyRStickRight", "JALVATOR_PerfectUI_PadNext", hintStyle);
 
             go.SetActive(false);
         }
@@ -568,7 +568,7 @@ namespace JALVATOR.PerfectUI
                 // Tabs are measured with the shift removed, and the shift is reapplied afterwards.
                 OnlyAvailable.Shift(false);
                 Rect craftTab = LocalRect(_gui.m_tabCraft.transform); Rect upgradeTab = _gui.m_tabUpgrade != null ? LocalRect(_gui.m_tabUpgrade.transform) : craftTab;
-                float recipeListRight = _gui.m_recipeListRoot != null && _gui.m_recipeListRoot.parent is RectTransform content ? LocalRect(content).xMin : craftTab.xMin; Place(OnlyAvailable.Button, OnlyAvailable.Arrange(craftTab, _gui.m_tabCraft.gameObject.activeSelf, upgradeTab, _gui.m_tabUpgrade != null && _gui.m_tabUpgrade.gameObject.activeSelf, recipeListRight));
+                float listLeft = _gui.m_recipeListRoot != null && _gui.m_recipeListRoot.parent is RectTransform content ? LocalRect(content).xMin : craftTab.xMin; Place(OnlyAvailable.Button, OnlyAvailable.Arrange(craftTab, _gui.m_tabCraft.gameObject.activeSelf, upgradeTab, _gui.m_tabUpgrade != null && _gui.m_tabUpgrade.gameObject.activeSelf, listLeft));
                 OnlyAvailable.Placed = true;
             }
             OnlyAvailable.Shift(ModConfig.OnlyAvailableButton.Value);
@@ -584,10 +584,10 @@ namespace JALVATOR.PerfectUI
                     {
                         continue;
                     }
-                    Rect world = LocalRect(tab.transform);
-                    if (!any || world.xMax > band.xMax)
+                    Rect tabRect = LocalRect(tab.transform);
+                    if (!any || tabRect.xMax > band.xMax)
                     {
-                        band = world;
+                        band = tabRect;
                         any = true;
                     }
                 }
