@@ -260,10 +260,10 @@ namespace JALVATOR.PerfectUI
                 // writes locally.
                 if (FileHelpers.OperationExceedsCloudCapacity(profile.m_fileSource, 1048576UL, 1, profile.GetPath().ToSingleArray()))
                 {
-                    string localPath = profile.GetPath();
+                    string cloudPath = profile.GetPath();
                     profile.m_fileSource = FileHelpers.FileSource.Local;
-                    string text = profile.GetPath();
-                    if (FileHelpers.FileExistsCloud(localPath)) FileHelpers.FileCopyOutFromCloud(localPath, text, true);
+                    string localPath = profile.GetPath();
+                    if (FileHelpers.FileExistsCloud(cloudPath)) FileHelpers.FileCopyOutFromCloud(cloudPath, localPath, true);
                     SaveSystem.InvalidateCache(SaveDataType.Player);
                     ZLog.LogWarning("The character save operation may exceed the cloud save quota and it has therefore been moved to local storage!");
                 }
