@@ -254,8 +254,7 @@ namespace JALVATOR.PerfectUI
             BuildUi ui = Hud.instance != null ? Hud.instance.m_buildUi : null;
             if (ui != null)
             {
-                Transform[] all = ui.GetComponentsInChildren<Transform>(true);
-                foreach (Transform t in all)
+                foreach (Transform t in ui.GetComponentsInChildren<Transform>(true))
                     if (t.name == ChipName || t.name == GlowName) UnityEngine.Object.Destroy(t.gameObject);
                 if (ui.m_pieceLists != null)
                     foreach (IPieceList list in ui.m_pieceLists)
@@ -318,7 +317,7 @@ namespace JALVATOR.PerfectUI
             Piece.GetAllComfortPiecesInRadius(player.transform.position, 10f, Near);
             // Same order as the rested effect uses.
             Near.Sort(SE_Rested.PieceComfortSort);
-            int grouped = 0;
+            int sum = 0;
             for (int i = 0; i < Near.Count; i++)
             {
                 Piece owner = Near[i];
@@ -336,7 +335,7 @@ namespace JALVATOR.PerfectUI
                 if (comfort > 0)
                 {
                     // Only pieces giving comfort now add to the sum and count as placed.
-                    grouped += comfort;
+                    sum += comfort;
                     Counted.Add(owner);
                     CountedNames.Add(owner.m_name);
                 }
@@ -347,7 +346,7 @@ namespace JALVATOR.PerfectUI
 
             // Base of 1; shelter adds 1 plus the counted comfort. Sheltered with 3 and 2 counted:
             // 1 + 1 + 5 = 7; unsheltered it stays 1.
-            Total = 1 + (Sheltered ? 1 + grouped : 0);
+            Total = 1 + (Sheltered ? 1 + sum : 0);
         }
 
         // What placing this piece here would change, judged against the pieces already in place.
@@ -362,7 +361,7 @@ namespace JALVATOR.PerfectUI
             }
             // With no piece of the group nearby best stays 0, so any positive comfort counts as a
             // raise.
-            int best; bool found = GroupBest.TryGetValue(prefab.m_comfortGroup, out best);
+            GroupBest.TryGetValue(prefab.m_comfortGroup, out int best);
             // A stronger piece that would be unlit is shown amber instead of green.
             if (own > best) return UnlitNames.Contains(prefab.m_name) ? Gain.Unlit : Gain.Raise;
             return own == best ? Gain.Same : Gain.Lower;
