@@ -139,7 +139,7 @@ namespace JALVATOR.PerfectUI
                 iconGo.transform.SetParent(buttonGo.transform, false);
                 self._icon = iconGo.GetComponent<Image>();
             }
-            ((Component)self._icon).gameObject.SetActive(true);
+            self._icon.gameObject.SetActive(true);
             self._icon.raycastTarget = false;
             self._icon.color = Color.white;
             self._icon.preserveAspect = true;
