@@ -81,15 +81,15 @@ internal sealed class CategoryButton : MonoBehaviour, IPointerEnterHandler, IPoi
         go.name = "Button";
         go.SetActive(true);
         // The button reaches past the right edge by the sprite's right border width.
-        var template9 = go.GetComponent<Image>();
+        var art = go.GetComponent<Image>();
         // The sprite's right border in UI units. For example, a border of 24 px at 100 pixels per
         // unit and multiplier 0.24 gives 24 / 24 = 1.
-        var borderPx = template9 != null && template9.sprite != null && template9.pixelsPerUnit > 0
-            ? template9.sprite.border.z / (template9.pixelsPerUnit * template9.pixelsPerUnitMultiplier)
+        var border = art != null && art.sprite != null && art.pixelsPerUnit > 0
+            ? art.sprite.border.z / (art.pixelsPerUnit * art.pixelsPerUnitMultiplier)
             : 0f;
         // Clamped to 2..16 so an odd sprite can't push the button out too far or too little;
         // without a readable border the width is 8.
-        var w = borderPx > 0f ? Mathf.Clamp(borderPx, 2f, 16f) : 8f;
+        var w = border > 0f ? Mathf.Clamp(border, 2f, 16f) : 8f;
         var grt = (RectTransform)go.transform;
         grt.anchorMin = Vector2.zero;
         grt.anchorMax = Vector2.one;

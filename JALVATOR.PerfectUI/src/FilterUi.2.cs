@@ -593,9 +593,9 @@ namespace JALVATOR.PerfectUI
                 CategoryButton b = _buttons[i];
                 if (b == null) { continue; }
 
-                bool nonevEmpty = _counts[i] > 0;
-                b.gameObject.SetActive(nonevEmpty);
-                if (!nonevEmpty) { continue; }
+                bool present = _counts[i] > 0;
+                b.gameObject.SetActive(present);
+                if (!present) { continue; }
 
                 Place(b.Rect, new Rect(left, y - size, size, size));
                 // The rest position is stored after placing, so the button's own movement starts
