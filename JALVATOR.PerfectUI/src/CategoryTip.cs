@@ -34,15 +34,15 @@ internal static class CategoryTip
             return;
         // The tooltip lives under the given host, or else under the crafting panel's
         // parent; on a reparent the layer follows along.
-        var layer = host != null ? host : gui != null && gui.m_crafting != null
+        var parent = host != null ? host : gui != null && gui.m_crafting != null
             ? gui.m_crafting.parent : null;
         // The whole subtree gets the new parent's layer, so the camera that draws that layer draws
         // every part of the card.
-        if (layer != null && _root.transform.parent != layer)
+        if (parent != null && _root.transform.parent != parent)
         {
-            _root.transform.SetParent(layer, false);
+            _root.transform.SetParent(parent, false);
             foreach (var t in _root.GetComponentsInChildren<Transform>(true))
-                t.gameObject.layer = layer.gameObject.layer;
+                t.gameObject.layer = parent.gameObject.layer;
         }
         _owner = button;
         if (!_root.activeSelf)
