@@ -55,11 +55,11 @@ internal static class CenterMessage
             t.overflowMode = TextOverflowModes.Overflow;
             // Anchored to the top centre of the text and sitting 26 above it; FollowAlpha may lift
             // it higher when tall glyphs overflow the rect.
-            RectTransform b = Look.Ui.Place(Look.Ui.Rect(BraidName, t.transform), new Vector2(0.5f, 1), new Vector2(0, 26), new Vector2(420, 16));
+            RectTransform braid = Look.Ui.Place(Look.Ui.Rect(BraidName, t.transform), new Vector2(0.5f, 1), new Vector2(0, 26), new Vector2(420, 16));
             // Alpha-only: Image.color tints the braid and follows the text's fade.
-            FollowAlpha watch = b.gameObject.AddComponent<FollowAlpha>();
+            FollowAlpha watch = braid.gameObject.AddComponent<FollowAlpha>();
             watch.Source = t;
-            watch.Target = Look.Skin.Tex(b, "BraidLineHorisontalMedium", Look.Palette.Accent, false, null, Look.Sprites.Pixel, Look.Palette.Accent);
+            watch.Target = Look.Skin.Tex(braid, "BraidLineHorisontalMedium", Look.Palette.Accent, false, null, Look.Sprites.Pixel, Look.Palette.Accent);
             watch.Lift = 22;
         }
         catch (System.Exception ex)
