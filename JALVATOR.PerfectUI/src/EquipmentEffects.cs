@@ -15,9 +15,6 @@ namespace JALVATOR.PerfectUI
     [HarmonyPatch]
     internal static class EquipmentEffects
     {
-        /// <summary>
-        /// (skip)
-        /// </summary>
         internal const string Section = "EquipmentEffects";
 
         /// <summary>
