@@ -332,18 +332,18 @@ namespace JALVATOR.PerfectUI
 			textRect.offsetMin = Vector2.zero;
 			textRect.offsetMax = new Vector2(0f, 2f);
 
-			TextMeshProUGUI component = textObject.AddComponent<TextMeshProUGUI>();
+			TextMeshProUGUI caption = textObject.AddComponent<TextMeshProUGUI>();
 			if (label != null)
 			{
-				component.font = label.font;
-				component.fontSharedMaterial = label.fontSharedMaterial;
-				component.color = label.color;
+				caption.font = label.font;
+				caption.fontSharedMaterial = label.fontSharedMaterial;
+				caption.color = label.color;
 			}
-			component.fontSize = 22f;
-			component.fontStyle = FontStyles.Bold;
-			component.alignment = TextAlignmentOptions.Center;
-			component.raycastTarget = false;
-			component.text = text;
+			caption.fontSize = 22f;
+			caption.fontStyle = FontStyles.Bold;
+			caption.alignment = TextAlignmentOptions.Center;
+			caption.raycastTarget = false;
+			caption.text = text;
 		}
 
 	}
