@@ -16,7 +16,7 @@ namespace JALVATOR.PerfectUI
 				float value = __instance.m_raiseSkillModifier;
 				// Skill value 999 is treated as all skills; others use the localized $skill_ name
 				// of the lowercased enum.
-				string skill = (int) __instance.m_raiseSkill == 999 ? Translations.Get(Translations.Key.EffectSkillGainAll) : string.Format(Translations.Get(Translations.Key.EffectSkillGainOne), Localization.instance.Localize("$skill_" + __instance.m_raiseSkill.ToString().ToLower()));
+				string skill = __instance.m_raiseSkill == Skills.SkillType.All ? Translations.Get(Translations.Key.EffectSkillGainAll) : string.Format(Translations.Get(Translations.Key.EffectSkillGainOne), Localization.instance.Localize("$skill_" + __instance.m_raiseSkill.ToString().ToLower()));
 				// A modifier of 0.5 shows as "+50%", -0.25 as "-25%".
 				string held = skill + ": <color=orange>" + (value * 100f).ToString("+0;-0") + "%</color>\n";
 
