@@ -6,9 +6,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -43,7 +41,7 @@ namespace JALVATOR.PerfectUI
 		{
 			// Reloads only when the local player object changes, so each character reads its own
 			// saved list once and later calls cost nothing.
-			if (!((Object)(object)player == (Object)null) && !((Object)(object)player == (Object)(object)_loadedFor))
+			if (!(player == null) && !(player == _loadedFor))
 			{
 				_loadedFor = player;
 				Names.Clear();
@@ -75,7 +73,7 @@ namespace JALVATOR.PerfectUI
 		{
 			Version++;
 			Player localPlayer = Player.m_localPlayer;
-			if (!((Object)(object)localPlayer == (Object)null))
+			if (!(localPlayer == null))
 			{
 				string text = (White ? "W" : "B");
 				// Writes into the character's custom data. With no local player the change stays
@@ -144,12 +142,12 @@ namespace JALVATOR.PerfectUI
 				}
 				// In allow mode an empty list makes flag false, so nothing is picked up
 				// automatically. In block mode an empty list allows everything.
-				bool flag = Names.Count > 0 && Names.Contains(Utils.GetPrefabName(((Component)drop).gameObject));
+				bool flag = Names.Count > 0 && Names.Contains(Utils.GetPrefabName(drop.gameObject));
 				return White ? flag : (!flag);
 			}
 			catch (Exception ex)
 			{
-				PerfectUIPlugin.Log.LogWarning((object)("Pickup filter failed: " + ex.Message));
+				PerfectUIPlugin.Log.LogWarning("Pickup filter failed: " + ex.Message);
 				// If the filter throws, the item is picked up anyway, so a fault never stops
 				// pickup.
 				return true;
@@ -172,8 +170,8 @@ namespace JALVATOR.PerfectUI
 			{
 				return value;
 			}
-			GameObject val = ((!((Object)(object)item.m_dropPrefab != (Object)null)) ? (((Object)(object)ObjectDB.instance != (Object)null) ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null) : item.m_dropPrefab);
-			value = (string)(((Object)(object)val != (Object)null) ? ((Object)val).name : null);
+			GameObject val = ((!(item.m_dropPrefab != null)) ? ((ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null) : item.m_dropPrefab);
+			value = ((val != null) ? val.name : null);
 			if (value != null)
 			{
 				PrefabNames[item.m_shared] = value;
@@ -206,15 +204,15 @@ namespace JALVATOR.PerfectUI
 			{
 				_nextTick = Time.unscaledTime + 0.5f;
 				InventoryGui instance = InventoryGui.instance;
-				if (!((Object)(object)instance == (Object)null) && InventoryGui.IsVisible() && !((Object)(object)instance.m_pvp == (Object)null))
+				if (!(instance == null) && InventoryGui.IsVisible() && !(instance.m_pvp == null))
 				{
-					Transform val = ((Component)instance.m_pvp).transform.parent.Find("JALVATOR_PerfectUI_PickupFilter");
-					bool flag = (Object)(object)val != (Object)null && ((Component)val).gameObject.activeSelf;
+					Transform val = instance.m_pvp.transform.parent.Find("JALVATOR_PerfectUI_PickupFilter");
+					bool flag = val != null && val.gameObject.activeSelf;
 					// When the button's active state already matches the setting, only the
 					// navigation is refreshed and no rebuild happens.
 					if (flag == ModConfig.PickupFilterOn.Value)
 					{
-						Link(((Component)instance.m_pvp).transform.parent, val, flag);
+						Link(instance.m_pvp.transform.parent, val, flag);
 						return;
 					}
 					try
@@ -223,7 +221,7 @@ namespace JALVATOR.PerfectUI
 					}
 					catch (Exception arg)
 					{
-						PerfectUIPlugin.Log.LogError((object)$"Pickup filter button failed: {arg}");
+						PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {arg}");
 						// After a failed install, ticking stops for the rest of the session so the
 						// error is not logged every half second.
 						_nextTick = float.MaxValue;
@@ -240,16 +238,16 @@ namespace JALVATOR.PerfectUI
 		{
 			Selectable val = row.Find("Achievements")?.GetComponent<Selectable>();
 			Selectable val2 = row.Find("PVP")?.GetComponent<Selectable>();
-			Selectable val3 = (Selectable)(((!(on && (Object)(object)button != (Object)null)) ? null : ((Component)button).GetComponent<Selectable>()));
-			if (!((Object)(object)val == (Object)null) && !((Object)(object)val2 == (Object)null))
+			Selectable val3 = ((!(on && button != null)) ? null : button.GetComponent<Selectable>());
+			if (!(val == null) && !(val2 == null))
 			{
 				Navigation navigation = val.navigation;
 				Navigation navigation2 = val2.navigation;
-				navigation.selectOnRight = (Selectable)(((Object)(object)val3 != (Object)null) ? val3 : val2);
-				navigation2.selectOnLeft = (Selectable)(((Object)(object)val3 != (Object)null) ? val3 : val);
+				navigation.selectOnRight = ((val3 != null) ? val3 : val2);
+				navigation2.selectOnLeft = ((val3 != null) ? val3 : val);
 				val.navigation = navigation;
 				val2.navigation = navigation2;
-				if (!((Object)(object)val3 == (Object)null))
+				if (!(val3 == null))
 				{
 					Navigation navigation3 = val3.navigation;
 					navigation3.mode = Navigation.Mode.Explicit;
@@ -263,40 +261,40 @@ namespace JALVATOR.PerfectUI
 		internal static void Unlink()
 		{
 			InventoryGui instance = InventoryGui.instance;
-			if (!((Object)(object)instance == (Object)null) && !((Object)(object)instance.m_pvp == (Object)null))
+			if (!(instance == null) && !(instance.m_pvp == null))
 			{
-				Link(((Component)instance.m_pvp).transform.parent, null, on: false);
+				Link(instance.m_pvp.transform.parent, null, on: false);
 			}
 		}
 
 		private static void Install(InventoryGui gui)
 		{
-			Transform obj = (((Object)(object)gui.m_pvp != (Object)null) ? ((Component)gui.m_pvp).transform.parent : null);
+			Transform obj = ((gui.m_pvp != null) ? gui.m_pvp.transform.parent : null);
 			Transform row = ((obj != null) ? obj.Find("Achievements") : null);
-			if (!((Object)(object)row == (Object)null))
+			if (!(row == null))
 			{
 				Transform val = obj.Find("JALVATOR_PerfectUI_PickupFilter");
 				bool value = ModConfig.PickupFilterOn.Value;
-				if ((Object)(object)val == (Object)null & value)
+				if (val == null & value)
 				{
 					// The button is cloned from the Achievements button, so it takes that button's
 					// look, size and components. Its click event is then replaced so the clone
 					// does not run the achievements action.
-					GameObject val2 = Object.Instantiate<GameObject>(((Component)row).gameObject, obj, false);
-					((Object)val2).name = "JALVATOR_PerfectUI_PickupFilter";
+					GameObject val2 = Object.Instantiate<GameObject>(row.gameObject, obj, false);
+					val2.name = "JALVATOR_PerfectUI_PickupFilter";
 					JALVATOR.PerfectUI.Look.Revert.Own(val2);
 					Button component = val2.GetComponent<Button>();
 					component.onClick = new Button.ButtonClickedEvent();
-					((UnityEvent)component.onClick).AddListener((UnityAction)delegate
+					component.onClick.AddListener(delegate
 					{
 						JALVATOR.PerfectUI.Windows.PickupFilterScreen.Open(gui);
 					});
-					Image obj2 = ((Component)val2.transform.Find("Image"))?.GetComponent<Image>();
+					Image obj2 = val2.transform.Find("Image")?.GetComponent<Image>();
 					if ((object)obj2 != null)
 					{
 						obj2.sprite = Shapes.Funnel;
 						obj2.preserveAspect = true;
-						((RectTransform)(object)((Component)obj2).transform).sizeDelta = new Vector2(54f, 54f);
+						((RectTransform)obj2.transform).sizeDelta = new Vector2(54f, 54f);
 					}
 					UITooltip component2 = val2.GetComponent<UITooltip>();
 					if ((object)component2 != null)
@@ -305,9 +303,9 @@ namespace JALVATOR.PerfectUI
 					}
 					val = val2.transform;
 				}
-				if ((Object)(object)val != (Object)null && ((Component)val).gameObject.activeSelf != value)
+				if (val != null && val.gameObject.activeSelf != value)
 				{
-					((Component)val).gameObject.SetActive(value);
+					val.gameObject.SetActive(value);
 				}
 				Link(obj, val, value);
 				// Buttons are centred around zero. With the filter there are six slots 88 apart,
@@ -383,7 +381,7 @@ namespace JALVATOR.PerfectUI
 								if (!(itemData.m_gridPos.y >= height) && Names.Contains(PrefabOf(itemData) ?? ""))
 								{
 									InventoryElement element = __instance.GetElement(itemData.m_gridPos.x, itemData.m_gridPos.y, width);
-									if ((Object)(object)element != (Object)null)
+									if (element != null)
 									{
 										MarkNow.Add(Mark(element));
 									}
@@ -393,7 +391,7 @@ namespace JALVATOR.PerfectUI
 					}
 					for (int j = 0; j < value.Count; j++)
 					{
-						if ((Object)(object)value[j] != (Object)null && !MarkNow.Contains(value[j]))
+						if (value[j] != null && !MarkNow.Contains(value[j]))
 						{
 							value[j].SetActive(false);
 						}
@@ -414,7 +412,7 @@ namespace JALVATOR.PerfectUI
 					// logged. Both keep running after that.
 					if (!_markFailed)
 					{
-						PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter mark failed: {arg}");
+						PerfectUIPlugin.Log.LogWarning($"Pickup filter mark failed: {arg}");
 					}
 					_markFailed = true;
 				}
@@ -422,20 +420,20 @@ namespace JALVATOR.PerfectUI
 
 			private static GameObject Mark(InventoryElement element)
 			{
-				Transform val = ((Component)element).transform.Find("JALVATOR_PerfectUI_Blacklisted");
-				if ((Object)(object)val != (Object)null)
+				Transform val = element.transform.Find("JALVATOR_PerfectUI_Blacklisted");
+				if (val != null)
 				{
-					return ((Component)val).gameObject;
+					return val.gameObject;
 				}
-				RectTransform val2 = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("JALVATOR_PerfectUI_Blacklisted", ((Component)element).transform), 2f, 2f, 2f, 2f);
-				((Transform)val2).SetAsFirstSibling();
-				JALVATOR.PerfectUI.Look.Revert.Own(((Component)val2).gameObject);
+				RectTransform val2 = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("JALVATOR_PerfectUI_Blacklisted", element.transform), 2f, 2f, 2f, 2f);
+				val2.SetAsFirstSibling();
+				JALVATOR.PerfectUI.Look.Revert.Own(val2.gameObject);
 				JALVATOR.PerfectUI.Look.Widgets.RoundedImage(val2, MarkColor, 6f, false);
-				Image obj = JALVATOR.PerfectUI.Look.Ui.Image(JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("Outline", (Transform)(object)val2), 0f, 0f, 0f, 0f), JALVATOR.PerfectUI.Look.Sprites.RoundedOutline, MarkLine, false);
+				Image obj = JALVATOR.PerfectUI.Look.Ui.Image(JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("Outline", val2), 0f, 0f, 0f, 0f), JALVATOR.PerfectUI.Look.Sprites.RoundedOutline, MarkLine, false);
 				obj.pixelsPerUnitMultiplier = 2f;
-				((Graphic)obj).raycastTarget = false;
-				((Component)val2).gameObject.SetActive(false);
-				return ((Component)val2).gameObject;
+				obj.raycastTarget = false;
+				val2.gameObject.SetActive(false);
+				return val2.gameObject;
 			}
 		}
 
@@ -457,7 +455,7 @@ namespace JALVATOR.PerfectUI
 				{
 					if (!_markFailed)
 					{
-						PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter tooltip failed: {arg}");
+						PerfectUIPlugin.Log.LogWarning($"Pickup filter tooltip failed: {arg}");
 					}
 					_markFailed = true;
 				}
@@ -476,7 +474,7 @@ namespace JALVATOR.PerfectUI
 			private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
 			{
 				FieldInfo flag = AccessTools.Field(typeof(ItemDrop), "m_autoPickup");
-				MethodInfo ours = AccessTools.Method(typeof(PickupFilter), "AutoPickup", (Type[])null, (Type[])null);
+				MethodInfo ours = AccessTools.Method(typeof(PickupFilter), "AutoPickup", null, null);
 				int replaced = 0;
 				foreach (CodeInstruction item in code)
 				{
@@ -486,7 +484,7 @@ namespace JALVATOR.PerfectUI
 						if (fieldInfo != null && fieldInfo == flag)
 						{
 							replaced++;
-							CodeInstruction codeInstruction = new CodeInstruction(OpCodes.Call, (object)ours);
+							CodeInstruction codeInstruction = new CodeInstruction(OpCodes.Call, ours);
 							// The call inherits the labels and exception blocks of the replaced
 							// load, so branches that jumped to the field read land on the call.
 							item.MoveLabelsTo(codeInstruction);
@@ -501,7 +499,7 @@ namespace JALVATOR.PerfectUI
 				// and several reads means every one of them is filtered.
 				if (replaced != 1)
 				{
-					PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter: Player.AutoPickup read ItemDrop.m_autoPickup {replaced} times, not once");
+					PerfectUIPlugin.Log.LogWarning($"Pickup filter: Player.AutoPickup read ItemDrop.m_autoPickup {replaced} times, not once");
 				}
 			}
 		}
@@ -517,7 +515,7 @@ namespace JALVATOR.PerfectUI
 				}
 				catch (Exception arg)
 				{
-					PerfectUIPlugin.Log.LogError((object)$"Pickup filter button failed: {arg}");
+					PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {arg}");
 				}
 			}
 		}
@@ -562,7 +560,7 @@ namespace JALVATOR.PerfectUI
 			try
 			{
 				Minimap.PinData namePin = __instance.m_namePin;
-				string text = ((!((Object)(object)__instance.m_nameInput != (Object)null)) ? null : ((TMP_InputField)__instance.m_nameInput).text);
+				string text = ((!(__instance.m_nameInput != null)) ? null : __instance.m_nameInput.text);
 				// Falls back to the game's own handling when there is no pin, the text is blank,
 				// or the pin has been removed.
 				if (namePin == null || string.IsNullOrWhiteSpace(text) || !__instance.m_pins.Contains(namePin))
@@ -577,7 +575,7 @@ namespace JALVATOR.PerfectUI
 			}
 			catch (Exception arg)
 			{
-				PerfectUIPlugin.Log.LogError((object)$"Keeping a pin's name failed: {arg}");
+				PerfectUIPlugin.Log.LogError($"Keeping a pin's name failed: {arg}");
 				return true;
 			}
 			finally
@@ -596,13 +594,13 @@ namespace JALVATOR.PerfectUI
 
 		private void Awake()
 		{
-			Log = ((BaseUnityPlugin)this).Logger;
-			ModConfig.Bind(((BaseUnityPlugin)this).Config);
-			EquipmentEffects.Init(((BaseUnityPlugin)this).Config);
+			Log = Logger;
+			ModConfig.Bind(Config);
+			EquipmentEffects.Init(Config);
 			string text = Translations.Check();
 			if (text != null)
 			{
-				Log.LogWarning((object)text);
+				Log.LogWarning(text);
 			}
 			Application.quitting += OnQuitting;
 			_harmony = new Harmony("jalvator.perfectui");
@@ -646,7 +644,7 @@ namespace JALVATOR.PerfectUI
 			EquipmentEffects.Tick();
 			ItemLinks.Tick();
 			// The windows' lit materials follow the clock: full night at midnight, none from six to six.
-			JALVATOR.PerfectUI.Look.Lit.Night(((Object)(object)EnvMan.instance != (Object)null) ? Mathf.Clamp01(Mathf.Cos(EnvMan.instance.GetDayFraction() * 2f * (float)Math.PI)) : 0f);
+			JALVATOR.PerfectUI.Look.Lit.Night((EnvMan.instance != null) ? Mathf.Clamp01(Mathf.Cos(EnvMan.instance.GetDayFraction() * 2f * (float)Math.PI)) : 0f);
 			// After one failure the trophy zone is turned off for the session. The other ticks
 			// above still run.
 			if (_zoneFailed)
@@ -673,7 +671,7 @@ namespace JALVATOR.PerfectUI
 			catch (Exception arg)
 			{
 				_zoneFailed = true;
-				Log.LogError((object)$"Trophy zone on the map failed: {arg}");
+				Log.LogError($"Trophy zone on the map failed: {arg}");
 			}
 		}
 
@@ -726,7 +724,7 @@ namespace JALVATOR.PerfectUI
 				JALVATOR.PerfectUI.Windows.WindowKit.AskWindow[] array = Object.FindObjectsByType<JALVATOR.PerfectUI.Windows.WindowKit.AskWindow>(FindObjectsSortMode.None);
 				foreach (JALVATOR.PerfectUI.Windows.WindowKit.AskWindow askWindow in array)
 				{
-					Object.Destroy((Object)(object)((Component)askWindow).gameObject);
+					Object.Destroy(askWindow.gameObject);
 				}
 				// Redraws the crafting panel while patches are already gone, then restores every
 				// touched vanilla object last.
@@ -735,13 +733,13 @@ namespace JALVATOR.PerfectUI
 			}
 			catch (Exception arg)
 			{
-				Log.LogError((object)$"Unload failed, restart the game for a clean UI: {arg}");
+				Log.LogError($"Unload failed, restart the game for a clean UI: {arg}");
 			}
 		}
 
 		private static void RefreshOpenPanel()
 		{
-			if ((Object)(object)InventoryGui.instance != (Object)null && InventoryGui.IsVisible())
+			if (InventoryGui.instance != null && InventoryGui.IsVisible())
 			{
 				InventoryGui.instance.UpdateCraftingPanel(false);
 			}
