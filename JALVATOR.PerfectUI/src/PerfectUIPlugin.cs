@@ -53,15 +53,15 @@ namespace JALVATOR.PerfectUI
 				// The stored value is "<mode>|name,name,...". An upper-case W or B means the
 				// filter is on, lower case means off. For example "w|Wood,Stone" loads as an
 				// allowlist that is turned off and holds two names.
-				if (player.m_customData.TryGetValue("jalvator.perfectui.pickupfilter", out var value) && !string.IsNullOrEmpty(value))
+				if (player.m_customData.TryGetValue("jalvator.perfectui.pickupfilter", out var stored) && !string.IsNullOrEmpty(stored))
 				{
-					int num = value.IndexOf('|');
-					// Without a '|' after the first character, num is -1 or 0. The substring then
+					int bar = stored.IndexOf('|');
+					// Without a '|' after the first character, bar is -1 or 0. The substring then
 					// starts at 0 or 1, and the value loads as an enabled blocklist.
-					White = num > 0 && ((value[0] == 'W' || value[0] == 'w') ? true : false);
-					On = num <= 0 || !char.IsLower(value[0]);
-					string[] array = value.Substring(num + 1).Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-					foreach (string item in array)
+					White = bar > 0 && ((stored[0] == 'W' || stored[0] == 'w') ? true : false);
+					On = bar <= 0 || !char.IsLower(stored[0]);
+					string[] names = stored.Substring(bar + 1).Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+					foreach (string item in names)
 					{
 						Names.Add(item);
 					}
@@ -75,10 +75,10 @@ namespace JALVATOR.PerfectUI
 			Player localPlayer = Player.m_localPlayer;
 			if (!(localPlayer == null))
 			{
-				string text = (White ? "W" : "B");
+				string mode = (White ? "W" : "B");
 				// Writes into the character's custom data. With no local player the change stays
 				// in memory only, although Version has already risen.
-				localPlayer.m_customData["jalvator.perfectui.pickupfilter"] = (On ? text : text.ToLowerInvariant()) + "|" + string.Join(",", Names);
+				localPlayer.m_customData["jalvator.perfectui.pickupfilter"] = (On ? mode : mode.ToLowerInvariant()) + "|" + string.Join(",", Names);
 			}
 		}
 
@@ -140,10 +140,10 @@ namespace JALVATOR.PerfectUI
 				{
 					return true;
 				}
-				// In allow mode an empty list makes flag false, so nothing is picked up
+				// In allow mode an empty list makes listed false, so nothing is picked up
 				// automatically. In block mode an empty list allows everything.
-				bool flag = Names.Count > 0 && Names.Contains(Utils.GetPrefabName(drop.gameObject));
-				return White ? flag : (!flag);
+				bool listed = Names.Count > 0 && Names.Contains(Utils.GetPrefabName(drop.gameObject));
+				return White ? listed : (!listed);
 			}
 			catch (Exception ex)
 			{
@@ -166,17 +166,17 @@ namespace JALVATOR.PerfectUI
 			{
 				return null;
 			}
-			if (PrefabNames.TryGetValue(item.m_shared, out var value))
+			if (PrefabNames.TryGetValue(item.m_shared, out var name))
 			{
-				return value;
+				return name;
 			}
-			GameObject val = ((!(item.m_dropPrefab != null)) ? ((ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null) : item.m_dropPrefab);
-			value = ((val != null) ? val.name : null);
-			if (value != null)
+			GameObject prefab = ((!(item.m_dropPrefab != null)) ? ((ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null) : item.m_dropPrefab);
+			name = ((prefab != null) ? prefab.name : null);
+			if (name != null)
 			{
-				PrefabNames[item.m_shared] = value;
+				PrefabNames[item.m_shared] = name;
 			}
-			return value;
+			return name;
 		}
 
 		/// <summary>
@@ -206,22 +206,22 @@ namespace JALVATOR.PerfectUI
 				InventoryGui instance = InventoryGui.instance;
 				if (!(instance == null) && InventoryGui.IsVisible() && !(instance.m_pvp == null))
 				{
-					Transform val = instance.m_pvp.transform.parent.Find("JALVATOR_PerfectUI_PickupFilter");
-					bool flag = val != null && val.gameObject.activeSelf;
+					Transform button = instance.m_pvp.transform.parent.Find("JALVATOR_PerfectUI_PickupFilter");
+					bool shown = button != null && button.gameObject.activeSelf;
 					// When the button's active state already matches the setting, only the
 					// navigation is refreshed and no rebuild happens.
-					if (flag == ModConfig.PickupFilterOn.Value)
+					if (shown == ModConfig.PickupFilterOn.Value)
 					{
-						Link(instance.m_pvp.transform.parent, val, flag);
+						Link(instance.m_pvp.transform.parent, button, shown);
 						return;
 					}
 					try
 					{
 						Install(instance);
 					}
-					catch (Exception arg)
+					catch (Exception e)
 					{
-						PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {arg}");
+						PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {e}");
 						// After a failed install, ticking stops for the rest of the session so the
 						// error is not logged every half second.
 						_nextTick = float.MaxValue;
@@ -236,24 +236,24 @@ namespace JALVATOR.PerfectUI
 		/// </summary>
 		private static void Link(Transform row, Transform button, bool on)
 		{
-			Selectable val = row.Find("Achievements")?.GetComponent<Selectable>();
-			Selectable val2 = row.Find("PVP")?.GetComponent<Selectable>();
-			Selectable val3 = ((!(on && button != null)) ? null : button.GetComponent<Selectable>());
-			if (!(val == null) && !(val2 == null))
+			Selectable achievements = row.Find("Achievements")?.GetComponent<Selectable>();
+			Selectable pvp = row.Find("PVP")?.GetComponent<Selectable>();
+			Selectable filter = ((!(on && button != null)) ? null : button.GetComponent<Selectable>());
+			if (!(achievements == null) && !(pvp == null))
 			{
-				Navigation navigation = val.navigation;
-				Navigation navigation2 = val2.navigation;
-				navigation.selectOnRight = ((val3 != null) ? val3 : val2);
-				navigation2.selectOnLeft = ((val3 != null) ? val3 : val);
-				val.navigation = navigation;
-				val2.navigation = navigation2;
-				if (!(val3 == null))
+				Navigation achievementsNav = achievements.navigation;
+				Navigation pvpNav = pvp.navigation;
+				achievementsNav.selectOnRight = ((filter != null) ? filter : pvp);
+				pvpNav.selectOnLeft = ((filter != null) ? filter : achievements);
+				achievements.navigation = achievementsNav;
+				pvp.navigation = pvpNav;
+				if (!(filter == null))
 				{
-					Navigation navigation3 = val3.navigation;
-					navigation3.mode = Navigation.Mode.Explicit;
-					navigation3.selectOnLeft = val;
-					navigation3.selectOnRight = val2;
-					val3.navigation = navigation3;
+					Navigation filterNav = filter.navigation;
+					filterNav.mode = Navigation.Mode.Explicit;
+					filterNav.selectOnLeft = achievements;
+					filterNav.selectOnRight = pvp;
+					filter.navigation = filterNav;
 				}
 			}
 		}
@@ -269,71 +269,70 @@ namespace JALVATOR.PerfectUI
 
 		private static void Install(InventoryGui gui)
 		{
-			Transform obj = ((gui.m_pvp != null) ? gui.m_pvp.transform.parent : null);
-			Transform row = ((obj != null) ? obj.Find("Achievements") : null);
-			if (!(row == null))
+			Transform row = ((gui.m_pvp != null) ? gui.m_pvp.transform.parent : null);
+			Transform achievements = ((row != null) ? row.Find("Achievements") : null);
+			if (!(achievements == null))
 			{
-				Transform val = obj.Find("JALVATOR_PerfectUI_PickupFilter");
-				bool value = ModConfig.PickupFilterOn.Value;
-				if (val == null & value)
+				Transform filter = row.Find("JALVATOR_PerfectUI_PickupFilter");
+				bool on = ModConfig.PickupFilterOn.Value;
+				if (filter == null & on)
 				{
 					// The button is cloned from the Achievements button, so it takes that button's
 					// look, size and components. Its click event is then replaced so the clone
 					// does not run the achievements action.
-					GameObject val2 = Object.Instantiate<GameObject>(row.gameObject, obj, false);
-					val2.name = "JALVATOR_PerfectUI_PickupFilter";
-					JALVATOR.PerfectUI.Look.Revert.Own(val2);
-					Button component = val2.GetComponent<Button>();
-					component.onClick = new Button.ButtonClickedEvent();
-					component.onClick.AddListener(delegate
+					GameObject clone = Object.Instantiate<GameObject>(achievements.gameObject, row, false);
+					clone.name = "JALVATOR_PerfectUI_PickupFilter";
+					JALVATOR.PerfectUI.Look.Revert.Own(clone);
+					Button button = clone.GetComponent<Button>();
+					button.onClick = new Button.ButtonClickedEvent();
+					button.onClick.AddListener(delegate
 					{
 						JALVATOR.PerfectUI.Windows.PickupFilterScreen.Open(gui);
 					});
-					Image obj2 = val2.transform.Find("Image")?.GetComponent<Image>();
-					if ((object)obj2 != null)
+					Image icon = clone.transform.Find("Image")?.GetComponent<Image>();
+					if ((object)icon != null)
 					{
-						obj2.sprite = Shapes.Funnel;
-						obj2.preserveAspect = true;
-						((RectTransform)obj2.transform).sizeDelta = new Vector2(54f, 54f);
+						icon.sprite = Shapes.Funnel;
+						icon.preserveAspect = true;
+						((RectTransform)icon.transform).sizeDelta = new Vector2(54f, 54f);
 					}
-					UITooltip component2 = val2.GetComponent<UITooltip>();
-					if ((object)component2 != null)
+					UITooltip tooltip = clone.GetComponent<UITooltip>();
+					if ((object)tooltip != null)
 					{
-						component2.m_text = Translations.Get(Translations.Key.PickupFilter);
+						tooltip.m_text = Translations.Get(Translations.Key.PickupFilter);
 					}
-					val = val2.transform;
+					filter = clone.transform;
 				}
-				if (val != null && val.gameObject.activeSelf != value)
+				if (filter != null && filter.gameObject.activeSelf != on)
 				{
-					val.gameObject.SetActive(value);
+					filter.gameObject.SetActive(on);
 				}
-				Link(obj, val, value);
+				Link(row, filter, on);
 				// Buttons are centred around zero. With the filter there are six slots 88 apart,
 				// so x runs from -220 to 220. Without it there are five slots 100 apart, from -200
 				// to 200.
-				float num = (value ? 88f : 100f);
-				int num2 = (value ? Row.Length : (Row.Length - 1));
-				int num3 = 0;
-				string[] row2 = Row;
-				foreach (string text in row2)
+				float spacing = (on ? 88f : 100f);
+				int slots = (on ? Row.Length : (Row.Length - 1));
+				int slot = 0;
+				foreach (string name in Row)
 				{
-					if (!(text == "JALVATOR_PerfectUI_PickupFilter") || value)
+					if (!(name == "JALVATOR_PerfectUI_PickupFilter") || on)
 					{
-						if (obj.Find(text) is RectTransform val3)
+						if (row.Find(name) is RectTransform rect)
 						{
-							float x = ((float)num3 - ((float)num2 - 1f) / 2f) * num;
-							if (!Mathf.Approximately(val3.anchoredPosition.x, x))
+							float x = ((float)slot - ((float)slots - 1f) / 2f) * spacing;
+							if (!Mathf.Approximately(rect.anchoredPosition.x, x))
 							{
 								// Only vanilla buttons are recorded for revert. The filter button
 								// is an owned object and is removed as a whole.
-								if (text != "JALVATOR_PerfectUI_PickupFilter")
+								if (name != "JALVATOR_PerfectUI_PickupFilter")
 								{
-									JALVATOR.PerfectUI.Look.Revert.Touch(val3);
+									JALVATOR.PerfectUI.Look.Revert.Touch(rect);
 								}
-								val3.anchoredPosition = new Vector2(x, val3.anchoredPosition.y);
+								rect.anchoredPosition = new Vector2(x, rect.anchoredPosition.y);
 							}
 						}
-						num3++;
+						slot++;
 					}
 				}
 			}
@@ -358,10 +357,10 @@ namespace JALVATOR.PerfectUI
 			{
 				try
 				{
-					List<GameObject> value;
-					if (!Marked.TryGetValue(__instance, out value))
+					List<GameObject> marks;
+					if (!Marked.TryGetValue(__instance, out marks))
 					{
-						Marked[__instance] = value = new List<GameObject>();
+						Marked[__instance] = marks = new List<GameObject>();
 					}
 					MarkNow.Clear();
 					Inventory inventory = __instance.m_inventory;
@@ -389,11 +388,11 @@ namespace JALVATOR.PerfectUI
 							}
 						}
 					}
-					for (int j = 0; j < value.Count; j++)
+					for (int j = 0; j < marks.Count; j++)
 					{
-						if (value[j] != null && !MarkNow.Contains(value[j]))
+						if (marks[j] != null && !MarkNow.Contains(marks[j]))
 						{
-							value[j].SetActive(false);
+							marks[j].SetActive(false);
 						}
 					}
 					for (int k = 0; k < MarkNow.Count; k++)
@@ -403,16 +402,16 @@ namespace JALVATOR.PerfectUI
 							MarkNow[k].SetActive(true);
 						}
 					}
-					value.Clear();
-					value.AddRange(MarkNow);
+					marks.Clear();
+					marks.AddRange(MarkNow);
 				}
-				catch (Exception arg)
+				catch (Exception e)
 				{
 					// Marking and tooltip share one flag, so only the first failure of either is
 					// logged. Both keep running after that.
 					if (!_markFailed)
 					{
-						PerfectUIPlugin.Log.LogWarning($"Pickup filter mark failed: {arg}");
+						PerfectUIPlugin.Log.LogWarning($"Pickup filter mark failed: {e}");
 					}
 					_markFailed = true;
 				}
@@ -420,20 +419,20 @@ namespace JALVATOR.PerfectUI
 
 			private static GameObject Mark(InventoryElement element)
 			{
-				Transform val = element.transform.Find("JALVATOR_PerfectUI_Blacklisted");
-				if (val != null)
+				Transform existing = element.transform.Find("JALVATOR_PerfectUI_Blacklisted");
+				if (existing != null)
 				{
-					return val.gameObject;
+					return existing.gameObject;
 				}
-				RectTransform val2 = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("JALVATOR_PerfectUI_Blacklisted", element.transform), 2f, 2f, 2f, 2f);
-				val2.SetAsFirstSibling();
-				JALVATOR.PerfectUI.Look.Revert.Own(val2.gameObject);
-				JALVATOR.PerfectUI.Look.Widgets.RoundedImage(val2, MarkColor, 6f, false);
-				Image obj = JALVATOR.PerfectUI.Look.Ui.Image(JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("Outline", val2), 0f, 0f, 0f, 0f), JALVATOR.PerfectUI.Look.Sprites.RoundedOutline, MarkLine, false);
-				obj.pixelsPerUnitMultiplier = 2f;
-				obj.raycastTarget = false;
-				val2.gameObject.SetActive(false);
-				return val2.gameObject;
+				RectTransform mark = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("JALVATOR_PerfectUI_Blacklisted", element.transform), 2f, 2f, 2f, 2f);
+				mark.SetAsFirstSibling();
+				JALVATOR.PerfectUI.Look.Revert.Own(mark.gameObject);
+				JALVATOR.PerfectUI.Look.Widgets.RoundedImage(mark, MarkColor, 6f, false);
+				Image outline = JALVATOR.PerfectUI.Look.Ui.Image(JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("Outline", mark), 0f, 0f, 0f, 0f), JALVATOR.PerfectUI.Look.Sprites.RoundedOutline, MarkLine, false);
+				outline.pixelsPerUnitMultiplier = 2f;
+				outline.raycastTarget = false;
+				mark.gameObject.SetActive(false);
+				return mark.gameObject;
 			}
 		}
 
@@ -446,16 +445,16 @@ namespace JALVATOR.PerfectUI
 				{
 					if (Blacklisted(__instance))
 					{
-						KeyboardShortcut value = ModConfig.PickupBlackKey.Value;
-						string text = Translations.Get(Translations.Key.PickupInBlacklist).Replace("{0}", (value.MainKey != KeyCode.None) ? value.ToString() : "-");
+						KeyboardShortcut key = ModConfig.PickupBlackKey.Value;
+						string text = Translations.Get(Translations.Key.PickupInBlacklist).Replace("{0}", (key.MainKey != KeyCode.None) ? key.ToString() : "-");
 						__result = __result + "\n\n<color=#EB4A3A>" + text + "</color>";
 					}
 				}
-				catch (Exception arg)
+				catch (Exception e)
 				{
 					if (!_markFailed)
 					{
-						PerfectUIPlugin.Log.LogWarning($"Pickup filter tooltip failed: {arg}");
+						PerfectUIPlugin.Log.LogWarning($"Pickup filter tooltip failed: {e}");
 					}
 					_markFailed = true;
 				}
@@ -513,9 +512,9 @@ namespace JALVATOR.PerfectUI
 				{
 					Install(__instance);
 				}
-				catch (Exception arg)
+				catch (Exception e)
 				{
-					PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {arg}");
+					PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {e}");
 				}
 			}
 		}
@@ -573,9 +572,9 @@ namespace JALVATOR.PerfectUI
 				// method is skipped.
 				return false;
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				PerfectUIPlugin.Log.LogError($"Keeping a pin's name failed: {arg}");
+				PerfectUIPlugin.Log.LogError($"Keeping a pin's name failed: {e}");
 				return true;
 			}
 			finally
@@ -597,10 +596,10 @@ namespace JALVATOR.PerfectUI
 			Log = Logger;
 			ModConfig.Bind(Config);
 			EquipmentEffects.Init(Config);
-			string text = Translations.Check();
-			if (text != null)
+			string missing = Translations.Check();
+			if (missing != null)
 			{
-				Log.LogWarning(text);
+				Log.LogWarning(missing);
 			}
 			Application.quitting += OnQuitting;
 			_harmony = new Harmony("jalvator.perfectui");
@@ -668,10 +667,10 @@ namespace JALVATOR.PerfectUI
 					_zoneCleared = false;
 				}
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
 				_zoneFailed = true;
-				Log.LogError($"Trophy zone on the map failed: {arg}");
+				Log.LogError($"Trophy zone on the map failed: {e}");
 			}
 		}
 
@@ -721,8 +720,8 @@ namespace JALVATOR.PerfectUI
 				CookingWindow.Remove();
 				EnemyBars.Remove();
 				DamageNumbers.Reset();
-				JALVATOR.PerfectUI.Windows.WindowKit.AskWindow[] array = Object.FindObjectsByType<JALVATOR.PerfectUI.Windows.WindowKit.AskWindow>(FindObjectsSortMode.None);
-				foreach (JALVATOR.PerfectUI.Windows.WindowKit.AskWindow askWindow in array)
+				JALVATOR.PerfectUI.Windows.WindowKit.AskWindow[] askWindows = Object.FindObjectsByType<JALVATOR.PerfectUI.Windows.WindowKit.AskWindow>(FindObjectsSortMode.None);
+				foreach (JALVATOR.PerfectUI.Windows.WindowKit.AskWindow askWindow in askWindows)
 				{
 					Object.Destroy(askWindow.gameObject);
 				}
@@ -731,9 +730,9 @@ namespace JALVATOR.PerfectUI
 				RefreshOpenPanel();
 				JALVATOR.PerfectUI.Look.Revert.All();
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				Log.LogError($"Unload failed, restart the game for a clean UI: {arg}");
+				Log.LogError($"Unload failed, restart the game for a clean UI: {e}");
 			}
 		}
 
