@@ -53,7 +53,7 @@ namespace JALVATOR.PerfectUI
 				// The stored value is "<mode>|name,name,...". An upper-case W or B means the
 				// filter is on, lower case means off. For example "w|Wood,Stone" loads as an
 				// allowlist that is turned off and holds two names.
-				if (player.m_customData.TryGetValue("jalvator.perfectui.pickupfilter", out var stored) && !string.IsNullOrEmpty(stored))
+				if (player.m_customData.TryGetValue(SaveKey, out var stored) && !string.IsNullOrEmpty(stored))
 				{
 					int bar = stored.IndexOf('|');
 					// Without a '|' after the first character, bar is -1 or 0. The substring then
@@ -78,7 +78,7 @@ namespace JALVATOR.PerfectUI
 				string mode = (White ? "W" : "B");
 				// Writes into the character's custom data. With no local player the change stays
 				// in memory only, although Version has already risen.
-				localPlayer.m_customData["jalvator.perfectui.pickupfilter"] = (On ? mode : mode.ToLowerInvariant()) + "|" + string.Join(",", Names);
+				localPlayer.m_customData[SaveKey] = (On ? mode : mode.ToLowerInvariant()) + "|" + string.Join(",", Names);
 			}
 		}
 
@@ -206,7 +206,7 @@ namespace JALVATOR.PerfectUI
 				InventoryGui instance = InventoryGui.instance;
 				if (!(instance == null) && InventoryGui.IsVisible() && !(instance.m_pvp == null))
 				{
-					Transform button = instance.m_pvp.transform.parent.Find("JALVATOR_PerfectUI_PickupFilter");
+					Transform button = instance.m_pvp.transform.parent.Find(ButtonName);
 					bool shown = button != null && button.gameObject.activeSelf;
 					// When the button's active state already matches the setting, only the
 					// navigation is refreshed and no rebuild happens.
@@ -273,7 +273,7 @@ namespace JALVATOR.PerfectUI
 			Transform achievements = ((row != null) ? row.Find("Achievements") : null);
 			if (!(achievements == null))
 			{
-				Transform filter = row.Find("JALVATOR_PerfectUI_PickupFilter");
+				Transform filter = row.Find(ButtonName);
 				bool on = ModConfig.PickupFilterOn.Value;
 				if (filter == null & on)
 				{
@@ -281,7 +281,7 @@ namespace JALVATOR.PerfectUI
 					// look, size and components. Its click event is then replaced so the clone
 					// does not run the achievements action.
 					GameObject clone = Object.Instantiate<GameObject>(achievements.gameObject, row, false);
-					clone.name = "JALVATOR_PerfectUI_PickupFilter";
+					clone.name = ButtonName;
 					JALVATOR.PerfectUI.Look.Revert.Own(clone);
 					Button button = clone.GetComponent<Button>();
 					button.onClick = new Button.ButtonClickedEvent();
@@ -316,7 +316,7 @@ namespace JALVATOR.PerfectUI
 				int slot = 0;
 				foreach (string name in Row)
 				{
-					if (!(name == "JALVATOR_PerfectUI_PickupFilter") || on)
+					if (!(name == ButtonName) || on)
 					{
 						if (row.Find(name) is RectTransform rect)
 						{
@@ -325,7 +325,7 @@ namespace JALVATOR.PerfectUI
 							{
 								// Only vanilla buttons are recorded for revert. The filter button
 								// is an owned object and is removed as a whole.
-								if (name != "JALVATOR_PerfectUI_PickupFilter")
+								if (name != ButtonName)
 								{
 									JALVATOR.PerfectUI.Look.Revert.Touch(rect);
 								}
@@ -419,12 +419,12 @@ namespace JALVATOR.PerfectUI
 
 			private static GameObject Mark(InventoryElement element)
 			{
-				Transform existing = element.transform.Find("JALVATOR_PerfectUI_Blacklisted");
+				Transform existing = element.transform.Find(MarkName);
 				if (existing != null)
 				{
 					return existing.gameObject;
 				}
-				RectTransform mark = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("JALVATOR_PerfectUI_Blacklisted", element.transform), 2f, 2f, 2f, 2f);
+				RectTransform mark = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect(MarkName, element.transform), 2f, 2f, 2f, 2f);
 				mark.SetAsFirstSibling();
 				JALVATOR.PerfectUI.Look.Revert.Own(mark.gameObject);
 				JALVATOR.PerfectUI.Look.Widgets.RoundedImage(mark, MarkColor, 6f, false);
@@ -538,7 +538,7 @@ namespace JALVATOR.PerfectUI
 			MarkLine = new Color(0.92f, 0.2f, 0.16f, 1f);
 			Marked = new Dictionary<InventoryGrid, List<GameObject>>();
 			MarkNow = new List<GameObject>();
-			Row = new string[6] { "Texts", "Skills", "Trophies", "Achievements", "JALVATOR_PerfectUI_PickupFilter", "PVP" };
+			Row = new string[6] { "Texts", "Skills", "Trophies", "Achievements", ButtonName, "PVP" };
 		}
 	}
 	[HarmonyPatch(typeof(Minimap), "HidePinTextInput")]
