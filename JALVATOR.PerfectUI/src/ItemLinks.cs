@@ -172,10 +172,10 @@ namespace JALVATOR.PerfectUI {
       int colour = free.Count > 0 ? free[UnityEngine.Random.Range(0, free.Count)] : UnityEngine.Random.Range(0, Palette.Length);
       // Ten hex digits of a GUID form the id. The '|' must stay in front of the index for
       // ColourOf.
-      string value2 = Guid.NewGuid().ToString("N").Substring(0, 10) + "|" + colour;
+      string link = Guid.NewGuid().ToString("N").Substring(0, 10) + "|" + colour;
       if (shield.m_customData == null) shield.m_customData = new Dictionary<string, string>();
-      weapon.m_customData[DataKey] = value2;
-      shield.m_customData[DataKey] = value2;
+      weapon.m_customData[DataKey] = link;
+      shield.m_customData[DataKey] = link;
     }
 
     static bool KeyHeld() {

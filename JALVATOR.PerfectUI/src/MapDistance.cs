@@ -206,8 +206,8 @@ namespace JALVATOR.PerfectUI
                         }
                         RectTransform tr = _ticks[n++];
                         // Every 1000 m tick is drawn longer; in 1000 m steps all are.
-                        bool ft = Mathf.Approximately(m % 1000f, 0f) || step >= 1000f;
-                        tr.sizeDelta = new Vector2(2f, ft ? Tick * 1.5f : Tick);
+                        bool longTick = Mathf.Approximately(m % 1000f, 0f) || step >= 1000f;
+                        tr.sizeDelta = new Vector2(2f, longTick ? Tick * 1.5f : Tick);
                         tr.anchoredPosition = start + unit * (m * pixelPerMetre);
                         tr.localRotation = Quaternion.Euler(0f, 0f, angle);
                         if (!tr.gameObject.activeSelf) tr.gameObject.SetActive(true);

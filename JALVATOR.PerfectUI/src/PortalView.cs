@@ -461,12 +461,12 @@ namespace JALVATOR.PerfectUI {
                     if (!_has) return;
                     // The picture fades with the swirl's intensity and is hidden while the swirl
                     // is nearly off.
-                    float size = _portal.m_target_found != null ? _portal.m_target_found.m_intensity : 0f;   // how far the portal's swirl is showing
+                    float intensity = _portal.m_target_found != null ? _portal.m_target_found.m_intensity : 0f;   // how far the portal's swirl is showing
                     var cam = Utils.GetMainCamera();
-                    bool show = size > 0.01f && cam != null;
+                    bool show = intensity > 0.01f && cam != null;
                     if (_renderer.enabled != show) _renderer.enabled = show;
                     if (!show) return;
-                    _material.color = new Color(1, 1, 1, size);
+                    _material.color = new Color(1, 1, 1, intensity);
                     var t = _renderer.transform;
                     bool behind = Vector3.Dot(cam.transform.position - t.position, transform.forward) < 0f;
                     // From behind the picture is mirrored on x and drawn later, so it reads the
@@ -500,9 +500,9 @@ namespace JALVATOR.PerfectUI {
                     float z = Mathf.Lerp(1f, zoom, keep) + (r > 0.001f ? wobble / r : 0f);
                     _uv[i] = new Vector2(0.5f, 0.5f) + p * z;
                     float fire = 1f - Mathf.SmoothStep(0, 1, keep);
-                    var c2 = Color.Lerp(Color.white, Fire * pulse, fire);   // tinted towards the edge
-                    c2.a = 1f;
-                    _colors[i] = c2;
+                    var tint = Color.Lerp(Color.white, Fire * pulse, fire);   // tinted towards the edge
+                    tint.a = 1f;
+                    _colors[i] = tint;
                 }
                 _mesh.uv = _uv; _mesh.colors = _colors;
             }
@@ -550,7 +550,7 @@ namespace JALVATOR.PerfectUI {
             /// A grid the size of the opening, with each point's depth inside it, for Animate.
             private void Build(Hole hole) {
                 _meshFor = hole;
-                var box = PortalView.InsideOf(hole);             // each pixel's depth inside the opening
+                var depth = PortalView.InsideOf(hole);             // each pixel's depth inside the opening
                 int n = Cells + 1;
                 var verts = new Vector3[n * n];
                 _base = new Vector2[n * n]; _uv = new Vector2[n * n]; _inside = new float[n * n]; _radius = new float[n * n]; _colors = new Color[n * n];
@@ -562,7 +562,7 @@ namespace JALVATOR.PerfectUI {
                         // Each grid point takes the depth of the nearest hole pixel; clamping
                         // keeps the corners in range.
                         int px = Mathf.Clamp(Mathf.RoundToInt(u * (hole.W - 1)), 0, hole.W - 1), py = Mathf.Clamp(Mathf.RoundToInt(v * (hole.H - 1)), 0, hole.H - 1);
-                        _inside[i] = box[py * hole.W + px];
+                        _inside[i] = depth[py * hole.W + px];
                         _radius[i] = Mathf.Min(1f, (new Vector2(u - 0.5f, v - 0.5f)).magnitude * 2f);
                         _colors[i] = Color.white;
                     }

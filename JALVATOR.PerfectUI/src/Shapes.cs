@@ -140,10 +140,10 @@ namespace JALVATOR.PerfectUI
                     for (int oy = -reach; oy <= reach; oy++)
                         for (int ox = -reach; ox <= reach; ox++)
                         {
-                            int sx2 = x + ox, sy2 = y + oy;
+                            int nx = x + ox, ny = y + oy;
                             // Pixels off the texture count as outside, so the edges of the texture
                             // also darken.
-                            bool outside = sx2 < 0 || sy2 < 0 || sx2 >= n || sy2 >= n || cov[sy2 * n + sx2] < 0.5f;
+                            bool outside = nx < 0 || ny < 0 || nx >= n || ny >= n || cov[ny * n + nx] < 0.5f;
                             // Distance in pixels, at most 5; a pixel that touches empty space gets
                             // 1.
                             if (outside) d = Mathf.Min(d, Mathf.Sqrt(ox * ox + oy * oy));

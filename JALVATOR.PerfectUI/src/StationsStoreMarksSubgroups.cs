@@ -255,9 +255,9 @@ namespace JALVATOR.PerfectUI {
                 // Goes by the item's prefab name, ignoring case. "Tower" is checked first, so a
                 // name with both words counts as a tower shield; anything else is a round shield.
                 case Category.Shields: {
-                    var name2 = recipe.m_item.name;
-                    if (name2.IndexOf("Tower", StringComparison.OrdinalIgnoreCase) >= 0) (order, name) = (3, T(Translations.Key.TowerShields));
-                    else if (name2.IndexOf("Buckler", StringComparison.OrdinalIgnoreCase) >= 0) (order, name) = (1, T(Translations.Key.Bucklers));
+                    var itemName = recipe.m_item.name;
+                    if (itemName.IndexOf("Tower", StringComparison.OrdinalIgnoreCase) >= 0) (order, name) = (3, T(Translations.Key.TowerShields));
+                    else if (itemName.IndexOf("Buckler", StringComparison.OrdinalIgnoreCase) >= 0) (order, name) = (1, T(Translations.Key.Bucklers));
                     else (order, name) = (2, T(Translations.Key.RoundShields));
                     break;
                 }
