@@ -59,16 +59,16 @@ namespace JALVATOR.PerfectUI
             _day = day;
             _minute = minute;
 
-            string d = ModConfig.MapClockDay.Value ? Localization.instance.Localize("$msg_newday", day.ToString()) : "";
-            string t = "";
+            string dayText = ModConfig.MapClockDay.Value ? Localization.instance.Localize("$msg_newday", day.ToString()) : "";
+            string time = "";
             if (ModConfig.MapClockTime.Value)
             {
                 int h = minute / 60, m = minute % 60;
-                t = ModConfig.MapClock24h.Value ? h.ToString("00") + ":" + m.ToString("00")
+                time = ModConfig.MapClock24h.Value ? h.ToString("00") + ":" + m.ToString("00")
                     : (h + 11) % 12 + 1 + ":" + m.ToString("00") + (h < 12 ? " AM" : " PM");
             }
             // Two spaces between day and time only when both are shown.
-            _label.Set(d + (d.Length > 0 && t.Length > 0 ? "  " : "") + (t.Length > 0 ? "<color=#E9A53C>" + t + "</color>" : ""));
+            _label.Set(dayText + (dayText.Length > 0 && time.Length > 0 ? "  " : "") + (time.Length > 0 ? "<color=#E9A53C>" + time + "</color>" : ""));
         }
     }
 }
