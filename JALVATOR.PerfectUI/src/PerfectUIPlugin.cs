@@ -6,9 +6,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -43,7 +41,7 @@ namespace JALVATOR.PerfectUI
 		{
 			// Reloads only when the local player object changes, so each character reads its own
 			// saved list once and later calls cost nothing.
-			if (!((Object)(object)player == (Object)null) && !((Object)(object)player == (Object)(object)_loadedFor))
+			if (!(player == null) && !(player == _loadedFor))
 			{
 				_loadedFor = player;
 				Names.Clear();
@@ -55,15 +53,15 @@ namespace JALVATOR.PerfectUI
 				// The stored value is "<mode>|name,name,...". An upper-case W or B means the
 				// filter is on, lower case means off. For example "w|Wood,Stone" loads as an
 				// allowlist that is turned off and holds two names.
-				if (player.m_customData.TryGetValue("jalvator.perfectui.pickupfilter", out var value) && !string.IsNullOrEmpty(value))
+				if (player.m_customData.TryGetValue(SaveKey, out var stored) && !string.IsNullOrEmpty(stored))
 				{
-					int num = value.IndexOf('|');
-					// Without a '|' after the first character, num is -1 or 0. The substring then
+					int bar = stored.IndexOf('|');
+					// Without a '|' after the first character, bar is -1 or 0. The substring then
 					// starts at 0 or 1, and the value loads as an enabled blocklist.
-					White = num > 0 && ((value[0] == 'W' || value[0] == 'w') ? true : false);
-					On = num <= 0 || !char.IsLower(value[0]);
-					string[] array = value.Substring(num + 1).Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-					foreach (string item in array)
+					White = bar > 0 && ((stored[0] == 'W' || stored[0] == 'w') ? true : false);
+					On = bar <= 0 || !char.IsLower(stored[0]);
+					string[] names = stored.Substring(bar + 1).Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+					foreach (string item in names)
 					{
 						Names.Add(item);
 					}
@@ -75,12 +73,12 @@ namespace JALVATOR.PerfectUI
 		{
 			Version++;
 			Player localPlayer = Player.m_localPlayer;
-			if (!((Object)(object)localPlayer == (Object)null))
+			if (!(localPlayer == null))
 			{
-				string text = (White ? "W" : "B");
+				string mode = (White ? "W" : "B");
 				// Writes into the character's custom data. With no local player the change stays
 				// in memory only, although Version has already risen.
-				localPlayer.m_customData["jalvator.perfectui.pickupfilter"] = (On ? text : text.ToLowerInvariant()) + "|" + string.Join(",", Names);
+				localPlayer.m_customData[SaveKey] = (On ? mode : mode.ToLowerInvariant()) + "|" + string.Join(",", Names);
 			}
 		}
 
@@ -142,14 +140,14 @@ namespace JALVATOR.PerfectUI
 				{
 					return true;
 				}
-				// In allow mode an empty list makes flag false, so nothing is picked up
+				// In allow mode an empty list makes listed false, so nothing is picked up
 				// automatically. In block mode an empty list allows everything.
-				bool flag = Names.Count > 0 && Names.Contains(Utils.GetPrefabName(((Component)drop).gameObject));
-				return White ? flag : (!flag);
+				bool listed = Names.Count > 0 && Names.Contains(Utils.GetPrefabName(drop.gameObject));
+				return White ? listed : (!listed);
 			}
 			catch (Exception ex)
 			{
-				PerfectUIPlugin.Log.LogWarning((object)("Pickup filter failed: " + ex.Message));
+				PerfectUIPlugin.Log.LogWarning("Pickup filter failed: " + ex.Message);
 				// If the filter throws, the item is picked up anyway, so a fault never stops
 				// pickup.
 				return true;
@@ -168,17 +166,17 @@ namespace JALVATOR.PerfectUI
 			{
 				return null;
 			}
-			if (PrefabNames.TryGetValue(item.m_shared, out var value))
+			if (PrefabNames.TryGetValue(item.m_shared, out var name))
 			{
-				return value;
+				return name;
 			}
-			GameObject val = ((!((Object)(object)item.m_dropPrefab != (Object)null)) ? (((Object)(object)ObjectDB.instance != (Object)null) ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null) : item.m_dropPrefab);
-			value = (string)(((Object)(object)val != (Object)null) ? ((Object)val).name : null);
-			if (value != null)
+			GameObject prefab = ((!(item.m_dropPrefab != null)) ? ((ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null) : item.m_dropPrefab);
+			name = ((prefab != null) ? prefab.name : null);
+			if (name != null)
 			{
-				PrefabNames[item.m_shared] = value;
+				PrefabNames[item.m_shared] = name;
 			}
-			return value;
+			return name;
 		}
 
 		/// <summary>
@@ -206,24 +204,24 @@ namespace JALVATOR.PerfectUI
 			{
 				_nextTick = Time.unscaledTime + 0.5f;
 				InventoryGui instance = InventoryGui.instance;
-				if (!((Object)(object)instance == (Object)null) && InventoryGui.IsVisible() && !((Object)(object)instance.m_pvp == (Object)null))
+				if (!(instance == null) && InventoryGui.IsVisible() && !(instance.m_pvp == null))
 				{
-					Transform val = ((Component)instance.m_pvp).transform.parent.Find("JALVATOR_PerfectUI_PickupFilter");
-					bool flag = (Object)(object)val != (Object)null && ((Component)val).gameObject.activeSelf;
+					Transform button = instance.m_pvp.transform.parent.Find(ButtonName);
+					bool shown = button != null && button.gameObject.activeSelf;
 					// When the button's active state already matches the setting, only the
 					// navigation is refreshed and no rebuild happens.
-					if (flag == ModConfig.PickupFilterOn.Value)
+					if (shown == ModConfig.PickupFilterOn.Value)
 					{
-						Link(((Component)instance.m_pvp).transform.parent, val, flag);
+						Link(instance.m_pvp.transform.parent, button, shown);
 						return;
 					}
 					try
 					{
 						Install(instance);
 					}
-					catch (Exception arg)
+					catch (Exception e)
 					{
-						PerfectUIPlugin.Log.LogError((object)$"Pickup filter button failed: {arg}");
+						PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {e}");
 						// After a failed install, ticking stops for the rest of the session so the
 						// error is not logged every half second.
 						_nextTick = float.MaxValue;
@@ -238,24 +236,24 @@ namespace JALVATOR.PerfectUI
 		/// </summary>
 		private static void Link(Transform row, Transform button, bool on)
 		{
-			Selectable val = row.Find("Achievements")?.GetComponent<Selectable>();
-			Selectable val2 = row.Find("PVP")?.GetComponent<Selectable>();
-			Selectable val3 = (Selectable)(((!(on && (Object)(object)button != (Object)null)) ? null : ((Component)button).GetComponent<Selectable>()));
-			if (!((Object)(object)val == (Object)null) && !((Object)(object)val2 == (Object)null))
+			Selectable achievements = row.Find("Achievements")?.GetComponent<Selectable>();
+			Selectable pvp = row.Find("PVP")?.GetComponent<Selectable>();
+			Selectable filter = ((!(on && button != null)) ? null : button.GetComponent<Selectable>());
+			if (!(achievements == null) && !(pvp == null))
 			{
-				Navigation navigation = val.navigation;
-				Navigation navigation2 = val2.navigation;
-				navigation.selectOnRight = (Selectable)(((Object)(object)val3 != (Object)null) ? val3 : val2);
-				navigation2.selectOnLeft = (Selectable)(((Object)(object)val3 != (Object)null) ? val3 : val);
-				val.navigation = navigation;
-				val2.navigation = navigation2;
-				if (!((Object)(object)val3 == (Object)null))
+				Navigation achievementsNav = achievements.navigation;
+				Navigation pvpNav = pvp.navigation;
+				achievementsNav.selectOnRight = ((filter != null) ? filter : pvp);
+				pvpNav.selectOnLeft = ((filter != null) ? filter : achievements);
+				achievements.navigation = achievementsNav;
+				pvp.navigation = pvpNav;
+				if (!(filter == null))
 				{
-					Navigation navigation3 = val3.navigation;
-					navigation3.mode = Navigation.Mode.Explicit;
-					navigation3.selectOnLeft = val;
-					navigation3.selectOnRight = val2;
-					val3.navigation = navigation3;
+					Navigation filterNav = filter.navigation;
+					filterNav.mode = Navigation.Mode.Explicit;
+					filterNav.selectOnLeft = achievements;
+					filterNav.selectOnRight = pvp;
+					filter.navigation = filterNav;
 				}
 			}
 		}
@@ -263,79 +261,78 @@ namespace JALVATOR.PerfectUI
 		internal static void Unlink()
 		{
 			InventoryGui instance = InventoryGui.instance;
-			if (!((Object)(object)instance == (Object)null) && !((Object)(object)instance.m_pvp == (Object)null))
+			if (!(instance == null) && !(instance.m_pvp == null))
 			{
-				Link(((Component)instance.m_pvp).transform.parent, null, on: false);
+				Link(instance.m_pvp.transform.parent, null, on: false);
 			}
 		}
 
 		private static void Install(InventoryGui gui)
 		{
-			Transform obj = (((Object)(object)gui.m_pvp != (Object)null) ? ((Component)gui.m_pvp).transform.parent : null);
-			Transform row = ((obj != null) ? obj.Find("Achievements") : null);
-			if (!((Object)(object)row == (Object)null))
+			Transform row = ((gui.m_pvp != null) ? gui.m_pvp.transform.parent : null);
+			Transform achievements = ((row != null) ? row.Find("Achievements") : null);
+			if (!(achievements == null))
 			{
-				Transform val = obj.Find("JALVATOR_PerfectUI_PickupFilter");
-				bool value = ModConfig.PickupFilterOn.Value;
-				if ((Object)(object)val == (Object)null & value)
+				Transform filter = row.Find(ButtonName);
+				bool on = ModConfig.PickupFilterOn.Value;
+				if (filter == null & on)
 				{
 					// The button is cloned from the Achievements button, so it takes that button's
 					// look, size and components. Its click event is then replaced so the clone
 					// does not run the achievements action.
-					GameObject val2 = Object.Instantiate<GameObject>(((Component)row).gameObject, obj, false);
-					((Object)val2).name = "JALVATOR_PerfectUI_PickupFilter";
-					JALVATOR.PerfectUI.Look.Revert.Own(val2);
-					Button component = val2.GetComponent<Button>();
-					component.onClick = new Button.ButtonClickedEvent();
-					((UnityEvent)component.onClick).AddListener((UnityAction)delegate
+					GameObject clone = Object.Instantiate<GameObject>(achievements.gameObject, row, false);
+					clone.name = ButtonName;
+					JALVATOR.PerfectUI.Look.Revert.Own(clone);
+					Button button = clone.GetComponent<Button>();
+					button.onClick = new Button.ButtonClickedEvent();
+					button.onClick.AddListener(delegate
 					{
 						JALVATOR.PerfectUI.Windows.PickupFilterScreen.Open(gui);
 					});
-					Image obj2 = ((Component)val2.transform.Find("Image"))?.GetComponent<Image>();
-					if ((object)obj2 != null)
+					Image icon = clone.transform.Find("Image")?.GetComponent<Image>();
+					if ((object)icon != null)
 					{
-						obj2.sprite = Shapes.Funnel;
-						obj2.preserveAspect = true;
-						((RectTransform)(object)((Component)obj2).transform).sizeDelta = new Vector2(54f, 54f);
+						icon.sprite = Shapes.Funnel;
+						icon.preserveAspect = true;
+						((RectTransform)icon.transform).sizeDelta = new Vector2(54f, 54f);
 					}
-					UITooltip component2 = val2.GetComponent<UITooltip>();
-					if ((object)component2 != null)
+					UITooltip tooltip = clone.GetComponent<UITooltip>();
+					if ((object)tooltip != null)
 					{
-						component2.m_text = Translations.Get(Translations.Key.PickupFilter);
+						tooltip.m_text = Translations.Get(Translations.Key.PickupFilter);
 					}
-					val = val2.transform;
+					filter = clone.transform;
 				}
-				if ((Object)(object)val != (Object)null && ((Component)val).gameObject.activeSelf != value)
+				if (filter != null && filter.gameObject.activeSelf != on)
 				{
-					((Component)val).gameObject.SetActive(value);
+					filter.gameObject.SetActive(on);
 				}
-				Link(obj, val, value);
+				Link(row, filter, on);
 				// Buttons are centred around zero. With the filter there are six slots 88 apart,
 				// so x runs from -220 to 220. Without it there are five slots 100 apart, from -200
 				// to 200.
-				float num = (value ? 88f : 100f);
-				int num2 = (value ? Row.Length : (Row.Length - 1));
-				int num3 = 0;
-				string[] row2 = Row;
-				foreach (string text in row2)
+				float spacing = (on ? 88f : 100f);
+				int slots = (on ? Row.Length : (Row.Length - 1));
+				int slot = 0;
+				foreach (string name in Row)
 				{
-					if (!(text == "JALVATOR_PerfectUI_PickupFilter") || value)
+					if (!(name == ButtonName) || on)
 					{
-						if (obj.Find(text) is RectTransform val3)
+						if (row.Find(name) is RectTransform rect)
 						{
-							float x = ((float)num3 - ((float)num2 - 1f) / 2f) * num;
-							if (!Mathf.Approximately(val3.anchoredPosition.x, x))
+							float x = ((float)slot - ((float)slots - 1f) / 2f) * spacing;
+							if (!Mathf.Approximately(rect.anchoredPosition.x, x))
 							{
 								// Only vanilla buttons are recorded for revert. The filter button
 								// is an owned object and is removed as a whole.
-								if (text != "JALVATOR_PerfectUI_PickupFilter")
+								if (name != ButtonName)
 								{
-									JALVATOR.PerfectUI.Look.Revert.Touch(val3);
+									JALVATOR.PerfectUI.Look.Revert.Touch(rect);
 								}
-								val3.anchoredPosition = new Vector2(x, val3.anchoredPosition.y);
+								rect.anchoredPosition = new Vector2(x, rect.anchoredPosition.y);
 							}
 						}
-						num3++;
+						slot++;
 					}
 				}
 			}
@@ -360,10 +357,10 @@ namespace JALVATOR.PerfectUI
 			{
 				try
 				{
-					List<GameObject> value;
-					if (!Marked.TryGetValue(__instance, out value))
+					List<GameObject> marks;
+					if (!Marked.TryGetValue(__instance, out marks))
 					{
-						Marked[__instance] = value = new List<GameObject>();
+						Marked[__instance] = marks = new List<GameObject>();
 					}
 					MarkNow.Clear();
 					Inventory inventory = __instance.m_inventory;
@@ -383,7 +380,7 @@ namespace JALVATOR.PerfectUI
 								if (!(itemData.m_gridPos.y >= height) && Names.Contains(PrefabOf(itemData) ?? ""))
 								{
 									InventoryElement element = __instance.GetElement(itemData.m_gridPos.x, itemData.m_gridPos.y, width);
-									if ((Object)(object)element != (Object)null)
+									if (element != null)
 									{
 										MarkNow.Add(Mark(element));
 									}
@@ -391,11 +388,11 @@ namespace JALVATOR.PerfectUI
 							}
 						}
 					}
-					for (int j = 0; j < value.Count; j++)
+					for (int j = 0; j < marks.Count; j++)
 					{
-						if ((Object)(object)value[j] != (Object)null && !MarkNow.Contains(value[j]))
+						if (marks[j] != null && !MarkNow.Contains(marks[j]))
 						{
-							value[j].SetActive(false);
+							marks[j].SetActive(false);
 						}
 					}
 					for (int k = 0; k < MarkNow.Count; k++)
@@ -405,16 +402,16 @@ namespace JALVATOR.PerfectUI
 							MarkNow[k].SetActive(true);
 						}
 					}
-					value.Clear();
-					value.AddRange(MarkNow);
+					marks.Clear();
+					marks.AddRange(MarkNow);
 				}
-				catch (Exception arg)
+				catch (Exception e)
 				{
 					// Marking and tooltip share one flag, so only the first failure of either is
 					// logged. Both keep running after that.
 					if (!_markFailed)
 					{
-						PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter mark failed: {arg}");
+						PerfectUIPlugin.Log.LogWarning($"Pickup filter mark failed: {e}");
 					}
 					_markFailed = true;
 				}
@@ -422,20 +419,20 @@ namespace JALVATOR.PerfectUI
 
 			private static GameObject Mark(InventoryElement element)
 			{
-				Transform val = ((Component)element).transform.Find("JALVATOR_PerfectUI_Blacklisted");
-				if ((Object)(object)val != (Object)null)
+				Transform existing = element.transform.Find(MarkName);
+				if (existing != null)
 				{
-					return ((Component)val).gameObject;
+					return existing.gameObject;
 				}
-				RectTransform val2 = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("JALVATOR_PerfectUI_Blacklisted", ((Component)element).transform), 2f, 2f, 2f, 2f);
-				((Transform)val2).SetAsFirstSibling();
-				JALVATOR.PerfectUI.Look.Revert.Own(((Component)val2).gameObject);
-				JALVATOR.PerfectUI.Look.Widgets.RoundedImage(val2, MarkColor, 6f, false);
-				Image obj = JALVATOR.PerfectUI.Look.Ui.Image(JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("Outline", (Transform)(object)val2), 0f, 0f, 0f, 0f), JALVATOR.PerfectUI.Look.Sprites.RoundedOutline, MarkLine, false);
-				obj.pixelsPerUnitMultiplier = 2f;
-				((Graphic)obj).raycastTarget = false;
-				((Component)val2).gameObject.SetActive(false);
-				return ((Component)val2).gameObject;
+				RectTransform mark = JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect(MarkName, element.transform), 2f, 2f, 2f, 2f);
+				mark.SetAsFirstSibling();
+				JALVATOR.PerfectUI.Look.Revert.Own(mark.gameObject);
+				JALVATOR.PerfectUI.Look.Widgets.RoundedImage(mark, MarkColor, 6f, false);
+				Image outline = JALVATOR.PerfectUI.Look.Ui.Image(JALVATOR.PerfectUI.Look.Ui.Stretch(JALVATOR.PerfectUI.Look.Ui.Rect("Outline", mark), 0f, 0f, 0f, 0f), JALVATOR.PerfectUI.Look.Sprites.RoundedOutline, MarkLine, false);
+				outline.pixelsPerUnitMultiplier = 2f;
+				outline.raycastTarget = false;
+				mark.gameObject.SetActive(false);
+				return mark.gameObject;
 			}
 		}
 
@@ -448,16 +445,16 @@ namespace JALVATOR.PerfectUI
 				{
 					if (Blacklisted(__instance))
 					{
-						KeyboardShortcut value = ModConfig.PickupBlackKey.Value;
-						string text = Translations.Get(Translations.Key.PickupInBlacklist).Replace("{0}", (value.MainKey != KeyCode.None) ? value.ToString() : "-");
+						KeyboardShortcut key = ModConfig.PickupBlackKey.Value;
+						string text = Translations.Get(Translations.Key.PickupInBlacklist).Replace("{0}", (key.MainKey != KeyCode.None) ? key.ToString() : "-");
 						__result = __result + "\n\n<color=#EB4A3A>" + text + "</color>";
 					}
 				}
-				catch (Exception arg)
+				catch (Exception e)
 				{
 					if (!_markFailed)
 					{
-						PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter tooltip failed: {arg}");
+						PerfectUIPlugin.Log.LogWarning($"Pickup filter tooltip failed: {e}");
 					}
 					_markFailed = true;
 				}
@@ -476,7 +473,7 @@ namespace JALVATOR.PerfectUI
 			private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code)
 			{
 				FieldInfo flag = AccessTools.Field(typeof(ItemDrop), "m_autoPickup");
-				MethodInfo ours = AccessTools.Method(typeof(PickupFilter), "AutoPickup", (Type[])null, (Type[])null);
+				MethodInfo ours = AccessTools.Method(typeof(PickupFilter), "AutoPickup", null, null);
 				int replaced = 0;
 				foreach (CodeInstruction item in code)
 				{
@@ -486,7 +483,7 @@ namespace JALVATOR.PerfectUI
 						if (fieldInfo != null && fieldInfo == flag)
 						{
 							replaced++;
-							CodeInstruction codeInstruction = new CodeInstruction(OpCodes.Call, (object)ours);
+							CodeInstruction codeInstruction = new CodeInstruction(OpCodes.Call, ours);
 							// The call inherits the labels and exception blocks of the replaced
 							// load, so branches that jumped to the field read land on the call.
 							item.MoveLabelsTo(codeInstruction);
@@ -501,7 +498,7 @@ namespace JALVATOR.PerfectUI
 				// and several reads means every one of them is filtered.
 				if (replaced != 1)
 				{
-					PerfectUIPlugin.Log.LogWarning((object)$"Pickup filter: Player.AutoPickup read ItemDrop.m_autoPickup {replaced} times, not once");
+					PerfectUIPlugin.Log.LogWarning($"Pickup filter: Player.AutoPickup read ItemDrop.m_autoPickup {replaced} times, not once");
 				}
 			}
 		}
@@ -515,9 +512,9 @@ namespace JALVATOR.PerfectUI
 				{
 					Install(__instance);
 				}
-				catch (Exception arg)
+				catch (Exception e)
 				{
-					PerfectUIPlugin.Log.LogError((object)$"Pickup filter button failed: {arg}");
+					PerfectUIPlugin.Log.LogError($"Pickup filter button failed: {e}");
 				}
 			}
 		}
@@ -541,7 +538,7 @@ namespace JALVATOR.PerfectUI
 			MarkLine = new Color(0.92f, 0.2f, 0.16f, 1f);
 			Marked = new Dictionary<InventoryGrid, List<GameObject>>();
 			MarkNow = new List<GameObject>();
-			Row = new string[6] { "Texts", "Skills", "Trophies", "Achievements", "JALVATOR_PerfectUI_PickupFilter", "PVP" };
+			Row = new string[6] { "Texts", "Skills", "Trophies", "Achievements", ButtonName, "PVP" };
 		}
 	}
 	[HarmonyPatch(typeof(Minimap), "HidePinTextInput")]
@@ -562,7 +559,7 @@ namespace JALVATOR.PerfectUI
 			try
 			{
 				Minimap.PinData namePin = __instance.m_namePin;
-				string text = ((!((Object)(object)__instance.m_nameInput != (Object)null)) ? null : ((TMP_InputField)__instance.m_nameInput).text);
+				string text = ((!(__instance.m_nameInput != null)) ? null : __instance.m_nameInput.text);
 				// Falls back to the game's own handling when there is no pin, the text is blank,
 				// or the pin has been removed.
 				if (namePin == null || string.IsNullOrWhiteSpace(text) || !__instance.m_pins.Contains(namePin))
@@ -575,9 +572,9 @@ namespace JALVATOR.PerfectUI
 				// method is skipped.
 				return false;
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				PerfectUIPlugin.Log.LogError((object)$"Keeping a pin's name failed: {arg}");
+				PerfectUIPlugin.Log.LogError($"Keeping a pin's name failed: {e}");
 				return true;
 			}
 			finally
@@ -596,13 +593,13 @@ namespace JALVATOR.PerfectUI
 
 		private void Awake()
 		{
-			Log = ((BaseUnityPlugin)this).Logger;
-			ModConfig.Bind(((BaseUnityPlugin)this).Config);
-			EquipmentEffects.Init(((BaseUnityPlugin)this).Config);
-			string text = Translations.Check();
-			if (text != null)
+			Log = Logger;
+			ModConfig.Bind(Config);
+			EquipmentEffects.Init(Config);
+			string missing = Translations.Check();
+			if (missing != null)
 			{
-				Log.LogWarning((object)text);
+				Log.LogWarning(missing);
 			}
 			Application.quitting += OnQuitting;
 			_harmony = new Harmony("jalvator.perfectui");
@@ -646,7 +643,7 @@ namespace JALVATOR.PerfectUI
 			EquipmentEffects.Tick();
 			ItemLinks.Tick();
 			// The windows' lit materials follow the clock: full night at midnight, none from six to six.
-			JALVATOR.PerfectUI.Look.Lit.Night(((Object)(object)EnvMan.instance != (Object)null) ? Mathf.Clamp01(Mathf.Cos(EnvMan.instance.GetDayFraction() * 2f * (float)Math.PI)) : 0f);
+			JALVATOR.PerfectUI.Look.Lit.Night((EnvMan.instance != null) ? Mathf.Clamp01(Mathf.Cos(EnvMan.instance.GetDayFraction() * 2f * (float)Math.PI)) : 0f);
 			// After one failure the trophy zone is turned off for the session. The other ticks
 			// above still run.
 			if (_zoneFailed)
@@ -670,10 +667,10 @@ namespace JALVATOR.PerfectUI
 					_zoneCleared = false;
 				}
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
 				_zoneFailed = true;
-				Log.LogError((object)$"Trophy zone on the map failed: {arg}");
+				Log.LogError($"Trophy zone on the map failed: {e}");
 			}
 		}
 
@@ -723,25 +720,25 @@ namespace JALVATOR.PerfectUI
 				CookingWindow.Remove();
 				EnemyBars.Remove();
 				DamageNumbers.Reset();
-				JALVATOR.PerfectUI.Windows.WindowKit.AskWindow[] array = Object.FindObjectsByType<JALVATOR.PerfectUI.Windows.WindowKit.AskWindow>(FindObjectsSortMode.None);
-				foreach (JALVATOR.PerfectUI.Windows.WindowKit.AskWindow askWindow in array)
+				JALVATOR.PerfectUI.Windows.WindowKit.AskWindow[] askWindows = Object.FindObjectsByType<JALVATOR.PerfectUI.Windows.WindowKit.AskWindow>(FindObjectsSortMode.None);
+				foreach (JALVATOR.PerfectUI.Windows.WindowKit.AskWindow askWindow in askWindows)
 				{
-					Object.Destroy((Object)(object)((Component)askWindow).gameObject);
+					Object.Destroy(askWindow.gameObject);
 				}
 				// Redraws the crafting panel while patches are already gone, then restores every
 				// touched vanilla object last.
 				RefreshOpenPanel();
 				JALVATOR.PerfectUI.Look.Revert.All();
 			}
-			catch (Exception arg)
+			catch (Exception e)
 			{
-				Log.LogError((object)$"Unload failed, restart the game for a clean UI: {arg}");
+				Log.LogError($"Unload failed, restart the game for a clean UI: {e}");
 			}
 		}
 
 		private static void RefreshOpenPanel()
 		{
-			if ((Object)(object)InventoryGui.instance != (Object)null && InventoryGui.IsVisible())
+			if (InventoryGui.instance != null && InventoryGui.IsVisible())
 			{
 				InventoryGui.instance.UpdateCraftingPanel(false);
 			}
