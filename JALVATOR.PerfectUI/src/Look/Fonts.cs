@@ -150,8 +150,7 @@ namespace JALVATOR.PerfectUI.Look
             string dir = Path.Combine(BepInEx.Paths.CachePath, "JALVATOR.PerfectUI");
             Directory.CreateDirectory(dir);
             string disk = Path.Combine(dir, file);
-            using (Stream source = own.GetManifestResourceStream(resource))
-            using (Stream reader = source)
+            using (Stream reader = own.GetManifestResourceStream(resource))
             {
                 // Rewritten only when missing or a different length, so an unchanged font is not
                 // written every run.
