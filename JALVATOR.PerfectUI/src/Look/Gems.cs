@@ -13,14 +13,14 @@ static class Gems
     /// A faceted stone: a dark fill, a softer inner glow, a dark hairline edge
     /// and a light rim inset by 3px.
     /// </summary>
-    internal static RectTransform Gem(RectTransform c, string name, Vector2 centre, float size, float alpha, bool square = false)
+    internal static RectTransform Gem(RectTransform parent, string name, Vector2 centre, float size, float alpha, bool square = false)
     {
         Sprite diamond = square ? Sprites.Pixel : Sprites.DiamondFill;
         Sprite edge = square ? Sprites.SquareEdge : Sprites.DiamondEdge;
 
         // The rect is placed first, then the pivot is set to the centre and the position
         // reapplied, so centre is the stone's middle rather than its corner.
-        RectTransform g = Ui.Place(Ui.Rect(name, c), Vector2.zero, centre, new Vector2(size, size));
+        RectTransform g = Ui.Place(Ui.Rect(name, parent), Vector2.zero, centre, new Vector2(size, size));
         g.pivot = new Vector2(0.5f, 0.5f);
         g.anchoredPosition = centre;
 
@@ -53,9 +53,9 @@ static class Gems
 
         t.font = font;
 
-        Material outboard = Fonts.Shadow(font);
+        Material shadow = Fonts.Shadow(font);
         // Without a shadow material for this font, its default material is used.
-        t.fontSharedMaterial = outboard != null ? outboard : font.material;
+        t.fontSharedMaterial = shadow != null ? shadow : font.material;
 
         t.fontStyle &= ~FontStyles.Bold; // one typeface - synthetic bold softens it
         // Auto-sized texts choose their own size, so the given size would be overridden anyway.

@@ -377,11 +377,11 @@ namespace JALVATOR.PerfectUI.Look
     // one of ours.
     internal static void ForeignFontCaches()
     {
-      var fonts = AccessTools.TypeByName("ComfortMe.HudUi")?.GetField("cachedFont",
+      var cachedFont = AccessTools.TypeByName("ComfortMe.HudUi")?.GetField("cachedFont",
         System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public
         | System.Reflection.BindingFlags.NonPublic);
       // The field is cleared only when it exists and is of the font asset type.
-      if (fonts != null && fonts.FieldType == typeof(TMP_FontAsset)) fonts.SetValue(null, null);
+      if (cachedFont != null && cachedFont.FieldType == typeof(TMP_FontAsset)) cachedFont.SetValue(null, null);
     }
 
     // The copies the last unload put back get their source's styling again where they still

@@ -140,8 +140,8 @@ internal static class Widgets
         // A rect anchored bottom to top at a single x spans the full height, so only its width is
         // set and the vertical offset is cleared; a bar anchored any other way keeps its own
         // height.
-        var left = rt.anchorMin.x == rt.anchorMax.x && rt.anchorMin.y == 0f && rt.anchorMax.y == 1f;
-        if (left)
+        var fullHeight = rt.anchorMin.x == rt.anchorMax.x && rt.anchorMin.y == 0f && rt.anchorMax.y == 1f;
+        if (fullHeight)
         {
             rt.sizeDelta = new Vector2(ScrollbarWidth, 0f);
             rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, 0f);
