@@ -209,9 +209,9 @@ namespace JALVATOR.PerfectUI.Pins
             int count = Pinned.BuildCount(prefab);
             // A new build pin is refused once ten exist; changing an existing one is still
             // allowed.
-            if (count == 0 && Pinned.BuildPins.Count >= 10)
+            if (count == 0 && Pinned.BuildPins.Count >= Pinned.MaxBuilds)
             {
-                MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, Translations.Get(Translations.Key.BuildPinLimit).Replace("{0}", 10.ToString()));
+                MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, Translations.Get(Translations.Key.BuildPinLimit).Replace("{0}", Pinned.MaxBuilds.ToString()));
                 return;
             }
             // An unpinned piece starts the prompt at 1; the remove option appears only for an
