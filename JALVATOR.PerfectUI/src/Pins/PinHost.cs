@@ -442,8 +442,8 @@ namespace JALVATOR.PerfectUI.Pins
             // RoomPanel.Shown.
             width = Corners[3].x - Corners[0].x;
 
-            RectTransform clock = RoomPanel.Shown ?? smallRoot;
-            clock.GetWorldCorners(Corners);
+            RectTransform hangFrom = RoomPanel.Shown ?? smallRoot;
+            hangFrom.GetWorldCorners(Corners);
             // The corner comes from RoomPanel.Shown when that panel exists, so the column clears
             // it. It is then moved 8 units down, measured in the map's own scale.
             corner = Corners[3] - smallRoot.TransformVector(new Vector3(0f, 8f, 0f));
@@ -465,9 +465,9 @@ namespace JALVATOR.PerfectUI.Pins
             float room = Corners[0].y + _root.TransformVector(new Vector3(0f, Gap, 0f)).y;
             // sizeDelta is in the parent's space, so it is multiplied by the parent's lossy scale
             // to compare it in world units with the column's world position.
-            float self = _recipes.parent != null ? _recipes.parent.lossyScale.y : 1f;
+            float parentScale = _recipes.parent != null ? _recipes.parent.lossyScale.y : 1f;
 
-            float height = _recipes.sizeDelta.y * self;
+            float height = _recipes.sizeDelta.y * parentScale;
             float available = _recipes.position.y - room;
             // The scale is only reduced when the column would pass Gap above the root's bottom
             // edge. For example, a height of 200 with 150 available gives 0.75; with 50 available
@@ -481,7 +481,7 @@ namespace JALVATOR.PerfectUI.Pins
         // Shows `full` cards and one faded card below them; the rest are hidden. Sizes the column to match.
         private void Limit(int full)
         {
-            float hidden = 0f, width = 0f, last = 0f;
+            float height = 0f, width = 0f, last = 0f;
             for (int i = 0; i < _order.Count; i++)
             {
                 RecipeCard card = _order[i];
@@ -496,22 +496,22 @@ namespace JALVATOR.PerfectUI.Pins
                 width = Mathf.Max(width, card.Rect.sizeDelta.x);
 
                 // Cards stack downward from the column's top edge.
-                float wanted = -hidden;
+                float wanted = -height;
                 if (Mathf.Abs(card.Rect.anchoredPosition.y - wanted) > 0.01f)
                     card.Rect.anchoredPosition = new Vector2(card.Rect.anchoredPosition.x, wanted);
                 card.SetFade(i == full);
 
                 // The full cards add their height plus CardGap. The faded card adds only its
                 // height, and it stays the last card shown.
-                if (i < full) hidden += card.Rect.sizeDelta.y + CardGap;
+                if (i < full) height += card.Rect.sizeDelta.y + CardGap;
                 else last = card.Rect.sizeDelta.y;
             }
             // When the faded card is there, its height closes the column. Otherwise the trailing
             // CardGap after the last full card is taken off, and the result never drops below 0
             // when nothing is shown.
-            hidden = last > 0f ? hidden + last : Mathf.Max(0f, hidden - CardGap);
+            height = last > 0f ? height + last : Mathf.Max(0f, height - CardGap);
 
-            _recipes.sizeDelta = new Vector2(width, hidden);
+            _recipes.sizeDelta = new Vector2(width, height);
         }
 
         // Matches the card pivots to the column's, so every card's edge on that side lines up with it.
