@@ -167,18 +167,18 @@ internal static class TrophyTrack
                 ? Settle(aimed, p, out aimFrac) : Forget(out aimFrac);
             // Use acts on the creature under the aim first and falls back to the kept plate
             // creature, so a kept creature can still be toggled after the aim moves off it.
-            Character funnel = aimed != null ? aimed : shown;
+            Character useTarget = aimed != null ? aimed : shown;
 
             // Use on a wild creature toggles its trophy, unless another interactable is hovered
-            if (funnel != null && ModConfig.TrackByUse.Value && !funnel.IsTamed()
+            if (useTarget != null && ModConfig.TrackByUse.Value && !useTarget.IsTamed()
                 && (ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse")))
             {
                 // Use goes to the trophy only when nothing else is hovered, the hovered thing is
                 // this creature, or the hovered thing is not interactable; otherwise the vanilla
                 // interaction keeps the key.
-                bool clear = p.m_hovering == null || p.m_hovering.GetComponentInParent<Character>() == funnel
+                bool clear = p.m_hovering == null || p.m_hovering.GetComponentInParent<Character>() == useTarget
                     || p.m_hovering.GetComponentInParent<Interactable>() == null;
-                string trophy = clear ? TrophyOfCreature(funnel) : null;
+                string trophy = clear ? TrophyOfCreature(useTarget) : null;
                 if (trophy != null) Toggle(trophy);
             }
 
@@ -442,22 +442,21 @@ internal static class TrophyTrack
             // fades out showing the last creature.
             if (c == null || p == null) return true;
 
-            string hover = Localization.instance.Localize(c.GetHoverName());
-            _name.text = hover;
+            _name.text = Localization.instance.Localize(c.GetHoverName());
 
             // Stars are the level minus one, held to 0..5: a level 1 creature shows none, level 3
             // shows two.
-            int level = Mathf.Clamp(c.GetLevel() - 1, 0, 5);
+            int stars = Mathf.Clamp(c.GetLevel() - 1, 0, 5);
             _health.anchorMax = new Vector2(Mathf.Clamp01(c.GetHealthPercentage()), 1f);
 
             float distance = Vector3.Distance(p.transform.position, c.transform.position);
-            string yards = Translations.Get(Translations.Key.FromYou).Replace("{0}", Translations.Get(Translations.Key.UnitM).Replace("{0}", Mathf.RoundToInt(distance).ToString()));
+            string distanceText = Translations.Get(Translations.Key.FromYou).Replace("{0}", Translations.Get(Translations.Key.UnitM).Replace("{0}", Mathf.RoundToInt(distance).ToString()));
 
             string trophy = TrophyTrack.TrophyOfCreature(c);
             ItemDrop prefab = trophy != null ? ObjectDB.instance.GetItemPrefab(trophy)?.GetComponent<ItemDrop>() : null;
             if (prefab != null)
             {
-                _info.text = yards;
+                _info.text = distanceText;
                 _trophyName.text = Localization.instance.Localize(prefab.m_itemData.m_shared.m_name);
                 _odds.text = Odds(trophy);
                 _trophy.sprite = prefab.m_itemData.GetIcon();
@@ -466,7 +465,7 @@ internal static class TrophyTrack
             }
             else
             {
-                _info.text = yards;
+                _info.text = distanceText;
                 _trophyName.text = "";
                 _odds.text = "";
                 _trophy.transform.parent.gameObject.SetActive(false);
@@ -476,7 +475,7 @@ internal static class TrophyTrack
             float taming = Taming(c);
             // The distance line is blanked within 10 m, after both branches set it.
             if (distance <= 10f) _info.text = "";
-            Layout(level, taming);
+            Layout(stars, taming);
             // The size is laid out before the screen test because OnScreen checks the plate's
             // corners, which depend on its final size.
             if (!Follow(c) || !OnScreen())
@@ -653,9 +652,9 @@ internal static class TrophyTrack
             {
                 _eats.verticalAlignment = VerticalAlignmentOptions.Middle;
                 float wrap = width - FoodIcon;
-                float ruleHeight = Mathf.Max(Line, _eats.GetPreferredValues(_eats.text, wrap, 0f).y);
-                TopLeft(_eats.rectTransform, Pad, y, wrap, ruleHeight);
-                y -= ruleHeight + 1f;
+                float eatsHeight = Mathf.Max(Line, _eats.GetPreferredValues(_eats.text, wrap, 0f).y);
+                TopLeft(_eats.rectTransform, Pad, y, wrap, eatsHeight);
+                y -= eatsHeight + 1f;
             }
             // Spare pooled icons are hidden rather than destroyed so they can be reused next
             // frame.
