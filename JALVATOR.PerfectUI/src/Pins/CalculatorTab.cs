@@ -467,15 +467,15 @@ namespace JALVATOR.PerfectUI.Pins
                 GameObject made = UnityEngine.Object.Instantiate(prefab, _cells, false);
                 made.name = "Res" + Icons.Count;
                 Revert.Own(made);
-                Button hover = made.GetComponent<Button>();
-                if (hover != null)
+                Button slotButton = made.GetComponent<Button>();
+                if (slotButton != null)
                 {
-                    Image hoverImage = made.GetComponent<Image>();
-                    if (hoverImage != null && hover.transition == Selectable.Transition.ColorTint)
+                    Image slotImage = made.GetComponent<Image>();
+                    if (slotImage != null && slotButton.transition == Selectable.Transition.ColorTint)
                     {
                         // The tint a colour-tint button would apply at rest is baked in, since the
                         // Button component is removed below.
-                        hoverImage.color *= hover.colors.normalColor * hover.colors.colorMultiplier;
+                        slotImage.color *= slotButton.colors.normalColor * slotButton.colors.colorMultiplier;
                     }
                 }
                 // Pick up the game's slot chrome as it is now, so every skin decides its own look.
@@ -736,10 +736,10 @@ namespace JALVATOR.PerfectUI.Pins
                 CategoryTip.Hide(transform);
                 if (Button != null)
                 {
-                    PieceTip mark = Button.GetComponent<PieceTip>();
+                    PieceTip tip = Button.GetComponent<PieceTip>();
                     // Leaving the trash icon while still over its piece brings the piece's own
                     // tooltip back.
-                    if (mark != null && mark.Over) { mark.OnPointerEnter(eventData); }
+                    if (tip != null && tip.Over) { tip.OnPointerEnter(eventData); }
                 }
             }
 
