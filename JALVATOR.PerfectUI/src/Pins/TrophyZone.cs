@@ -177,7 +177,7 @@ namespace JALVATOR.PerfectUI.Pins
             int srcSize = minimap.m_textureSize;
             float scale = srcSize / (float)Size;
             BitArray explored = minimap.m_explored;
-            BitArray masked = minimap.m_exploredOthers;
+            BitArray shared = minimap.m_exploredOthers;
 
             for (int cy = 0; cy < Size; cy++)
             {
@@ -195,7 +195,7 @@ namespace JALVATOR.PerfectUI.Pins
                         int srcCol = Mathf.Min(srcSize - 1, (int)((cx + 0.5f) * scale));
                         int srcPixel = srcRow * srcSize + srcCol;
                         // only ground that has been explored, by this player or shared by others
-                        on = (explored != null && explored[srcPixel]) || (masked != null && masked[srcPixel]);
+                        on = (explored != null && explored[srcPixel]) || (shared != null && shared[srcPixel]);
                     }
                     _pixels[i] = on ? Tint : Clear;
                 }
