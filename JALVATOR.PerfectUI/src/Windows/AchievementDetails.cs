@@ -115,7 +115,7 @@ namespace JALVATOR.PerfectUI.Windows
 					// the grid does not lay it out as a row.
 					frame.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
 					Skin.Tex(frame, "panel_border_128", Palette.WithAlpha(Palette.Accent, 0.30f), false, null, Sprites.Pixel, Palette.Clear);
-					var slot = ((Transform)list).Find("DetailsList")?.GetComponent<Image>();
+					var slot = list.Find("DetailsList")?.GetComponent<Image>();
 					if (slot != null) slot.color = Palette.Clear;
 				}
 				if (gui.m_detailsScrollbar != null)
@@ -374,18 +374,18 @@ namespace JALVATOR.PerfectUI.Windows
 			// Known prefixes come second; their group numbers are indexes in the Biomes order, so
 			// 8 is the deep north and 0 the meadows.
 			foreach (var r in Known) if (k.StartsWith(r.Word)) return r.Group;
-			int g2 = BiomeOf(key);
-			if (g2 >= 0) return g2;
+			int group = BiomeOf(key);
+			if (group >= 0) return group;
 			// An aspect variant by its monster's name.
 			if (k.StartsWith("$enemy_aspect_"))
 			{
 				// An aspect key is looked up by the plain monster key with "aspect_" taken out of
 				// its name.
-				if ((g2 = BiomeOf("$enemy_" + key.Substring("$enemy_aspect_".Length))) >= 0) return g2;
+				if ((group = BiomeOf("$enemy_" + key.Substring("$enemy_aspect_".Length))) >= 0) return group;
 			}
 			// A suffixed key by its shorter stems.
 			for (int u = key.LastIndexOf('_'); u > "$enemy".Length; u = key.LastIndexOf('_', u - 1))
-				if ((g2 = BiomeOf(key.Substring(0, u))) >= 0) return g2;
+				if ((group = BiomeOf(key.Substring(0, u))) >= 0) return group;
 			return ByPrefab(key);
 		}
 
@@ -401,17 +401,17 @@ namespace JALVATOR.PerfectUI.Windows
 				if (character == null || character.m_name != key) continue;
 				// Parent prefabs are tried by cutting the prefab name at each underscore from the
 				// right; a parent with the same display name is skipped because it adds nothing.
-				int name = prefab.name.LastIndexOf('_');
-				while (name > 0)
+				int cut = prefab.name.LastIndexOf('_');
+				while (cut > 0)
 				{
-					GameObject parent = ZNetScene.instance.GetPrefab(prefab.name.Substring(0, name));
+					GameObject parent = ZNetScene.instance.GetPrefab(prefab.name.Substring(0, cut));
 					Character above = parent == null ? null : parent.GetComponent<Character>();
 					if (above != null && above.m_name != key)
 					{
-						int g2 = BiomeOf(above.m_name);
-						if (g2 >= 0) return g2;
+						int group = BiomeOf(above.m_name);
+						if (group >= 0) return group;
 					}
-					name = prefab.name.LastIndexOf('_', name - 1);
+					cut = prefab.name.LastIndexOf('_', cut - 1);
 				}
 				// The faction is the last resort and applies to the first prefab whose name
 				// matches; an unlisted faction falls through to the next match.
@@ -645,7 +645,7 @@ namespace JALVATOR.PerfectUI.Windows
 
 				// Read the captions before the children are hidden.
 				string topic = root.Find("topic")?.GetComponent<TMP_Text>()?.text;
-				string done = root.Find("Closebutton")?.GetComponentInChildren<TMP_Text>(true)?.text;
+				string closeText = root.Find("Closebutton")?.GetComponentInChildren<TMP_Text>(true)?.text;
 				foreach (string gone in new[] { "border", "topic", "Closebutton" })
 				{
 					Transform child = root.Find(gone);
@@ -661,15 +661,13 @@ namespace JALVATOR.PerfectUI.Windows
 				JALVATOR.PerfectUI.Look.PlateTexture.Decorate(frame, false, 36f);
 				WindowKit.Title(frame, string.IsNullOrEmpty(topic) ? "Achievement" : topic, Size.x);
 
-				WindowKit.Close(frame, done, () => gui.OnCloseAchievementDetails());
+				WindowKit.Close(frame, closeText, () => gui.OnCloseAchievementDetails());
 				if (root.GetComponent<PadNav>() == null) PadNav.Add(root);
 
 				if (root.Find("JALVATOR_Details") is RectTransform header)
 				{
-					// These header offsets equal HeaderTop and HeaderTop + HeaderHeight, so the
-					// header keeps the position Install gave it.
-					header.offsetMin = new Vector2(28f, -206f);
-					header.offsetMax = new Vector2(-28f, -128f);
+					header.offsetMin = new Vector2(28f, -HeaderTop - HeaderHeight);
+					header.offsetMax = new Vector2(-28f, -HeaderTop);
 				}
 				if (root.Find("DetailsContainer") is RectTransform list)
 				{
