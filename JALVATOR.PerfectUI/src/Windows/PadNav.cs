@@ -283,9 +283,9 @@ namespace JALVATOR.PerfectUI.Windows
                 Rect r = WorldRect(rt);
                 // Only items whose centre lies past the current item's far edge, with 2 units of
                 // slack, count as being in that direction.
-                bool dead = dir.x > 0 ? r.center.x > from.xMax - 2f : dir.x < 0 ? r.center.x < from.xMin + 2f
+                bool ahead = dir.x > 0 ? r.center.x > from.xMax - 2f : dir.x < 0 ? r.center.x < from.xMin + 2f
                           : dir.y > 0 ? r.center.y > from.yMax - 2f : r.center.y < from.yMin + 2f;
-                if (!dead) continue;
+                if (!ahead) continue;
                 Vector2 off = r.center - centre;
                 float along = Vector2.Dot(off, push);
                 float aside = Mathf.Abs(dir.x != 0 ? off.y : off.x);
@@ -379,15 +379,14 @@ namespace JALVATOR.PerfectUI.Windows
             // The canvas is rebuilt first so the corners reflect this frame's layout.
             Canvas.ForceUpdateCanvases();
             rt.GetWorldCorners(Corners);
-            // Corner 1 is top-left and corner 0 is bottom-left. So "bottom" holds the item's top
-            // edge and "top" its bottom edge, both in viewport space. A 6-unit margin is kept from
-            // each edge.
-            Vector3 bottom = viewport.InverseTransformPoint(Corners[1]);
-            Vector3 top = viewport.InverseTransformPoint(Corners[0]);
+            // Corner 1 is top-left and corner 0 is bottom-left, so itemTop and itemBottom are the
+            // item's edges in viewport space. A 6-unit margin is kept from each edge.
+            Vector3 itemTop = viewport.InverseTransformPoint(Corners[1]);
+            Vector3 itemBottom = viewport.InverseTransformPoint(Corners[0]);
             Rect area = viewport.rect;
             float shift = 0f;
-            if (bottom.y > area.yMax - 6f) shift = bottom.y - (area.yMax - 6f); // sticking up, show it
-            else if (top.y < area.yMin + 6f) shift = top.y - (area.yMin + 6f); // sticking down, show it
+            if (itemTop.y > area.yMax - 6f) shift = itemTop.y - (area.yMax - 6f); // sticking up, show it
+            else if (itemBottom.y < area.yMin + 6f) shift = itemBottom.y - (area.yMin + 6f); // sticking down, show it
             if (Mathf.Abs(shift) < 0.5f) return;
             Vector3 dir = viewport.TransformVector(new Vector3(0f, shift, 0f)); // viewport px into content px (different scales in the windows)
             float move = scroll.content.InverseTransformVector(dir).y;
@@ -462,7 +461,7 @@ namespace JALVATOR.PerfectUI.Windows
                 if (below) _hints.rectTransform.pivot = new Vector2(0.5f, 1f);
                 _hints.textWrappingMode = TextWrappingModes.NoWrap;
                 _hints.overflowMode = TextOverflowModes.Overflow;
-                ((Graphic)_hints).raycastTarget = false;
+                _hints.raycastTarget = false;
                 _hints.richText = true;
                 WindowKit.Shadowed(_hints);
             }
