@@ -204,26 +204,26 @@ namespace JALVATOR.PerfectUI.Windows
             _scroll.verticalNormalizedPosition = 1;
         }
 
-        // The writing line is whatever is left of the top edge once the tally
+        // The writing line is whatever is left of the top edge once the check box
         // takes what it needs, so the two can't fight over the same corner.
         private void FitTopRow()
         {
             if (_byBiome == null) return;
 
-            RectTransform tally = _byBiome.transform as RectTransform;
-            TMP_Text label = tally.GetComponentInChildren<TMP_Text>(true);
+            RectTransform check = _byBiome.transform as RectTransform;
+            TMP_Text label = check.GetComponentInChildren<TMP_Text>(true);
             label.ForceMeshUpdate();
             // 34 leaves room for the box and 4 for slack beside the label's own width.
             float w = 34 + label.GetPreferredValues(label.text).x + 4;
-            tally.sizeDelta = new Vector2(w, 36);
-            tally.anchoredPosition = new Vector2(-28, -164);
+            check.sizeDelta = new Vector2(w, 36);
+            check.anchoredPosition = new Vector2(-28, -164);
 
             if (_search != null)
             {
                 RectTransform f = _search.transform as RectTransform;
                 f.anchoredPosition = new Vector2(32, -164);
-                // The field starts at 32 and stops 28 short of the tally. Example: a 150-wide
-                // tally leaves 964 - 150 - 28 = 786 for the field.
+                // The field starts at 32 and stops 28 short of the check box. Example: a 150-wide
+                // check box leaves 964 - 150 - 28 = 786 for the field.
                 f.sizeDelta = new Vector2(964 - w - 28, 36);
             }
         }
