@@ -55,13 +55,13 @@ internal static class WindowKit
     {
         const float rowTop = -128f;
         var row = Ui.Place(Ui.Rect("Summary", root), new Vector2(0.5f, 1f), new Vector2(0f, rowTop), new Vector2(width - 56f, 30f));
-        var cell = row.gameObject.AddComponent<HorizontalLayoutGroup>();
-        cell.childAlignment = TextAnchor.MiddleCenter;
-        cell.spacing = 44f;
-        cell.childControlWidth = true;
-        cell.childControlHeight = true;
-        cell.childForceExpandWidth = false;
-        cell.childForceExpandHeight = false;
+        var layout = row.gameObject.AddComponent<HorizontalLayoutGroup>();
+        layout.childAlignment = TextAnchor.MiddleCenter;
+        layout.spacing = 44f;
+        layout.childControlWidth = true;
+        layout.childControlHeight = true;
+        layout.childForceExpandWidth = false;
+        layout.childForceExpandHeight = false;
         return row;
     }
 
@@ -244,8 +244,8 @@ internal static class WindowKit
             Ui.Place((RectTransform)no.transform, new Vector2(0.5f, 0f), new Vector2(-88f, 16f), sized);
             // Close comes before yes for the same reason. A prompt opened from yes is not torn
             // down by this one closing.
-            var yes2 = Widgets.Button(panel, "Yes", yesText, false, sized, () => { ask.Close(); yes(); });
-            Ui.Place((RectTransform)yes2.transform, new Vector2(0.5f, 0f), new Vector2(88f, 16f), sized);
+            var yesButton = Widgets.Button(panel, "Yes", yesText, false, sized, () => { ask.Close(); yes(); });
+            Ui.Place((RectTransform)yesButton.transform, new Vector2(0.5f, 0f), new Vector2(88f, 16f), sized);
         }
         else
         {
@@ -326,15 +326,15 @@ internal static class WindowKit
         // Same fallback as in Ask, for Cancel and Ok.
         var cancelText = Localization.instance.Localize(popup != null && !string.IsNullOrEmpty(popup.cancelText) ? popup.cancelText : "$menu_cancel");
         var okText = Localization.instance.Localize(popup != null && !string.IsNullOrEmpty(popup.okText) ? popup.okText : "$menu_ok");
-        var knob = new Vector2(160f, 38f);
+        var buttonSize = new Vector2(160f, 38f);
         // The left button slot holds either the caller's alternative action or a plain cancel,
         // never both.
         var no = other != null
-            ? Widgets.Button(panel, "Other", otherText, false, knob, () => { ask.Close(); other(); })
-            : Widgets.Button(panel, "Cancel", cancelText, false, knob, ask.Close);
-        Ui.Place((RectTransform)no.transform, new Vector2(0.5f, 0f), new Vector2(-88f, 16f), knob);
-        var yes = Widgets.Button(panel, "Ok", okText, false, knob, confirm);
-        Ui.Place((RectTransform)yes.transform, new Vector2(0.5f, 0f), new Vector2(88f, 16f), knob);
+            ? Widgets.Button(panel, "Other", otherText, false, buttonSize, () => { ask.Close(); other(); })
+            : Widgets.Button(panel, "Cancel", cancelText, false, buttonSize, ask.Close);
+        Ui.Place((RectTransform)no.transform, new Vector2(0.5f, 0f), new Vector2(-88f, 16f), buttonSize);
+        var yes = Widgets.Button(panel, "Ok", okText, false, buttonSize, confirm);
+        Ui.Place((RectTransform)yes.transform, new Vector2(0.5f, 0f), new Vector2(88f, 16f), buttonSize);
     }
 
     /// <summary>A numeric entry field: a framed plate around a masked viewport
