@@ -255,21 +255,21 @@ namespace JALVATOR.PerfectUI.Windows
 
         private void ModeButton(RectTransform root, float x, string text, bool? white)
         {
-            RectTransform root2 = Ui.Rect(white == null ? "Off" : white.Value ? "White" : "Black", root);
-            root2.pivot = root2.anchorMax = root2.anchorMin = new Vector2(0f, 1f);
-            root2.anchoredPosition = new Vector2(32f + x, -164f);
-            root2.sizeDelta = new Vector2(ModeW, 36f);
+            RectTransform button = Ui.Rect(white == null ? "Off" : white.Value ? "White" : "Black", root);
+            button.pivot = button.anchorMax = button.anchorMin = new Vector2(0f, 1f);
+            button.anchoredPosition = new Vector2(32f + x, -164f);
+            button.sizeDelta = new Vector2(ModeW, 36f);
 
-            Image frame = Plate(root2);
+            Image frame = Plate(button);
 
-            TMP_Text label = Ui.Label("Text", root2, text, Fonts.BodyMedium, 15f, Palette.Ink, TextAlignmentOptions.Center);
+            TMP_Text label = Ui.Label("Text", button, text, Fonts.BodyMedium, 15f, Palette.Ink, TextAlignmentOptions.Center);
             Ui.Stretch(label.rectTransform, 6f, 6f);
             label.enableAutoSizing = true;
             label.fontSizeMin = 11f;
             label.fontSizeMax = 15f;
             Shadowed(label);
 
-            Pick pick = root2.gameObject.AddComponent<Pick>();
+            Pick pick = button.gameObject.AddComponent<Pick>();
             pick.Frame = frame;
             pick.Click = () =>
             {
@@ -491,9 +491,9 @@ namespace JALVATOR.PerfectUI.Windows
                 Smelter smelter = prefab.GetComponent<Smelter>();
                 if (smelter != null && smelter.m_conversion != null)
                     foreach (Smelter.ItemConversion conversion in smelter.m_conversion) if (conversion.m_to != null) Produced(conversion.m_to.gameObject, result);
-                Fermenter vinegar = prefab.GetComponent<Fermenter>();
-                if (vinegar != null && vinegar.m_conversion != null)
-                    foreach (Fermenter.ItemConversion conversion in vinegar.m_conversion) if (conversion.m_to != null) Produced(conversion.m_to.gameObject, result);
+                Fermenter fermenter = prefab.GetComponent<Fermenter>();
+                if (fermenter != null && fermenter.m_conversion != null)
+                    foreach (Fermenter.ItemConversion conversion in fermenter.m_conversion) if (conversion.m_to != null) Produced(conversion.m_to.gameObject, result);
 
                 CookingStation station = prefab.GetComponent<CookingStation>();
                 if (station != null)
