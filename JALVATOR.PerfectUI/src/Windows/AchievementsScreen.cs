@@ -280,15 +280,15 @@ namespace JALVATOR.PerfectUI.Windows
                 _achievement = a;
                 // An entry is hidden only when it is secret, still locked, and spoilers are
                 // switched off. Earned secrets always show their real text.
-                bool sealed_ = a.m_isSecret && !a.m_unlocked && !ModConfig.ShowSpoilers.Value;
+                bool hidden = a.m_isSecret && !a.m_unlocked && !ModConfig.ShowSpoilers.Value;
                 _icon.sprite = a.m_unlocked ? a.m_icon : a.m_iconLocked;
-                _name.text = Localization.instance.Localize(sealed_ ? "$inventory_achievement_secret" : a.m_name);
-                _text.text = Localization.instance.Localize(sealed_ ? "$inventory_achievement_secret_description" : a.m_description);
+                _name.text = Localization.instance.Localize(hidden ? "$inventory_achievement_secret" : a.m_name);
+                _text.text = Localization.instance.Localize(hidden ? "$inventory_achievement_secret_description" : a.m_description);
                 _name.color = a.m_unlocked ? Palette.Accent : Palette.Ink;
                 _group.alpha = a.m_unlocked ? 1f : 0.62f;
                 // Hidden entries cannot be opened and show no arrow, so clicking them never
                 // reveals their details.
-                bool open = a.m_clickable && !sealed_;
+                bool open = a.m_clickable && !hidden;
                 _pick.Interactive = open;
                 _more.gameObject.SetActive(open);
                 // The resting frame strength is higher for earned cards, so they stand out even
