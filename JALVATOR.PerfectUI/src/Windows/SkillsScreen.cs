@@ -488,11 +488,11 @@ internal sealed class SkillsScreen : MonoBehaviour
     {
         // Example: level 20.6 with factor 0.3 gives bonus round(30 - 20.6) = 9, so the result is
         // 20 + 9 = 29. A factor below the clamped level never lowers the result.
-        var factor = skills.GetSkillLevel(type);
+        var level = skills.GetSkillLevel(type);
         // The level is clamped to 0..100 before subtracting, so the bonus is measured against the
         // capped level.
-        var bonus = Mathf.RoundToInt(skills.GetSkillFactor(type) * 100f - Mathf.Clamp(factor, 0f, 100f));
-        return Mathf.FloorToInt(factor) + Mathf.Max(0, bonus);
+        var bonus = Mathf.RoundToInt(skills.GetSkillFactor(type) * 100f - Mathf.Clamp(level, 0f, 100f));
+        return Mathf.FloorToInt(level) + Mathf.Max(0, bonus);
     }
 
     internal sealed class Card
@@ -566,7 +566,7 @@ internal sealed class SkillsScreen : MonoBehaviour
             var gem = Gems.Gem(Root, "Gem", new Vector2(40f, CardH / 2f), 56f, 0.85f, false);
             _icon = Ui.Image(Ui.Place(Ui.Rect("Icon", gem), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(30f, 30f)), null, Color.white, false);
             _icon.preserveAspect = true;
-            _question = Ui.Label("Unknown", gem, "?", Fonts.Heading, Pad, Palette.Dim, TextAlignmentOptions.Center);
+            _question = Ui.Label("Unknown", gem, "?", Fonts.Heading, 28f, Palette.Dim, TextAlignmentOptions.Center);
             Ui.Stretch(_question.rectTransform, 0f, 0f, 0f, 0f);
             _question.gameObject.SetActive(false);
             _name = Ui.Label("Name", Root, "", Fonts.BodyMedium, 18f, Palette.Ink, TextAlignmentOptions.Left);
