@@ -384,7 +384,7 @@ internal sealed class TrophiesScreen : MonoBehaviour
         // An index of -1 or one out of range clears the selection.
         if (tile != null && (!tile.Known || tile.Drop == null)) return;
         _selected = tile?.Drop != null ? tile.Drop.name : null;
-        foreach (Tile open in _tiles) open.Selected = open == tile;
+        foreach (Tile each in _tiles) each.Selected = each == tile;
 
         if (tile == null)
         {
@@ -410,7 +410,7 @@ internal sealed class TrophiesScreen : MonoBehaviour
         Pins.TrophyTrack.Toggle(tile.Drop.name);
         // Every tile's pin is read again after a toggle, because tracking one trophy may change
         // the pins on others.
-        foreach (Tile open in _tiles) open.Pinned = open.Drop != null && Pins.Pinned.IsPinnedTrophy(open.Drop.name);
+        foreach (Tile each in _tiles) each.Pinned = each.Drop != null && Pins.Pinned.IsPinnedTrophy(each.Drop.name);
     }
 
     private void Click(int index)
