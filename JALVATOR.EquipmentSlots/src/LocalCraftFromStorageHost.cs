@@ -44,7 +44,7 @@ internal static class LocalCraftFromStorageHost
         {
             Vector2i pos = item.m_gridPos;
             // Rows 20 to 31 belong to the slots; a locked cell keeps its item as well.
-            if (pos.y is >= 20 and <= 31 || Locks.IsLocked(pos))
+            if (pos.y is >= SlotLayout.FirstRow and <= SlotLayout.LastRow || Locks.IsLocked(pos))
                 __result = false;
         }
     }

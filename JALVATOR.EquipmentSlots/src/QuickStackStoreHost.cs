@@ -116,7 +116,7 @@ namespace JALVATOR.EquipmentSlots
         private static bool IsSlotRow(Vector2i pos)
         {
             // Rows 20 to 31 inclusive, twelve rows, are treated as slot rows.
-            return pos.y >= 20 && pos.y <= 31;
+            return pos.y >= SlotLayout.FirstRow && pos.y <= SlotLayout.LastRow;
         }
 
         // Slot rows and locked cells are left alone.

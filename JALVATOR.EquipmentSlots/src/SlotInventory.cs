@@ -219,9 +219,8 @@ namespace JALVATOR.EquipmentSlots
         /// mod's rows</summary>
         internal static bool InGridOrSlot(ItemDrop.ItemData item)
         {
-            // 20 is SlotLayout.FirstRow. A position in the mod's region that has no cell counts as
-            // not proper.
-            return SlotLayout.At(item.m_gridPos) != null || item.m_gridPos.y < 20;
+            // A position in the mod's region that has no cell counts as not proper.
+            return SlotLayout.At(item.m_gridPos) != null || item.m_gridPos.y < SlotLayout.FirstRow;
         }
 
         /// <summary>an item sits in a cell that accepts its own kind</summary>

@@ -106,7 +106,7 @@ namespace JALVATOR.EquipmentSlots.Patches
             }
             var pos = item.m_gridPos;
             // Outside the slot rows only locked cards are kept.
-            if (pos.y < 20 || pos.y > 31)
+            if (pos.y < SlotLayout.FirstRow || pos.y > SlotLayout.LastRow)
             {
                 if (!Locks.IsLocked(pos))
                 {
