@@ -80,7 +80,7 @@ namespace JALVATOR.EquipmentSlots
 
                         // Moving right past the sixth quick slot hands selection back to the
                         // hotbar's first slot.
-                        if (Selected >= 6)
+                        if (Selected >= SlotLayout.QuickCount)
                         {
                             Selected = -1;
                             __instance.m_selected = 0;

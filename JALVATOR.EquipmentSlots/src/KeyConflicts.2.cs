@@ -89,7 +89,7 @@ namespace JALVATOR.EquipmentSlots
         {
             bool panelOn = ModConfig.ShowOnKey.Value && ModConfig.PanelKey.Value.MainKey != KeyCode.None;
 
-            KeyboardShortcut[] keys = new KeyboardShortcut[6];
+            KeyboardShortcut[] keys = new KeyboardShortcut[SlotLayout.QuickCount];
             for (int i = 0; i < keys.Length; i++) keys[i] = ModConfig.SlotKey(i);
 
             // Keys that cannot be read are reported first.

@@ -93,7 +93,7 @@ internal static class KeyConflicts
     private static void Check()
     {
         var panelOnKey = ModConfig.ShowOnKey.Value && ModConfig.PanelKey.Value.MainKey != KeyCode.None;
-        var keys = new KeyboardShortcut[6];
+        var keys = new KeyboardShortcut[SlotLayout.QuickCount];
         for (var i = 0; i < keys.Length; i++) { keys[i] = ModConfig.SlotKey(i); }
 
         // Slot names are numbered from 1.

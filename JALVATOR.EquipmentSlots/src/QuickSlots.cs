@@ -38,7 +38,7 @@ namespace JALVATOR.EquipmentSlots
         /// the slots the keys pressed this frame named - read by the frame's handler in cell order,
         /// wherever its binding was declared
         /// </summary>
-        private static readonly bool[] Wanted = new bool[6];
+        private static readonly bool[] Wanted = new bool[SlotLayout.QuickCount];
 
         /// <summary>
         /// The main keys that fired this frame, each one at most once. FiredWithModifiers runs in
