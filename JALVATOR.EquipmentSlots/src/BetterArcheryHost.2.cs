@@ -72,8 +72,7 @@ internal static class BetterArcheryHost
             // These writes happen only after all members check out, so a partial failure never
             // changes Better Archery's state.
             eaqsPresent.SetValue(null, 1);
-            // Row 23 has to match the row this panel keeps for the quiver.
-            s_rowIndex.SetValue(null, 23);
+            s_rowIndex.SetValue(null, SlotLayout.QuiverRow);
             s_isQuiverEquipped = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), isEquipped);
             // Set last, so Hosted is never true while a delegate is still unbound.
             Hosted = true;
@@ -91,8 +90,8 @@ internal static class BetterArcheryHost
             return;
         // Better Archery can write the row again after setup, so it is checked and put back each
         // time.
-        if ((int)s_rowIndex.GetValue(null) != 23)
-            s_rowIndex.SetValue(null, 23);
+        if ((int)s_rowIndex.GetValue(null) != SlotLayout.QuiverRow)
+            s_rowIndex.SetValue(null, SlotLayout.QuiverRow);
     }
 
     // Whether Better Archery classifies the item as a quiver.

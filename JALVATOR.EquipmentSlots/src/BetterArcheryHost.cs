@@ -21,7 +21,7 @@ namespace JALVATOR.EquipmentSlots
         internal const string Guid = "ishid4.mods.betterarchery";
 
         // The row Better Archery keeps its quiver on while hosted.
-        private const int QuiverRow = 23;
+        private const int QuiverRow = SlotLayout.QuiverRow;
 
         private static FieldInfo s_rowIndex;
         private static Func<bool> s_isQuiverEquipped;
