@@ -265,7 +265,7 @@ namespace JALVATOR.EquipmentSlots
         {
             Player player = Player.m_localPlayer;
             if (player != null && Index >= 0)
-                Appearance.Set(player, Index, entry.Hidden ? "-" : (entry.Look != null ? entry.Look.name : null));
+                Appearance.Set(player, Index, entry.Hidden ? Appearance.HiddenValue : (entry.Look != null ? entry.Look.name : null));
             Close();
         }
 

@@ -337,7 +337,7 @@ namespace JALVATOR.EquipmentSlots
         {
             Player player = Player.m_localPlayer;
             if (player != null && Index >= 0)
-                Appearance.Set(player, Index, entry.Hidden ? "-" : entry.Look.Value);
+                Appearance.Set(player, Index, entry.Hidden ? Appearance.HiddenValue : entry.Look.Value);
             Close();
         }
 
