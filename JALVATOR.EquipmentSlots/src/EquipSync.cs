@@ -581,9 +581,9 @@ namespace JALVATOR.EquipmentSlots
                 foreach (ItemDrop.ItemData item in Items)
                 {
                     // Stash cells are skipped here because the stash pass below empties them.
-                    SlotCell cell0 = SlotLayout.At(item.m_gridPos);
+                    SlotCell cell = SlotLayout.At(item.m_gridPos);
 
-                    if (cell0 != null && cell0.Kind != SlotKind.Stash && !SlotLayout.Accepts(cell0, item))
+                    if (cell != null && cell.Kind != SlotKind.Stash && !SlotLayout.Accepts(cell, item))
                     {
                         if (player.IsItemEquiped(item))
                         {
@@ -609,15 +609,15 @@ namespace JALVATOR.EquipmentSlots
                 // Slots drifting out of step with the humanoid.
                 foreach (SlotCell eq in SlotLayout.Equipment)
                 {
-                    ItemDrop.ItemData ie = SlotInventory.ItemIn(inventory, eq);
+                    ItemDrop.ItemData item = SlotInventory.ItemIn(inventory, eq);
 
                     // An item already waiting on a queued equip action is not equipped a second
                     // time.
-                    if (ie != null && !ie.m_equipped && SlotLayout.Accepts(eq, ie) && !player.IsItemEquiped(ie)
-                        && !player.IsEquipActionQueued(ie))
+                    if (item != null && !item.m_equipped && SlotLayout.Accepts(eq, item) && !player.IsItemEquiped(item)
+                        && !player.IsEquipActionQueued(item))
                     {
                         // Broken gear is not put on.
-                        if (ie.m_shared.m_useDurability && ie.m_durability <= 0f)
+                        if (item.m_shared.m_useDurability && item.m_durability <= 0f)
                         {
                             continue;
                         }
@@ -626,7 +626,7 @@ namespace JALVATOR.EquipmentSlots
 
                         // A refused item sitting in the same cell is skipped, so it is not retried
                         // every pass until it moves.
-                        if (Refused.TryGetValue(ie, out attempted) && attempted == ie.m_gridPos)
+                        if (Refused.TryGetValue(item, out attempted) && attempted == item.m_gridPos)
                         {
                             continue;
                         }
@@ -639,14 +639,14 @@ namespace JALVATOR.EquipmentSlots
                             continue;
                         }
 
-                        if (player.EquipItem(ie, false))
+                        if (player.EquipItem(item, false))
                         {
-                            Refused.Remove(ie);
+                            Refused.Remove(item);
                         }
                         else
                         {
                             // Refused: do not try again until the item moves.
-                            Refused[ie] = ie.m_gridPos;
+                            Refused[item] = item.m_gridPos;
                         }
                     }
                 }
@@ -655,9 +655,9 @@ namespace JALVATOR.EquipmentSlots
                 // dragged from, or to any free cell when that one is taken.
                 foreach (SlotCell eq in SlotLayout.Equipment)
                 {
-                    ItemDrop.ItemData ie = SlotInventory.ItemIn(inventory, eq);
+                    ItemDrop.ItemData item = SlotInventory.ItemIn(inventory, eq);
 
-                    if (ie == null || !StaysInGrid(ie, eq.Kind) || !player.IsItemEquiped(ie))
+                    if (item == null || !StaysInGrid(item, eq.Kind) || !player.IsItemEquiped(item))
                     {
                         continue;
                     }
@@ -668,18 +668,18 @@ namespace JALVATOR.EquipmentSlots
 
                         // The remembered cell is used only if it lies in the grid and is still
                         // empty. Otherwise the first free cell is used, bag first.
-                        cell = ReturnCells.TryGetValue(ie, out wanted) && SlotInventory.InGrid(inventory, wanted)
+                        cell = ReturnCells.TryGetValue(item, out wanted) && SlotInventory.InGrid(inventory, wanted)
                             && inventory.GetItemAt(wanted.x, wanted.y) == null
                             ? wanted : SlotInventory.FreeGridCellPreferBag(inventory);
 
                         // The entry is dropped even when no cell is free, so a later pass uses any
                         // free cell.
-                        ReturnCells.Remove(ie);
+                        ReturnCells.Remove(item);
 
                         // With no free cell, the item stays in its slot.
                         if (cell.x >= 0)
                         {
-                            ie.m_gridPos = cell;
+                            item.m_gridPos = cell;
                             changed = true;
                         }
                     }
@@ -692,9 +692,9 @@ namespace JALVATOR.EquipmentSlots
                 }
 
                 // Stashed items go back to the grid when there is room.
-                foreach (SlotCell eq in SlotLayout.Stash)
+                foreach (SlotCell stash in SlotLayout.Stash)
                 {
-                    ItemDrop.ItemData stashItem = SlotInventory.ItemIn(inventory, eq);
+                    ItemDrop.ItemData stashItem = SlotInventory.ItemIn(inventory, stash);
 
                     if (stashItem == null)
                     {
