@@ -74,12 +74,12 @@ namespace JALVATOR.EquipmentSlots
                 s_offsets = type.GetField("barOffsets", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 // The dictionary is read from the plugin instance, the same way Rebase reads it
                 // later.
-                IDictionary exports = type
+                IDictionary offsets = type
                     .GetField("barOffsets", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                     ?.GetValue(info.Instance) as IDictionary;
-                if (exports != null)
+                if (offsets != null)
                     foreach (string name in Names)
-                        exports.Remove("Custom:" + name);
+                        offsets.Remove("Custom:" + name);
             }
             catch (Exception e)
             {
