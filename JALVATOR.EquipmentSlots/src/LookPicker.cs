@@ -263,13 +263,13 @@ namespace JALVATOR.EquipmentSlots
             else if (ZInput.GetButtonDown("JoyDPadDown") || ZInput.GetButtonDown("JoyLStickDown")) move = Cols;
             if (move != 0)
             {
-                int na = s_pad + move;
+                int next = s_pad + move;
                 // Moving before the first cell goes to the last cell of the previous page; earlier
                 // pages are full, so that is s_perPage - 1. Moving up from the top row does this
                 // too.
-                if (na < 0 && s_page > 0) { s_page--; s_pad = s_perPage - 1; }
-                else if (na >= live && s_page < s_pages - 1) { s_page++; s_pad = 0; }
-                else s_pad = Mathf.Clamp(na, 0, live - 1);
+                if (next < 0 && s_page > 0) { s_page--; s_pad = s_perPage - 1; }
+                else if (next >= live && s_page < s_pages - 1) { s_page++; s_pad = 0; }
+                else s_pad = Mathf.Clamp(next, 0, live - 1);
                 // Redraws so the new highlight and page show.
                 Fill();
             }

@@ -755,9 +755,9 @@ namespace JALVATOR.EquipmentSlots
                 if (cellButton != null && cellButton.transition == Selectable.Transition.ColorTint)
                     backingMask = cellButton.colors.normalColor * cellButton.colors.colorMultiplier;
                 s_backing.color = slot.color * backingMask;
-                Color r = s_backing.color;
+                Color tint = s_backing.color;
                 // Example: a white cell at full alpha sums to 3, above 2.1, so it is replaced.
-                if (r.a > 0.6f && r.r + r.g + r.b > 2.1f)
+                if (tint.a > 0.6f && tint.r + tint.g + tint.b > 2.1f)
                 {
                     // A pale opaque cell would wash out the model, so a plain
                     // dark backing is used instead.
@@ -1277,8 +1277,8 @@ namespace JALVATOR.EquipmentSlots
                 if (Cells[i].Kind != kind) continue;
                 // Short rows centre under the title, like the sheet.
                 int remaining = Math.Min(SectionColumns, cells - (placed / SectionColumns) * SectionColumns);
-                float start0 = PadLeft + (Columns - remaining) * s_space * 0.5f;
-                CellPositions.Add(new Vector2(start0 + placed % SectionColumns * s_space, y + placed / SectionColumns * s_space));
+                float rowStart = PadLeft + (Columns - remaining) * s_space * 0.5f;
+                CellPositions.Add(new Vector2(rowStart + placed % SectionColumns * s_space, y + placed / SectionColumns * s_space));
                 placed++;
             }
             // Rows round up, so 5 cells take 2 rows.
@@ -1575,25 +1575,25 @@ namespace JALVATOR.EquipmentSlots
             // The quick row's key labels, at the cell's bottom right when
             // ShowKeys is set.
             Transform bindingTransform = go.transform.Find("binding");
-            TMP_Text q = bindingTransform != null ? bindingTransform.GetComponent<TMP_Text>() : null;
-            if (q != null)
+            TMP_Text keyText = bindingTransform != null ? bindingTransform.GetComponent<TMP_Text>() : null;
+            if (keyText != null)
             {
                 // Only Quick cells show their key, and only with ShowKeys set; other cells hide
                 // the binding text.
                 string key = cell.Kind == SlotKind.Quick && ModConfig.ShowKeys.Value ? QuickSlots.Label(cell.Ordinal) : null;
-                q.enabled = key != null;
+                keyText.enabled = key != null;
                 if (key != null)
                 {
-                    q.text = key;
-                    q.enableAutoSizing = false;
-                    q.fontSize = Mathf.Min(q.fontSize, 13f);
-                    q.alignment = TextAlignmentOptions.BottomRight;
-                    q.overflowMode = TextOverflowModes.Overflow;
-                    RectTransform keyRect = q.rectTransform;
+                    keyText.text = key;
+                    keyText.enableAutoSizing = false;
+                    keyText.fontSize = Mathf.Min(keyText.fontSize, 13f);
+                    keyText.alignment = TextAlignmentOptions.BottomRight;
+                    keyText.overflowMode = TextOverflowModes.Overflow;
+                    RectTransform keyRect = keyText.rectTransform;
                     keyRect.anchorMin = keyRect.anchorMax = keyRect.pivot = new Vector2(1f, 0f);
                     keyRect.sizeDelta = new Vector2(s_cellSize - 6f, 16f);
                     keyRect.anchoredPosition = new Vector2(-4f, 3f);
-                    KeyLabels[go.GetComponent<InventoryElement>()] = q;
+                    KeyLabels[go.GetComponent<InventoryElement>()] = keyText;
                 }
             }
             InventoryElement element = go.GetComponent<InventoryElement>();

@@ -138,10 +138,10 @@ namespace JALVATOR.EquipmentSlots.Patches
             // Worn items are collected first so unequipping does not change the collection being
             // iterated; the shared list is cleared after use.
             Jewelry.CollectWorn(player, Worn);
-            foreach (var j in Worn)
+            foreach (var jewel in Worn)
             {
                 // UnequipItem is called without effects; the prefix above clears the flag.
-                player.UnequipItem(j, false);
+                player.UnequipItem(jewel, false);
             }
             Worn.Clear();
         }
