@@ -38,8 +38,7 @@ namespace JALVATOR.EquipmentSlots.Patches
             try
             {
                 // Items are placed after the load so the loaded grid positions are already set.
-                var n = Migration.Normalize(__instance.m_inventory, Migration.VisibleRows(__instance));
-                if (n > 0)
+                if (Migration.Normalize(__instance.m_inventory, Migration.VisibleRows(__instance)) > 0)
                 {
                     __instance.m_inventory.Changed(false, false);
                 }
