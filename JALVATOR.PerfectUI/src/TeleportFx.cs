@@ -232,7 +232,7 @@ namespace JALVATOR.PerfectUI {
             if (_holeSprite != null) return _holeSprite;
             // A large texture, so the soft edge stays smooth when the plate is scaled up.
             return _holeSprite = Circle("teleporthole", 1024,
-                0.06f, 0.1f, false);
+                0.06f, CentreStagger, false);
         }
 
         private static Sprite CapSprite() {

@@ -566,7 +566,7 @@ internal sealed class SkillsScreen : MonoBehaviour
             var gem = Gems.Gem(Root, "Gem", new Vector2(40f, CardH / 2f), 56f, 0.85f, false);
             _icon = Ui.Image(Ui.Place(Ui.Rect("Icon", gem), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(30f, 30f)), null, Color.white, false);
             _icon.preserveAspect = true;
-            _question = Ui.Label("Unknown", gem, "?", Fonts.Heading, 28f, Palette.Dim, TextAlignmentOptions.Center);
+            _question = Ui.Label("Unknown", gem, "?", Fonts.Heading, Pad, Palette.Dim, TextAlignmentOptions.Center);
             Ui.Stretch(_question.rectTransform, 0f, 0f, 0f, 0f);
             _question.gameObject.SetActive(false);
             _name = Ui.Label("Name", Root, "", Fonts.BodyMedium, 18f, Palette.Ink, TextAlignmentOptions.Left);
