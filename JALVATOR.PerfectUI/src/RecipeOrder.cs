@@ -101,7 +101,7 @@ namespace JALVATOR.PerfectUI
             for (int i = 0; i < available.Count; i++)
             {
                 Order.Add(i);
-                // Outside group sort the rank is the current index, so ties keep the game's order.
+                // Outside learnt sort the rank is the current index, so ties keep the game's order.
                 Rank.Add(sort == ModConfig.RecipeSort.Learnt ? RankOf(available[i]) : i);
                 Names.Add(_byName ? NameOf(available[i]) : null);
                 ItemDrop.ItemData.SharedData shared = available[i].Recipe != null && available[i].Recipe.m_item != null
